@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace MelneVex.Migrations.Postgres.Migrations.MelneVexDb;
+
+/// <inheritdoc />
+public partial class InitialCreate : Migration
+{
+}

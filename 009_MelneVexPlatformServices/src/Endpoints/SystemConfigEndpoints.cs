@@ -1,0 +1,109 @@
+using MelneVex.Platform.Services.Abstractions;
+using MelneVex.Platform.Services.Services;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
+namespace MelneVex.Platform.Services.Endpoints;
+
+public static class SystemConfigEndpoints
+{
+    public static IEndpointRouteBuilder MapSystemConfigEndpoints(this IEndpointRouteBuilder endpoints)
+    {
+        endpoints.MapGet("/api/system/config/sso", (IConfiguration config, ILanDomainProvider lanDomainProvider) =>
+        {
+            return Results.Ok(new
+            {
+                authority = config["SSO:Authority"],
+                baseDomain = lanDomainProvider.CurrentDomain,
+                adminTokenSet = !string.IsNullOrWhiteSpace(config["SSO:AdminToken"]),
+                defaultScopes = config["SSO:DefaultScopes"],
+                trustedCaPath = config["Ssl:TrustedRootCertificate"],
+                bypassCertValidation = config.GetValue<bool?>("Ssl:BypassCertificateValidation") ?? false
+            });
+        }).RequireAuthorization();
+
+        endpoints.MapPut("/api/system/config/sso", async (
+            [FromBody] SsoConfigUpdate update,
+            SsoRegistrationService sso,
+            ILoggerFactory loggerFactory) =>
+        {
+            var logger = loggerFactory.CreateLogger("SystemConfig");
+            try
+            {
+                var path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+                if (!File.Exists(path))
+                    return Results.NotFound(new { error = "appsettings.json not found at " + path });
+
+                var json = await File.ReadAllTextAsync(path);
+                using var doc = System.Text.Json.JsonDocument.Parse(json);
+                using var stream = new MemoryStream();
+                var writerOptions = new System.Text.Json.JsonWriterOptions { Indented = true };
+                using (var writer = new System.Text.Json.Utf8JsonWriter(stream, writerOptions))
+                {
+                    writer.WriteStartObject();
+                    foreach (var property in doc.RootElement.EnumerateObject())
+                    {
+                        if (property.NameEquals("SSO"))
+                        {
+                            writer.WritePropertyName("SSO");
+                            writer.WriteStartObject();
+                            if (update.Authority is not null)
+                                writer.WriteString("Authority", update.Authority);
+                            if (update.BaseDomain is not null)
+                                writer.WriteString("BaseDomain", update.BaseDomain);
+                            if (update.DefaultScopes is not null)
+                                writer.WriteString("DefaultScopes", update.DefaultScopes);
+                            if (update.AdminToken is not null)
+                                writer.WriteString("AdminToken", update.AdminToken);
+                            writer.WriteEndObject();
+                        }
+                        else if (property.NameEquals("Ssl") && update.TrustedCaPath is not null)
+                        {
+                            writer.WritePropertyName("Ssl");
+                            writer.WriteStartObject();
+                            writer.WriteString("TrustedRootCertificate", update.TrustedCaPath);
+                            writer.WriteBoolean("BypassCertificateValidation", update.BypassCertValidation ?? false);
+                            writer.WriteEndObject();
+                        }
+                        else
+                        {
+                            property.WriteTo(writer);
+                        }
+                    }
+                    writer.WriteEndObject();
+                    writer.Flush();
+                    var newJson = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+                    await File.WriteAllTextAsync(path, newJson);
+                }
+
+                logger.LogInformation("SSO system config updated");
+                return Results.Ok(new { saved = true, path });
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Failed to persist SSO config");
+                return Results.Problem(ex.Message, statusCode: 500);
+            }
+        }).RequireAuthorization();
+
+        endpoints.MapPost("/api/system/validate-package", (
+            [FromBody] ExtractedAppPackage pkg,
+            AppPackageValidator validator) =>
+        {
+            var result = validator.Validate(pkg);
+            return Results.Ok(result);
+        }).RequireAuthorization();
+
+        return endpoints;
+    }
+}
+
+public class SsoConfigUpdate
+{
+    public string? Authority { get; set; }
+    public string? BaseDomain { get; set; }
+    public string? DefaultScopes { get; set; }
+    public string? AdminToken { get; set; }
+    public string? TrustedCaPath { get; set; }
+    public bool? BypassCertValidation { get; set; }
+}

@@ -1,0 +1,1 @@
+using BradeTro.Web.Services.Localization;
