@@ -32,6 +32,11 @@ public static class DependencyInjection
         services.AddTransient(typeof(MediatR.IPipelineBehavior<,>), typeof(Common.Behaviors.LoggingBehavior<,>));
         services.AddTransient(typeof(MediatR.IPipelineBehavior<,>), typeof(Common.Behaviors.AuthorizationBehavior<,>));
 
+        // The admin-command check reads the current caller and evaluates policies (both TryAdd, so
+        // the host's own registrations stand)
+        services.AddHttpContextAccessor();
+        services.AddAuthorizationCore();
+
         // Register domain event dispatcher
         services.AddScoped<IDomainEventDispatcher, MediatRDomainEventDispatcher>();
 

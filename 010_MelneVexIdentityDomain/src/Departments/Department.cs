@@ -1,6 +1,6 @@
 /*
  * A node of the department tree: a name, an optional parent (null for a top-level department) and
- * a description. Create assigns the id at once, so a child can name its parent before any save.
+ * a description; a department is active from its creation. Create assigns the id at once, so a child can name its parent before any save.
  */
 using MelneVex.Identity.Domain.Common;
 
@@ -11,6 +11,7 @@ public class Department : AggregateRoot<DepartmentId>
     public string Name { get; private set; } = string.Empty;
     public DepartmentId? ParentId { get; private set; }
     public string? Description { get; private set; }
+    public bool IsActive { get; private set; } = true;
     public DateTimeOffset CreatedAt { get; private set; }
     public DateTimeOffset? UpdatedAt { get; private set; }
 

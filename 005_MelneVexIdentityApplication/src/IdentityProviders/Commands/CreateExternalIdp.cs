@@ -11,7 +11,7 @@ using MediatR;
 
 namespace MelneVex.Identity.Application.IdentityProviders.Commands;
 
-public sealed record CreateExternalIdpCommand(
+public sealed partial record CreateExternalIdpCommand(
     string Name,
     string DisplayName,
     string Protocol,

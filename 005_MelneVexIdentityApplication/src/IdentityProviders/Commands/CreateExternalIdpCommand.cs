@@ -11,17 +11,7 @@ using MelneVex.Identity.Domain.IdentityProviders;
 
 namespace MelneVex.Identity.Application.IdentityProviders.Commands;
 
-public sealed record CreateExternalIdpCommand(
-    string Name,
-    string DisplayName,
-    string Protocol,
-    string Authority,
-    string ClientId,
-    string ClientSecret,
-    string CallbackPath,
-    string Scopes,
-    bool AutoProvisionUsers,
-    string AllowedDomains) : IRequest<Guid>;
+public sealed partial record CreateExternalIdpCommand;
 
 public class CreateExternalIdpCommandHandler : IRequestHandler<CreateExternalIdpCommand, Guid>
 {

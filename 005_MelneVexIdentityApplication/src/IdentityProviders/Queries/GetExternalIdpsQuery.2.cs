@@ -9,7 +9,7 @@ using MelneVex.Identity.Domain.IdentityProviders;
 
 namespace MelneVex.Identity.Application.IdentityProviders.Queries;
 
-public sealed record GetExternalIdpsQuery : IRequest<List<ExternalIdpDto>>;
+public sealed partial record GetExternalIdpsQuery : IRequest<List<ExternalIdpDto>>;
 
 public class GetExternalIdpsQueryHandler : IRequestHandler<GetExternalIdpsQuery, List<ExternalIdpDto>>
 {

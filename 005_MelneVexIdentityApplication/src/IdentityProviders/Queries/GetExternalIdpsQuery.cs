@@ -6,4 +6,4 @@ using MediatR;
 
 namespace MelneVex.Identity.Application.IdentityProviders.Queries;
 
-public sealed record GetExternalIdpsQuery : IRequest<List<ExternalIdpDto>>;
+public sealed partial record GetExternalIdpsQuery : IRequest<List<ExternalIdpDto>>;

@@ -59,4 +59,4 @@ public class DeactivateUserCommandHandler : IRequestHandler<DeactivateUserComman
     }
 }
 
-public sealed record DeactivateUserCommand(Guid UserId) : IRequest<Unit>;
+public sealed partial record DeactivateUserCommand;

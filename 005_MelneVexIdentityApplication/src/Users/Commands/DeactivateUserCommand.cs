@@ -7,4 +7,4 @@ namespace MelneVex.Identity.Application.Users.Commands;
 /// Command to deactivate a user account.
 /// </summary>
 /// <param name="UserId">The user's unique identifier.</param>
-public sealed record DeactivateUserCommand(Guid UserId) : IRequest<Unit>;
+public sealed partial record DeactivateUserCommand(Guid UserId) : IRequest<Unit>;

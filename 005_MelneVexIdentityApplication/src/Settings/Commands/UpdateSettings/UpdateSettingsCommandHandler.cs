@@ -59,8 +59,8 @@ public class UpdateSettingsCommandHandler : IRequestHandler<UpdateSettingsComman
             siteFooter: request.SiteFooter
         );
         settings.UpdateSelfRegistration(
-            selfRegistrationEnabled: request.SelfRegistrationEnabled,
-            selfRegistrationAllowedDomains: request.SelfRegistrationAllowedDomains
+            enabled: request.SelfRegistrationEnabled,
+            allowedDomains: request.SelfRegistrationAllowedDomains
         );
 
         // Update is called even for a freshly added entity, and SaveChangesAsync runs last so all

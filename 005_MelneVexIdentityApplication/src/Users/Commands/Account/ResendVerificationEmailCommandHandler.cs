@@ -6,7 +6,6 @@
  */
 using MelneVex.Identity.Application.Common.Exceptions;
 using MelneVex.Identity.Application.Common.Interfaces;
-using MelneVex.Identity.Application.Users.Models;
 using MelneVex.Identity.Domain.Users;
 using MediatR;
 using Microsoft.Extensions.Configuration;
