@@ -28,13 +28,13 @@ public class HealthService : IHealthService
         await Task.WhenAll(cpuTask, memoryTask, diskTask, networkTask);
 
         return new SystemMetrics(
-            CpuUsage: cpuTask.Result,
-            MemoryTotalMb: memoryTask.Result.TotalMb,
-            MemoryUsedMb: memoryTask.Result.UsedMb,
-            MemoryAvailableMb: memoryTask.Result.AvailableMb,
+            CpuUsagePercent: cpuTask.Result,
+            TotalMemoryMb: memoryTask.Result.TotalMb,
+            UsedMemoryMb: memoryTask.Result.UsedMb,
+            AvailableMemoryMb: memoryTask.Result.AvailableMb,
             MemoryUsagePercent: memoryTask.Result.UsagePercent,
             Disks: diskTask.Result,
-            Networks: networkTask.Result
+            NetworkInterfaces: networkTask.Result
         );
     }
 

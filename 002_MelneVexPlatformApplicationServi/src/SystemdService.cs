@@ -57,10 +57,10 @@ public class SystemdService : ISystemdService
 
                 services.Add(new ServiceStatus(
                     Name: serviceName,
-                    ActiveState: activeState,
+                    State: activeState,
                     IsEnabled: isEnabled,
                     ActiveEnterTimestamp: activeTimestamp,
-                    MainPid: mainPid));
+                    MainPID: mainPid));
             }
         }
 

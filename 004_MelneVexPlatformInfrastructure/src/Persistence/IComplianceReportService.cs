@@ -6,7 +6,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
 using MelneVex.Platform.Domain.Entities;
-using MelneVex.Platform.Domain.Enums;
 using MelneVex.Platform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

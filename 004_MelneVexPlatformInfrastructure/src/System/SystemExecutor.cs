@@ -78,6 +78,8 @@ public class SystemExecutor : ISystemExecutor
                 process.Kill();
                 return new CommandResult(-1, "", "Command timed out");
             }
+            // The timed wait does not wait for the redirected output to drain; this one does.
+            process.WaitForExit();
 
             var exitCode = process.ExitCode;
             var stdout = string.Join(Environment.NewLine, outputLines);
