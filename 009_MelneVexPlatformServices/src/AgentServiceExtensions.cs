@@ -18,6 +18,7 @@ using MelneVex.Platform.Services.Models;
 using MelneVex.Platform.Services.Services;
 using MelneVex.Platform.Services.Services.InfraInventory;
 using MelneVex.Platform.Services.Services.InstanceOperations;
+using MelneVex.Platform.Services.Workers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -40,16 +40,16 @@ public class LicenseService : ILicenseService
 
     public bool IsLicenseValid => _license is not null && !_license.IsExpired;
     /// <summary>
-    /// The comparisons rely on enum ordering, so an edition declared after Pro also passes this
+    /// The comparisons rely on enum ordering, so an edition declared after BusinessPro also passes this
     /// gate.
     /// </summary>
-    public bool IsWebAuthnAllowed => CurrentEdition >= ProductEdition.Pro && IsLicenseValid;
+    public bool IsWebAuthnAllowed => CurrentEdition >= ProductEdition.BusinessPro && IsLicenseValid;
     public bool IsLdapAllowed => CurrentEdition >= ProductEdition.Enterprise && IsLicenseValid;
     public bool IsScimAllowed => CurrentEdition >= ProductEdition.Enterprise && IsLicenseValid;
     public bool IsExternalIdpAllowed => CurrentEdition >= ProductEdition.Enterprise && IsLicenseValid;
     public bool IsAuditExportAllowed => CurrentEdition >= ProductEdition.Enterprise && IsLicenseValid;
     public bool IsBrandingAllowed => CurrentEdition >= ProductEdition.Enterprise && IsLicenseValid;
-    public bool IsEmailNotificationAllowed => CurrentEdition >= ProductEdition.Pro && IsLicenseValid;
+    public bool IsEmailNotificationAllowed => CurrentEdition >= ProductEdition.BusinessPro && IsLicenseValid;
 
     /// <summary>
     /// Email needs both the edition allowance and the configuration flag, which defaults to false

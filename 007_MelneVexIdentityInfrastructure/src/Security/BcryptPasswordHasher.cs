@@ -10,7 +10,7 @@ public class BcryptPasswordHasher : IPasswordHasher
 {
     private const int WorkFactor = 12;
 
-    public (string hash, string salt) Hash(string password)
+    public (string Hash, string Salt) Hash(string password)
     {
         var salt = BCrypt.Net.BCrypt.GenerateSalt(WorkFactor, 'a');
         var hash = BCrypt.Net.BCrypt.HashPassword(password, salt);

@@ -182,7 +182,8 @@ public class JwtTokenGenerator : ITokenGenerator
         {
             var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_secretKey));
 
-            var tokenHandler = new JwtSecurityTokenHandler();
+            // Inbound claim mapping stays off, so the "sub" claim keeps its name.
+            var tokenHandler = new JwtSecurityTokenHandler { MapInboundClaims = false };
             // Signature, issuer and audience must match this instance's settings, but lifetime is
             // not checked, so an expired token still yields its user id.
             var validationParameters = new TokenValidationParameters

@@ -614,6 +614,8 @@ ON CONFLICT (name) DO UPDATE SET
         return JsonSerializer.Serialize(obj).Replace("\\", "\\\\").Replace("'", "''");
     }
 
+    // Columns may be NULL (a public client has no secret), so the raw records are nullable-oblivious.
+#nullable disable
     /// <summary>
     /// The property names match the selected column names so that SqlQueryRaw can map each column
     /// to the property of the same name; renaming either side breaks that mapping.
@@ -643,4 +645,5 @@ ON CONFLICT (name) DO UPDATE SET
         string name,
         string properties,
         string resources);
+#nullable restore
 }

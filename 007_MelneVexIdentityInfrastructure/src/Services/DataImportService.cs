@@ -13,6 +13,7 @@ namespace MelneVex.Identity.Infrastructure.Services;
 public class DataImportService : IDataImportService
 {
     private readonly IdentityDbContext _context;
+    private string? _issuedCode;
     
     public DataImportService(IdentityDbContext context)
     {
@@ -43,8 +44,8 @@ public class DataImportService : IDataImportService
         }
         
         // Validate confirmation code
-        var expectedCode = GenerateConfirmationCode();
-        if (confirmationCode != expectedCode)
+        var expectedCode = _issuedCode;
+        if (expectedCode == null || confirmationCode != expectedCode)
         {
             return new ImportResult
             {
@@ -140,8 +141,8 @@ public class DataImportService : IDataImportService
     /// </summary>
     public string GenerateConfirmationCode()
     {
-        // Simple 6-digit numeric code
-        return RandomNumberGenerator.GetInt32(100000, 999999).ToString();
+        // Simple 6-digit numeric code, kept so that the import can check it
+        return _issuedCode = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
     }
     
     /// <summary>
@@ -205,14 +206,13 @@ public class DataImportService : IDataImportService
     }
     
     /// <summary>
-    /// Checks if a SQL statement is a comment or empty.
+    /// Checks if a SQL statement holds nothing but comments or blank lines.
     /// </summary>
     private static bool IsCommentOrEmpty(string statement)
     {
         var trimmed = statement.TrimStart();
-        return trimmed.StartsWith("--") ||
-               trimmed.StartsWith("/*") ||
-               string.IsNullOrWhiteSpace(statement);
+        return trimmed.StartsWith("/*") ||
+               statement.Split('\n').All(line => string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith("--"));
     }
     
     /// <summary>

@@ -176,8 +176,8 @@ public sealed class JetStreamNatsEventPublisher : INatsEventPublisher, IAsyncDis
         try
         {
             _notificationSink.Notify(
-                subject: "SSO event publish failed",
-                body: $"Subject: {subject}. Error: {errorMessage}. " +
+                title: "SSO event publish failed",
+                message: $"Subject: {subject}. Error: {errorMessage}. " +
                       $"See /admin/nats → SSO Events tab for details.",
                 severity: OpsAlertSeverity.Error);
         }

@@ -267,7 +267,7 @@ public class LdapService(
                         ldapUser.LastName,
                         ldapUser.DistinguishedName);
 
-                    ApplyGroupRoles(user, ldapUser.Groups, mappingDict);
+                    ApplyGroupRoles(user, (ldapUser as LdapDirectoryEntry)?.Groups ?? [], mappingDict);
 
                     _userRepository.Add(user);
                     created++;
@@ -387,7 +387,7 @@ public class LdapService(
             // Group extraction is optional
         }
 
-        return new LdapUserEntry
+        return new LdapDirectoryEntry
         {
             DistinguishedName = entry.Dn,
             Username = GetAttribute(entry, config.UsernameAttribute) ?? email.Split('@')[0],
@@ -452,6 +452,15 @@ public class LdapService(
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// A directory user together with the names of the groups it belongs to, which the sync maps
+    /// to roles.
+    /// </summary>
+    private sealed record LdapDirectoryEntry() : LdapUserEntry(string.Empty, string.Empty, null, null, null, null, null, null, null)
+    {
+        public IReadOnlyList<string> Groups { get; init; } = [];
     }
 
     private sealed class LdapConfig

@@ -30,5 +30,8 @@ public enum SsoStreamProvisionOutcome
     AlreadyExists,
     Created,
     NotConfigured,
-    Failed
+    Failed,
+    Exists,
+    NotFound,
+    Adopted
 }

@@ -279,7 +279,7 @@ public sealed class SsoEventsSyncWorker : BackgroundService
                     "lost; full ROLES.list / USERS.list snapshots are being republished to bring " +
                     "consumers back in sync. If this recurs, check why the NATS container is being " +
                     "recreated with a fresh JetStream store.",
-                severity: OpsAlertSeverity.Warn);
+                severity: OpsAlertSeverity.Warning);
         }
         catch (Exception ex)
         {

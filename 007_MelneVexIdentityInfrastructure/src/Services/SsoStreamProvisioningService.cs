@@ -4,15 +4,6 @@
  */
 namespace MelneVex.Identity.Infrastructure.Services;
 
-public enum SsoStreamProvisionOutcome
-{
-    Exists,
-    NotFound,
-    Adopted,
-    Created,
-    Failed,
-}
-
 public sealed record SsoStreamProvisionResult
 {
     public required SsoStreamProvisionOutcome Outcome { get; init; }

@@ -8,7 +8,6 @@
  */
 using MelneVex.Platform.Domain.ValueObjects;
 using MelneVex.Platform.Domain.Entities;
-using MelneVex.Platform.Infrastructure.Data;
 using MelneVex.Platform.Domain;
 
 namespace MelneVex.Platform.Services.AppStore;
@@ -69,9 +68,9 @@ public enum PerAppNetworkStatus
     /// <summary>Network does not exist — first install on this name, safe to create.</summary>
     NotFound = 2,
     /// <summary>Exists but 0 attached containers — left over from a prior install, safe to reuse or remove.</summary>
-    ExistsEmpty = 1,
+    ExistsButUnused = 1,
     /// <summary>Exists with 1+ attached containers — someone else owns it, do not clone or remove.</summary>
-    InUse = 0,
+    Live = 0,
     /// <summary>Docker unreachable or inspect failed.</summary>
     Unknown = 3,
 }
@@ -130,4 +129,14 @@ public enum VolumeOwnershipStatus
     Vanished,
     /// <summary>Any other exception. Non-fatal — the install continues.</summary>
     Exception,
+    /// <summary>
+    /// Differs from SkippedNoVolumes in that NoMounts counts as a warning and SkippedNoVolumes
+    /// does not.
+    /// </summary>
+    NoMounts,
+    ExecFailed,
+    SnapshotterUnsupported,
+    InspectFailed,
+    PermissionDenied,
+    RuntimeUnavailable,
 }

@@ -1,7 +1,6 @@
 /*
  * Defines the three results of checking an installed app's contract: ready, failed or timed out.
  */
-using MelneVex.Platform.Domain.Enums;
 using MelneVex.Platform.Domain.ValueObjects;
 using MelneVex.Platform.Domain.Entities;
 

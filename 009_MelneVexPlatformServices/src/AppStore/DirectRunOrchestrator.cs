@@ -330,11 +330,48 @@ public sealed partial class DirectRunOrchestrator : IAppOrchestrator
         return result.Verdict == ContractVerdict.Ready;
     }
 
+    /// <summary>
+    /// Polls the container until Docker reports it healthy (or, without a health check, running),
+    /// or until <paramref name="contractReady"/> says the app's startup contract is Ready. Fails
+    /// with a reason when the container is missing, exits, turns unhealthy, or the timeout ends.
+    /// </summary>
+    private async Task<(bool Healthy, string? Reason)> WaitForHealthyAsync(
+        string containerName, TimeSpan timeout, Action<string>? onLog, CancellationToken ct,
+        Func<CancellationToken, Task<bool>>? contractReady)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (DateTime.UtcNow < deadline)
+        {
+            ct.ThrowIfCancellationRequested();
+            var info = await _docker.InspectContainerAsync(containerName, ct);
+            if (info is null)
+                return (false, $"container {containerName} not found");
+            if (string.Equals(info.State, "exited", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(info.State, "dead", StringComparison.OrdinalIgnoreCase))
+                return (false, $"container {containerName} {info.State} (exit {info.ExitCode})");
+            if (string.Equals(info.HealthStatus, "unhealthy", StringComparison.OrdinalIgnoreCase))
+                return (false, $"container {containerName} reported unhealthy");
+            if (string.Equals(info.HealthStatus, "healthy", StringComparison.OrdinalIgnoreCase))
+                return (true, null);
+            if (string.IsNullOrEmpty(info.HealthStatus)
+                && string.Equals(info.State, "running", StringComparison.OrdinalIgnoreCase))
+                return (true, null);
+            if (contractReady is not null && await contractReady(ct))
+            {
+                onLog?.Invoke($"[health] {containerName}: startup contract reports ready");
+                return (true, null);
+            }
+            onLog?.Invoke($"[health] {containerName}: {info.State}/{info.HealthStatus ?? "starting"}");
+            await Task.Delay(TimeSpan.FromSeconds(2), ct);
+        }
+        return (false, $"container {containerName} did not become healthy within {(int)timeout.TotalSeconds}s");
+    }
+
     private async Task RemoveInstanceContainersAsync(string instanceId, CancellationToken ct)
     {
-        // all: true includes stopped containers, so a crashed leftover is removed too.
+        // includeStopped: true includes stopped containers, so a crashed leftover is removed too.
         var existing = await _docker.ListContainersAsync(
-            new Dictionary<string, string> { ["melnevex.instance-id"] = instanceId }, null, all: true, ct);
+            new Dictionary<string, string> { ["melnevex.instance-id"] = instanceId }, null, includeStopped: true, ct);
 
         foreach (var c in existing)
         {

@@ -2,7 +2,6 @@
  * Contract for diagnosing one app from its id, domain and port, with compose directory, subdomain
  * and instance id as optional extras that default to null.
  */
-using MelneVex.Platform.Domain.Enums;
 using MelneVex.Platform.Domain.ValueObjects;
 using MelneVex.Platform.Domain.Entities;
 

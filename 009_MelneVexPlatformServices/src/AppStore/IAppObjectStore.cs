@@ -1,6 +1,6 @@
 using MelneVex.Platform.Domain.ValueObjects;
 using MelneVex.Platform.Domain.Entities;
-using MelneVex.Platform.Infrastructure.Data;
+using MelneVex.Platform.Services.Services;
 
 namespace MelneVex.Platform.Services.AppStore;
 

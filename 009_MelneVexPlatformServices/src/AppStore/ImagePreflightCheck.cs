@@ -78,7 +78,7 @@ public sealed class ImagePreflightCheck : IOrderedPreflightCheck
             {
                 report.Add("critical", "image_not_pullable",
                     $"Image '{imgRef}' is not in the local Docker image store, and the registry '{registry}' is unreachable.",
-                    hint: $"Pre-pull the image manually:\n  docker pull {imgRef}\n\nOr in the Review step, click 'Rescan local images' after pulling.");
+                    fix: $"Pre-pull the image manually:\n  docker pull {imgRef}\n\nOr in the Review step, click 'Rescan local images' after pulling.");
             }
         }
     }

@@ -8,6 +8,9 @@
  */
 using System.Text.Json;
 using MelneVex.Platform.Services.Container;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.AppStore;
 

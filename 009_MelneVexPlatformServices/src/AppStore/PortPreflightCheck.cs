@@ -47,7 +47,7 @@ public sealed class PortPreflightCheck : IOrderedPreflightCheck
             {
                 report.Add("critical", "port_already_allocated",
                     $"Host port {host} is already allocated to another MelneVex app.",
-                    hint: "Change the compose's host port to a different number, or undeploy the app using this port first.");
+                    fix: "Change the compose's host port to a different number, or undeploy the app using this port first.");
             }
         }
 

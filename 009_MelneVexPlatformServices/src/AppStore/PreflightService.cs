@@ -116,9 +116,9 @@ public class PreflightReport
     /// Severity is stored as given with no validation. Only the exact value "critical" affects
     /// HasCritical.
     /// </summary>
-    public void Add(string severity, string code, string description, string? fix = null)
+    public void Add(string level, string code, string message, string? fix = null)
     {
-        Issues.Add(new PreflightIssue { Severity = severity, Code = code, Description = description, Fix = fix });
+        Issues.Add(new PreflightIssue { Severity = level, Code = code, Description = message, Fix = fix });
     }
 
     public string ToHumanReadable()

@@ -395,7 +395,4 @@ namespace MelneVex.Platform.Services.AppStore
             (TemplatePath != null ? $"  In: {TemplatePath}\n" : "") +
             $"  >> {SourceLine}";
     }
-
-    /// <summary>Severity of a structure validation issue.</summary>
-    public enum TemplateStructureSeverity { Warning, Error }
 }

@@ -19,7 +19,7 @@ namespace MelneVex.Platform.Services.AppStore
         VolumeOwnershipStatus Status,
         string? User,
         IReadOnlyList<string> Mounts,
-        string? Reason)
+        string? Reason = null)
     {
         /// <summary>True for the happy path.</summary>
         public bool IsApplied => Status == VolumeOwnershipStatus.Applied;
@@ -56,27 +56,5 @@ namespace MelneVex.Platform.Services.AppStore
                 _ => $"{prefix}: {Status} — {Reason ?? "(no reason)"}; app may fail to start with permission/CryptographicException errors",
             };
         }
-    }
-
-    /// <summary>
-    /// The three Skipped values are deliberate no-ops, and every other value except Applied is
-    /// listed in IsWarning.
-    /// </summary>
-    public enum VolumeOwnershipStatus
-    {
-        Applied,
-        SkippedRootUser,
-        SkippedNoVolumes,
-        SkippedNoUser,
-        /// <summary>
-        /// Differs from SkippedNoVolumes in that NoMounts counts as a warning and SkippedNoVolumes
-        /// does not.
-        /// </summary>
-        NoMounts,
-        ExecFailed,
-        SnapshotterUnsupported,
-        InspectFailed,
-        PermissionDenied,
-        RuntimeUnavailable,
     }
 }

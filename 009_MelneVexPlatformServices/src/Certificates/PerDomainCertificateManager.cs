@@ -178,7 +178,7 @@ public class PerDomainCertificateManager
             SanNames = string.Join(",", (sanNames is { Length: > 0 } ? sanNames : [domain]).Select(s => s.Trim().ToLowerInvariant())),
             Mode = MapMode(mode),
             Source = source,
-            Status = ManagedCertificateStatus.Issuing,
+            Status = ManagedCertificateStatus.NotReady,
             RenewalError = null,
             IssuedAt = DateTime.UtcNow
         };
@@ -402,7 +402,7 @@ public class PerDomainCertificateManager
     /// </summary>
     private static ManagedCertificateMode MapMode(CertificateMode mode) => mode switch
     {
-        CertificateMode.LetsEncrypt => ManagedCertificateMode.LetsEncrypt,
+        CertificateMode.LetsEncrypt => ManagedCertificateMode.LetsEncryptHttp01,
         CertificateMode.Custom => ManagedCertificateMode.Custom,
         _ => ManagedCertificateMode.SelfSigned
     };

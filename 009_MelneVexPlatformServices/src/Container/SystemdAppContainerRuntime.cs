@@ -78,9 +78,9 @@ public sealed class SystemdAppContainerRuntime : IAppContainerRuntime
       // and not a cached older copy.
       await SystemdUserCommands.RunAsync(
           _logger, "/usr/bin/systemctl", "--user daemon-reload", _homeDir, ct);
-      // For example, NoStart gives "--user start web.service", which runs the unit now without
+      // For example, None gives "--user start web.service", which runs the unit now without
       // adding it to boot. Every other policy gives "--user enable --now web.service".
-      string verb = policy == AppRestartPolicy.NoStart ? "--user start" : "--user enable --now";
+      string verb = policy == AppRestartPolicy.None ? "--user start" : "--user enable --now";
       await SystemdUserCommands.RunAsync(
           _logger, "/usr/bin/systemctl", verb + " " + spec.Name + ".service", _homeDir, ct);
       _logger.LogInformation(
@@ -277,9 +277,9 @@ public sealed class SystemdAppContainerRuntime : IAppContainerRuntime
         _logger, "/usr/bin/systemctl", "--user daemon-reload", _homeDir, ct);
 
     // The enable-state half of the policy lives outside the unit (WantedBy=...); toggle it here.
-    if (policy == AppRestartPolicy.NoStart)
+    if (policy == AppRestartPolicy.None)
     {
-      // NoStart removes the unit from autostart and then starts it, so the container is running
+      // None removes the unit from autostart and then starts it, so the container is running
       // after this call even though it will not start at boot.
       await SystemdUserCommands.RunAsync(
           _logger, "/usr/bin/systemctl", "--user disable " + containerName + ".service", _homeDir, ct);

@@ -4,7 +4,6 @@
  */
 using MelneVex.Platform.Domain.ValueObjects;
 using MelneVex.Platform.Domain.Entities;
-using MelneVex.Platform.Infrastructure.Data;
 
 namespace MelneVex.Platform.Services.Domain;
 

@@ -2,7 +2,6 @@
  * Turns an instance's orphan flag, desired state, container state and health into the dashboard
  * label, checking them in that order. Each earlier check takes precedence over the ones after it.
  */
-using MelneVex.Identity.Models;
 
 namespace MelneVex.Platform.Services.Domain;
 

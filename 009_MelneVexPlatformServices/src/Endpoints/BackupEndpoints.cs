@@ -1,5 +1,8 @@
 using Microsoft.AspNetCore.Mvc;
 using MelneVex.Platform.Services.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

@@ -7,6 +7,9 @@
  */
 using MelneVex.Licensing.Providers;
 using MelneVex.Platform.Services.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

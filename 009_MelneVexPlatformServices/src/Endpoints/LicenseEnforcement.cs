@@ -4,6 +4,7 @@
  * may proceed, so handlers must test for non-null and return that result themselves.
  */
 using MelneVex.Platform.Services.Services;
+using Microsoft.AspNetCore.Http;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

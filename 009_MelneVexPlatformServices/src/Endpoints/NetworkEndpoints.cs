@@ -5,6 +5,9 @@
  * network name in responses is a literal, not read from the service.
  */
 using MelneVex.Platform.Services.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

@@ -9,6 +9,9 @@
  */
 using MelneVex.Platform.Services.Services;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

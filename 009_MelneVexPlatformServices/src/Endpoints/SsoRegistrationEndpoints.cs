@@ -2,6 +2,8 @@ using MelneVex.Platform.Services.Models;
 using MelneVex.Platform.Services.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Routing;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

@@ -2,6 +2,10 @@ using MelneVex.Platform.Services.Abstractions;
 using MelneVex.Platform.Services.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Endpoints;
 

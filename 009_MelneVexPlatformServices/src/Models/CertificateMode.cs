@@ -7,5 +7,6 @@ public enum CertificateMode
 {
     SelfSigned,
     LetsEncrypt,
-    Custom
+    Custom,
+    None
 }

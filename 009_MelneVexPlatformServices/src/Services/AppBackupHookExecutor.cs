@@ -5,6 +5,7 @@
  * limit linked to the caller's token.
  */
 using MelneVex.Platform.Services.Container;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 

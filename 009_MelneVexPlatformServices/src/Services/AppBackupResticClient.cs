@@ -7,6 +7,7 @@
  */
 using System.Diagnostics;
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 
@@ -53,9 +54,9 @@ public sealed class AppBackupResticClient(ILogger<AppBackupResticClient> logger)
                 case "summary":
                     result = new ResticBackupResult(
                         SnapshotId: root.TryGetProperty("snapshot_id", out var sid) ? sid.GetString() ?? "" : "",
-                        TotalBytesProcessed: root.TryGetProperty("total_bytes_processed", out var tbp) ? tbp.GetInt64() : 0,
-                        DataAdded: root.TryGetProperty("data_added", out var da) ? da.GetInt64() : 0,
-                        Duration: root.TryGetProperty("total_duration", out var td) ? td.GetDouble() : 0);
+                        TotalBytes: root.TryGetProperty("total_bytes_processed", out var tbp) ? tbp.GetInt64() : 0,
+                        BytesAdded: root.TryGetProperty("data_added", out var da) ? da.GetInt64() : 0,
+                        DurationSeconds: root.TryGetProperty("total_duration", out var td) ? td.GetDouble() : 0);
                     break;
             }
         });
@@ -143,9 +144,9 @@ public sealed class AppBackupResticClient(ILogger<AppBackupResticClient> logger)
             // passed through the environment rather than the restic command line.
             var schemeEnd = spec.RepoUrl.IndexOf("://", StringComparison.Ordinal) + 3;
             startInfo.Environment["RESTIC_REPOSITORY"] = string.Concat(
-                spec.RepoUrl.AsSpan(0, schemeEnd),
+                spec.RepoUrl[..schemeEnd],
                 Uri.EscapeDataString(spec.RestUsername), ":", Uri.EscapeDataString(spec.RestPassword), "@",
-                spec.RepoUrl.AsSpan(schemeEnd));
+                spec.RepoUrl[schemeEnd..]);
         }
 
         using var process = Process.Start(startInfo) ?? throw new ResticException("failed to start the restic process");

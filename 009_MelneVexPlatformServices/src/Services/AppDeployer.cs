@@ -371,8 +371,8 @@ public class AppDeployer : IAppDeployer
                     baseDomain: lanDomain,
                     version: innerVersion,
                     displayName: displayName,
-                    httpPort: port,
-                    internalHttpPort: internalPort);
+                    hostPort: port,
+                    internalPort: internalPort);
 
                 var finalComposePath = Path.Combine(appComposeDir, "compose.yaml");
                 // The staging name carries a GUID in 32-hex-digit form, so two deploys writing

@@ -66,7 +66,7 @@ public class AppProvisioningService : IAppProvisioningService
                     name: $"app:{appSlug}",
                     scopes: "service:melnevex",
                     createdBy: "AppProvisioningService",
-                    expiresIn: TimeSpan.FromDays(365)
+                    lifetime: TimeSpan.FromDays(365)
                 );
 
                 result.ApiKeyId = apiKeyResult.Key.Id;
@@ -194,7 +194,7 @@ public class AppProvisioningService : IAppProvisioningService
         _logger.LogInformation("Deprovisioning app {Slug}", slug);
 
         // Remove the deployed container and data
-        await _deploymentService.UndeployAppAsync(slug, removeData: UndeployDataHandling.Delete);
+        await _deploymentService.UndeployAppAsync(slug, dataHandling: UndeployDataHandling.Delete);
 
         // Delete the associated API key by name (created as "app:<slug>")
         try

@@ -196,7 +196,7 @@ public sealed class AppUndeployer
                         // this logger.
                         await _rootFileOps.DeleteDirectoryContentsRootAssistedAsync(
                             instanceId,
-                            progress: msg => _logger.LogInformation("[Undeploy] {Message}", msg));
+                            onLog: msg => _logger.LogInformation("[Undeploy] {Message}", msg));
                     }
 
                     // Any exception here reaches the outer catch after the catalog row, route and
@@ -214,7 +214,7 @@ public sealed class AppUndeployer
                     var backupDestination = Path.Combine(dataRoot, "backups", instanceId);
                     var backupPath = await _rootFileOps.BackupDirectoryRootAssistedAsync(
                         appDir, backupDestination, instanceId,
-                        progress: msg => _logger.LogInformation("[Undeploy] {Message}", msg));
+                        onLog: msg => _logger.LogInformation("[Undeploy] {Message}", msg));
 
                     // A null path is how the helper reports a failed backup here.
                     if (backupPath is null)

@@ -20,24 +20,11 @@ public interface IAppBackupRestoreService
     Task<List<string>> RestoreAsync(string instanceId, string snapshotDir, IProgress<string> progress, CancellationToken ct);
 }
 
-public interface IAppBackupHookExecutor
-{
-    Task<(bool ok, string output)> RunHookAsync(string instanceId, bool pre, CancellationToken ct);
-}
-
 public interface IAppBackupResticClient
 {
     Task EnsureInitializedAsync(ResticRepoSpec spec, CancellationToken ct);
-    Task<ResticBackupResult> BackupAsync(ResticRepoSpec spec, string path, IReadOnlyList<string> tags, IProgress<(double, string)> progress, CancellationToken ct);
+    Task<ResticBackupResult> BackupAsync(ResticRepoSpec spec, string path, IReadOnlyList<string> tags, IProgress<(double Percent, string CurrentFile)>? progress, CancellationToken ct);
     Task ApplyRetentionAsync(ResticRepoSpec spec, string tag, AppBackupRetention policy, CancellationToken ct);
     Task<List<ResticSnapshotInfo>> GetSnapshotsAsync(ResticRepoSpec spec, string tag, CancellationToken ct);
     Task RestoreAsync(ResticRepoSpec spec, string snapshotId, string targetDir, CancellationToken ct);
-}
-
-public interface IAppBackupInstanceLocator
-{
-    Task<IReadOnlyList<Container.DockerContainerSummary>> ListInstanceContainersAsync(string instanceId);
-    Task<Container.DockerContainerSummary?> FindMainContainerAsync(string instanceId);
-    Task<Container.DockerContainerSummary?> FindOwnInfraContainerAsync(string instanceId, string kind);
-    Task<Container.DockerContainerSummary?> FindSharedInfraContainerAsync(string kind);
 }

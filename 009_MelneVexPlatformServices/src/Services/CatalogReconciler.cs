@@ -10,6 +10,7 @@
 using MelneVex.Identity.Application.Common.Interfaces;
 using MelneVex.Platform.Domain.Interfaces;
 using MelneVex.Platform.Services.Container;
+using IAuditLogService = MelneVex.Platform.Domain.Interfaces.IAuditLogService;
 using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
@@ -93,11 +94,10 @@ public sealed class CatalogReconciler
             {
                 await _auditLog.LogAsync(
                     action: action,
-                    entityType: "app-instance",
-                    entityId: instanceId,
+                    resourceType: "app-instance",
+                    resourceId: instanceId,
                     details: message,
-                    ipAddress: null,
-                    userAgent: null);
+                    ipAddress: null);
             }
         }
         catch (Exception ex)
@@ -137,7 +137,7 @@ public sealed class CatalogReconciler
             // all: true also returns stopped containers; only those whose State or Status shows
             // them running are added to the live set below.
             var containers = await _docker.ListContainersAsync(
-                filters: null, nameContains: null, all: true, ct);
+                labelFilter: null, nameFilter: null, includeStopped: true, ct);
 
             // The set is case-insensitive, so the lookup against entry.InstanceId later matches
             // ids regardless of letter case.
@@ -222,7 +222,7 @@ public sealed class CatalogReconciler
                     {
                         // No unit either — instance is genuinely dead. Mark for human review.
                         await _catalog.UpdateStateAsync(entry.InstanceId,
-                            state: "needs_repair",
+                            newState: "needs_repair",
                             lastError: $"No running containers found for {entry.InstanceId}");
                         // The flag is taken only when the row already had at least one recorded
                         // miss, so it needs two consecutive passes without a container.
@@ -259,7 +259,7 @@ public sealed class CatalogReconciler
                         // The write is skipped when the count is already 0, so healthy rows cost
                         // no database write.
                         await _catalog.UpdateStateAsync(entry.InstanceId,
-                            state: "deployed", lastError: null);
+                            newState: "deployed", lastError: null);
                         _logger.LogInformation(
                             "[AppReconciler] {InstanceId}: containers present, reset failure counter",
                             entry.InstanceId);
@@ -318,7 +318,7 @@ public sealed class CatalogReconciler
                             action: "app.pruned",
                             title: $"Stale registration removed: {entry.InstanceId}",
                             message: $"No container has existed for {(int)elapsed.TotalDays} days ({entry.ReconcilerConsecutiveFailures} consecutive failures); the catalog row was pruned.",
-                            severity: OpsAlertSeverity.Warn);
+                            severity: OpsAlertSeverity.Warning);
                     }
                 }
             }
@@ -345,9 +345,9 @@ public sealed class CatalogReconciler
         {
             // Any failure loading settings falls into the catch below and counts as not healed.
             var settings = await _settings.GetAsync(instanceId, ct);
-            // Apps with a Never restart policy are never restarted here; they go straight to the
+            // Apps with the None restart policy are never restarted here; they go straight to the
             // park or flag logic.
-            if (settings.RestartPolicy == Platform.Domain.ValueObjects.AppRestartPolicy.Never)
+            if (settings.RestartPolicy == Platform.Domain.ValueObjects.AppRestartPolicy.None)
             {
                 return false;
             }

@@ -121,7 +121,7 @@ public class CertificateRenewalService : BackgroundService
         Certificates.PerDomainCertificateManager perDomain,
         CancellationToken ct)
     {
-        List<Domain.Entities.ManagedCertificate> certs;
+        List<MelneVex.Platform.Domain.Entities.ManagedCertificate> certs;
         try
         {
             // If listing fails, no per-domain renewal happens on this pass, and the next attempt
@@ -149,7 +149,7 @@ public class CertificateRenewalService : BackgroundService
 
                 // A pending certificate is not re-requested until the backoff has elapsed
                 // since the last attempt, to avoid hitting Let's Encrypt rate limits.
-                if (cert.Status == Domain.Entities.ManagedCertificateStatus.Pending)
+                if (cert.Status == MelneVex.Platform.Domain.Entities.ManagedCertificateStatus.NotReady)
                 {
                     var last = cert.LastRenewalAt;
                     // A pending certificate with no recorded attempt is retried at once. For
@@ -166,7 +166,7 @@ public class CertificateRenewalService : BackgroundService
 
                 // The reason is used only for the log. ExpiresAt is nullable, and an expiry 10.4
                 // days ahead reads as "expires 10 days".
-                var reason = cert.Status != Domain.Entities.ManagedCertificateStatus.Pending
+                var reason = cert.Status != MelneVex.Platform.Domain.Entities.ManagedCertificateStatus.NotReady
                     ? $"expires {(cert.ExpiresAt - DateTime.UtcNow)?.TotalDays:F0} days"
                     : "not ready (retrying)";
                 _logger.LogInformation(

@@ -47,7 +47,7 @@ public class ContainerService : IContainerService
 
     public async Task<IEnumerable<ContainerInfo>> GetContainersAsync(bool all = true)
     {
-        var list = await _docker.ListContainersAsync(all: all);
+        var list = await _docker.ListContainersAsync(includeStopped: all);
         var containers = new List<ContainerInfo>();
         foreach (var c in list)
         {
@@ -184,7 +184,7 @@ public class ContainerService : IContainerService
     {
         SanitizeInput(containerId, nameof(containerId));
 
-        await foreach (var line in _docker.StreamContainerLogsAsync(containerId, tail: 50, cancellationToken))
+        await foreach (var line in _docker.StreamContainerLogsAsync(containerId, tailLines: 50, cancellationToken))
         {
             yield return line;
         }

@@ -99,14 +99,14 @@ public sealed class CredentialHealthService : ICredentialHealthService
                 AppSlug:               appSlug,
                 Service:               service,
                 State:                 CredentialHealthState.Unknown,
-                Diagnostic:            $"No probe has been recorded for this service yet. Run the install or a probe to populate the credential-health record.",
+                DriftReason:            $"No probe has been recorded for this service yet. Run the install or a probe to populate the credential-health record.",
                 LastProbeResult:       null,
                 LastProbeDiagnostic:   null,
                 LastProbeAt:           null,
                 CanonicalFile:         canonicalFile,
-                FileExists:            fileExists,
+                CanonicalFileExists:            fileExists,
                 LiveFileSha256:        liveSha,
-                LastRecordedFileSha256: null);
+                DbFileSha256: null);
         }
 
         // The match is an exact ordinal comparison of lowercase hex hashes. A null or empty
@@ -125,14 +125,14 @@ public sealed class CredentialHealthService : ICredentialHealthService
             return new CredentialHealth(appSlug,
                 Service: service,
                 State:                 CredentialHealthState.Healthy,
-                Diagnostic:            null,
+                DriftReason:            null,
                 LastProbeResult:       stateRow.LastProbeResult,
                 LastProbeDiagnostic:   stateRow.LastProbeDiagnostic,
                 LastProbeAt:           ParseIso(stateRow.LastProbeAt),
                 CanonicalFile:         canonicalFile,
-                FileExists:            fileExists,
+                CanonicalFileExists:            fileExists,
                 LiveFileSha256:        liveSha,
-                LastRecordedFileSha256: stateRow.FileSha256);
+                DbFileSha256: stateRow.FileSha256);
         // This branch runs on any hash mismatch, whatever the probe result and resource flag say.
         if (!fileMatchesProbe)
             return new CredentialHealth(appSlug,
@@ -143,9 +143,9 @@ public sealed class CredentialHealthService : ICredentialHealthService
                 LastProbeDiagnostic:   stateRow.LastProbeDiagnostic,
                 LastProbeAt:           ParseIso(stateRow.LastProbeAt),
                 CanonicalFile:         canonicalFile,
-                FileExists:            fileExists,
+                CanonicalFileExists:            fileExists,
                 LiveFileSha256:        liveSha,
-                LastRecordedFileSha256: stateRow.FileSha256);
+                DbFileSha256: stateRow.FileSha256);
 
         // When the probe failed, that message wins over the missing-resource message; the state is
         // ServerDrift either way.
@@ -161,29 +161,29 @@ public sealed class CredentialHealthService : ICredentialHealthService
             return new CredentialHealth(appSlug,
                 Service: service,
                 State:                 CredentialHealthState.ServerDrift,
-                Diagnostic:            recommended3,
+                DriftReason:            recommended3,
                 LastProbeResult:       stateRow.LastProbeResult,
                 LastProbeDiagnostic:   stateRow.LastProbeDiagnostic,
                 LastProbeAt:           ParseIso(stateRow.LastProbeAt),
                 CanonicalFile:         canonicalFile,
-                FileExists:            fileExists,
+                CanonicalFileExists:            fileExists,
                 LiveFileSha256:        liveSha,
-                LastRecordedFileSha256: stateRow.FileSha256);
+                DbFileSha256: stateRow.FileSha256);
         }
 
         return new CredentialHealth(appSlug,
             Service: service,
             State:                 CredentialHealthState.Unknown,
-            Diagnostic:            "Could not determine drift state. " +
+            DriftReason:            "Could not determine drift state. " +
                                    $"fileMatches={fileMatchesProbe}, lastProbeOk={probeOk}, " +
                                    $"serverExists={serverExists}.",
             LastProbeResult:       stateRow.LastProbeResult,
             LastProbeDiagnostic:   stateRow.LastProbeDiagnostic,
             LastProbeAt:           ParseIso(stateRow.LastProbeAt),
             CanonicalFile:         canonicalFile,
-            FileExists:            fileExists,
+            CanonicalFileExists:            fileExists,
             LiveFileSha256:        liveSha,
-            LastRecordedFileSha256: stateRow.FileSha256);
+            DbFileSha256: stateRow.FileSha256);
     }
 
     /// <summary>

@@ -605,7 +605,7 @@ public class DatabaseSetupService
             {
                 // GetRequiredService throws when OpenIddict is not registered. The catch below
                 // turns that into a skipped step.
-                var scopeManager = scope.ServiceProvider.GetRequiredService<OpenIddict.Abstractions.IOpenIddictScopeManager>();
+                var scopeManager = scope.ServiceProvider.GetRequiredService<global::OpenIddict.Abstractions.IOpenIddictScopeManager>();
                 var requiredScopes = new[] { "openid", "profile", "email", "roles", "offline_access", "department", "groups" };
                 foreach (var scopeName in requiredScopes)
                 {
@@ -614,7 +614,7 @@ public class DatabaseSetupService
                     var existing = await scopeManager.FindByNameAsync(scopeName);
                     if (existing == null)
                     {
-                        await scopeManager.CreateAsync(new OpenIddict.Abstractions.OpenIddictScopeDescriptor
+                        await scopeManager.CreateAsync(new global::OpenIddict.Abstractions.OpenIddictScopeDescriptor
                         {
                             Name = scopeName,
                             DisplayName = scopeName

@@ -471,7 +471,7 @@ public class DnsResponderService : BackgroundService
 
             var port = cfg.ListenPort;
             var endPoint = new IPEndPoint(IPAddress.Any, port);
-            _dnsServer = new DnsServer(endPoint, 10, 10);
+            _dnsServer = new DnsServer(new IServerTransport[] { new UdpServerTransport(endPoint, 10000), new TcpServerTransport(endPoint, 10000, 120000) });
 
             _dnsServer.QueryReceived += async (sender, e) =>
             {

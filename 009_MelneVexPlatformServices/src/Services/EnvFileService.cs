@@ -220,6 +220,6 @@ public sealed class EnvFileService : IEnvFileService
 
     private static string ResolveEnvPath()
     {
-        return PlatformEnvFile.ResolvePath(explicitValue: null);
+        return PlatformEnvFile.ResolvePath(configuration: null);
     }
 }

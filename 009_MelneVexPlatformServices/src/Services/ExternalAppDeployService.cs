@@ -13,61 +13,6 @@ using Microsoft.Extensions.Logging;
 namespace MelneVex.Platform.Services.Services;
 
 /// <summary>
-/// Options for the podman-compose lifecycle of externally-developed apps.
-/// </summary>
-public sealed class ExternalAppDeployOptions
-{
-    /// <summary>podman-compose executable.</summary>
-    public string PodmanComposePath { get; set; } = "podman-compose";
-
-    /// <summary>
-    /// True ⇒ the host uses Podman; the host gateway is <c>host.containers.internal</c>.
-    /// False (Docker) ⇒ gateway is <c>host.docker.internal</c>.
-    /// </summary>
-    public bool RuntimeIsPodman { get; set; } = true;
-
-    /// <summary>Max wait for <c>compose up -d</c> (first run may pull images).</summary>
-    public TimeSpan StartTimeout { get; set; } = TimeSpan.FromMinutes(5);
-
-    /// <summary>Max wait for <c>compose down</c>.</summary>
-    public TimeSpan StopTimeout { get; set; } = TimeSpan.FromMinutes(2);
-
-    /// <summary>Max wait for <c>compose restart</c>.</summary>
-    public TimeSpan RestartTimeout { get; set; } = TimeSpan.FromMinutes(7);
-
-    /// <summary>Max wait for <c>compose ps</c>.</summary>
-    public TimeSpan StatusTimeout { get; set; } = TimeSpan.FromSeconds(60);
-
-    /// <summary>Max wait for the <c>compose logs</c> tail.</summary>
-    public TimeSpan LogsTimeout { get; set; } = TimeSpan.FromSeconds(60);
-}
-
-/// <summary>
-/// Result of the "Assemble" step: the transformed compose document, the injected
-/// environment keys and human warnings.
-/// </summary>
-public sealed record ExternalAppAssembleResult(
-    string Yml,
-    IReadOnlyList<string> InjectedEnvKeys,
-    IReadOnlyList<string> Warnings);
-
-/// <summary>Observed run state of an external app's container(s).</summary>
-public enum ExternalAppRunState
-{
-    /// <summary>No containers are up.</summary>
-    Stopped = 1,
-    /// <summary>At least one container is up.</summary>
-    Running = 2,
-    /// <summary>The platform could not determine state (<c>compose</c> error).</summary>
-    Unknown = 0,
-}
-
-/// <summary>Snapshot of an external app's container state.</summary>
-public sealed record ExternalAppDeployStatus(
-    ExternalAppRunState State,
-    string Details);
-
-/// <summary>
 /// Lifecycle for externally-developed compose apps. Assembles the operator's compose
 /// with platform glue (shared-infra env, OIDC env) and drives it via
 /// <c>podman-compose -f &lt;deployDir&gt;/docker-compose.yml -p &lt;slug&gt; up|down|restart|logs|ps</c>.

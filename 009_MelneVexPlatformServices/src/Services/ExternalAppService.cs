@@ -84,7 +84,7 @@ public sealed class ExternalAppService
         // shop " gives shop.
         var subdomain = string.IsNullOrWhiteSpace(model.Subdomain) ? model.Slug : model.Subdomain.Trim();
 
-        // New rows start Registered with no infra, OIDC client or route; the later stages set
+        // New rows start Draft with no infra, OIDC client or route; the later stages set
         // those.
         var app = new ExternalApp
         {
@@ -99,7 +99,7 @@ public sealed class ExternalAppService
             InfraRedis = model.InfraRedis,
             InfraMinio = model.InfraMinio,
             InfraNats = model.InfraNats,
-            Status = ExternalAppStatus.Registered,
+            Status = ExternalAppStatus.Draft,
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow,
         };
@@ -241,9 +241,9 @@ public sealed class ExternalAppService
             // message is used.
             var firstError = result.Outcomes.Values
                 .FirstOrDefault(o => o.Attempted && !o.Created)?.Error ?? "infra provisioning failed";
-            // The Failed status and LastError are saved before the throw, so they survive the
+            // The Error status and LastError are saved before the throw, so they survive the
             // exception.
-            app.Status = ExternalAppStatus.Failed;
+            app.Status = ExternalAppStatus.Error;
             app.LastError = firstError;
             await _db.SaveChangesAsync(ct);
             throw new InvalidOperationException($"Infra provisioning failed for '{app.Slug}': {firstError}");
@@ -256,8 +256,8 @@ public sealed class ExternalAppService
         // shape.
         app.EncryptedInfraInfo = EncryptionHelper.EncryptObject(envVars);
         app.InfraProvisioned = true;
-        // Sets Provisioned even when an earlier attempt had left the row Failed.
-        app.Status = ExternalAppStatus.Provisioned;
+        // Sets Ready even when an earlier attempt had left the row at Error.
+        app.Status = ExternalAppStatus.Ready;
         app.LastError = null;
         app.UpdatedAt = DateTime.UtcNow;
         await _db.SaveChangesAsync(ct);
@@ -322,7 +322,7 @@ public sealed class ExternalAppService
         app.OidcClientId = response.ClientId;
         // A null secret is stored, and returned, as an empty string.
         app.EncryptedOidcClientSecret = EncryptionHelper.EncryptObject(response.ClientSecret ?? "");
-        app.Status = ExternalAppStatus.Provisioned;
+        app.Status = ExternalAppStatus.Ready;
         app.LastError = null;
         app.UpdatedAt = DateTime.UtcNow;
         await _db.SaveChangesAsync(ct);
@@ -354,11 +354,11 @@ public sealed class ExternalAppService
         // routes later.
         _proxy.AddAppRoute(app.Slug, host, destination);
         app.RouteRegistered = true;
-        // Only Registered moves to Provisioned; Failed and Provisioned rows keep their status,
+        // Only Draft moves to Ready; Error and Ready rows keep their status,
         // though LastError is cleared.
-        if (app.Status == ExternalAppStatus.Registered)
+        if (app.Status == ExternalAppStatus.Draft)
         {
-            app.Status = ExternalAppStatus.Provisioned;
+            app.Status = ExternalAppStatus.Ready;
         }
         app.LastError = null;
         app.UpdatedAt = DateTime.UtcNow;

@@ -137,7 +137,7 @@ public interface IInfraRegistryService
     Task<int> ReconcileHostPortForwardsAsync(MelneVex.Platform.Services.Container.PortWatchOptions options, CancellationToken ct = default);
 
     // Spec G — graceful scoped service restart (no SSH escape hatch for operators).
-    Task<(bool WasAppDownRestart, string Message)> RestartServiceAsync(string serviceType, CancellationToken ct = default);
+    Task<(bool ok, string message)> RestartServiceAsync(string serviceType, CancellationToken ct = default);
 }
 
 /// <summary>
@@ -187,7 +187,7 @@ public interface IInstalledAppsService
 public interface IInstanceHealthStore
 {
     void Upsert(string instanceId, InstanceHealthSnapshot snapshot);
-    bool TryGet(string instanceId, out InstanceHealthSnapshot? snapshot);
+    bool TryGet(string instanceId, out InstanceHealthSnapshot snapshot);
     IReadOnlyList<InstanceHealthEntry> List();
 }
 
@@ -438,26 +438,26 @@ public interface IRedisService
 /// </summary>
 public interface IResticService
 {
-    Task InitRepositoryAsync(BackupRepositoryConfig config, CancellationToken ct);
-    Task BackupAsync(BackupRequest request, IProgress<BackupProgressInfo> progress, CancellationToken ct);
-    Task RestoreAsync(RestoreRequest request, IProgress<BackupProgressInfo> progress, CancellationToken ct);
-    Task<List<ResticSnapshot>> GetSnapshotsAsync(CancellationToken ct);
-    Task CheckRepositoryAsync(CancellationToken ct);
+    Task InitRepositoryAsync(BackupRepositoryConfig config, CancellationToken ct = default);
+    Task BackupAsync(BackupRequest request, IProgress<BackupProgressInfo> progress, CancellationToken ct = default);
+    Task RestoreAsync(RestoreRequest request, IProgress<BackupProgressInfo> progress, CancellationToken ct = default);
+    Task<List<ResticSnapshot>> GetSnapshotsAsync(CancellationToken ct = default);
+    Task CheckRepositoryAsync(CancellationToken ct = default);
     /// <summary>
     /// In restic, forget only removes snapshot records; data used only by those snapshots is freed
     /// by a later prune, so call PruneAsync after ForgetAsync to reclaim space.
     /// </summary>
-    Task ForgetAsync(RetentionPolicy policy, CancellationToken ct);
-    Task PruneAsync(CancellationToken ct);
-    Task<List<string>> ListFilesAsync(string snapshotId, CancellationToken ct);
+    Task ForgetAsync(RetentionPolicy policy, CancellationToken ct = default);
+    Task PruneAsync(CancellationToken ct = default);
+    Task<List<string>> ListFilesAsync(string snapshotId, CancellationToken ct = default);
     /// <summary>
     /// pathPrefix limits the structured listing to entries under that path.
     /// </summary>
-    Task<List<ResticFileInfo>> ListFilesStructuredAsync(string snapshotId, string pathPrefix, CancellationToken ct);
+    Task<List<ResticFileInfo>> ListFilesStructuredAsync(string snapshotId, string pathPrefix, CancellationToken ct = default);
     /// <summary>
     /// The target repository comes with its own config, separate from the source repository's.
     /// </summary>
-    Task CopyAsync(string targetRepo, BackupRepositoryConfig targetConfig, CancellationToken ct);
+    Task CopyAsync(string targetRepo, BackupRepositoryConfig targetConfig, CancellationToken ct = default);
 }
 
 /// <summary>

@@ -84,7 +84,7 @@ public class HardwareButtonService : BackgroundService
     {
         try
         {
-            _controller = new GpioController(PinNumberingScheme.Logical);
+            _controller = new GpioController();
             foreach (HardwareButton btn in Enum.GetValues<HardwareButton>())
             {
                 // The enum's integer value is used directly as the logical GPIO pin number.

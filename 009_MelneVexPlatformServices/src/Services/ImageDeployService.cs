@@ -19,7 +19,7 @@ using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 
-public sealed class ImageDeployService
+public sealed partial class ImageDeployService
 {
     /// <summary>
     /// Read from configuration on every access. A missing, non-numeric, zero or negative value
@@ -156,9 +156,10 @@ public sealed class ImageDeployService
         var tags = BuildTags(entry.InstanceId, DateTime.UtcNow);
         var payload = JsonSerializer.Serialize(new DeployJobPayload(
             InstanceId: entry.InstanceId,
-            StagedTarball: stagedTarballPath,
+            TarballPath: stagedTarballPath,
             Dockerfile: string.IsNullOrWhiteSpace(dockerfileRelativePath) ? "Dockerfile" : dockerfileRelativePath,
-            ImmutableTag: tags.ImmutableTag));
+            Tag: tags.ImmutableTag,
+            Action: "build"));
         long jobId = await _jobs.EnqueueCommandAsync("DEPLOY_IMAGE_BUILD", payload, ct);
         return (jobId, tags);
     }
@@ -184,9 +185,9 @@ public sealed class ImageDeployService
         string previousTag = history[1].Tag;
         var payload = JsonSerializer.Serialize(new DeployJobPayload(
             InstanceId: entry.InstanceId,
-            StagedTarball: null,
+            TarballPath: null,
             Dockerfile: null,
-            ImmutableTag: previousTag,
+            Tag: previousTag,
             Action: "rollback"));
         long jobId = await _jobs.EnqueueCommandAsync("DEPLOY_IMAGE_BUILD", payload, ct);
         return jobId;
@@ -250,8 +251,8 @@ public sealed class ImageDeployService
             State: entry.State,
             CurrentImage: entry.CurrentImage,
             LastDeploy: history.FirstOrDefault(),
-            BuildJobId: latest?.Id,
-            BuildJobStatus: latest?.Status);
+            LatestJobId: latest?.Id,
+            LatestJobStatus: latest?.Status);
     }
 
     /// <summary>

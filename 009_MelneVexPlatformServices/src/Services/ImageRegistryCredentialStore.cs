@@ -82,7 +82,7 @@ public sealed class ImageRegistryCredentialStore : IImageRegistryCredentialStore
 
     public static string RegistryHostFromRef(string? imageRef)
     {
-        var (registry, _) = ImageMatcher.SplitImageRef(imageRef);
+        var (registry, _, _) = ImageMatcher.SplitImageRef(imageRef);
         return NormalizeRegistryHost(registry);
     }
 

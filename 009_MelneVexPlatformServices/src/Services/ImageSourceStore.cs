@@ -14,11 +14,6 @@ using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 
-/// <summary>
-/// Health state of a known source for an app image (FN-1B).
-/// </summary>
-public enum ImageSourceState { Success = 0, Failed = 1 }
-
 /// <summary>One known source <c>ref</c> for an app image, plus its health.</summary>
 public sealed record ImageSourceRecord(
     string Ref,

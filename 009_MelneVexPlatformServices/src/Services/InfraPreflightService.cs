@@ -58,9 +58,9 @@ public sealed class InfraPreflightService
 
         foreach (var row in rows)
         {
-            // Only Yellow and Red are treated as blocking. Every other state is skipped silently.
-            if (row.State is CredentialHealthState.Yellow
-                or CredentialHealthState.Red)
+            // Only FileDrift and ServerDrift are treated as blocking. Every other state is skipped silently.
+            if (row.State is CredentialHealthState.FileDrift
+                or CredentialHealthState.ServerDrift)
             {
                 issues.Add(new PreflightIssue
                 {

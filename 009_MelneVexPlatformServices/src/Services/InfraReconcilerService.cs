@@ -91,7 +91,7 @@ public sealed class InfraReconcilerService : BackgroundService
             {
                 // Services are reconciled one after another. A failure for one is recorded as
                 // "failed (message)" and does not stop the rest.
-                var log = await catalog.ReconcileDependentAppsAsync(serviceType, sectionKeys: null, ct: ct);
+                var log = await catalog.ReconcileDependentAppsAsync(serviceType, onLog: null, ct: ct);
                 logs.Add($"{serviceType}: {log}");
             }
             catch (Exception ex)

@@ -523,9 +523,9 @@ public class InfraRegistryService : IInfraRegistryService
                 // 1. Look for an existing container exactly matching containerName.
                 //    ListContainersAsync filters by substring so we re-check exact match.
                 var existing = await _docker.ListContainersAsync(
-                    nameFilter: null,
-                    nameContains: containerName,
-                    all: true,
+                    labelFilter: null,
+                    nameFilter: containerName,
+                    includeStopped: true,
                     ct);
                 // The name filter matches substrings, so melnevex-redis would also list
                 // melnevex-redis-old. The exact, case-sensitive comparison after stripping Docker's
@@ -589,7 +589,7 @@ public class InfraRegistryService : IInfraRegistryService
 
                     // Bind mounts go directly in Docker HostConfig.Binds (no separate volume-create needed).
                     // Create host dirs if they don't exist yet, then mount them in-container.
-                    if (definition.VolumeKind == VolumeType.HostMount)
+                    if (definition.VolumeKind == StorageKind.Bind)
                     {
                         // Host directories are created and permissioned before the container
                         // exists so the container never starts against a missing mount source.
@@ -631,8 +631,8 @@ public class InfraRegistryService : IInfraRegistryService
                             // found already in place skips the chown.
                             var chownResult = await _docker.RunOneShotAsync(
                                 definition.Image,
-                                volumesToMount: new[] { $"{volName}:/data" },
-                                envVars: Array.Empty<string>(),
+                                namedVolumes: new[] { $"{volName}:/data" },
+                                bindMounts: Array.Empty<string>(),
                                 command: new[] { "sh", "-c", "chown -R 999:999 /data 2>/dev/null || true" },
                                 onLog: onLog,
                                 ct: ct);
@@ -908,9 +908,9 @@ public class InfraRegistryService : IInfraRegistryService
                 : definition.ContainerName;
 
             var existing = await _docker.ListContainersAsync(
-                nameFilter: null,
-                nameContains: containerName,
-                all: true,
+                labelFilter: null,
+                nameFilter: containerName,
+                includeStopped: true,
                 ct);
             // Same exact-name filter as EnsureRunningAsync, over Docker's substring listing.
             var match = existing.FirstOrDefault(c =>
@@ -937,7 +937,7 @@ public class InfraRegistryService : IInfraRegistryService
             }
             else
             {
-                gracefulStopped = await _docker.StopContainerAsync(match.Id, stopTimeoutSec: 10, ct);
+                gracefulStopped = await _docker.StopContainerAsync(match.Id, timeoutSeconds: 10, ct);
             }
             onLog?.Invoke($"[registry] container {ShortId(match.Id)} stopped gracefully={gracefulStopped}");
 
@@ -1025,9 +1025,9 @@ public class InfraRegistryService : IInfraRegistryService
 
             // 1. Force-remove the container (if it exists); the named volume is removed below.
             var existing = await _docker.ListContainersAsync(
-                nameFilter: null,
-                nameContains: containerName,
-                all: true,
+                labelFilter: null,
+                nameFilter: containerName,
+                includeStopped: true,
                 ct);
             var match = existing.FirstOrDefault(c =>
                 c.Name.TrimStart('/').Equals(containerName, StringComparison.Ordinal));
@@ -1171,7 +1171,7 @@ public class InfraRegistryService : IInfraRegistryService
         // Remove the existing container (volumes kept, so JetStream state in /data survives)
         // so EnsureRunningAsync recreates it with the new binds.
         var containerName = string.IsNullOrEmpty(def.ContainerName) ? "melnevex-nats" : def.ContainerName;
-        var existing = await _docker.ListContainersAsync(null, containerName, all: true, ct);
+        var existing = await _docker.ListContainersAsync(null, containerName, includeStopped: true, ct);
         // Exact-name lookup over the substring listing, as in EnsureRunningAsync.
         var match = existing.FirstOrDefault(c => c.Name.TrimStart('/').Equals(containerName, StringComparison.Ordinal));
         if (match is not null)
@@ -1286,7 +1286,7 @@ public class InfraRegistryService : IInfraRegistryService
         // new conf bind-mount. No volume wipe — AOF/RDB state in /data is preserved.
         var containerName = string.IsNullOrEmpty(def.ContainerName) ? "melnevex-redis" : def.ContainerName;
         // Removal keeps volumes, so AOF/RDB data is not wiped.
-        var existing = await _docker.ListContainersAsync(null, containerName, all: true, ct);
+        var existing = await _docker.ListContainersAsync(null, containerName, includeStopped: true, ct);
         var match = existing.FirstOrDefault(c => c.Name.TrimStart('/').Equals(containerName, StringComparison.Ordinal));
         if (match is not null)
         {
@@ -1378,7 +1378,7 @@ public class InfraRegistryService : IInfraRegistryService
         var containerName = def.ContainerName;
         // Lists every container without a name filter and matches exactly after stripping the
         // leading '/'.
-        var existing = await _docker!.ListContainersAsync(null, null, all: true, ct);
+        var existing = await _docker!.ListContainersAsync(null, null, includeStopped: true, ct);
         var match = existing.FirstOrDefault(c =>
             c.Name.TrimStart('/') == containerName);
         if (match is null)
@@ -1434,9 +1434,9 @@ public class InfraRegistryService : IInfraRegistryService
             // because it can change between listing and inspecting.
             containers = await _docker.ListContainersAsync(
                 ct: ct,
+                labelFilter: null,
                 nameFilter: null,
-                nameContains: null,
-                all: false);
+                includeStopped: false);
         }
         catch (Exception ex)
         {

@@ -14,7 +14,6 @@ using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Services.AppStore;
 using MelneVex.Platform.Services.Models;
 using MelneVex.Platform.Services.Services.InstanceOperations;
-using MelneVex.Platform.Services.Services.VolumeManager;
 using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
@@ -104,12 +103,12 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
         var opType = request.Reinstall
             ? (request.KeepData ? InstanceOperationType.Upgrade : InstanceOperationType.Reinstall)
             : InstanceOperationType.Install;
-        // Resumable operation; keep-data follows the request.
+        // SSO identity and keep-data both follow the request's KeepData.
         var (operation, isOwner) = await _operations.BeginOrJoinAsync(
             instanceId, opType,
-            resumable: true,
+            preserveSsoIdentity: request.KeepData,
             keepData: request.KeepData,
-            requestedBy: "install-orchestrator",
+            startedBy: "install-orchestrator",
             ct: ct);
         // InstallCoreAsync turns most errors into a failed result. The exceptions that still reach
         // this catch come from stages outside its inner try, such as cancellation during the
@@ -213,8 +212,8 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
                 // preserved.
                 var undeploy = await _ssoDeployer.UndeployWithSsoAsync(
                     instanceId, null, ct,
-                    deletePersistentData: !request.KeepData,
-                    preserveSsoSecret: request.KeepData);
+                    preserveSso: request.KeepData,
+                    keepData: request.KeepData);
                 if (undeploy.Success)
                 {
                     onLog?.Invoke("[orchestrator] reinstall: old instance undeployed");
@@ -480,7 +479,7 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
                         PrimaryContainerNameResolvedFromCompose: sso.PrimaryContainerNameResolvedFromCompose,
                         RenderedCompose: sso.RenderedCompose,
                         InstanceId: instanceId,
-                        Held: request.KeepOnFailure || request.KeepData);
+                        KeepResources: request.KeepOnFailure || request.KeepData);
                 }
 
                 onLog?.Invoke($"[orchestrator] SSO deploy succeeded: domain={sso.Domain} port={sso.Port}");
@@ -534,7 +533,7 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
                         PrimaryContainerNameResolvedFromCompose: plain.PrimaryContainerNameResolvedFromCompose,
                         RenderedCompose: plain.RenderedCompose,
                         InstanceId: instanceId,
-                        Held: true);
+                        KeepResources: true);
                 }
                 // Upgrades keep the app's data: the failed new version is
                 // undeployed with data retention.
@@ -562,7 +561,7 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
                         PrimaryContainerNameResolvedFromCompose: plain.PrimaryContainerNameResolvedFromCompose,
                         RenderedCompose: plain.RenderedCompose,
                         InstanceId: instanceId,
-                        Held: true);
+                        KeepResources: true);
                 }
                 // This is reached only when neither KeepOnFailure nor KeepData is set.
                 onLog?.Invoke($"[orchestrator] install failed; rolling back all side effects for {instanceId}");
@@ -1016,11 +1015,11 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
         var sso = package.Schema?.Sso;
 
         return new PackageCapabilities(
-            NeedsPostgres: infra?.Postgres.Enabled ?? false,
-            NeedsRedis: infra?.Redis.Enabled ?? false,
-            NeedsMinio: infra?.Minio.Enabled ?? false,
-            NeedsNats: infra?.Nats.Enabled ?? false,
-            NeedsSso: sso?.Enabled ?? false,
+            Postgres: infra?.Postgres.Enabled ?? false,
+            Redis: infra?.Redis.Enabled ?? false,
+            Minio: infra?.Minio.Enabled ?? false,
+            Nats: infra?.Nats.Enabled ?? false,
+            Sso: sso?.Enabled ?? false,
             PostgresSlots: infra?.Postgres.Slots,
             RedisSlots: infra?.Redis.Slots,
             MinioSlots: infra?.Minio.Slots,

@@ -475,7 +475,7 @@ public sealed class InstallJobService
       bool keepDataVolumes = keepSso;
       // KeptContainerName may be null here.
       var result = await deployer.UndeployWithSsoAsync(instanceId, job.KeptContainerName, ct,
-        keepData: keepDataVolumes, keepSso: keepSso);
+        keepData: keepDataVolumes, preserveSso: keepSso);
       if (!string.IsNullOrEmpty(job.OutputText))
         job.OutputText += "\n[rollback] rolling back kept-failure resources for " + instanceId;
       else

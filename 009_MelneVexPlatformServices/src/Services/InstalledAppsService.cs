@@ -169,7 +169,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
     {
         try
         {
-            var raw = await _docker.ListContainersAsync(filterLabels: null, statusFilter: null, includeStopped: true, ct);
+            var raw = await _docker.ListContainersAsync(labelFilter: null, nameFilter: null, includeStopped: true, ct);
 
             var records = new List<InstalledAppRecord>(raw.Count);
             foreach (var c in raw)

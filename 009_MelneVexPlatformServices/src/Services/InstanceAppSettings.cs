@@ -21,11 +21,11 @@ public sealed record InstanceAppSettings
     /// <summary>
     /// Per-app restart policy. Enforced by entrypoint.sh's bash wrapper, which
     /// captures Host.dll's exit code and decides whether to relaunch.
-    /// Default <see cref="Domain.ValueObjects.AppRestartPolicy.OnCrash"/> — a
+    /// Default <see cref="MelneVex.Platform.Domain.ValueObjects.AppRestartPolicy.OnFailure"/> — a
     /// finite one-shot app suppresses cleanly, a daemon crash-loop survives.
     /// </summary>
-    public Domain.ValueObjects.AppRestartPolicy RestartPolicy { get; init; }
-        = Domain.ValueObjects.AppRestartPolicy.OnCrash;
+    public MelneVex.Platform.Domain.ValueObjects.AppRestartPolicy RestartPolicy { get; init; }
+        = MelneVex.Platform.Domain.ValueObjects.AppRestartPolicy.OnFailure;
 
 
     // ── Serialization ─────────────────────────────────────────────────────

@@ -84,16 +84,16 @@ public sealed class InstanceHealthAlertEvaluator
                 // Stopped on purpose: close any open alert, but never raise one.
                 if (state.Alerted)
                 {
-                    // Resetting to None means a fault after a restart is raised as a fresh alert
+                    // Resetting to Info (the lowest) means a fault after a restart is raised as a fresh alert
                     // rather than compared with the old severity.
                     state.Alerted = false;
-                    state.AlertedSeverity = OpsAlertSeverity.None;
+                    state.AlertedSeverity = OpsAlertSeverity.Info;
                     alerts.Add(new InstanceHealthAlert(
                         entry.InstanceId,
                         $"Instance stopped by operator: {entry.InstanceId}",
                         "The instance was stopped on purpose, so the earlier health alert for it is closed. No action needed.",
                         Resolved: true,
-                        OpsAlertSeverity.None));
+                        OpsAlertSeverity.Info));
                 }
                 continue;
             }
@@ -107,7 +107,7 @@ public sealed class InstanceHealthAlertEvaluator
                     // Only Healthy closes the alert; any other state that maps to null leaves the
                     // alert and its stored severity as they are.
                     state.Alerted = false;
-                    state.AlertedSeverity = OpsAlertSeverity.None;
+                    state.AlertedSeverity = OpsAlertSeverity.Info;
                     alerts.Add(new InstanceHealthAlert(
                         entry.InstanceId,
                         $"Instance recovered: {entry.InstanceId}",
@@ -152,7 +152,7 @@ public sealed class InstanceHealthAlertEvaluator
             _ => $"Instance unhealthy: {instanceId}",
         };
 
-        var observation = snapshot.LastObservation;
+        var observation = snapshot.LastObservation ?? default;
         // The probable cause comes from the last observation, not from the snapshot's state.
         var cause = InstanceHealthTracker.ClassifyReason(
             observation.ExitCode,

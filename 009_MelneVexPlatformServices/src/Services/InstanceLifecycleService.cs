@@ -11,6 +11,7 @@ using MelneVex.Licensing.Models;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure;
 using MelneVex.Platform.Services.Container;
+using MelneVex.Platform.Services.Domain;
 using MelneVex.Platform.Services.Services.InstanceOperations;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -240,10 +241,9 @@ public sealed class InstanceLifecycleService(
                     // handled again on the next pass if it is still "uninstalling".
                     var r = await deployer.UndeployWithSsoAsync(
                         entry.InstanceId,
-                        prototypeConnectionString: null,
-                        cancellationToken: ct,
-                        preserveSsoIdentity: preserve,
-                        markQuarantineOnFailure: false);
+                        knownContainerId: null,
+                        ct: ct,
+                        preserveSso: preserve);
                     if (r.Success)
                         logger.LogInformation(
                             "[Lifecycle] completed aborted uninstall for {InstanceId} (preserveSso={Preserve})",
@@ -544,7 +544,7 @@ public sealed class InstanceLifecycleService(
                 foreach (var type in needs)
                 {
                     await infra.ReconcileDependentAppsAsync(type, null,
-                        CancellationToken.None, catalogUpdate: true);
+                        CancellationToken.None, restartApps: true);
                     logger.LogWarning(
                         "[Lifecycle] {InstanceId}: infra-drift ({Reason}) triggered re-provision of {Type}",
                         instanceId, reason, type);

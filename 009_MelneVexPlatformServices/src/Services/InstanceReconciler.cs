@@ -7,6 +7,8 @@
  * containers were listed.
  */
 using MelneVex.Platform.Services.Container;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 
@@ -69,7 +71,7 @@ public sealed class InstanceReconciler
             // stops, the exception propagates, and containers already written stay recorded.
             await registry.RecordAsync(
                 instanceId: instanceId,
-                melnevexAppId: appId,
+                appId: appId,
                 containerId: c.Id,
                 containerName: c.Name.TrimStart('/'),
                 composeProject: project,

@@ -8,6 +8,7 @@
  */
 using MelneVex.Platform.Services.Domain;
 using MelneVex.Platform.Services.Models;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 

@@ -87,7 +87,7 @@ public class KestrelCertificateSelector
                 return GetWildcardCertificate();
 
             // Platform's own host always gets the platform certificate.
-            if (CertificateSelectionPolicy.IsPlatformHost(host, _lanDomainProvider.CurrentDomain))
+            if (PlatformHosts.IsPlatformHost(host, _lanDomainProvider.CurrentDomain))
             {
                 var platform = GetPlatformCertificate();
                 if (platform == null)
@@ -212,10 +212,10 @@ public class KestrelCertificateSelector
         if (exact == null)
             return null;
 
-        // A record counts only if it is Active and not yet expired. A valid record whose PFX file
+        // A record counts only if it is Ready and not yet expired. A valid record whose PFX file
         // is missing keeps IsValid true with a null certificate, so Select returns null for it. A
         // file that throws while loading turns the entry invalid.
-        var isValid = exact.Status == ManagedCertificateStatus.Active && exact.ExpiresAt > DateTime.UtcNow;
+        var isValid = exact.Status == ManagedCertificateStatus.Ready && exact.ExpiresAt > DateTime.UtcNow;
         X509Certificate2? loadedCert = null;
         if (isValid && !string.IsNullOrEmpty(exact.PfxPath) && File.Exists(exact.PfxPath))
         {

@@ -94,7 +94,7 @@ public sealed class LanDomainMigrationService
         // Normalisation runs before this check, so null, whitespace or "  " all fail here, and
         // e.g. "  Home.LAN " becomes "home.lan" before any comparison.
         if (string.IsNullOrWhiteSpace(newDomain))
-            return LanDomainMigrationResult.Failed("New domain cannot be empty");
+            return LanDomainMigrationResult.Failed("New domain cannot be empty", "", newDomain);
 
         // The stored base domain is the default source domain; the catalog or the browser-supplied
         // domain below can override it.

@@ -12,6 +12,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using MelneVex.Platform.Services.Container;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 

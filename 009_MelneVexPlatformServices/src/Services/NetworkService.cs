@@ -8,6 +8,8 @@
  * request. A backup folder that still exists marks a pending change, and confirming deletes it so
  * the delayed check finds nothing to do.
  */
+using Microsoft.Extensions.Logging;
+
 namespace MelneVex.Platform.Services.Services;
 
 public class NetworkService

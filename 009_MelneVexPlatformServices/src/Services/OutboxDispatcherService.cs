@@ -52,9 +52,9 @@ public sealed class OutboxDispatcherService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // Status moves from Waiting, to Running after the start delay, to Stopped on shutdown.
+        // Status moves from Starting, to Running after the start delay, to Stopped on shutdown.
         // Cancellation during the start delay returns without reporting Stopped.
-        _workerStatus.Report(nameof(OutboxDispatcherService), WorkerState.Waiting, "");
+        _workerStatus.Report(nameof(OutboxDispatcherService), WorkerState.Starting, "");
         // Small initial delay so the service has finished resolving before we poll.
         try { await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken); }
         catch (OperationCanceledException) { return; }

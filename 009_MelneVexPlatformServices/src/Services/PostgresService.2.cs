@@ -1317,7 +1317,7 @@ public class PostgresService : IPostgresService
 
         if (!reader.IsDBNull(7))
         {
-            result.PasswordExpiry = reader.GetDateTime(7);
+            result = result with { PasswordExpiry = reader.GetDateTime(7) };
         }
 
         return result;

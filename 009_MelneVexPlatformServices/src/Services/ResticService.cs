@@ -622,13 +622,13 @@ public class ResticService : IResticService
 
         return new BackupProgressInfo(
             MessageType: "status",
-            Phase: "in_progress",
+            Status: "in_progress",
             BytesDone: bytesDone,
             TotalBytes: totalBytes,
-            PercentDone: percent,
-            BytesPerSecond: speed,
+            Percent: percent,
+            Speed: speed,
             CurrentFile: currentFile,
-            ErrorMessage: null,
+            Error: null,
             Summary: null);
     }
 
@@ -647,25 +647,25 @@ public class ResticService : IResticService
         var duration = root.TryGetProperty("total_duration", out var td) ? td.GetDouble() : 0;
 
         var summary = new BackupSummary(
-            BytesProcessed: bytesProcessed,
-            DataAdded: dataAdded,
+            TotalBytes: bytesProcessed,
+            BytesAdded: dataAdded,
             FilesNew: filesNew,
             FilesChanged: filesChanged,
             FilesUnmodified: filesUnmodified,
             DirsNew: dirsNew,
             DirsChanged: dirsChanged,
             DirsUnmodified: dirsUnmodified,
-            TotalDuration: duration);
+            Duration: duration);
 
         return new BackupProgressInfo(
             MessageType: "summary",
-            Phase: "completed",
+            Status: "completed",
             BytesDone: bytesProcessed,
             TotalBytes: bytesProcessed,
-            PercentDone: 100.0,
-            BytesPerSecond: null,
+            Percent: 100.0,
+            Speed: null,
             CurrentFile: null,
-            ErrorMessage: null,
+            Error: null,
             Summary: summary);
     }
 
@@ -676,13 +676,13 @@ public class ResticService : IResticService
 
         return new BackupProgressInfo(
             MessageType: "error",
-            Phase: "error",
+            Status: "error",
             BytesDone: null,
             TotalBytes: null,
-            PercentDone: null,
-            BytesPerSecond: null,
+            Percent: null,
+            Speed: null,
             CurrentFile: null,
-            ErrorMessage: error,
+            Error: error,
             Summary: null);
     }
 }

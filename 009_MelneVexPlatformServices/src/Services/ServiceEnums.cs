@@ -44,7 +44,8 @@ public enum IncidentKind
 public enum InfraOperation
 {
     Reconfigure,
-    Reset
+    Reset,
+    Restart
 }
 
 /// <summary>
@@ -66,7 +67,10 @@ public enum MinioHealthStatus
     NotRunning,
     AllInterfaces,
     LoopbackOnly,
-    UnreachableFromNetwork
+    UnreachableFromNetwork,
+    Starting,
+    ContainerNotFound,
+    NotListening
 }
 
 public enum MinioReconfigureOutcome
@@ -74,14 +78,6 @@ public enum MinioReconfigureOutcome
     Success,
     Failed,
     NotFound
-}
-
-public enum PortalZoneCreateOutcome
-{
-    Created,
-    InvalidName,
-    DuplicateName,
-    NoUser
 }
 
 public enum RecoveryCriticality
@@ -97,20 +93,6 @@ public enum RedisRequirepassReconcileAction
     AlreadyMatched,
     Skipped,
     Failed
-}
-
-public enum RequiredAuthLevel
-{
-    None,
-    Standard,
-    FullWith2FA
-}
-
-public enum SecurityLevel
-{
-    Home,
-    LocalNetwork,
-    Remote
 }
 
 /// <summary>

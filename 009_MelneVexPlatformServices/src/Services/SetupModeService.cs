@@ -8,6 +8,8 @@
  * written separately for IsSetupComplete to turn true.
  */
 using System.Globalization;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 

@@ -120,9 +120,9 @@ public sealed class SharedInfraCatalogService : ISharedInfraCatalogService
                 Status: SharedInfraStatus.NotProvisioned,
                 LastValidatedAt: null,
                 LastValidationError: null,
-                AppsUsing: 0,
-                StorageType: "",
-                StoragePath: "");
+                AppsUsingCount: 0,
+                StorageKind: "",
+                StorageDisplay: "");
         }
 
         // AppsUsing counts every credential-state row for the service, including rows with
@@ -148,9 +148,9 @@ public sealed class SharedInfraCatalogService : ISharedInfraCatalogService
             Status: status,
             LastValidatedAt: def.LastValidatedAt,
             LastValidationError: def.LastValidationError,
-            AppsUsing: appsUsing,
-            StorageType: storageType,
-            StoragePath: storagePath);
+            AppsUsingCount: appsUsing,
+            StorageKind: storageType,
+            StorageDisplay: storagePath);
     }
 
     /// <summary>
@@ -445,7 +445,7 @@ public sealed class SharedInfraCatalogService : ISharedInfraCatalogService
             {
                 try
                 {
-                    var containers = await _docker.ListContainersAsync(null, slug, all: true, ct);
+                    var containers = await _docker.ListContainersAsync(null, slug, includeStopped: true, ct);
                     // Container matching is done here by name prefix, not by the list filter: the
                     // leading '/' is stripped, then the name must start with slug plus "-",
                     // ignoring case. Slug "blog" matches "blog-web" but not "blogger". When
@@ -590,7 +590,7 @@ public sealed class SharedInfraCatalogService : ISharedInfraCatalogService
                     // Containers are matched with the same name-prefix rule as the reconcile
                     // restart. They are stopped with a 10-second timeout and not started again.
                     // Without a Docker runtime this step is skipped without any log line.
-                    var containers = await _docker.ListContainersAsync(null, slug, all: true, ct);
+                    var containers = await _docker.ListContainersAsync(null, slug, includeStopped: true, ct);
                     var match = containers.FirstOrDefault(c =>
                         c.Name.TrimStart('/').StartsWith(slug + "-", StringComparison.OrdinalIgnoreCase));
                     if (match is not null)

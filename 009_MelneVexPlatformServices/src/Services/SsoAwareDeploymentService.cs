@@ -256,7 +256,7 @@ public class SsoAwareDeploymentService : ISsoAppDeployer
             Value = stored.ClientSecret,
             Description = $"OIDC client secret for {instanceId} (app={req.AppId})",
             Type = "sso"
-        }, callerService: "sso-deploy", ct);
+        }, accessedBy: "sso-deploy", ct);
 
         // An injection failure is only logged as a warning; the deployer's own result decides
         // success.
@@ -349,7 +349,7 @@ public class SsoAwareDeploymentService : ISsoAppDeployer
                 // Rollback problems, whether reported or thrown, are only logged and do not change
                 // the returned deploy result.
                 var undoneResult = await _deploy.UndeployAppAsync(req.InstanceId ?? req.AppId, null,
-                    upgradeKeep ? UndeployDataHandling.PreserveData : UndeployDataHandling.RemoveEverything);
+                    upgradeKeep ? UndeployDataHandling.Keep : UndeployDataHandling.Delete);
                 if (!undoneResult.Success)
                     onLog?.Invoke($"[sso] rollback incomplete: {undoneResult.Error}");
             }
@@ -402,7 +402,7 @@ public class SsoAwareDeploymentService : ISsoAppDeployer
         // joined submission inherits the RUNNING operation's identity-outcome
         // intent, not its own.
         var (operation, isOwner) = await _operations.BeginOrJoinAsync(
-            instanceId, InstanceOperationType.Undeploy, preserveSso, keepData, initiatedBy: "sso-undeploy", ct: ct);
+            instanceId, InstanceOperationType.Uninstall, preserveSso, keepData, startedBy: "sso-undeploy", ct: ct);
         // Example: a joined call passing preserveSso true, on an operation begun with false, still
         // deletes the client.
         var effectivePreserveSso = isOwner ? preserveSso : operation.PreserveSsoIdentity;
@@ -433,7 +433,7 @@ public class SsoAwareDeploymentService : ISsoAppDeployer
     {
         // keepData chooses whether the undeploy preserves data, and it also gates the vault, tmpfs
         // and catalog cleanup below.
-        var dataHandling = keepData ? UndeployDataHandling.PreserveData : UndeployDataHandling.RemoveEverything;
+        var dataHandling = keepData ? UndeployDataHandling.Keep : UndeployDataHandling.Delete;
         // The record is loaded before the undeploy so its client id is still known after the
         // container is gone.
         var stored = await _store.LoadAsync(instanceId, ct);
@@ -480,7 +480,7 @@ public class SsoAwareDeploymentService : ISsoAppDeployer
                 var secrets = await _vault.ListSecretsAsync(instanceId, ct);
                 foreach (var s in secrets)
                 {
-                    await _vault.DeleteSecretAsync(instanceId, s.Key, callerService: "sso-undeploy", ct);
+                    await _vault.DeleteSecretAsync(instanceId, s.Key, accessedBy: "sso-undeploy", ct);
                 }
             }
             catch (Exception ex)

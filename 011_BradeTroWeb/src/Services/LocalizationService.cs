@@ -7,6 +7,7 @@
 using System.Globalization;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
+using BradeTro.Web.Services.Portal;
 
 namespace BradeTro.Web.Services;
 

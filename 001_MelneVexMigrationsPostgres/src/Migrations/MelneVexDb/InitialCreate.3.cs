@@ -58,10 +58,5 @@ namespace MelneVex.Migrations.Postgres.Migrations.MelneVexDb
                     table.PrimaryKey("PK_AppCredentialStates", x => new { x.AppSlug, x.Service });
                 });
         }
-
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }

@@ -80,13 +80,14 @@ public class UserConfiguration : IEntityTypeConfiguration<User>
             .HasMaxLength(50), "username");
         builder.HasIndex(u => u.Username).IsUnique();
 
-        // The Password object is stored only as its hash. On read, a non-empty hash is rebuilt
-        // through Password.FromHash, while a null or empty hash gives a null Password.
+        // The Password object is stored only as its hash. On read, the hash is rebuilt through
+        // Password.FromHash, so a directory user's empty hash stays an empty Password and is
+        // written back as it was; only a null hash gives a null Password.
         EntityFrameworkCore.RelationalPropertyBuilderExtensions.HasColumnName<Password>(
             builder.Property(u => u.Password)
             .HasConversion(
                 p => p.Hash,
-                hash => !string.IsNullOrEmpty(hash) ? Password.FromHash(hash, null!) : null)
+                hash => hash != null ? Password.FromHash(hash, null!) : null)
             .IsRequired()
             .HasMaxLength(512), "password_hash");
 

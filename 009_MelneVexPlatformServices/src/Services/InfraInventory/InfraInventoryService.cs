@@ -5,6 +5,7 @@ using System.Text.Json;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure.Persistence;
 using MelneVex.Platform.Services.Container;
+using Minio;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

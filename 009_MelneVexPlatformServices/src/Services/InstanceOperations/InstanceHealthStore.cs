@@ -21,7 +21,7 @@ public interface IInstanceOperationService
     /// Beides per Spec implizit fuer <see cref="Entities.InstanceOperationType.Upgrade"/>;
     /// Restore + Wipe verwenden Defaults.
     /// </summary>
-    Task<(Entities.InstanceOperation Operation, bool Joined)> BeginOrJoinAsync(
+    Task<(Entities.InstanceOperation Operation, bool IsNew)> BeginOrJoinAsync(
         string instanceId,
         Entities.InstanceOperationType type,
         bool preserveSsoIdentity,

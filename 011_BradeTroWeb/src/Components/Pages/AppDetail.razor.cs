@@ -12,7 +12,7 @@ namespace BradeTro.Web.Components.Pages;
 /// under `/admin/apps/sessions/{instanceId}`.
 /// </summary>
 [Route("/appstore/instance/{InstanceId}")]
-public class AppDetail : ComponentBase, IDisposable
+public partial class AppDetail : ComponentBase, IDisposable
 {
     [Inject] private NavigationManager Nav { get; set; } = default!;
 

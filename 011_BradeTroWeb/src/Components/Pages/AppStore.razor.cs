@@ -10,7 +10,7 @@ namespace BradeTro.Web.Components.Pages;
 /// Redirects so bookmarks keep working.
 /// </summary>
 [Route("/appstore")]
-public class AppStore : ComponentBase, IDisposable
+public partial class AppStore : ComponentBase, IDisposable
 {
     [Inject] private NavigationManager Nav { get; set; } = default!;
 

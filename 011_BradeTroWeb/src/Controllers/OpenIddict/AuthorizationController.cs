@@ -13,8 +13,6 @@ using MelneVex.Identity.Domain.AccessGroups;
 using MelneVex.Identity.Domain.Roles;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
-using MelneVex.Platform.Infrastructure.Auth;
-using BradeTro.Web.Auth;
 using BradeTro.Web.Services.Identity;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Authentication;

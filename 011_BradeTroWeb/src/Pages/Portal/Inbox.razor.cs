@@ -2,8 +2,6 @@
  * Defines three mutually exclusive filter modes that the inbox message list can be switched
  * between.
  */
-using BradeTro.Web.Components.Portal;
-using BradeTro.Web.Services.Auth;
 using MediatR;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;

@@ -67,7 +67,7 @@ public sealed class SecurityAllowListRepository : ISecurityAllowListRepository
     /// Rows come back oldest first. A stored cidr that CidrRange.TryParse rejects is skipped rather
     /// than failing the whole list.
     /// </summary>
-    public async Task<IReadOnlyList<(CidrRange Range, string? Note, DateTime CreatedAtUtc)>> ListAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<(CidrRange Range, string? Note, DateTime AddedAt)>> ListAsync(CancellationToken ct = default)
     {
         await EnsureSchemaAsync(ct);
         var rows = new List<(CidrRange, string?, DateTime)>();

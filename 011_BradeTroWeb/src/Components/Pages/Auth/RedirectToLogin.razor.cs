@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 
 namespace BradeTro.Web.Components.Pages.Auth;
 
-public class RedirectToLogin : ComponentBase
+public partial class RedirectToLogin : ComponentBase
 {
     [Inject] private FirstRunService FirstRun { get; set; } = default!;
     [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = default!;

@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Components;
 namespace BradeTro.Web.Components.Pages.Deploy;
 
 [Route("/apps/instances")]
-public class AppInstances : ComponentBase, IDisposable
+public partial class AppInstances : ComponentBase, IDisposable
 {
     [Inject]
     private NavigationManager Nav { get; set; }

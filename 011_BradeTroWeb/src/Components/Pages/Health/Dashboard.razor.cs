@@ -76,7 +76,7 @@ public partial class Dashboard : ComponentBase, IDisposable
     private List<TimeSeriesSample> _memoryHistory = new();
     private List<TimeSeriesSample> _diskHistory = new();
     private string[] _chartLabels = Array.Empty<string>();
-    private List<ChartSeries<double>> _historySeries = new();
+    private List<ChartSeries> _historySeries = new();
     /// <summary>
     /// Bound to the range select. GetTimeRange and LoadMetricsHistory both treat any value other
     /// than "1h", "6h", "24h" or "7d" as one hour, with 100 points.
@@ -441,7 +441,7 @@ public partial class Dashboard : ComponentBase, IDisposable
         // markup show its no-data alert.
         if (maxCount == 0)
         {
-            _historySeries = new List<ChartSeries<double>>();
+            _historySeries = new List<ChartSeries>();
             _chartLabels = Array.Empty<string>();
             return;
         }
@@ -465,7 +465,7 @@ public partial class Dashboard : ComponentBase, IDisposable
             diskData[i] = _diskHistory[i].Value;
         }
 
-        _historySeries = new List<ChartSeries<double>>
+        _historySeries = new List<ChartSeries>
         {
             new() { Name = Loc["CpuUsageLabel"], Data = cpuData },
             new() { Name = Loc["MemoryUsageLabel"], Data = memoryData },

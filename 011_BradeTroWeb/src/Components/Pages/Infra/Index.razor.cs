@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components;
 namespace BradeTro.Web.Components.Pages.Infra;
 
 [Route("/infra")]
-public class Index : ComponentBase, IDisposable
+public partial class Index : ComponentBase, IDisposable
 {
     [Inject] NavigationManager Nav { get; set; } = default!;
 

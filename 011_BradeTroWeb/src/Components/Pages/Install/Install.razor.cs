@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components;
 namespace BradeTro.Web.Components.Pages.Install;
 
 [Route("/apps/install/{InstanceId}")]
-public class Install : ComponentBase, IDisposable
+public partial class Install : ComponentBase, IDisposable
 {
     [Parameter] public string InstanceId { get; set; } = "";
     [Inject] NavigationManager Nav { get; set; } = default!;

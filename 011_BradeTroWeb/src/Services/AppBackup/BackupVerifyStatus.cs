@@ -1,0 +1,10 @@
+/*
+ * Outcome of a backup verification run.
+ */
+namespace BradeTro.Web.Services.AppBackup;
+
+public enum BackupVerifyStatus
+{
+    Verified,
+    Failed,
+}
