@@ -47,13 +47,20 @@ public static class DependencyInjection
         string connectionString,
         IConfiguration configuration)
     {
+        // One data source (and so one connection pool) for every identity context.
+        NpgsqlDataSource? dataSource = null;
+        if (IsPostgres(connectionString))
+        {
+            var dataSourceBuilder = new NpgsqlDataSourceBuilder(connectionString);
+            dataSourceBuilder.EnableDynamicJson();
+            dataSource = dataSourceBuilder.Build();
+        }
+
         services.AddDbContext<IdentityDbContext>(options =>
         {
-            if (IsPostgres(connectionString))
+            if (dataSource is not null)
             {
-                var dataSourceBuilder = new NpgsqlDataSourceBuilder(connectionString);
-                dataSourceBuilder.EnableDynamicJson();
-                options.UseNpgsql(dataSourceBuilder.Build(), npgsqlOptions => npgsqlOptions.MigrationsAssembly("MelneVex.Migrations.Postgres"));
+                options.UseNpgsql(dataSource, npgsqlOptions => npgsqlOptions.MigrationsAssembly("MelneVex.Migrations.Postgres"));
                 return;
             }
 

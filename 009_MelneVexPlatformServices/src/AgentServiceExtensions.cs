@@ -295,7 +295,7 @@ public static class AgentServiceExtensions
         services.AddSingleton<IPerAppConnectionValidator, PerAppConnectionValidator>();
         services.AddScoped<ICredentialHealthService, CredentialHealthService>();
         services.AddSingleton<IMinIoAdminService, MinIoAdminService>();
-        services.AddSingleton<ComposeTemplateService>();
+        services.AddSingleton<TemplateRenderer>();
         services.AddSingleton<StartupContractReader>();
         services.AddSingleton<AppContractVerifier>();
 

@@ -1,6 +1,7 @@
 /*
- * Audit log listing and export, data export then import, TOTP setup and verification and the
- * WebAuthn registration challenge, through the services and MediatR requests that the pages use.
+ * Audit log listing and export, data export then import, TOTP setup and verification, and a
+ * passkey registered against its WebAuthn challenge and then used to sign in, through the
+ * services and MediatR requests that the pages use.
  */
 using System.Text.Json;
 using MelneVex.Identity.Application.Audit.Commands;
@@ -112,28 +113,31 @@ public class DataAndSecurityJobsTests
     }
 
     [Fact]
-    public async Task WebAuthn_registration_challenge_excludes_the_users_registered_keys()
+    public async Task Passkey_registers_against_the_issued_challenge_and_then_signs_in()
     {
         await using var host = await IdentityTestHost.CreateAsync();
         var userId = await UserJobsTests.CreateUserAsync(host, "kim");
-        var existingKey = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
-        await host.InScopeAsync(async sp =>
-        {
-            await sp.GetRequiredService<MelneVex.Identity.Domain.WebAuthn.IWebAuthnCredentialRepository>().AddAsync(
-                MelneVex.Identity.Domain.WebAuthn.WebAuthnCredential.Create(MelneVex.Identity.Domain.Users.UserId.From(userId), existingKey, [9, 9], 0, "old key"));
-            return await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
-        });
+        var webAuthn = (Func<IServiceProvider, IWebAuthnService>)(sp => sp.GetRequiredService<IWebAuthnService>());
+        using var passkey = new SoftwareAuthenticator();
 
-        var challenge = await host.InScopeAsync(sp =>
-            sp.GetRequiredService<IWebAuthnService>().BeginRegistrationAsync(userId, "kim", "Kim"));
+        var challenge = await host.InScopeAsync(sp => webAuthn(sp).BeginRegistrationAsync(userId, "kim", "Kim"));
+        using (var options = JsonDocument.Parse(challenge.OptionsJson))
+            Assert.Equal("localhost", options.RootElement.GetProperty("rp").GetProperty("id").GetString());
 
-        Assert.True(Convert.FromBase64String(challenge.Challenge).Length >= 16);
-        using var options = JsonDocument.Parse(challenge.OptionsJson);
-        Assert.Equal("localhost", options.RootElement.GetProperty("rp").GetProperty("id").GetString());
-        var excluded = Assert.Single(options.RootElement.GetProperty("excludeCredentials").EnumerateArray());
-        Assert.Equal(Base64UrlEncoder(existingKey), excluded.GetProperty("id").GetString());
+        var other = await host.InScopeAsync(sp => webAuthn(sp).BeginRegistrationAsync(userId, "kim", "Kim"));
+        var stale = await host.InScopeAsync(sp => webAuthn(sp).CompleteRegistrationAsync(userId, "key", passkey.Register(challenge.Challenge), other.Challenge));
+        Assert.False(stale.Success);
+        var registered = await host.InScopeAsync(sp => webAuthn(sp).CompleteRegistrationAsync(userId, "My key", passkey.Register(challenge.Challenge), challenge.Challenge));
+        Assert.True(registered.Success, registered.ErrorMessage);
+
+        // A second registration excludes the key already held.
+        var next = await host.InScopeAsync(sp => webAuthn(sp).BeginRegistrationAsync(userId, "kim", "Kim"));
+        using (var options = JsonDocument.Parse(next.OptionsJson))
+            Assert.Single(options.RootElement.GetProperty("excludeCredentials").EnumerateArray());
+
+        var signInChallenge = await host.InScopeAsync(sp => webAuthn(sp).BeginAssertionAsync(userId));
+        var signedIn = await host.InScopeAsync(sp => webAuthn(sp).CompleteAssertionAsync(passkey.SignIn(signInChallenge.Challenge, userId), signInChallenge.Challenge));
+        Assert.True(signedIn.Success, signedIn.ErrorMessage);
+        Assert.Equal(userId, signedIn.UserId);
     }
-
-    private static string Base64UrlEncoder(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -139,6 +139,8 @@ public class WebAuthnService : IWebAuthnService
                     UserVerification = UserVerificationRequirement.Preferred
                 },
             });
+            // The browser signed the challenge that BeginRegistrationAsync issued, not a new one.
+            options.Challenge = Convert.FromBase64String(challenge);
 
             // The uniqueness callback rejects the credential when its id is already stored for any
             // user, not only this one.
@@ -256,6 +258,8 @@ public class WebAuthnService : IWebAuthnService
                 AllowedCredentials = allowedCredentials,
                 UserVerification = UserVerificationRequirement.Preferred
             });
+            // The browser signed the challenge that BeginAssertionAsync issued, not a new one.
+            options.Challenge = Convert.FromBase64String(challenge);
 
             // The library checks the response with the stored public key and compares counters
             // with the stored one; the ownership callback returns true whenever the owning user

@@ -1,7 +1,4 @@
 using MelneVex.Licensing;
-using MelneVex.Platform.Domain.CaddyfileGenerator;
-using MelneVex.Platform.Domain.ServiceContract;
-using MelneVex.Platform.Services.ServiceContract;
 
 namespace MelneVex.Platform.Services.Services;
 

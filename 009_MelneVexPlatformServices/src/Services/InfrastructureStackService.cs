@@ -8,7 +8,6 @@
  * a docker.io fallback, and it is written to a JSON file in the data directory.
  */
 using MelneVex.Platform.Services.Container;
-using MelneVex.Platform.Services.Migration;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Npgsql;

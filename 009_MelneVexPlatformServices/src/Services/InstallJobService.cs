@@ -9,7 +9,6 @@
  */
 using System.Collections.Concurrent;
 using System.Text.Json;
-using MelneVex.Platform.Domain.Contracts;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;

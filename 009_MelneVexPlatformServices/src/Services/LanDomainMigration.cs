@@ -4,11 +4,6 @@
  * the mutable context that one app's steps share. That context records which steps finished and
  * the values they overwrote, so those steps can be reverted when a later one fails.
  */
-using MelneVex.Identity.Application.Abstractions;
-using MelneVex.Identity.Application.Constants;
-using MelneVex.Identity.Application.Contracts;
-using MelneVex.Identity.Application.Security;
-using MelneVex.Platform.Domain.Configuration;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure;
 using MelneVex.Platform.Services.Abstractions;

@@ -77,6 +77,8 @@ public class RedisService : IRedisService, IDisposable
         options.DefaultDatabase = instance.Database;
         options.ConnectTimeout = 5000;
         options.SyncTimeout = 5000;
+        // INFO, CONFIG and the other server commands this admin service runs need admin mode.
+        options.AllowAdmin = true;
         // With this off, Connect returns a multiplexer even when the server is down and keeps
         // retrying in the background instead of throwing.
         options.AbortOnConnectFail = false;

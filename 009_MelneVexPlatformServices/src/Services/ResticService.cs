@@ -11,6 +11,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
@@ -30,10 +31,14 @@ public class ResticService : IResticService
     /// </summary>
     private BackupRepositoryConfig? _currentConfig;
 
-    public ResticService(ILogger<ResticService> logger, SystemConfigService configService)
+    /// <summary>The repository password file, under the configured data path.</summary>
+    private readonly string _passwordFilePath;
+
+    public ResticService(ILogger<ResticService> logger, SystemConfigService configService, IConfiguration? configuration = null)
     {
         _logger = logger;
         _configService = configService;
+        _passwordFilePath = Path.Combine(configuration?["MelneVex:DataPath"] ?? "/data", "config", "restic-password");
     }
 
     public async Task InitRepositoryAsync(BackupRepositoryConfig config, CancellationToken ct)
@@ -111,7 +116,7 @@ public class ResticService : IResticService
             // The whole output is parsed as one JSON array. A parse failure is logged and returns
             // an empty list, while a non-zero restic exit has already thrown inside
             // RunResticAsync.
-            var snapshots = JsonSerializer.Deserialize<List<ResticSnapshot>>(output);
+            var snapshots = JsonSerializer.Deserialize<List<ResticSnapshot>>(output, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             return snapshots ?? new List<ResticSnapshot>();
         }
         catch (JsonException ex)
@@ -435,7 +440,7 @@ public class ResticService : IResticService
         }
     }
 
-    private static Process CreateResticProcess(string args, BackupRepositoryConfig config)
+    private Process CreateResticProcess(string args, BackupRepositoryConfig config)
     {
         var repoUri = config.Type.Equals("s3", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(config.S3Endpoint)
             ? $"s3:{config.S3Endpoint}/{config.Path}"
@@ -485,7 +490,7 @@ public class ResticService : IResticService
         return new Process { StartInfo = psi };
     }
 
-    private static Process CreateResticProcessWithTarget(string args, BackupRepositoryConfig sourceConfig, BackupRepositoryConfig targetConfig)
+    private Process CreateResticProcessWithTarget(string args, BackupRepositoryConfig sourceConfig, BackupRepositoryConfig targetConfig)
     {
         var sourceRepoUri = sourceConfig.Type.Equals("s3", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(sourceConfig.S3Endpoint)
             ? $"s3:{sourceConfig.S3Endpoint}/{sourceConfig.Path}"
@@ -584,9 +589,9 @@ public class ResticService : IResticService
     /// 44-character string. An existing file is reused as is. Replacing it would give a new
     /// password that no longer opens repositories made with the old one.
     /// </summary>
-    private static string CreatePasswordFile()
+    private string CreatePasswordFile()
     {
-        var passwordFilePath = "/data/config/restic-password";
+        var passwordFilePath = _passwordFilePath;
         if (!File.Exists(passwordFilePath))
         {
             var dir = Path.GetDirectoryName(passwordFilePath);

@@ -12,7 +12,6 @@ namespace MelneVex.Platform.Services.Services;
 
 using MelneVex.Platform.Infrastructure.Persistence;
 using MelneVex.Platform.Services.Container;
-using MelneVex.Platform.Services.Infra;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -86,13 +86,16 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, LoginResult>
     private readonly IPasswordHasher _passwordHasher;
     private readonly ITokenGenerator _tokenGenerator;
     private readonly Domain.Roles.IRoleRepository _roleRepository;
+    private readonly IUnitOfWork _unitOfWork;
 
     public LoginCommandHandler(
         IUserRepository userRepository,
         IPasswordHasher passwordHasher,
         ITokenGenerator tokenGenerator,
-        Domain.Roles.IRoleRepository roleRepository)
+        Domain.Roles.IRoleRepository roleRepository,
+        IUnitOfWork unitOfWork)
     {
+        _unitOfWork = unitOfWork;
         _userRepository = userRepository;
         _passwordHasher = passwordHasher;
         _tokenGenerator = tokenGenerator;
@@ -188,6 +191,7 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, LoginResult>
         {
             // Record failed login attempt
             user.RecordFailedLogin(5, TimeSpan.FromMinutes(15));
+            await _unitOfWork.SaveChangesAsync(cancellationToken);
 
             // The failed attempt has already been recorded on the user, with a limit of 5 and a
             // 15-minute span. The Error text here differs from the unknown-user message, but the
@@ -202,6 +206,7 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, LoginResult>
 
         // 5. Record successful login
         user.RecordSuccessfulLogin();
+        await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         // 6. Fetch full role names from repository
         var roleNames = new System.Collections.Generic.List<string>();

@@ -1,0 +1,83 @@
+/*
+ * The program started in-process: it serves /health, publishes the OpenID discovery document,
+ * lets the first-run admin sign in locally and refuses a wrong password, and with its database
+ * unreachable it sends requests to /setup.
+ */
+using System.Net;
+using System.Text.Json;
+
+namespace BradeTro.Web.Tests;
+
+public sealed class StartTests : IClassFixture<ConsoleFactory>
+{
+    private readonly ConsoleFactory _factory;
+
+    public StartTests(ConsoleFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task Health_answers_ok()
+    {
+        using var client = _factory.CreateAdminClient();
+        var response = await client.GetAsync("/health");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("\"ok\"", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Discovery_document_lists_the_endpoints()
+    {
+        using var client = _factory.CreateAdminClient();
+        var response = await client.GetAsync("/.well-known/openid-configuration");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        foreach (var endpoint in new[] { "authorization_endpoint", "token_endpoint", "userinfo_endpoint", "end_session_endpoint" })
+            Assert.EndsWith(endpoint switch
+            {
+                "authorization_endpoint" => "/connect/authorize",
+                "token_endpoint" => "/connect/token",
+                "userinfo_endpoint" => "/connect/userinfo",
+                _ => "/connect/logout",
+            }, doc.RootElement.GetProperty(endpoint).GetString());
+    }
+
+    [Fact]
+    public async Task First_run_admin_signs_in_and_a_wrong_password_is_refused()
+    {
+        var (username, password) = _factory.LocalAdmin();
+
+        using var wrong = _factory.CreateAdminClient();
+        var refused = await wrong.PostAsync("/auth/local-login", Form(username, password + "x"));
+        Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
+        Assert.Contains("error=local_invalid", refused.Headers.Location!.ToString());
+
+        using var client = _factory.CreateAdminClient();
+        var signedIn = await client.PostAsync("/auth/local-login", Form(username, password));
+        Assert.Equal(HttpStatusCode.Redirect, signedIn.StatusCode);
+        Assert.Equal("/", signedIn.Headers.Location!.ToString());
+        Assert.True(signedIn.Headers.Contains("Set-Cookie"));
+    }
+
+    internal static FormUrlEncodedContent Form(string username, string password) => new(new Dictionary<string, string>
+    {
+        ["localUsername"] = username,
+        ["localPassword"] = password,
+        ["returnUrl"] = "/",
+    });
+}
+
+public sealed class DegradedStartTests : IClassFixture<DegradedConsoleFactory>
+{
+    private readonly DegradedConsoleFactory _factory;
+
+    public DegradedStartTests(DegradedConsoleFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task Unreachable_database_redirects_to_setup_and_health_still_answers()
+    {
+        using var client = _factory.CreateAdminClient();
+        var page = await client.GetAsync("/settings");
+        Assert.Equal(HttpStatusCode.Redirect, page.StatusCode);
+        Assert.Equal("/setup", page.Headers.Location!.ToString());
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/health")).StatusCode);
+    }
+}
