@@ -85,7 +85,25 @@ public sealed class BackupEngine : BackgroundService
             await RunHookAsync("Backup:PreBackupHook", ct);
             BackupSummary? summary = null;
             var progress = new Progress<BackupProgressInfo>(p => { if (p.Summary is not null) summary = p.Summary; });
-            await _restic.BackupAsync(new BackupRequest(BackupPaths(), new List<string> { "melnevex" }, null), progress, ct);
+            var request = new BackupRequest(BackupPaths(), new List<string> { "melnevex" }, null);
+            var repository = RepositoryConfig();
+            if (repository.Type == "local" && !File.Exists(Path.Combine(repository.Path ?? "", "config")))
+            {
+                // First backup after setup: the local repository does not exist yet.
+                _logger.LogInformation("[Backup] initialising the restic repository at {Path}", repository.Path);
+                await _restic.InitRepositoryAsync(repository, ct);
+            }
+            try
+            {
+                await _restic.BackupAsync(request, progress, ct);
+            }
+            catch (InvalidOperationException ex) when (IsMissingRepository(ex))
+            {
+                // A remote repository that does not exist yet is created on the first backup.
+                _logger.LogInformation("[Backup] initialising the restic repository");
+                await _restic.InitRepositoryAsync(RepositoryConfig(), ct);
+                await _restic.BackupAsync(request, progress, ct);
+            }
             await RunHookAsync("Backup:PostBackupHook", ct);
 
             await _restic.ForgetAsync(new RetentionPolicy(
@@ -203,11 +221,11 @@ public sealed class BackupEngine : BackgroundService
         }
     }
 
-    /// <summary>The next local time at Backup:ScheduleHour:ScheduleMinute (default 02:00) after
+    /// <summary>The next local time at Backup:Schedule:Hour and :Minute (default 02:00) after
     /// <paramref name="now"/>.</summary>
     internal DateTime NextRun(DateTime now)
     {
-        var at = now.Date.AddHours(ConfigInt("Backup:ScheduleHour", 2)).AddMinutes(ConfigInt("Backup:ScheduleMinute", 0));
+        var at = now.Date.AddHours(ConfigInt("Backup:Schedule:Hour", 2)).AddMinutes(ConfigInt("Backup:Schedule:Minute", 0));
         return at > now ? at : at.AddDays(1);
     }
 
@@ -230,6 +248,22 @@ public sealed class BackupEngine : BackgroundService
         if (paths.Count == 0) paths.Add(_configuration["MelneVex:DataPath"] ?? "/data");
         return paths;
     }
+
+    private static bool IsMissingRepository(Exception ex) =>
+        ex.Message.Contains("unable to open config file", StringComparison.OrdinalIgnoreCase)
+        || ex.Message.Contains("repository does not exist", StringComparison.OrdinalIgnoreCase)
+        || ex.Message.Contains("Is there a repository", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The repository the Backup:* settings describe (same keys and defaults as ResticService).</summary>
+    private BackupRepositoryConfig RepositoryConfig() => new(
+        _config.GetAsync("Backup:Type") ?? "local",
+        _config.GetAsync("Backup:Path") ?? "/data/backups/restic",
+        _config.GetAsync("Backup:S3Endpoint"),
+        _config.GetAsync("Backup:S3AccessKey"),
+        _config.GetAsync("Backup:S3SecretKey"),
+        _config.GetAsync("Backup:S3Region"),
+        _config.GetAsync("Backup:UsePathStyle") == "true",
+        _config.GetAsync("Backup:CaCertPath"));
 
     private int ConfigInt(string key, int fallback) =>
         int.TryParse(_config.GetAsync(key), out var v) ? v : fallback;

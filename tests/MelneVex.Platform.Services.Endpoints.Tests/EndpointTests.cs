@@ -28,6 +28,8 @@ public sealed class AgentApiFixture : IAsyncLifetime
 {
     private readonly TempData _data = new();
     private WebApplication _app = null!;
+    public string DataRoot => _data.Root;
+    public IServiceProvider Services => _app.Services;
     public HttpClient Client { get; private set; } = null!;
 
     public async Task InitializeAsync()
@@ -58,6 +60,8 @@ public sealed class AgentApiFixture : IAsyncLifetime
         services.AddSingleton<ISecretsVaultService, SecretsVaultService>();
         services.AddSingleton<ISecretsAuditService, SecretsAuditService>();
         services.AddSingleton<ISecretInjectionService, SecretInjectionService>();
+        services.AddSingleton<IResticService, ResticService>();
+        services.AddSingleton<BackupEngine>();
         // Route parameters of the mapped groups that no request here reaches.
         Unused<IInfrastructureStackService>(services);
         Unused<IRedisService>(services);
@@ -76,6 +80,7 @@ public sealed class AgentApiFixture : IAsyncLifetime
         _app.MapSystemConfigEndpoints();
         _app.MapSetupEndpoints();
         _app.MapSecurityEndpoints();
+        _app.MapBackupEndpoints();
         await _app.StartAsync();
         Client = _app.GetTestClient();
     }
@@ -152,8 +157,16 @@ public class EndpointTests(AgentApiFixture api) : IClassFixture<AgentApiFixture>
     }
 
     [Fact]
-    public async Task Setup_RefusesAPromoteWithoutConnectionFields()
+    public async Task Setup_DumpsTheSqliteControlPlane_AndRefusesAPromoteWithoutConnectionFields()
     {
+        var db = Path.Combine(api.DataRoot, "controlplane.db");
+        await File.WriteAllBytesAsync(db, new byte[] { 1, 2, 3 });
+        api.Services.GetRequiredService<SystemConfigService>().SetControlPlaneBackend(
+            new ControlPlaneBackendInfo { BackendType = "sqlite", Source = "test", SqlitePath = db });
+        var dump = await Client.GetAsync("/api/setup/dump-sqlite");
+        Assert.Equal(HttpStatusCode.OK, dump.StatusCode);
+        Assert.Equal(new byte[] { 1, 2, 3 }, await dump.Content.ReadAsByteArrayAsync());
+
         var response = await Client.PostAsJsonAsync("/api/setup/promote", new { host = "", database = "", username = "" });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
     }
@@ -171,5 +184,51 @@ public class EndpointTests(AgentApiFixture api) : IClassFixture<AgentApiFixture>
 
         var audit = await Client.GetStringAsync("/api/security/audit?appId=notes");
         Assert.Contains("API_TOKEN", audit);
+    }
+}
+
+public class BackupEndpointTests(AgentApiFixture api) : IClassFixture<AgentApiFixture>
+{
+    private static bool HasRestic => (Environment.GetEnvironmentVariable("PATH") ?? "")
+        .Split(':').Any(d => File.Exists(Path.Combine(d, "restic")));
+
+    [Fact]
+    public async Task Backup_SetsUpALocalRepository_BacksUpAndRestoresAFile()
+    {
+        if (!HasRestic) return;
+        var client = api.Client;
+        var repo = Directory.CreateTempSubdirectory("melnevex-restic-").FullName;
+        var source = Directory.CreateDirectory(Path.Combine(api.DataRoot, "to-back-up")).FullName;
+        var file = Path.Combine(source, "notes.txt");
+        await File.WriteAllTextAsync(file, "hello backup");
+        try
+        {
+            Assert.True((await client.PostAsJsonAsync("/api/backup/setup", new { type = "local", path = repo })).IsSuccessStatusCode);
+            Assert.True((await client.PutAsJsonAsync("/api/backup/config", new { customPaths = source })).IsSuccessStatusCode);
+
+            var trigger = await client.PostAsync("/api/backup/trigger", null);
+            Assert.True(trigger.IsSuccessStatusCode, await trigger.Content.ReadAsStringAsync());
+            var status = await client.GetFromJsonAsync<Dictionary<string, object?>>("/api/backup/status");
+            Assert.Equal("1", status!["snapshotCount"]?.ToString());
+
+            var target = Path.Combine(api.DataRoot, "restored");
+            var restore = await client.PostAsJsonAsync("/api/backup/restore",
+                new { mode = "files", includePaths = new[] { file }, targetPath = target });
+            Assert.True(restore.IsSuccessStatusCode, await restore.Content.ReadAsStringAsync());
+            Assert.Equal("hello backup", await File.ReadAllTextAsync(target + file));
+        }
+        finally
+        {
+            Directory.Delete(repo, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Backup_RefusesARestoreWithAnUnknownModeOrWithoutPaths()
+    {
+        var unknown = await api.Client.PostAsJsonAsync("/api/backup/restore", new { mode = "everything" });
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        var noPaths = await api.Client.PostAsJsonAsync("/api/backup/restore", new { mode = "files" });
+        Assert.Equal(HttpStatusCode.BadRequest, noPaths.StatusCode);
     }
 }

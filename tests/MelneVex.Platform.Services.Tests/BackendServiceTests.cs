@@ -120,7 +120,7 @@ public class BackendServiceTests
         Assert.False(bad.Success);
 
         Assert.True(await redis.DeleteKeyAsync(instance.Id, dbIndex, key));
-        Assert.Null(await redis.GetKeyDetailsAsync(instance.Id, dbIndex, key));
+        Assert.Equal("None", (await redis.GetKeyDetailsAsync(instance.Id, dbIndex, key))!.Type);
         await Assert.ThrowsAsync<ArgumentException>(() => redis.SetValueAsync("nope", dbIndex, key, "v", null));
     }
 

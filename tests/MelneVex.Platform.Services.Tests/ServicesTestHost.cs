@@ -18,10 +18,13 @@ public sealed class ServicesTestHost : IDisposable
 {
     private readonly ServiceProvider _provider;
 
-    private ServicesTestHost(string folder, ServiceProvider provider)
+    private readonly bool _ownsFolder;
+
+    private ServicesTestHost(string folder, ServiceProvider provider, bool ownsFolder)
     {
         Folder = folder;
         _provider = provider;
+        _ownsFolder = ownsFolder;
     }
 
     public string Folder { get; }
@@ -30,6 +33,7 @@ public sealed class ServicesTestHost : IDisposable
 
     public static ServicesTestHost Create(IDictionary<string, string?>? extra = null, string? folder = null)
     {
+        var ownsFolder = folder is null;
         folder ??= Path.Combine(Path.GetTempPath(), "mvx-services-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var settings = new Dictionary<string, string?>
@@ -67,12 +71,15 @@ public sealed class ServicesTestHost : IDisposable
             using var scope = provider.CreateScope();
             scope.ServiceProvider.GetRequiredService<MelneVexDbContext>().Database.EnsureCreated();
         }
-        return new ServicesTestHost(folder, provider);
+        return new ServicesTestHost(folder, provider, ownsFolder);
     }
 
     public void Dispose()
     {
         _provider.Dispose();
+        // Pooled connections would otherwise keep a deleted database file alive for the next host.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        if (!_ownsFolder) return;
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }

@@ -236,7 +236,7 @@ public sealed class LocalCaService
         if (!File.Exists(RootKeyPath)) report.Issues.Add("root private key missing");
 
         X509Certificate2 root;
-        try { root = X509Certificate2.CreateFromPemFile(RootCertPath); }
+        try { root = X509CertificateLoader.LoadCertificateFromFile(RootCertPath); }
         catch (CryptographicException ex) { report.Issues.Add($"root certificate unreadable: {ex.Message}"); return report; }
 
         using (root)
@@ -298,7 +298,7 @@ public sealed class LocalCaService
     private X509Certificate2? TryLoadRootCert()
     {
         if (!File.Exists(RootCertPath)) return null;
-        try { return X509Certificate2.CreateFromPemFile(RootCertPath); }
+        try { return X509CertificateLoader.LoadCertificateFromFile(RootCertPath); }
         catch (CryptographicException ex)
         {
             _logger.LogWarning(ex, "[LocalCA] Root certificate at {Path} is unreadable", RootCertPath);

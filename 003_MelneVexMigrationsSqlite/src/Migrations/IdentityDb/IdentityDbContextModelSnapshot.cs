@@ -916,7 +916,8 @@ namespace MelneVex.Migrations.Sqlite.Migrations.IdentityDb
                     b.Property<string>("Id")
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT")
-                        .HasColumnName("id");
+                        .HasColumnName("id")
+                        .HasDefaultValueSql("(lower(hex(randomblob(16))))");
 
                     b.Property<string>("ApplicationType")
                         .HasMaxLength(50)
@@ -1048,7 +1049,8 @@ namespace MelneVex.Migrations.Sqlite.Migrations.IdentityDb
                     b.Property<string>("Id")
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT")
-                        .HasColumnName("id");
+                        .HasColumnName("id")
+                        .HasDefaultValueSql("(lower(hex(randomblob(16))))");
 
                     b.Property<string>("ConcurrencyToken")
                         .IsConcurrencyToken()

@@ -145,7 +145,7 @@ namespace MelneVex.Migrations.Sqlite.Migrations.IdentityDb
                 name: "openiddict_applications",
                 columns: table => new
                 {
-                    id = table.Column<string>(type: "TEXT", nullable: false),
+                    id = table.Column<string>(type: "TEXT", nullable: false, defaultValueSql: "(lower(hex(randomblob(16))))"),
                     application_type = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
                     client_id = table.Column<string>(type: "TEXT", maxLength: 100, nullable: true),
                     client_secret = table.Column<string>(type: "TEXT", nullable: true),
@@ -171,7 +171,7 @@ namespace MelneVex.Migrations.Sqlite.Migrations.IdentityDb
                 name: "openiddict_scopes",
                 columns: table => new
                 {
-                    id = table.Column<string>(type: "TEXT", nullable: false),
+                    id = table.Column<string>(type: "TEXT", nullable: false, defaultValueSql: "(lower(hex(randomblob(16))))"),
                     concurrency_token = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
                     description = table.Column<string>(type: "TEXT", nullable: true),
                     descriptions = table.Column<string>(type: "TEXT", nullable: true),
