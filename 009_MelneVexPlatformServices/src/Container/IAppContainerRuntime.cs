@@ -1,3 +1,9 @@
+/*
+ * Contract for the lifecycle of app containers: run one from a spec under a restart policy, then
+ * start, stop, restart, toggle autostart, reapply a policy, remove or check existence by container
+ * name. Only EnsureRunningAsync takes the instance id and full spec; every other member addresses
+ * an existing container by name.
+ */
 using MelneVex.Platform.Domain.ValueObjects;
 
 namespace MelneVex.Platform.Services.Container;
