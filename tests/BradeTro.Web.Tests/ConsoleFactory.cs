@@ -8,6 +8,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Hosting;
 
 namespace BradeTro.Web.Tests;
@@ -20,6 +21,9 @@ public class ConsoleFactory : WebApplicationFactory<Program>
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "bradetro-tests-" + Guid.NewGuid().ToString("N"));
     public string DataPath => Path.Combine(Root, "data");
 
+    /// <summary>The shared secret of the internal API-key introspection endpoint.</summary>
+    public const string InternalToken = "test-internal-token";
+
     protected virtual string ConnectionString => $"Data Source={Path.Combine(Root, "controlplane.db")}";
 
     protected override IHost CreateHost(IHostBuilder builder)
@@ -28,18 +32,36 @@ public class ConsoleFactory : WebApplicationFactory<Program>
         Environment.SetEnvironmentVariable("MelneVex__DataPath", DataPath);
         Environment.SetEnvironmentVariable("LocalCa__DataDir", Path.Combine(Root, "certs"));
         Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", ConnectionString);
+        Environment.SetEnvironmentVariable("InternalServices__Token", InternalToken);
+        // Everything else the start writes stays under Root too, and the Redis reconciler finds no
+        // server (port 1) instead of setting a password on the machine's Redis.
+        Environment.SetEnvironmentVariable("MelneVex__DataDir", Path.Combine(DataPath, "config"));
+        Environment.SetEnvironmentVariable("MelneVex__LicenseFilePath", Path.Combine(DataPath, "config", "license.key"));
+        Environment.SetEnvironmentVariable("App__BasePath", Path.Combine(Root, "app"));
+        Environment.SetEnvironmentVariable("Postgres__BackupPath", Path.Combine(Root, "backups", "postgres"));
+        Environment.SetEnvironmentVariable("AdaptiveSecurity__ConfigFilePath", Path.Combine(DataPath, "config", "adaptive-security.json"));
+        Environment.SetEnvironmentVariable("AppStore__PublicCatalogPath", Path.Combine(Root, "app-store", "public.json"));
+        Environment.SetEnvironmentVariable("Redis__DefaultPort", "1");
         return base.CreateHost(builder);
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Production");
+        // The Redis requirepass reconciler talks to the machine's Redis, and with none on port 1 it
+        // holds the start for a minute of retries; the console tests do not need it.
+        builder.ConfigureTestServices(services =>
+        {
+            foreach (var hosted in services.Where(d => d.ServiceType == typeof(IHostedService)
+                         && d.ImplementationType?.Name == "RedisRequirepassReconciler").ToList())
+                services.Remove(hosted);
+        });
     }
 
     /// <summary>A client for the admin host that does not follow redirects.</summary>
     public HttpClient CreateAdminClient() => CreateClient(new WebApplicationFactoryClientOptions
     {
-        BaseAddress = new Uri("http://" + AdminHost),
+        BaseAddress = new Uri("https://" + AdminHost),
         AllowAutoRedirect = false,
         HandleCookies = true,
     });
@@ -47,16 +69,62 @@ public class ConsoleFactory : WebApplicationFactory<Program>
     /// <summary>The first-run admin's name and password as FirstRunService stored them.</summary>
     public (string Username, string Password) LocalAdmin()
     {
-        using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(DataPath, "local-admin.json")));
-        string Get(string name) => doc.RootElement.EnumerateObject()
-            .First(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).Value.GetString()!;
-        return (Get("Username"), Get("PlainPassword"));
+        var credentials = JsonSerializer.Deserialize<BradeTro.Web.Services.Setup.LocalAdminCredentials>(
+            File.ReadAllText(Path.Combine(DataPath, "local-admin.json")))!;
+        return (credentials.Username, credentials.PlainPassword);
+    }
+
+    /// <summary>A client signed in through the given login endpoint and form.</summary>
+    public async Task<HttpClient> SignedInClientAsync(string path, Dictionary<string, string> form)
+    {
+        var client = CreateAdminClient();
+        var response = await client.PostAsync(path, new FormUrlEncodedContent(form));
+        if (response.StatusCode != System.Net.HttpStatusCode.Redirect || response.Headers.Location?.ToString() != "/")
+            throw new InvalidOperationException($"Sign-in at {path} failed: {(int)response.StatusCode} {response.Headers.Location}");
+        return client;
     }
 
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
         try { Directory.Delete(Root, recursive: true); } catch { }
+    }
+}
+
+/// <summary>
+/// The console on a fresh PostgreSQL database of the server named by MELNEVEX_TEST_PG; the
+/// database is created before the start and dropped afterwards.
+/// </summary>
+public sealed class PostgresConsoleFactory : ConsoleFactory
+{
+    public static string? Server => Environment.GetEnvironmentVariable("MELNEVEX_TEST_PG");
+
+    private readonly string _database = "bradetro_test_" + Guid.NewGuid().ToString("N")[..12];
+
+    protected override string ConnectionString => Server + ";Database=" + _database;
+
+    protected override IHost CreateHost(IHostBuilder builder)
+    {
+        using (var conn = new Npgsql.NpgsqlConnection(Server))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = $"CREATE DATABASE \"{_database}\"";
+            cmd.ExecuteNonQuery();
+        }
+        return base.CreateHost(builder);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (Server is null) return;
+        Npgsql.NpgsqlConnection.ClearAllPools();
+        using var conn = new Npgsql.NpgsqlConnection(Server);
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"DROP DATABASE IF EXISTS \"{_database}\" WITH (FORCE)";
+        cmd.ExecuteNonQuery();
     }
 }
 

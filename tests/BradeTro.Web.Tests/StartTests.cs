@@ -30,14 +30,15 @@ public sealed class StartTests : IClassFixture<ConsoleFactory>
         var response = await client.GetAsync("/.well-known/openid-configuration");
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-        foreach (var endpoint in new[] { "authorization_endpoint", "token_endpoint", "userinfo_endpoint", "end_session_endpoint" })
-            Assert.EndsWith(endpoint switch
-            {
-                "authorization_endpoint" => "/connect/authorize",
-                "token_endpoint" => "/connect/token",
-                "userinfo_endpoint" => "/connect/userinfo",
-                _ => "/connect/logout",
-            }, doc.RootElement.GetProperty(endpoint).GetString());
+        var expected = new Dictionary<string, string>
+        {
+            ["authorization_endpoint"] = "/connect/authorize",
+            ["token_endpoint"] = "/connect/token",
+            ["userinfo_endpoint"] = "/connect/userinfo",
+            ["end_session_endpoint"] = "/connect/logout",
+        };
+        foreach (var (name, path) in expected)
+            Assert.EndsWith(path, doc.RootElement.GetProperty(name).GetString());
     }
 
     [Fact]
@@ -57,12 +58,14 @@ public sealed class StartTests : IClassFixture<ConsoleFactory>
         Assert.True(signedIn.Headers.Contains("Set-Cookie"));
     }
 
-    internal static FormUrlEncodedContent Form(string username, string password) => new(new Dictionary<string, string>
+    internal static FormUrlEncodedContent Form(string username, string password) => new(FormFields(username, password));
+
+    internal static Dictionary<string, string> FormFields(string username, string password) => new()
     {
         ["localUsername"] = username,
         ["localPassword"] = password,
         ["returnUrl"] = "/",
-    });
+    };
 }
 
 public sealed class DegradedStartTests : IClassFixture<DegradedConsoleFactory>
@@ -75,9 +78,29 @@ public sealed class DegradedStartTests : IClassFixture<DegradedConsoleFactory>
     public async Task Unreachable_database_redirects_to_setup_and_health_still_answers()
     {
         using var client = _factory.CreateAdminClient();
-        var page = await client.GetAsync("/settings");
+        var page = await client.GetAsync("/account/login");
         Assert.Equal(HttpStatusCode.Redirect, page.StatusCode);
         Assert.Equal("/setup", page.Headers.Location!.ToString());
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/health")).StatusCode);
+    }
+}
+
+public sealed class PostgresStartTests : IClassFixture<PostgresConsoleFactory>
+{
+    private readonly PostgresConsoleFactory _factory;
+
+    public PostgresStartTests(PostgresConsoleFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task On_postgresql_the_start_migrates_seeds_and_the_first_run_admin_signs_in()
+    {
+        if (PostgresConsoleFactory.Server is null) return;
+
+        using var client = _factory.CreateAdminClient();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/health")).StatusCode);
+        var (username, password) = _factory.LocalAdmin();
+        var signedIn = await client.PostAsync("/auth/local-login", StartTests.Form(username, password));
+        Assert.Equal("/", signedIn.Headers.Location!.ToString());
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/ApiKeys")).StatusCode);
     }
 }

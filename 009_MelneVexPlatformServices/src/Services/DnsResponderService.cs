@@ -51,7 +51,16 @@ public class DnsResponderService : BackgroundService
 
         // Resolve server IP for seeding. Prefer SystemConfigService DB value.
         var serverIp = ResolveServerIp();
-        SeedDefaultRecordsAsync(serverIp).GetAwaiter().GetResult();
+        try
+        {
+            SeedDefaultRecordsAsync(serverIp).GetAwaiter().GetResult();
+        }
+        catch (Exception ex)
+        {
+            // The database may be unreachable (degraded start); the program still starts and the
+            // records are seeded on a later start.
+            _logger.LogWarning(ex, "DnsResponder: could not seed the default records: {Message}", ex.Message);
+        }
     }
 
     /// <summary>

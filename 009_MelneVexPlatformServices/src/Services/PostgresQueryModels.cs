@@ -1,7 +1,7 @@
 /*
  * Records that PostgresService returns from its table browser, query runner and backup listing: a
- * table with its size and estimated row count, a table's columns and indexes, the rows of a
- * read-only query with its timing, and one plain-SQL dump file on disk.
+ * table with its size and estimated row count, a table's columns, indexes and foreign keys, the
+ * rows of a read-only query with its timing, and one plain-SQL dump file on disk.
  */
 namespace MelneVex.Platform.Services.Services;
 
@@ -39,6 +39,16 @@ public record PostgresTableSchema
     public string TableName { get; init; } = "";
     public List<PostgresColumn> Columns { get; init; } = new();
     public List<PostgresIndex> Indexes { get; init; } = new();
+    public List<PostgresForeignKey> ForeignKeys { get; init; } = new();
+}
+
+/// <summary>One column of a foreign-key constraint and the table column it references.</summary>
+public record PostgresForeignKey
+{
+    public string Name { get; init; } = "";
+    public string Column { get; init; } = "";
+    public string ReferencedTable { get; init; } = "";
+    public string ReferencedColumn { get; init; } = "";
 }
 
 public record PostgresQueryResult

@@ -711,11 +711,40 @@ public class PostgresService : IPostgresService
             }
         }
 
+        // Foreign keys of the table, one row per constrained column.
+        var foreignKeys = new List<PostgresForeignKey>();
+        using var fkCmd = conn.CreateCommand();
+        fkCmd.CommandText = @"
+            SELECT tc.constraint_name, kcu.column_name, ccu.table_name, ccu.column_name
+            FROM information_schema.table_constraints tc
+            JOIN information_schema.key_column_usage kcu
+              ON tc.constraint_name = kcu.constraint_name AND tc.table_schema = kcu.table_schema
+            JOIN information_schema.constraint_column_usage ccu
+              ON tc.constraint_name = ccu.constraint_name AND tc.table_schema = ccu.table_schema
+            WHERE tc.constraint_type = 'FOREIGN KEY' AND tc.table_name = $1 AND tc.table_schema = 'public'
+            ORDER BY tc.constraint_name, kcu.ordinal_position";
+        fkCmd.Parameters.AddWithValue(tableName);
+
+        using (var fkReader = await fkCmd.ExecuteReaderAsync())
+        {
+            while (await fkReader.ReadAsync())
+            {
+                foreignKeys.Add(new PostgresForeignKey
+                {
+                    Name = fkReader.GetString(0),
+                    Column = fkReader.GetString(1),
+                    ReferencedTable = fkReader.GetString(2),
+                    ReferencedColumn = fkReader.GetString(3)
+                });
+            }
+        }
+
         return new PostgresTableSchema
         {
             TableName = tableName,
             Columns = columns,
-            Indexes = indexes
+            Indexes = indexes,
+            ForeignKeys = foreignKeys
         };
     }
 

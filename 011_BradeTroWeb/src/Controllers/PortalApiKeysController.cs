@@ -73,18 +73,14 @@ public class PortalApiKeysController : ControllerBase
         // createdBy falls back from the Name claim to the Email claim, and then to an empty
         // string.
         var name = User.FindFirstValue(ClaimTypes.Name) ?? email;
-        // The final string argument is passed by position after the named ones, so it binds to the
-        // service's last parameter.
+        // The key prefix is the user-key prefix, which ValidateAsync accepts beside the default.
         var result = await _service.CreateAsync(
             name: payload.Name,
             scopes: payload.Scopes,
             createdBy: name,
-            expiresIn: expiresIn,
-            createdFromIp: null,
-            createdFromUserAgent: null,
-            introductionSource: null,
-            userId: uid,
-            "ahcc_live_");
+            lifetime: expiresIn,
+            createdByUserId: uid,
+            keyPrefix: "ahcc_live_");
         return Ok(new
         {
             key = new

@@ -1,9 +1,9 @@
 /*
  * Gates the first-run setup pages and endpoints with the one-time setup token while setup is not
  * complete, because the setup page shows the first admin's password. The token is the content of
- * {MelneVex:DataPath}/.setup-token (SetupTokenService creates it on first use); it is presented
- * once as ?token=... on /setup, which stores it in an HttpOnly cookie for the rest of the wizard,
- * or in the X-Setup-Token header by API clients. Once setup is complete the middleware passes
+ * {MelneVex:DataPath}/.setup-token (SetupTokenService creates it at start and logs the install URL
+ * /setup?key=...); it is presented once as ?key=... on /setup, which stores it in an HttpOnly
+ * cookie for the rest of the wizard, or in the X-Setup-Token header by API clients. Once setup is complete the middleware passes
  * everything through.
  */
 using BradeTro.Web.Services.Setup;
@@ -17,7 +17,7 @@ public sealed class SetupTokenMiddleware
 {
     public const string CookieName = "melnevex_setup_token";
     public const string HeaderName = "X-Setup-Token";
-    public const string QueryName = "token";
+    public const string QueryName = "key";
 
     private static readonly string[] GatedPrefixes =
         ["/setup", "/api/setup", "/init-database", "/apply-database", "/install-database"];
@@ -26,19 +26,15 @@ public sealed class SetupTokenMiddleware
     private readonly SetupTokenService _tokens;
     private readonly ILogger<SetupTokenMiddleware> _logger;
 
-    public SetupTokenMiddleware(RequestDelegate next, SetupTokenService tokens, IConfiguration config, ILogger<SetupTokenMiddleware> logger)
+    public SetupTokenMiddleware(RequestDelegate next, SetupTokenService tokens, ILogger<SetupTokenMiddleware> logger)
     {
         _next = next;
         _tokens = tokens;
         _logger = logger;
+        // Creates (and logs) the token now, so the operator has the install URL before opening
+        // /setup.
         if (!tokens.IsSetupComplete)
-        {
-            // Creates the token file now, so the operator can read it before opening /setup.
             tokens.GetToken();
-            var dataDir = config["MelneVex:DataPath"] ?? "/data/melnevex";
-            _logger.LogWarning("[Setup] Setup is not complete. Open /setup?token=<token>, where <token> is the content of {TokenPath}.",
-                Path.Combine(dataDir, ".setup-token"));
-        }
     }
 
     public async Task InvokeAsync(HttpContext context)
@@ -76,7 +72,7 @@ public sealed class SetupTokenMiddleware
         context.Response.StatusCode = StatusCodes.Status403Forbidden;
         context.Response.ContentType = "text/plain; charset=utf-8";
         await context.Response.WriteAsync(
-            "Setup token required. Open /setup?token=<token>, where <token> is the content of the .setup-token file in the server's data folder.");
+            "Setup token required. Open /setup?key=<token>, where <token> is the content of the .setup-token file in the server's data folder.");
     }
 
     private static bool IsGated(PathString path)

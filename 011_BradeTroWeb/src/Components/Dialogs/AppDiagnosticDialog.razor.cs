@@ -15,6 +15,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
+using Microsoft.JSInterop;
 using MudBlazor;
 
 namespace BradeTro.Web.Components.Dialogs;
@@ -513,8 +514,8 @@ public class AppDiagnosticDialog : ComponentBase
             _report = await ErrorHandler.RunAsync(
                 () => Diagnostic.DiagnoseAsync(AppId, Domain, Port, ComposeDir, Subdomain, InstanceId),
                 Loc["AppDiagnosticDialogRunFailed"],
-                operationName: $"AppDiagnosticDialog.RunDiagnosis({AppId})",
-                appId: AppId);
+                logContext: $"AppDiagnosticDialog.RunDiagnosis({AppId})",
+                detail: AppId);
         }
         finally
         {

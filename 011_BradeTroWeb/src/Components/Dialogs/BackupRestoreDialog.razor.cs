@@ -113,7 +113,7 @@ public class BackupRestoreDialog : ComponentBase
             content.OpenComponent<MudStepper>(2);
             // No ActiveStepChanged callback is wired, so the stepper's position follows only the
             // dialog's own Back and Next buttons.
-            content.AddComponentParameter(3, "ActiveStep", _activeStep);
+            content.AddComponentParameter(3, "ActiveIndex", _activeStep);
             content.AddComponentParameter(4, "Steps", _steps);
             content.AddComponentParameter(5, "CompletedIcon", CheckIcon);
             // Linear mode means the stepper does not offer direct jumps between steps.

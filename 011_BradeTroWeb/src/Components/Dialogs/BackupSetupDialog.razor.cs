@@ -219,10 +219,10 @@ public class BackupSetupDialog : ComponentBase
         builder.OpenComponent<MudTimePicker>(60);
         builder.AddComponentParameter(61, "Label", Loc["BackupTimeUtc"]);
         builder.AddComponentParameter(62, "AmPm", false);
-        builder.AddComponentParameter(63, "Value", (TimeSpan?)_scheduleTime);
+        builder.AddComponentParameter(63, "Time", (TimeSpan?)_scheduleTime);
         // Clearing the picker yields null, and the previous time is kept, so `_scheduleTime` is
         // never null.
-        builder.AddComponentParameter(64, "ValueChanged", EventCallback.Factory.Create<TimeSpan?>(this, t => _scheduleTime = t ?? _scheduleTime));
+        builder.AddComponentParameter(64, "TimeChanged", EventCallback.Factory.Create<TimeSpan?>(this, t => _scheduleTime = t ?? _scheduleTime));
         builder.CloseComponent();
 
         AddNumericField(builder, 70, Loc["KeepDaily"], _keepDaily, v => _keepDaily = v, 1, 365);

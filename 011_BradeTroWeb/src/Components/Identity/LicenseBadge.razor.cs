@@ -29,13 +29,11 @@ public class LicenseBadge : ComponentBase
       var edition = LicenseService.CurrentEdition;
       var isValid = LicenseService.IsLicenseValid;
 
-      // Editions not listed here fall back to the same grey as Community; for example, Trial gets
-      // bg-danger.
+      // Editions not listed here fall back to the same grey as Community; for example, Enterprise.
       var cssClass = edition switch
       {
          ProductEdition.Community => "bg-secondary",
-         ProductEdition.Professional => "bg-warning text-dark",
-         ProductEdition.Trial => "bg-danger",
+         ProductEdition.BusinessPro => "bg-warning text-dark",
          _ => "bg-secondary"
       };
 

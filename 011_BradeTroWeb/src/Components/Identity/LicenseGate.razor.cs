@@ -29,7 +29,7 @@ public class LicenseGate : ComponentBase
    /// The minimum license edition required to show content.
    /// </summary>
    [Parameter]
-   public ProductEdition RequiredEdition { get; set; } = ProductEdition.Professional;
+   public ProductEdition RequiredEdition { get; set; } = ProductEdition.BusinessPro;
 
    /// <summary>
    /// Show upgrade message if edition not met.

@@ -198,9 +198,9 @@ public abstract class WizardPageBase<TState> : ComponentBase, IDisposable
                 "Wizard {WizardType} HandleNextAsync on step {Step}: {ExType}: {ExMessage}",
                 GetType().Name, currentStepIndex, ex.GetType().Name, ex.Message);
             ErrorHandler.Report(
-                summary: "Failed to advance the wizard",
-                context: GetType().Name + ".HandleNextAsync",
-                exception: ex);
+                userMessage: "Failed to advance the wizard",
+                logContext: GetType().Name + ".HandleNextAsync",
+                ex: ex);
         }
         finally
         {
@@ -238,9 +238,9 @@ public abstract class WizardPageBase<TState> : ComponentBase, IDisposable
                 "Wizard {WizardType} HandleBackAsync: {ExType}: {ExMessage}",
                 GetType().Name, ex.GetType().Name, ex.Message);
             ErrorHandler.Report(
-                summary: "Failed to go back",
-                context: GetType().Name + ".HandleBackAsync",
-                exception: ex);
+                userMessage: "Failed to go back",
+                logContext: GetType().Name + ".HandleBackAsync",
+                ex: ex);
         }
         finally
         {
@@ -346,9 +346,9 @@ public abstract class WizardPageBase<TState> : ComponentBase, IDisposable
             // _currentStep is read when the report is made, which is the step that was being
             // entered unless navigation moved again in the meantime.
             ErrorHandler.Report(
-                summary: "Step initialization failed",
-                context: $"{GetType().Name}.OnEnter.{_currentStep}",
-                exception: ex);
+                userMessage: "Step initialization failed",
+                logContext: $"{GetType().Name}.OnEnter.{_currentStep}",
+                ex: ex);
         }
     }
 

@@ -185,12 +185,12 @@ public class ExternalLoginController : Controller
             // Create new user (auto-provisioning)
             var usernameBase = email.Split('@')[0];
             var createCmd = new CreateUserWithExternalLoginCommand(
-                email: email,
-                username: usernameBase, 
-                firstName: firstName,
-                lastName: lastName,
-                provider: provider,
-                providerKey: providerKey);
+                Email: email,
+                Username: usernameBase, 
+                FirstName: firstName,
+                LastName: lastName,
+                Provider: provider,
+                ProviderKey: providerKey);
 
             await _sender.Send(createCmd);
             // The user is read again after creation to get the sign-in view. If nothing was

@@ -5,7 +5,6 @@
  * spinner, and _errorMessage shows an alert.
  */
 using MelneVex.Identity.Application.Users.Commands.Account;
-using MelneVex.Platform.Services.Extensions;
 using MelneVex.Platform.Services.Services;
 using BradeTro.Web.Services.Portal;
 using Microsoft.AspNetCore.Authorization;

@@ -109,7 +109,7 @@ public class SecurityKeys : ComponentBase
         builder.AddMarkupContent(4, "\n\n");
 
         builder.OpenComponent<LicenseGate>(5);
-        builder.AddComponentParameter(6, "RequiredEdition", ProductEdition.Professional);
+        builder.AddComponentParameter(6, "RequiredEdition", ProductEdition.BusinessPro);
         // Passing RenderPageContent as ChildContent means the page body is rendered only inside
         // the gate.
         builder.AddAttribute(7, "ChildContent", (RenderFragment)RenderPageContent);

@@ -61,9 +61,8 @@ public class ActivityModel : PageModel
         // Accept 7 and 30 only — anything else falls back to 7d to keep the UI predictable.
         Days = days == 30 ? 30 : 7;
 
-        // Sessions from LoginModel carry literal "sub" and "email" claim types, so this lookup is
-        // empty for them. For those sessions the "email" fallback below supplies the value used as
-        // the user id.
+        // Sessions from LoginModel carry the user id as NameIdentifier (beside "sub"). For a
+        // session without it, the "email" fallback below supplies the value used as the user id.
         var userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
         if (string.IsNullOrEmpty(userId))
         {

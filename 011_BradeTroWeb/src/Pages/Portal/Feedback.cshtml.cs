@@ -68,7 +68,7 @@ public class FeedbackModel : PageModel
         }
 
         // At most 200 submissions are shown, and anything past the limit is not listed.
-        var submissions = await _store.ListBySubmitterAsync(userId, limit: 200);
+        var submissions = await _store.ListBySubmitterAsync(userId, take: 200);
         foreach (var s in submissions)
         {
             string? appUrl = null;

@@ -64,7 +64,7 @@ public class InboxModel : PageModel
         Messages = await _inbox.ListAsync(
             userId,
             status: Filter == InboxMessageFilter.Archived ? InboxMessageStatus.Archived : null,
-            limit: 200,
+            take: 200,
             appId: AppFilter);
         // The unread count is fetched separately and takes no app filter, so it covers every app.
         TotalUnread = await _inbox.GetUnreadCountAsync(userId);

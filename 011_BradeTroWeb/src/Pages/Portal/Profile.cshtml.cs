@@ -174,17 +174,14 @@ public class ProfileModel : PageModel
             var lifetime = NewKeyLifetimeDays > 0 ? TimeSpan.FromDays(NewKeyLifetimeDays) : (TimeSpan?)null;
             _logger.LogInformation("[Portal.Profile] OnPostCreateKeyAsync: calling ApiKeyService.CreateAsync. Lifetime={Lifetime}, DisplayName='{DisplayName}', UserId={UserId}", lifetime, displayName, userId);
 
-            // The display name fills both projectName and ownerDisplayName. ownerTenantUserId
-            // links the key to the same id that revocation later checks.
+            // The display name is stored as the key's customer name. createdByUserId links the key
+            // to the same id that revocation later checks.
             var created = await _apiKeyService.CreateAsync(
                 name: keyName,
-                description: null,
-                projectName: displayName,
+                customerName: displayName,
                 lifetime: lifetime,
                 createdBy: email,
-                ownerDisplayName: displayName,
-                ownerTenantId: null,
-                ownerTenantUserId: userId);
+                createdByUserId: userId);
             _logger.LogInformation("[Portal.Profile] OnPostCreateKeyAsync: key created. Id={Id}, Prefix='{Prefix}', Name='{Name}'",
                 created.Key.Id, created.Key.KeyPrefix, created.Key.Name);
             TempData["CreatedKeyName"] = created.Key.Name;

@@ -244,14 +244,16 @@ public class LoginModel : PageModel
         var identity = new ClaimsIdentity(claims, "SSO.MfaPending");
         var principal = new ClaimsPrincipal(identity);
 
+        // The returnUrl travels in the pending session's properties, where the second-factor page
+        // (/account/login-2fa) reads it, so it survives that step.
         await HttpContext.SignInAsync("SSO.MfaPending", principal, new AuthenticationProperties
         {
             IsPersistent = false,
-            ExpiresUtc = DateTimeOffset.UtcNow.AddMinutes(15)
+            ExpiresUtc = DateTimeOffset.UtcNow.AddMinutes(15),
+            Items = { ["ReturnUrl"] = returnUrl }
         });
 
-        // The returnUrl is forwarded so it survives the second-factor step.
-        return RedirectToPage("/Account/LoginMfa", new { returnUrl });
+        return Redirect("/account/login-2fa");
     }
 
     private async Task SignInUserAsync(MelneVex.Identity.Application.Users.DTOs.UserAuthDto user, bool isPersistent)
@@ -261,6 +263,7 @@ public class LoginModel : PageModel
         var claims = new List<Claim>
         {
             new("sub", user.Id.ToString()),
+            new(ClaimTypes.NameIdentifier, user.Id.ToString()),
             new("name", user.Username),
             new("email", user.Email),
             new("FullName", $"{user.FirstName} {user.LastName}".Trim())

@@ -1,7 +1,7 @@
 /*
- * The web layer's copies of the platform's system, security, certificate, DNS, storage, update
- * and app-deployment results and requests, as DirectAgentClient fills and reads them field by
- * field.
+ * The web layer's copies of the platform's system, security, DNS, storage and app-deployment
+ * results and requests, as DirectAgentClient fills and reads them field by field. Update and
+ * certificate results are the platform's own types (UpdateCheckResult, CaInfo, ...).
  */
 namespace BradeTro.Web.Services.Agent;
 
@@ -50,32 +50,8 @@ public class ApiAuditEntry
     public string ErrorMessage { get; set; } = "";
 }
 
-public class UpdateInfo
-{
-    public string CurrentVersion { get; set; } = "";
-    public string? LatestVersion { get; set; }
-    public bool UpdateAvailable { get; set; }
-    public string? ReleaseNotes { get; set; }
-    public string? Note { get; set; }
-    public DateTime CheckedAt { get; set; }
-}
 
-public class UpdateStatus
-{
-    public bool IsUpdating { get; set; }
-    public string Stage { get; set; } = "";
-    public string? Message { get; set; }
-    public int Progress { get; set; }
-}
 
-public class UpdateHistoryEntry
-{
-    public string FromVersion { get; set; } = "";
-    public string ToVersion { get; set; } = "";
-    public DateTime AppliedAt { get; set; }
-    public string Status { get; set; } = "";
-    public string? Message { get; set; }
-}
 
 public class PhysicalPermissionStatus
 {
@@ -104,26 +80,7 @@ public class AdaptiveSecurityConfigResult
     public bool RemoteRestrictedOperations { get; set; }
 }
 
-public class CaInfoDto
-{
-    public bool IsInitialized { get; set; }
-    public string Subject { get; set; } = "";
-    public DateTime NotBefore { get; set; }
-    public DateTime NotAfter { get; set; }
-    public string Thumbprint { get; set; } = "";
-    public string SerialNumber { get; set; } = "";
-    /// <summary>The CA certificate in DER form, Base64-encoded.</summary>
-    public string CertDerBase64 { get; set; } = "";
-}
 
-public class IssuedCertInfoDto
-{
-    public string Filename { get; set; } = "";
-    public string Subject { get; set; } = "";
-    public DateTime NotBefore { get; set; }
-    public DateTime NotAfter { get; set; }
-    public string Thumbprint { get; set; } = "";
-}
 
 public class DnsResponderRecord
 {
@@ -237,7 +194,6 @@ public class AppConfigSchemaDto
     public string AppId { get; set; } = "";
     public List<ConfigSchemaFieldDto>? Fields { get; set; }
     public SsoConfigDto? Sso { get; set; }
-    public PlatformConfigDto? Platform { get; set; }
 }
 
 public class ConfigSchemaFieldDto
@@ -261,10 +217,4 @@ public class SsoConfigDto
     public string PostLogoutUriPattern { get; set; } = "";
     public List<string> Scopes { get; set; } = new();
     public string ClientAuthMethod { get; set; } = "";
-}
-
-public class PlatformConfigDto
-{
-    public string? TrustedCaMountPath { get; set; }
-    public bool AutoInjectSso { get; set; }
 }

@@ -11,6 +11,7 @@ using MelneVex.Platform.Services.Services;
 using MelneVex.Platform.Domain.Interfaces;
 using MelneVex.Platform.Services.Models;
 using MelneVex.Platform.Services.Endpoints;
+using MelneVex.Platform.Services.AppStore;
 
 namespace BradeTro.Web.Services.Agent;
 
@@ -490,13 +491,13 @@ public class DirectAgentClient : IAgentClient
 
     /// <summary>
     /// The service's result is mapped unconditionally, so a completed call always yields a non-null
-    /// UpdateInfo. That object carries both versions, the availability flag, release notes, note
-    /// and check time.
+    /// UpdateCheckResult. That object carries both versions, the availability flag, release notes,
+    /// note and check time.
     /// </summary>
-    public async Task<UpdateInfo?> CheckForUpdatesAsync()
+    public async Task<UpdateCheckResult?> CheckForUpdatesAsync()
     {
         var info = await _updateService.CheckForUpdatesAsync();
-        return new UpdateInfo
+        return new UpdateCheckResult
         {
             CurrentVersion = info.CurrentVersion,
             LatestVersion = info.LatestVersion,
@@ -509,13 +510,13 @@ public class DirectAgentClient : IAgentClient
 
     /// <summary>
     /// This method, GetUpdateStatusAsync, and the staged and rollback methods below all share one
-    /// UpdateStatus mapping of IsUpdating, Stage, Message and Progress. A status from any of them
+    /// UpdateProgressStatus mapping of IsUpdating, Stage, Message and Progress. A status from any of them
     /// can therefore be read the same way.
     /// </summary>
-    public async Task<UpdateStatus?> ApplyUpdateAsync()
+    public async Task<UpdateProgressStatus?> ApplyUpdateAsync()
     {
         var status = await _updateService.ApplyUpdateAsync();
-        return new UpdateStatus
+        return new UpdateProgressStatus
         {
             IsUpdating = status.IsUpdating,
             Stage = status.Stage,
@@ -524,10 +525,10 @@ public class DirectAgentClient : IAgentClient
         };
     }
 
-    public async Task<UpdateStatus?> GetUpdateStatusAsync()
+    public async Task<UpdateProgressStatus?> GetUpdateStatusAsync()
     {
         var status = await _updateService.GetStatusAsync();
-        return new UpdateStatus
+        return new UpdateProgressStatus
         {
             IsUpdating = status.IsUpdating,
             Stage = status.Stage,
@@ -541,10 +542,10 @@ public class DirectAgentClient : IAgentClient
     /// StageFromFileAsync here, and ApplyStagedPlatformUpdateAsync later applies whatever the
     /// update service has staged. This method itself does not read from the stream.
     /// </summary>
-    public async Task<UpdateStatus?> StagePlatformUpdateFileAsync(Stream package, string fileName)
+    public async Task<UpdateProgressStatus?> StagePlatformUpdateFileAsync(Stream package, string fileName)
     {
         var status = await _updateService.StageFromFileAsync(package, fileName);
-        return new UpdateStatus
+        return new UpdateProgressStatus
         {
             IsUpdating = status.IsUpdating,
             Stage = status.Stage,
@@ -553,10 +554,10 @@ public class DirectAgentClient : IAgentClient
         };
     }
 
-    public async Task<UpdateStatus?> ApplyStagedPlatformUpdateAsync()
+    public async Task<UpdateProgressStatus?> ApplyStagedPlatformUpdateAsync()
     {
         var status = await _updateService.ApplyStagedAsync();
-        return new UpdateStatus
+        return new UpdateProgressStatus
         {
             IsUpdating = status.IsUpdating,
             Stage = status.Stage,
@@ -569,10 +570,10 @@ public class DirectAgentClient : IAgentClient
     /// Rollback returns the resulting status in the same shape as the other update calls.
     /// Exceptions from the service are not caught here.
     /// </summary>
-    public async Task<UpdateStatus?> RollbackPlatformUpdateAsync()
+    public async Task<UpdateProgressStatus?> RollbackPlatformUpdateAsync()
     {
         var status = await _updateService.RollbackAsync();
-        return new UpdateStatus
+        return new UpdateProgressStatus
         {
             IsUpdating = status.IsUpdating,
             Stage = status.Stage,
@@ -585,17 +586,15 @@ public class DirectAgentClient : IAgentClient
     /// Each history entry keeps its from and to versions, the time it was applied, its status and
     /// its message, in the order the service returns them.
     /// </summary>
-    public async Task<List<UpdateHistoryEntry>> GetUpdateHistoryAsync()
+    public async Task<List<UpdateHistoryItem>> GetUpdateHistoryAsync()
     {
         var history = await _updateService.GetUpdateHistoryAsync();
-        return history.Select(e => new UpdateHistoryEntry
-        {
-            FromVersion = e.FromVersion,
-            ToVersion = e.ToVersion,
-            AppliedAt = e.AppliedAt,
-            Status = e.Status,
-            Message = e.Message
-        }).ToList();
+        return history.Select(e => new UpdateHistoryItem(
+            e.FromVersion,
+            e.ToVersion,
+            e.AppliedAt,
+            e.Status,
+            e.Message)).ToList();
     }
 
     /// <summary>
@@ -700,13 +699,13 @@ public class DirectAgentClient : IAgentClient
     /// result always has IsInitialized set to true. CertDerBase64 carries the certificate as Base64
     /// text of its DER encoding.
     /// </summary>
-    public Task<CaInfoDto?> GetCaInfoAsync()
+    public Task<CaInfo?> GetCaInfoAsync()
     {
         var caInfo = _localCaService.GetCaInfo();
         if (caInfo == null || !caInfo.IsInitialized)
-            return Task.FromResult<CaInfoDto?>(null);
+            return Task.FromResult<CaInfo?>(null);
 
-        return Task.FromResult<CaInfoDto?>(new CaInfoDto
+        return Task.FromResult<CaInfo?>(new CaInfo
         {
             IsInitialized = caInfo.IsInitialized,
             Subject = caInfo.Subject,
@@ -745,10 +744,10 @@ public class DirectAgentClient : IAgentClient
         }
     }
 
-    public async Task<List<IssuedCertInfoDto>> GetIssuedCertificatesAsync()
+    public async Task<List<IssuedCertificateInfo>> GetIssuedCertificatesAsync()
     {
         var certs = await _localCaService.GetIssuedCertificatesAsync();
-        return certs.Select(c => new IssuedCertInfoDto
+        return certs.Select(c => new IssuedCertificateInfo
         {
             Filename = c.Filename,
             Subject = c.Subject,
@@ -1116,9 +1115,9 @@ public class DirectAgentClient : IAgentClient
 
     /// <summary>
     /// Rebuilds the platform's package model from the DTOs field by field. Nulls are kept where the
-    /// DTO has them: a null manifest, ports, routing, config schema, SSO section or platform
-    /// section stays null. A null Fields list becomes an empty list. Only the manifest fields
-    /// listed here reach the validator.
+    /// DTO has them: a null manifest, ports, routing, config schema or SSO section stays null. A
+    /// null Fields list becomes an empty list. Only the manifest fields listed here reach the
+    /// validator.
     /// </summary>
     public Task<ValidationResultDto> ValidatePackageAsync(AppManifestDto manifest, AppConfigSchemaDto? configSchema, string composeTemplate)
     {
@@ -1131,22 +1130,22 @@ public class DirectAgentClient : IAgentClient
                 Name = manifest.Name,
                 Version = manifest.Version,
                 Category = manifest.Category,
-                Ports = manifest.Ports == null ? null : new AppPorts
+                Ports = manifest.Ports == null ? null : new ManifestPorts
                 {
                     Internal = manifest.Ports.Internal,
                     Protocol = manifest.Ports.Protocol
                 },
-                Routing = manifest.Routing == null ? null : new AppRouting
+                Routing = manifest.Routing == null ? null : new ManifestRouting
                 {
                     Subdomain = manifest.Routing.Subdomain,
                     BasePath = manifest.Routing.BasePath
                 }
             },
-            ConfigSchema = configSchema == null ? null : new MelneVexConfigSchema
+            ConfigSchema = configSchema == null ? null : new ConfigSchema
             {
                 SchemaVersion = configSchema.SchemaVersion,
                 AppId = configSchema.AppId,
-                Fields = configSchema.Fields?.Select(f => new ConfigSchemaField
+                Fields = configSchema.Fields?.Select(f => new ConfigField
                 {
                     Name = f.Name,
                     Type = f.Type,
@@ -1156,7 +1155,7 @@ public class DirectAgentClient : IAgentClient
                     MinLength = f.MinLength,
                     InjectFrom = f.InjectFrom,
                     Options = f.Options
-                }).ToList() ?? new List<ConfigSchemaField>(),
+                }).ToList() ?? new List<ConfigField>(),
                 Sso = configSchema.Sso == null ? null : new SsoConfig
                 {
                     Enabled = configSchema.Sso.Enabled,
@@ -1166,11 +1165,6 @@ public class DirectAgentClient : IAgentClient
                     PostLogoutUriPattern = configSchema.Sso.PostLogoutUriPattern,
                     Scopes = configSchema.Sso.Scopes,
                     ClientAuthMethod = configSchema.Sso.ClientAuthMethod
-                },
-                Platform = configSchema.Platform == null ? null : new PlatformConfig
-                {
-                    TrustedCaMountPath = configSchema.Platform.TrustedCaMountPath,
-                    AutoInjectSso = configSchema.Platform.AutoInjectSso
                 }
             },
             ComposeTemplate = composeTemplate
@@ -1799,8 +1793,8 @@ public class DirectAgentClient : IAgentClient
     /// </summary>
     public async Task RestoreBackupAsync(string snapshotId, string targetPath)
     {
-        var request = new RestoreRequest(snapshotId, targetPath);
-        await _resticService.RestoreAsync(request);
+        var request = new RestoreRequest(snapshotId, targetPath, null);
+        await _resticService.RestoreAsync(request, null);
     }
 
     /// <summary>

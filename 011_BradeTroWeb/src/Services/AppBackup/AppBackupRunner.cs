@@ -80,7 +80,7 @@ public sealed class AppBackupRunner
                 // 0) pre-backup freeze hook — runs FIRST (BEFORE staging is even created)
                 //    so the app's databases are quiesced before we touch a single file.
                 var (hookRan, hookOutput) = await StepAsync(steps, "pre-hook",
-                    () => _hooks.RunHookAsync(job.InstanceId, isPreHook: true, ct));
+                    () => _hooks.RunHookAsync(job.InstanceId, pre: true, ct));
                 // hookRan false only means no hook was declared. A hook that throws fails the run
                 // through StepAsync and the catch below, and the finally still runs the post-hook.
                 if (!hookRan)
@@ -144,7 +144,7 @@ public sealed class AppBackupRunner
                 {
                     // Runs whether or not a pre-hook existed; thawed false means no post-hook is
                     // declared.
-                    var (thawed, output) = await _hooks.RunHookAsync(job.InstanceId, isPreHook: false, ct);
+                    var (thawed, output) = await _hooks.RunHookAsync(job.InstanceId, pre: false, ct);
                     if (thawed) _logger.LogInformation("post-backup hook: {Output}", output);
                 }
                 catch (Exception thawEx)

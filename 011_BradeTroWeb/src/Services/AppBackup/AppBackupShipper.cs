@@ -115,18 +115,22 @@ public sealed class AppBackupShipper
         return target.Type switch
         {
             "restic" when target.RestUrl is { } rest => new ResticRepoSpec(
-                "rest", RepoUrl: rest, PasswordPath: passwordPath,
+                "rest", RepoUrl: rest, PasswordFile: passwordPath,
+                AccessKey: null, SecretKey: null, Region: null, UsePathStyle: false, CaCertPath: null,
                 RestUsername: target.RestUsername,
                 RestPassword: target.RestUsername is null
                     ? null
                     : AppBackupTargetSecrets.ResolvePassword(config, target.Id, _logger)),
             "restic" when target.S3Endpoint is { } s3 => new ResticRepoSpec(
-                "s3", RepoUrl: s3.TrimEnd('/') + "/" + target.Path.Trim('/'), PasswordPath: passwordPath,
-                S3AccessKey: target.S3AccessKey, S3SecretKey: target.S3SecretKey,
-                S3Region: target.S3Region, UsePathStyle: target.UsePathStyle),
+                "s3", RepoUrl: s3.TrimEnd('/') + "/" + target.Path.Trim('/'), PasswordFile: passwordPath,
+                AccessKey: target.S3AccessKey, SecretKey: target.S3SecretKey,
+                Region: target.S3Region, UsePathStyle: target.UsePathStyle, CaCertPath: null,
+                RestUsername: null, RestPassword: null),
             // Restic's local backend can live on any mounted path (local or SMB).
             "restic" => new ResticRepoSpec(
-                "local", RepoUrl: target.Path, PasswordPath: passwordPath),
+                "local", RepoUrl: target.Path, PasswordFile: passwordPath,
+                AccessKey: null, SecretKey: null, Region: null, UsePathStyle: false, CaCertPath: null,
+                RestUsername: null, RestPassword: null),
             _ => throw new ArgumentException($"Target {target.Name} is not a restic target")
         };
     }

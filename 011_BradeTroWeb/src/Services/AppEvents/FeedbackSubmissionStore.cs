@@ -119,8 +119,8 @@ public sealed class FeedbackSubmissionStore : IFeedbackSubmissionStore
                 Status: System.Enum.Parse<FeedbackStatus>(reader.GetString(7), ignoreCase: true),
                 TicketDeepLink: reader.IsDBNull(8) ? null : reader.GetString(8),
                 TicketNumber: reader.IsDBNull(9) ? null : reader.GetInt64(9),
-                CreatedAt: new DateTime(reader.GetDateTime(11).Ticks, DateTimeKind.Utc),
-                UpdatedAt: new DateTime(reader.GetDateTime(12).Ticks, DateTimeKind.Utc))
+                CreatedAtUtc: new DateTime(reader.GetDateTime(11).Ticks, DateTimeKind.Utc),
+                UpdatedAtUtc: new DateTime(reader.GetDateTime(12).Ticks, DateTimeKind.Utc))
             {
                 TicketInstanceId = reader.IsDBNull(10) ? null : reader.GetString(10),
             });

@@ -63,8 +63,8 @@ public sealed class FeedbackSubmissionTracker
             Status: FeedbackStatus.Submitted,
             TicketDeepLink: null,
             TicketNumber: null,
-            CreatedAt: DateTime.UtcNow,
-            UpdatedAt: DateTime.UtcNow), ct);
+            CreatedAtUtc: DateTime.UtcNow,
+            UpdatedAtUtc: DateTime.UtcNow), ct);
         _logger.LogInformation("[FeedbackTracker] tracking feedback {FeedbackId} from {AppId} (submitter {Submitter})",
             feedbackId, appId, submitter);
     }

@@ -14,6 +14,10 @@ public interface IInboxRepository
     Task<IReadOnlyList<InboxMessage>> ListAsync(
         string userId, InboxMessageStatus? status = null, int take = 100, string? appId = null, CancellationToken ct = default);
 
+    /// <summary>Each app's newest unread messages for the user, at most perAppTake per app.</summary>
+    Task<IReadOnlyDictionary<string, IReadOnlyList<InboxMessage>>> ListRecentUnreadByAppAsync(
+        string userId, int perAppTake, CancellationToken ct = default);
+
     Task<InboxMessage?> GetAsync(Guid messageId, string userId, CancellationToken ct = default);
 
     Task<int> GetUnreadCountAsync(string userId, CancellationToken ct = default);

@@ -22,7 +22,7 @@ public sealed record InboxMessage
     public string Title { get; init; } = "";
     public string Body { get; init; } = "";
 
-    public InboxMessageSeverity Severity { get; init; } = InboxMessageSeverity.Info;
+    public InboxMessageSeverity Severity { get; init; } = InboxMessageSeverity.FYI;
 
     public string? DeepLink { get; init; }
 

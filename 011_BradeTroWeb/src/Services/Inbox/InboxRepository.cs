@@ -535,7 +535,7 @@ public sealed class InboxRepository : IInboxRepository
             EventType = reader.GetString(4),
             Title = reader.GetString(5),
             Body = reader.GetString(6),
-            Severity = System.Enum.TryParse<InboxMessageSeverity>(reader.GetString(7), out var sev) ? sev : InboxMessageSeverity.Information,
+            Severity = System.Enum.TryParse<InboxMessageSeverity>(reader.GetString(7), out var sev) ? sev : InboxMessageSeverity.FYI,
             DeepLink = reader.IsDBNull(8) ? null : reader.GetString(8),
             ActorId = reader.IsDBNull(9) ? null : reader.GetString(9),
             ActorName = reader.IsDBNull(10) ? null : reader.GetString(10),

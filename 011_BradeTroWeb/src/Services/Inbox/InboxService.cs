@@ -80,7 +80,7 @@ public sealed class InboxService : IInboxService
                 Body = evt.Body,
                 Severity = Enum.TryParse<InboxMessageSeverity>(evt.Severity, true, out var sev)
                     ? sev
-                    : InboxMessageSeverity.Info,
+                    : InboxMessageSeverity.FYI,
                 DeepLink = evt.DeepLink,
                 ActorId = evt.ActorId,
                 ActorName = evt.ActorName,
@@ -92,7 +92,7 @@ public sealed class InboxService : IInboxService
 
         // Every row built above shares one Id when EventId is a non-empty Guid, whereas a missing
         // or unparsable EventId gives each recipient its own new Guid. Severity is parsed
-        // case-insensitively and falls back to Info, and an empty DedupKey is stored as null. How
+        // case-insensitively and falls back to FYI, and an empty DedupKey is stored as null. How
         // repeated rows are merged is left to UpsertBatchAsync.
         var touched = await _repository.UpsertBatchAsync(messages, ct);
 

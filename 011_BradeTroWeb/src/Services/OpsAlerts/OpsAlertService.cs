@@ -180,20 +180,20 @@ public class OpsAlertService : MelneVex.Identity.Application.Common.Interfaces.I
     private static MelneVex.Platform.Services.Services.WebhookEventKind? MapToWebhookEventKind(
         OpsAlertType type, OpsAlertSeverity severity)
     {
-        // The type takes precedence over severity: a Backup alert maps to BackupAlert even at
+        // The type takes precedence over severity: a Backup alert maps to BackupFailure even at
         // Critical. Other types fall through to severity, where Error and Critical both give
-        // SystemError and Warning gives HighCpu. For example, a Storage Warning is sent as
-        // HighCpu. Info or Success gives null, which stops the dispatch.
+        // Error and Warning gives Warning. For example, a Storage Warning is sent as Warning.
+        // Info or Success gives null, which stops the dispatch.
         return type switch
         {
-            OpsAlertType.Backup    => MelneVex.Platform.Services.Services.WebhookEventKind.BackupAlert,
-            OpsAlertType.Container => MelneVex.Platform.Services.Services.WebhookEventKind.ContainerAlert,
-            OpsAlertType.Security  => MelneVex.Platform.Services.Services.WebhookEventKind.SecurityAlert,
+            OpsAlertType.Backup    => MelneVex.Platform.Services.Services.WebhookEventKind.BackupFailure,
+            OpsAlertType.Container => MelneVex.Platform.Services.Services.WebhookEventKind.ContainerDown,
+            OpsAlertType.Security  => MelneVex.Platform.Services.Services.WebhookEventKind.SecurityEvent,
             _ => severity switch
             {
-                OpsAlertSeverity.Error    => MelneVex.Platform.Services.Services.WebhookEventKind.SystemError,
-                OpsAlertSeverity.Critical  => MelneVex.Platform.Services.Services.WebhookEventKind.SystemError,
-                OpsAlertSeverity.Warning   => MelneVex.Platform.Services.Services.WebhookEventKind.HighCpu,
+                OpsAlertSeverity.Error    => MelneVex.Platform.Services.Services.WebhookEventKind.Error,
+                OpsAlertSeverity.Critical  => MelneVex.Platform.Services.Services.WebhookEventKind.Error,
+                OpsAlertSeverity.Warning   => MelneVex.Platform.Services.Services.WebhookEventKind.Warning,
                 _ => (MelneVex.Platform.Services.Services.WebhookEventKind?)null
             }
         };
@@ -365,13 +365,13 @@ public class OpsAlertService : MelneVex.Identity.Application.Common.Interfaces.I
         => AddAlert(title, message, OpsAlertType.App, severity);
 
     /// <summary>
-    /// The default Warning severity alone makes a Storage alert qualify for dispatch, as HighCpu.
+    /// The default Warning severity alone makes a Storage alert qualify for dispatch, as Warning.
     /// </summary>
     public OpsAlert AddStorageAlert(string title, string message, OpsAlertSeverity severity = OpsAlertSeverity.Warning)
         => AddAlert(title, message, OpsAlertType.Storage, severity);
 
     /// <summary>
-    /// Backup alerts are dispatched whatever the severity, always as BackupAlert.
+    /// Backup alerts are dispatched whatever the severity, always as BackupFailure.
     /// </summary>
     public OpsAlert AddBackupAlert(string title, string message, OpsAlertSeverity severity = OpsAlertSeverity.Error)
         => AddAlert(title, message, OpsAlertType.Backup, severity);

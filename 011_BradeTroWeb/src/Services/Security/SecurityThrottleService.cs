@@ -22,11 +22,11 @@ namespace BradeTro.Web.Services.Security;
 ///
 /// ### Failure path
 ///
-/// 1. Allow-list match → just record an <c>AllowListHit</c> trail row, never increment the regular
+/// 1. Allow-list match → just record an <c>AllowListed</c> trail row, never increment the regular
 ///    per-IP streak, never escalate.
 /// 2. Otherwise record an <c>AuthFailure</c> trail row, fetch the failures in the policy window,
 ///    and ask the policy whether to escalate. If it does (and the IP isn't already blocked),
-///    upsert a single <c>SecurityBlock</c> row and emit a <c>BlockRaised</c> trail row plus an
+///    upsert a single <c>SecurityBlock</c> row and emit a <c>Blocked</c> trail row plus an
 ///    alert. If the IP IS already blocked (e.g. they hit the limit again while still in
 ///    timeout), extend the existing block by one duration.
 ///
@@ -100,16 +100,16 @@ public sealed class SecurityThrottleService : ISecurityThrottle
             // operator-listed addresses are blocked — the operator put them there for a reason
             // and the answer doesn't depend on whether they've misbehaved yet on this host.
             // Bypasses all the persisted-block timestamp logic below by returning a synthetic
-            // gate result that callers can branch on (see <see cref="SecurityGateResult.IpAlwaysBlocked"/>).
+            // gate result that callers can branch on (see <see cref="SecurityGateResult.Permanent"/>).
             if (await IsDenyListedAsync(ipAddress, ct))
             {
-                // ExpiresAtUtc is null because a deny-list match has no timeout to report, unlike
+                // BlockedUntil is null because a deny-list match has no timeout to report, unlike
                 // a stored block.
                 return new SecurityGateResult(
-                    IsAllowed: false,
-                    ExpiresAtUtc: null,
+                    Allowed: false,
+                    BlockedUntil: null,
                     Reason: "address is on the operator blocklist",
-                    IpAlwaysBlocked: true);
+                    Permanent: true);
             }
 
             // An address that does not parse as an IP makes both list checks return false, so only
@@ -158,7 +158,7 @@ public sealed class SecurityThrottleService : ISecurityThrottle
                 await _events.RecordAsync(new SecurityTrailEvent
                 {
                     OccurredAtUtc = now,
-                    Kind = SecurityTrailKind.AllowListHit,
+                    Kind = SecurityTrailKind.AllowListed,
                     IpAddress = ipAddress,
                     Username = username,
                     Detail = detail ?? "failure observed from an allowlisted address",
@@ -215,7 +215,7 @@ public sealed class SecurityThrottleService : ISecurityThrottle
             await _events.RecordAsync(new SecurityTrailEvent
             {
                 OccurredAtUtc = now,
-                Kind = SecurityTrailKind.BlockRaised,
+                Kind = SecurityTrailKind.Blocked,
                 IpAddress = ipAddress,
                 Username = username,
                 Detail = $"blocked until {block.ExpiresAtUtc:u} (strike {block.Strikes})",

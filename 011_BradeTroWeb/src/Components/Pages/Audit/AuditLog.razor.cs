@@ -82,7 +82,7 @@ public partial class AuditLog
         {
             Logger.LogError(ex, "[AuditLog] LoadLogs: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
             _error = "Failed to load audit logs: " + ex.Message;
-            ErrorHandler.Report("Failed to load audit logs", "AuditLog.LoadLogs", exception: ex);
+            ErrorHandler.Report("Failed to load audit logs", "AuditLog.LoadLogs", ex: ex);
         }
         finally
         {
@@ -172,7 +172,7 @@ public partial class AuditLog
         catch (Exception ex)
         {
             Logger.LogError(ex, "[AuditLog] ClearOldLogs: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
-            ErrorHandler.Report("Failed to clear old audit logs", "AuditLog.ClearOldLogs", exception: ex);
+            ErrorHandler.Report("Failed to clear old audit logs", "AuditLog.ClearOldLogs", ex: ex);
         }
     }
 
@@ -199,7 +199,7 @@ public partial class AuditLog
         catch (Exception ex)
         {
             Logger.LogError(ex, "[AuditLog] ExportCsv: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
-            ErrorHandler.Report("Failed to trigger CSV download", "AuditLog.ExportCsv", exception: ex);
+            ErrorHandler.Report("Failed to trigger CSV download", "AuditLog.ExportCsv", ex: ex);
         }
     }
 
@@ -224,7 +224,7 @@ public partial class AuditLog
         catch (Exception ex)
         {
             Logger.LogError(ex, "[AuditLog] GenerateComplianceReport: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
-            ErrorHandler.Report("Failed to generate compliance report", "AuditLog.GenerateComplianceReport", exception: ex);
+            ErrorHandler.Report("Failed to generate compliance report", "AuditLog.GenerateComplianceReport", ex: ex);
         }
         finally
         {

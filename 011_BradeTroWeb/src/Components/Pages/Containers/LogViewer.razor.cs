@@ -365,7 +365,7 @@ public class LogViewer : ComponentBase, IDisposable
         try
         {
             // Get container name from ID
-            var containers = await ContainerService.GetContainersAsync(onlyMelneVex: true);
+            var containers = await ContainerService.GetContainersAsync(all: true);
             // Matches on either ID or name so both URL forms work; the first match wins.
             var container = containers.FirstOrDefault(c => c.ContainerId == ContainerId || c.Name == ContainerId);
             // Falls back to the raw route value when nothing matches, so the toolbar heading and

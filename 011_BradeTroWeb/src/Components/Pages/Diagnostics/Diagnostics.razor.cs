@@ -761,26 +761,26 @@ public class Diagnostics : ComponentBase
         : Color.Success;
 
     /// <summary>
-    /// Maps Error, Warning and Pass to their own icons; any other severity value falls to the
+    /// Maps Critical, Warning and Ok to their own icons; any other severity value falls to the
     /// default icon rather than throwing.
     /// </summary>
     private static string GetSeverityIcon(DiagnosticSeverity s) => s switch
     {
-        DiagnosticSeverity.Error => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm1 15h-2v-2h2v2zm0-4h-2V7h2v6z\"/>",
+        DiagnosticSeverity.Critical => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm1 15h-2v-2h2v2zm0-4h-2V7h2v6z\"/>",
         DiagnosticSeverity.Warning => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M1 21h22L12 2 1 21zm12-3h-2v-2h2v2zm0-4h-2v-4h2v4z\"/>",
-        DiagnosticSeverity.Pass => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-2 15-5-5 1.41-1.41L10 14.17l7.59-7.59L19 8l-9 9z\"/>",
+        DiagnosticSeverity.Ok => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-2 15-5-5 1.41-1.41L10 14.17l7.59-7.59L19 8l-9 9z\"/>",
         _ => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm1 15h-2v-6h2v6zm0-8h-2V7h2v2z\"/>"
     };
 
     /// <summary>
     /// Uses the same severity buckets as GetSeverityIcon and GetCheckStyle, with Info color for any
-    /// severity other than Error, Warning or Pass.
+    /// severity other than Critical, Warning or Ok.
     /// </summary>
     private static Color GetSeverityColor(DiagnosticSeverity s) => s switch
     {
-        DiagnosticSeverity.Error => Color.Error,
+        DiagnosticSeverity.Critical => Color.Error,
         DiagnosticSeverity.Warning => Color.Warning,
-        DiagnosticSeverity.Pass => Color.Success,
+        DiagnosticSeverity.Ok => Color.Success,
         _ => Color.Info
     };
 
@@ -790,9 +790,9 @@ public class Diagnostics : ComponentBase
     /// </summary>
     private static string GetCheckStyle(DiagnosticSeverity s) => s switch
     {
-        DiagnosticSeverity.Error => "background:rgba(244,67,54,0.06); border-left:4px solid #f44336;",
+        DiagnosticSeverity.Critical => "background:rgba(244,67,54,0.06); border-left:4px solid #f44336;",
         DiagnosticSeverity.Warning => "background:rgba(255,152,0,0.06); border-left:4px solid #ff9800;",
-        DiagnosticSeverity.Pass => "background:rgba(76,175,80,0.06); border-left:4px solid #4caf50;",
+        DiagnosticSeverity.Ok => "background:rgba(76,175,80,0.06); border-left:4px solid #4caf50;",
         _ => "background:rgba(33,150,243,0.06); border-left:4px solid #2196f3;"
     };
 }

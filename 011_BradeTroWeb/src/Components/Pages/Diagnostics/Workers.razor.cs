@@ -380,14 +380,14 @@ public class Workers : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Running, Stalled and Faulted get their own colors, while Paused and any other state fall
+    /// Running, Degraded and Stopped get their own colors, while Paused and any other state fall
     /// through to the default color.
     /// </summary>
     private static MudBlazor.Color StateColor(WorkerState state) => state switch
     {
         WorkerState.Running => MudBlazor.Color.Success,
-        WorkerState.Stalled => MudBlazor.Color.Warning,
-        WorkerState.Faulted => MudBlazor.Color.Error,
+        WorkerState.Degraded => MudBlazor.Color.Warning,
+        WorkerState.Stopped => MudBlazor.Color.Error,
         _ => MudBlazor.Color.Default
     };
 

@@ -22,7 +22,6 @@ using MelneVex.Platform.Domain.ValueObjects;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Services.AppStore;
 using MelneVex.Platform.Services.Services;
-using MelneVex.Platform.Services.Services.Helpers;
 using Microsoft.JSInterop;
 using MediatR;
 
@@ -549,10 +548,10 @@ public partial class Dashboard : ComponentBase, IDisposable
                         ? DiagnosticSeverity.Critical
                         : report.Checks.Any(c => c.Severity == DiagnosticSeverity.Warning)
                             ? DiagnosticSeverity.Warning
-                            : DiagnosticSeverity.OK;
+                            : DiagnosticSeverity.Ok;
 
                     string summary;
-                    if (severity == DiagnosticSeverity.OK)
+                    if (severity == DiagnosticSeverity.Ok)
                     {
                         summary = "";
                     }
@@ -599,7 +598,7 @@ public partial class Dashboard : ComponentBase, IDisposable
 
             var critical = _appHealth.Count(r => r.Severity == DiagnosticSeverity.Critical);
             var warning = _appHealth.Count(r => r.Severity == DiagnosticSeverity.Warning);
-            var healthy = _appHealth.Count(r => r.Severity == DiagnosticSeverity.OK);
+            var healthy = _appHealth.Count(r => r.Severity == DiagnosticSeverity.Ok);
             // With 1 critical, 2 warnings and 5 OK, this gives "1 critical · 2 warning · 5 OK".
             // With no critical rows the first part is dropped, and an empty app list gives "0 OK".
             _appHealthSummary = critical > 0
@@ -666,7 +665,7 @@ public partial class Dashboard : ComponentBase, IDisposable
     {
         DiagnosticSeverity.Critical => Color.Error,
         DiagnosticSeverity.Warning => Color.Warning,
-        DiagnosticSeverity.OK => Color.Success,
+        DiagnosticSeverity.Ok => Color.Success,
         _ => Color.Default
     };
 
@@ -674,7 +673,7 @@ public partial class Dashboard : ComponentBase, IDisposable
     {
         DiagnosticSeverity.Critical => "Critical",
         DiagnosticSeverity.Warning => "Warning",
-        DiagnosticSeverity.OK => "OK",
+        DiagnosticSeverity.Ok => "OK",
         _ => "Unknown"
     };
 
@@ -682,7 +681,7 @@ public partial class Dashboard : ComponentBase, IDisposable
     {
         DiagnosticSeverity.Critical => Icons.Material.Filled.Error,
         DiagnosticSeverity.Warning => Icons.Material.Filled.Warning,
-        DiagnosticSeverity.OK => Icons.Material.Filled.CheckCircle,
+        DiagnosticSeverity.Ok => Icons.Material.Filled.CheckCircle,
         _ => Icons.Material.Filled.Help
     };
 

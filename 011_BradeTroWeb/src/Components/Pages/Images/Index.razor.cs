@@ -1101,7 +1101,7 @@ public class Index : ComponentBase
             var ping = await ErrorHandler.RunAsync(
                 () => Docker.PingAsync(),
                 userMessage: "Docker daemon is not reachable",
-                operation: "RefreshAll.PingAsync");
+                logContext: "RefreshAll.PingAsync");
             _dockerReady = ping;
             // Only a confirmed ping leads to a listing; any other outcome empties the list and
             // clears the unused count in the else branch.
@@ -1139,7 +1139,7 @@ public class Index : ComponentBase
                     return rows;
                 },
                 userMessage: "Failed to list local images",
-                operation: "RefreshAll.ListImages");
+                logContext: "RefreshAll.ListImages");
                 // A null result from the error handler becomes an empty list, so the table shows
                 // its empty-state alert instead of failing.
                 _localImages = list ?? new List<LocalImageRow>();
@@ -1208,7 +1208,7 @@ public class Index : ComponentBase
             var ok = await ErrorHandler.RunAsync(
                 () => Docker.PullImageAsync(reference),
                 userMessage: "Failed to pull " + reference,
-                operation: "PullImageAsync");
+                logContext: "PullImageAsync");
             if (ok)
             {
                 var afterInspect = await Docker.InspectImageAsync(reference);
@@ -1336,7 +1336,7 @@ public class Index : ComponentBase
             var pruned = await ErrorHandler.RunAsync(
                 () => Docker.PruneUnusedImagesAsync(),
                 userMessage: "Failed to prune unused images",
-                operation: "DeleteUnusedAsync");
+                logContext: "DeleteUnusedAsync");
             // Matches only a non-null result with at least one entry; null or empty both lead to
             // the info message below.
             if (pruned is { Count: > 0 } p)
@@ -1373,7 +1373,7 @@ public class Index : ComponentBase
         var inspect = await ErrorHandler.RunAsync(
             () => Docker.InspectImageAsync(reference),
             userMessage: "Failed to inspect image",
-            operation: "InspectImageAsync");
+            logContext: "InspectImageAsync");
         // When the handler yields null, _inspectResult stays null and the method returns without
         // filling the dialog.
         if (inspect is null) return;
@@ -1392,7 +1392,7 @@ public class Index : ComponentBase
         var removed = await ErrorHandler.RunAsync(
             () => Docker.RemoveImageAsync(reference),
             userMessage: "Failed to remove " + reference,
-            operation: "RemoveImageAsync");
+            logContext: "RemoveImageAsync");
         // A false result is reported as "not found" rather than as an error; the list is refreshed
         // either way.
         if (removed)

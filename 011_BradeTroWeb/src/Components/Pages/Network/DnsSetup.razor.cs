@@ -199,7 +199,7 @@ public class DnsSetup : ComponentBase
         catch (Exception ex)
         {
             Logger.LogError(ex, "[DnsSetup] CheckPort53: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
-            ErrorHandler.Report("Port 53 check failed", context: $"{nameof(DnsSetup)}.{nameof(CheckPort53)}", exception: ex);
+            ErrorHandler.Report("Port 53 check failed", logContext: $"{nameof(DnsSetup)}.{nameof(CheckPort53)}", ex: ex);
         }
         finally { _checkingPort53 = false; }
     }
@@ -236,7 +236,7 @@ public class DnsSetup : ComponentBase
             // Reached by a failure in the release or in the follow-up detection. In the second
             // case _port53ReleaseResult already holds the success and still renders.
             Logger.LogError(ex, "[DnsSetup] ReleasePort53: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
-            ErrorHandler.Report("Port 53 release failed", context: $"{nameof(DnsSetup)}.{nameof(ReleasePort53)}", exception: ex);
+            ErrorHandler.Report("Port 53 release failed", logContext: $"{nameof(DnsSetup)}.{nameof(ReleasePort53)}", ex: ex);
         }
         finally { _releasingPort53 = false; }
     }

@@ -299,14 +299,14 @@ public class NotificationsPage : ComponentBase, IDisposable
 
             filters.OpenComponent<MudToggleIconButton>(18);
             filters.AddComponentParameter(19, "T", "bool");
-            filters.AddComponentParameter(20, "Icon", UnreadOnlyIcon);
-            filters.AddComponentParameter(21, "UncheckedIcon", ShowAllIcon);
+            filters.AddComponentParameter(20, "ToggledIcon", UnreadOnlyIcon);
+            filters.AddComponentParameter(21, "Icon", ShowAllIcon);
             filters.AddComponentParameter(22, "Color", Color.Primary);
             // The tooltip names the action a click would perform: "show all" while unread-only is
             // on, and "show unread only" while it is off.
             filters.AddComponentParameter(23, "Title", _showUnreadOnly ? Loc["ShowAll"] : Loc["ShowUnreadOnly"]);
-            filters.AddComponentParameter(24, "Checked", _showUnreadOnly);
-            filters.AddComponentParameter(25, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => _showUnreadOnly = value));
+            filters.AddComponentParameter(24, "Toggled", _showUnreadOnly);
+            filters.AddComponentParameter(25, "ToggledChanged", EventCallback.Factory.Create<bool>(this, value => _showUnreadOnly = value));
             filters.CloseComponent();
         }));
         builder.CloseComponent();

@@ -797,7 +797,7 @@ public class Settings : ComponentBase
             // An exception also sets the chip to Disconnected. The error goes to the shared error
             // handler instead of a snackbar.
             _agentStatus = false;
-            ErrorHandler.Report("Agent connection failed", "Settings.TestAgentConnection", exception: ex);
+            ErrorHandler.Report("Agent connection failed", "Settings.TestAgentConnection", ex: ex);
         }
         finally
         {
@@ -1036,7 +1036,7 @@ public class Settings : ComponentBase
         }
         catch (Exception ex)
         {
-            ErrorHandler.Report(errorMessage, $"Settings.{action}", exception: ex);
+            ErrorHandler.Report(errorMessage, $"Settings.{action}", ex: ex);
         }
         finally
         {

@@ -428,7 +428,7 @@ namespace BradeTro.Web.Components.Pages.Settings
             _loading = true;
             var configs = await ErrorHandler.RunAsync(
                 () => WebhookSvc.GetAllAsync(),
-                "Failed to load webhook settings");
+                "Failed to load webhook settings", "Webhooks.LoadAsync");
 
             // The pattern is false for both null and an empty list, which leaves the form defaults
             // in place. Only the first configuration returned is loaded and edited.
@@ -475,7 +475,7 @@ namespace BradeTro.Web.Components.Pages.Settings
 
             var result = await ErrorHandler.RunAsync(
                 () => WebhookSvc.UpsertAsync(config),
-                "Could not save webhook settings");
+                "Could not save webhook settings", "Webhooks.Save");
             // Only a non-null result replaces _config and shows the success snackbar. Otherwise
             // _config keeps its previous value, and any error message is left to ErrorHandler.
             if (result != null)
@@ -554,7 +554,7 @@ namespace BradeTro.Web.Components.Pages.Settings
             _saving = true;
             await ErrorHandler.RunAsync(
                 () => WebhookSvc.DeleteAsync(_config.Id),
-                "Could not delete webhook");
+                "Could not delete webhook", "Webhooks.Delete");
             // After the delete call returns, the form resets to the same defaults as the field
             // initializers and the stored copy is cleared. The status card then shows "No webhook
             // configured."

@@ -249,7 +249,7 @@ public class Details : ComponentBase
     {
         var clientName = _clientNames.GetValueOrDefault(clientId, clientId);
         // Passing null as the no-button text leaves only the Remove and Cancel choices.
-        var confirmed = await DialogService.ShowMessageBoxAsync(
+        var confirmed = await DialogService.ShowMessageBox(
             Loc["RemoveClient"],
             Loc.Format("RemoveClientConfirm", clientName),
             Loc["Remove"],
@@ -384,7 +384,7 @@ public class Details : ComponentBase
     /// </summary>
     async Task RemoveUserFromGroup(Guid userId, string email)
     {
-        var confirmed = await DialogService.ShowMessageBoxAsync(
+        var confirmed = await DialogService.ShowMessageBox(
             Loc["RemoveUser"],
             Loc.Format("RemoveUserConfirm", email),
             Loc["Remove"],

@@ -324,7 +324,7 @@ public class Create : ComponentBase
         // The form's IsValidChanged callback keeps _isFormValid current, so the check below
         // decides whether the command is sent. An invalid form returns without clearing any
         // earlier error message.
-        await _form!.ValidateAsync();
+        await _form!.Validate();
         if (!_isFormValid)
         {
             return;

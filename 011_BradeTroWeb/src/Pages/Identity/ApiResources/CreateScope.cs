@@ -299,7 +299,7 @@ namespace BradeTro.Web.Pages.Identity.ApiResources
 
         private async Task HandleSubmit()
         {
-            await _form.ValidateAsync();
+            await _form.Validate();
             if (!_isFormValid) return;
 
             _isSubmitting = true;

@@ -74,7 +74,7 @@ public partial class Edit : ComponentBase
 
         // Validation runs first so the bound _isFormValid reflects the current input before it is
         // checked.
-        await _form.ValidateAsync();
+        await _form.Validate();
         if (!_isFormValid)
             return;
 

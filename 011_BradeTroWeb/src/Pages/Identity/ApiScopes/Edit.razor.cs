@@ -532,7 +532,7 @@ public class Edit : ComponentBase
     {
         // ValidateAsync re-runs the field rules and raises IsValidChanged, which refreshes
         // _isFormValid before it is checked below.
-        await _form.ValidateAsync();
+        await _form.Validate();
         if (!_isFormValid) return;
 
         _isSubmitting = true;

@@ -351,7 +351,7 @@ public class Index : ComponentBase
             paper.AddComponentParameter(13, "FilesChanged", EventCallback.Factory.Create<IBrowserFile>(this, HandleFileSelected));
             paper.AddComponentParameter(14, "Accept", ".sql");
             paper.AddComponentParameter(15, "MaximumFileCount", 1);
-            paper.AddAttribute(16, "ChildContent", (RenderFragment)(upload =>
+            paper.AddAttribute(16, "ActivatorContent", (RenderFragment)(upload =>
             {
                 upload.OpenElement(0, "ActivatorContent");
                 upload.OpenComponent<MudButton>(1);

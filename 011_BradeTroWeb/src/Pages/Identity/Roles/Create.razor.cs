@@ -527,7 +527,7 @@ public class Create : ComponentBase
     /// </summary>
     private async Task HandleSubmit()
     {
-        await _form.ValidateAsync();
+        await _form.Validate();
         if (!_isFormValid) return;
 
         _isSubmitting = true;

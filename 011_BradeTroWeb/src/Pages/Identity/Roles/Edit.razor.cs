@@ -410,7 +410,7 @@ public class Edit : ComponentBase
     {
         // Runs the form's validators first; on failure the method returns without changing
         // _isSubmitting or the error message, and the field errors show on the form.
-        await _form.ValidateAsync();
+        await _form.Validate();
         if (!_isFormValid) return;
 
         // Set before the awaited send so the re-render during the wait shows the disabled,

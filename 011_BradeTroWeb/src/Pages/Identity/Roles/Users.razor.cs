@@ -235,7 +235,7 @@ public class Users : ComponentBase
         var role = await ErrorHandler.RunAsync(
             () => Sender.Send(new GetRoleByIdQuery(RoleId)),
             Localizer["FailedToLoadRole"],
-            scope: "Roles.Users.LoadRole");
+            logContext: "Roles.Users.LoadRole");
 
         // A null role sets the error text and ends loading without fetching users, so the content
         // area then falls through to its "no users found" state under the error alert.
@@ -299,7 +299,7 @@ public class Users : ComponentBase
             var result = await ErrorHandler.RunAsync(
                 () => Sender.Send(new ListUsersQuery(currentPage, LoadPageSize)),
                 Localizer["FailedToLoadUsers"],
-                scope: "Roles.Users.LoadUsers");
+                logContext: "Roles.Users.LoadUsers");
 
             // A failed page ends paging but keeps the pages already added; the flag stays false,
             // so the rows are shown but saving is blocked.
@@ -509,7 +509,7 @@ public class Users : ComponentBase
                         _selectedUserIds.ToList()));
                 },
                 Localizer["AssignUsersFailed"],
-                scope: "Roles.Users.SaveChanges");
+                logContext: "Roles.Users.SaveChanges");
             // On failure the snapshot is kept, so the page stays dirty and the admin can retry or
             // discard.
             if (!saved) return;

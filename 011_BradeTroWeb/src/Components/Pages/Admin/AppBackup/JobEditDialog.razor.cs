@@ -113,7 +113,7 @@ public class JobEditDialog : ComponentBase
             form.AddComponentParameter(37, "Required", true);
             form.AddComponentParameter(38, "SelectedValues", _selectedTargetIds);
             form.AddComponentParameter(39, "SelectedValuesChanged",
-                EventCallback.Factory.Create<IReadOnlyCollection<Guid>>(this, value => _selectedTargetIds = value));
+                EventCallback.Factory.Create<IEnumerable<Guid>?>(this, value => _selectedTargetIds = value?.ToList() ?? new List<Guid>()));
             form.AddAttribute(40, "ChildContent", (RenderFragment)(items =>
             {
                 // Each option's value is the target Id, and its label reads as "Name (Type)".
@@ -140,8 +140,7 @@ public class JobEditDialog : ComponentBase
         builder.AddMarkupContent(49, "\n\n");
 
         builder.OpenComponent<MudDialog>(50);
-        builder.AddComponentParameter(51, "Actions", true);
-        builder.AddAttribute(52, "ChildContent", (RenderFragment)(actions =>
+        builder.AddAttribute(52, "DialogActions", (RenderFragment)(actions =>
         {
             actions.OpenComponent<MudButton>(53);
             actions.AddComponentParameter(54, "Variant", Variant.Text);

@@ -116,8 +116,7 @@ public class RestoreDialog : ComponentBase
         }
 
         builder.OpenComponent<MudDialog>(28);
-        builder.AddComponentParameter(29, "Actions", true);
-        builder.AddAttribute(30, "ChildContent", (RenderFragment)(actions =>
+        builder.AddAttribute(30, "DialogActions", (RenderFragment)(actions =>
         {
             actions.OpenComponent<MudButton>(31);
             actions.AddComponentParameter(32, "Variant", Variant.Text);
@@ -184,7 +183,7 @@ public class RestoreDialog : ComponentBase
                     // The list filled by progress is dropped and the service's returned list is
                     // shown instead. Any progress callback that arrives later is added to this new
                     // list.
-                    _steps = await Restore.RestoreAsync(InstanceId, run.SnapshotDir!, progress);
+                    _steps = await Restore.RestoreAsync(InstanceId, run.SnapshotDir!, progress, CancellationToken.None);
                     Snackbar.Add("Restore completed.", Severity.Success);
                 },
                 "Restore instance",

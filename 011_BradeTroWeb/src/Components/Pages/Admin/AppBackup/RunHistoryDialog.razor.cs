@@ -56,8 +56,7 @@ public class RunHistoryDialog : ComponentBase
         // Sequence numbers continue from those used in RenderRunDetails, so no two call sites in
         // the component share a number.
         builder.OpenComponent<MudDialog>(56);
-        builder.AddComponentParameter(57, "Actions", true);
-        builder.AddAttribute(58, "ChildContent", (RenderFragment)(actions =>
+        builder.AddAttribute(58, "DialogActions", (RenderFragment)(actions =>
         {
             actions.OpenComponent<MudButton>(59);
             actions.AddComponentParameter(60, "Variant", Variant.Text);

@@ -89,8 +89,7 @@ public class TargetEditDialog : ComponentBase
         builder.CloseComponent();
 
         builder.OpenComponent<MudDialog>(5);
-        builder.AddComponentParameter(6, "Actions", true);
-        builder.AddComponentParameter(7, "ChildContent", (RenderFragment)(actions =>
+        builder.AddComponentParameter(7, "DialogActions", (RenderFragment)(actions =>
         {
             actions.OpenComponent<MudButton>(8);
             actions.AddComponentParameter(9, "Variant", Variant.Text);
@@ -379,7 +378,8 @@ public class TargetEditDialog : ComponentBase
                 PlatformSecrets.PersistSecretToCanonicalFile(
                     Configuration,
                     AppBackupTargetSecrets.PasswordFileNameFor(t.Id),
-                    _password);
+                    _password,
+                    null);
                 // HasPassword is only ever set to true here and never reset to false, so leaving
                 // the field blank keeps the earlier flag.
                 t.HasPassword = true;
@@ -399,6 +399,6 @@ public class TargetEditDialog : ComponentBase
             // This line is only reached when the store call returns without throwing, and the
             // saved target is passed back as the dialog result.
             MudDialog?.Close(DialogResult.Ok(t));
-        }, context: "Backup target editor", source: "AppBackupTargetEdit.SaveAsync");
+        }, userMessage: "Backup target editor", logContext: "AppBackupTargetEdit.SaveAsync");
     }
 }

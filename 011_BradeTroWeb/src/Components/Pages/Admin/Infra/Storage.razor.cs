@@ -396,9 +396,9 @@ public class Storage : ComponentBase
             {
                 await AuditLog.LogAsync(
                     action: "infra.storageEndpoint",
-                    entityType: "system-config",
-                    entityId: ConfigKey,
-                    afterJson: string.IsNullOrEmpty(trimmed) ? "reset to default" : trimmed);
+                    resourceType: "system-config",
+                    resourceId: ConfigKey,
+                    details: string.IsNullOrEmpty(trimmed) ? "reset to default" : trimmed);
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ public partial class Index : ComponentBase
         StateHasChanged();
         try
         {
-            var list = await TaskService.ListAsync(includeCompleted: true);
+            var list = await TaskService.ListAsync(includeTerminal: true);
             _tasks = list;
             // The pending count drives the auto-poll hint; for example, three Pending and two
             // Completed tasks give 3.

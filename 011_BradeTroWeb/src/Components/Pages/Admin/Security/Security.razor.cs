@@ -212,8 +212,8 @@ public partial class Security
     /// </summary>
     private string KindLabel(SecurityTrailKind kind) => kind switch
     {
-        SecurityTrailKind.Failure => Loc["SecurityKindFailure"],
-        SecurityTrailKind.Success => Loc["SecurityKindSuccess"],
+        SecurityTrailKind.AuthFailure => Loc["SecurityKindFailure"],
+        SecurityTrailKind.AuthSuccess => Loc["SecurityKindSuccess"],
         SecurityTrailKind.Blocked => Loc["SecurityKindBlocked"],
         SecurityTrailKind.Unblocked => Loc["SecurityKindUnblocked"],
         SecurityTrailKind.AllowListed => Loc["SecurityKindAllowListed"],
@@ -226,8 +226,8 @@ public partial class Security
     /// </summary>
     private Color KindColor(SecurityTrailKind kind) => kind switch
     {
-        SecurityTrailKind.Failure => Color.Warning,
-        SecurityTrailKind.Success => Color.Success,
+        SecurityTrailKind.AuthFailure => Color.Warning,
+        SecurityTrailKind.AuthSuccess => Color.Success,
         SecurityTrailKind.Blocked => Color.Error,
         SecurityTrailKind.Unblocked => Color.Info,
         SecurityTrailKind.AllowListed => Color.Default,

@@ -837,7 +837,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                 case "sqlite":
                     // The sqlite request carries only the mode and the fixed file path also shown
                     // in the info alert.
-                    req = new ApplyDatabaseRequest("sqlite", "/data/melnevex-controlplane.db");
+                    req = new ApplyDatabaseRequest("sqlite", "/data/melnevex-controlplane.db", "", 0, "", "", "", false, null);
                     break;
                 case "install":
                     // Use the same password the installer created

@@ -360,7 +360,7 @@ public class BackupStep : ComponentBase, IWizardStep
             Logger.LogError(ex, "[BackupStep] LoadCurrentBackendAsync: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
             // Exceptions, including the timeout, are logged with their type and message and also
             // passed to ErrorHandler so the operator is told.
-            ErrorHandler.Report("Could not load current backend info", "BackupStep.LoadCurrentBackendAsync", exception: ex);
+            ErrorHandler.Report("Could not load current backend info", "BackupStep.LoadCurrentBackendAsync", ex: ex);
         }
         finally
         {
@@ -424,7 +424,7 @@ public class BackupStep : ComponentBase, IWizardStep
         catch (Exception ex)
         {
             Logger.LogError(ex, "[BackupStep] DownloadBackupAsync: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
-            ErrorHandler.Report("Download failed", "BackupStep.DownloadBackupAsync", exception: ex);
+            ErrorHandler.Report("Download failed", "BackupStep.DownloadBackupAsync", ex: ex);
         }
         finally
         {

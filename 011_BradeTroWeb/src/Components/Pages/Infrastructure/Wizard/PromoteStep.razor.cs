@@ -397,8 +397,8 @@ public class PromoteStep : ComponentBase, IWizardStep
                     // The server's Error text is used when present; otherwise a fixed message
                     // naming the endpoint is used.
                     State.PromoteErrorMessage = result?.Error ?? "Unknown error from /api/setup/promote";
-                    ErrorHandler.Report("Promote failed", source: "PromoteStep.RunPromoteAsync",
-                        detail: State.PromoteErrorMessage, exception: null);
+                    ErrorHandler.Report("Promote failed", logContext: "PromoteStep.RunPromoteAsync",
+                        detail: State.PromoteErrorMessage, ex: null);
                 }
             }
             else
@@ -408,8 +408,8 @@ public class PromoteStep : ComponentBase, IWizardStep
                 var detail = await response.Content.ReadAsStringAsync();
                 State.Verify = PromotePostgresWizardState.VerifyStatus.Failed;
                 State.PromoteErrorMessage = $"HTTP {(int)response.StatusCode}: {detail}";
-                ErrorHandler.Report("Promote failed", source: "PromoteStep.RunPromoteAsync",
-                    detail: State.PromoteErrorMessage, exception: null);
+                ErrorHandler.Report("Promote failed", logContext: "PromoteStep.RunPromoteAsync",
+                    detail: State.PromoteErrorMessage, ex: null);
             }
         }
         catch (Exception ex)
@@ -420,8 +420,8 @@ public class PromoteStep : ComponentBase, IWizardStep
                 ex.GetType().Name, ex.Message);
             State.Verify = PromotePostgresWizardState.VerifyStatus.Failed;
             State.PromoteErrorMessage = ex.Message;
-            ErrorHandler.Report("Promote failed", source: "PromoteStep.RunPromoteAsync",
-                detail: null, exception: ex);
+            ErrorHandler.Report("Promote failed", logContext: "PromoteStep.RunPromoteAsync",
+                detail: null, ex: ex);
         }
         finally
         {

@@ -415,7 +415,7 @@ public class TargetStep : ComponentBase, IWizardStep
             // TgtTestMessage stays empty.
             Logger.LogError(ex, "[TargetStep] TestTargetAsync: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
             State.TgtTest = PromotePostgresWizardState.TestStatus.Failed;
-            ErrorHandler.Report("Connection test failed", "TargetStep.TestTargetAsync", exception: ex);
+            ErrorHandler.Report("Connection test failed", "TargetStep.TestTargetAsync", ex: ex);
         }
         finally
         {

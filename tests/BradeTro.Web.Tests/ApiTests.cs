@@ -1,0 +1,111 @@
+/*
+ * One request to each API controller of the console, signed in as the seeded admin, plus the error
+ * path each one guards: API keys (create, list, empty name), key introspection (owner lookup, wrong
+ * service token), portal keys (the user's own keys, refused without a user id), licence hub
+ * (customer of a key, unknown key), deploy (admin-only, unknown job), metrics and webhooks.
+ */
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace BradeTro.Web.Tests;
+
+public sealed class ApiTests : IClassFixture<ConsoleFactory>
+{
+    private readonly ConsoleFactory _factory;
+
+    public ApiTests(ConsoleFactory factory) => _factory = factory;
+
+    private Task<HttpClient> SeededAdminAsync()
+    {
+        // The seeded identity admin shares the first-run password (DataSeeder syncs it).
+        var (_, password) = _factory.LocalAdmin();
+        return _factory.SignedInClientAsync("/auth/login", new()
+        {
+            ["username"] = "admin",
+            ["password"] = password,
+            ["returnUrl"] = "/",
+        });
+    }
+
+    [Fact]
+    public async Task Seeded_admin_signs_in_with_password_and_a_wrong_one_is_refused()
+    {
+        using var client = _factory.CreateAdminClient();
+        var refused = await client.PostAsync("/auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["username"] = "admin",
+            ["password"] = "not-the-password",
+        }));
+        Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
+        Assert.Contains("error=invalid", refused.Headers.Location!.ToString());
+
+        using var admin = await SeededAdminAsync();
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/ApiKeys")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Api_keys_are_created_listed_introspected_and_resolved_to_their_customer()
+    {
+        using var admin = await SeededAdminAsync();
+
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await admin.PostAsJsonAsync("/api/ApiKeys", new { name = "" })).StatusCode);
+
+        var created = await admin.PostAsJsonAsync("/api/ApiKeys", new { name = "ci-key", customerEmail = "buyer@example.test" });
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        var secret = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("secret").GetString()!;
+        Assert.Contains("ci-key", await admin.GetStringAsync("/api/ApiKeys"));
+
+        // The licence hub resolves a customer-bound key and refuses an unknown one.
+        using var anonymous = _factory.CreateAdminClient();
+        var customer = await anonymous.PostAsJsonAsync("/api/license-hub/customer", new { apiKey = secret });
+        Assert.Equal(HttpStatusCode.OK, customer.StatusCode);
+        Assert.Equal("buyer@example.test", (await customer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("email").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized,
+            (await anonymous.PostAsJsonAsync("/api/license-hub/customer", new { apiKey = "ahk_unknown" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Portal_keys_belong_to_the_signed_in_user_and_introspect_to_them()
+    {
+        using var admin = await SeededAdminAsync();
+        var created = await admin.PostAsJsonAsync("/api/portal/apikeys", new { name = "my-key" });
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        var secret = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("secret").GetString()!;
+        Assert.StartsWith("ahcc_live_", secret);
+        Assert.Contains("my-key", await admin.GetStringAsync("/api/portal/apikeys"));
+
+        using var service = _factory.CreateAdminClient();
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/api-keys/introspect") { Content = JsonContent.Create(new { key = secret }) };
+        request.Headers.Add("X-Internal-Service-Token", ConsoleFactory.InternalToken);
+        var introspected = await service.SendAsync(request);
+        Assert.Equal(HttpStatusCode.OK, introspected.StatusCode);
+        Assert.True((await introspected.Content.ReadFromJsonAsync<JsonElement>()).TryGetProperty("userId", out _));
+
+        var wrongToken = new HttpRequestMessage(HttpMethod.Post, "/api/api-keys/introspect") { Content = JsonContent.Create(new { key = secret }) };
+        wrongToken.Headers.Add("X-Internal-Service-Token", "wrong");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await service.SendAsync(wrongToken)).StatusCode);
+
+        // The first-run local admin has no user id, so it owns no portal keys.
+        var (username, password) = _factory.LocalAdmin();
+        using var local = await _factory.SignedInClientAsync("/auth/local-login", StartTests.FormFields(username, password));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await local.GetAsync("/api/portal/apikeys")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Deploy_metrics_and_webhooks_answer_the_admin_and_deploy_refuses_anonymous_callers()
+    {
+        using var anonymous = _factory.CreateAdminClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/deploy/jobs/999999/output")).StatusCode);
+
+        using var admin = await SeededAdminAsync();
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/deploy/jobs/999999/output")).StatusCode);
+
+        var metrics = await admin.GetAsync("/api/Metrics/cpu");
+        Assert.Equal(HttpStatusCode.OK, metrics.StatusCode);
+        Assert.Equal("cpu", (await metrics.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("metric").GetString());
+
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/Webhooks")).StatusCode);
+    }
+}
