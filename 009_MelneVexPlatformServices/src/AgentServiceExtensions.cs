@@ -196,7 +196,8 @@ public static class AgentServiceExtensions
         // Uses the same singleton-forwarding pattern, so controllers and the host share one
         // InstanceLifecycleService.
         services.AddHostedService(sp => sp.GetRequiredService<InstanceLifecycleService>());
-        services.AddSingleton<RootFileOpsService>();
+        services.AddSingleton(sp => new RootFileOpsService(
+            sp.GetRequiredService<IDockerRuntimeService>(), sp.GetRequiredService<ILogger<RootFileOpsService>>()));
         services.AddSingleton<MetricsService>();
         // MetricsService is both injectable and running in the background, as one instance.
         services.AddHostedService(sp => sp.GetRequiredService<MetricsService>());

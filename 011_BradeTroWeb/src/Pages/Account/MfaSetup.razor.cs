@@ -25,7 +25,7 @@ using QRCoder;
 namespace BradeTro.Web.Pages.Account;
 
 /// <summary>
-/// The Authorize attribute keeps unauthenticated users off this route, which GetUserId depends on,
+/// The Authorize attribute keeps unauthenticated users off this route, which GetUserIdAsync depends on,
 /// since it needs a signed-in principal with an id claim.
 /// </summary>
 [Authorize]
@@ -46,10 +46,11 @@ public class MfaSetup : ComponentBase
     private const string KeyIcon = "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M21,10h-8.35C11.83,7.67,9.61,6,7,6c-3.31,0-6,2.69-6,6s2.69,6,6,6c2.61,0,4.83-1.67,5.65-4H13l2,2l2-2l2,2l4-4.04L21,10z M7,15c-1.65,0-3-1.35-3-3c0-1.65,1.35-3,3-3s3,1.35,3,3C10,13.65,8.65,15,7,15z\"/></g>";
 
     /// <summary>
-    /// Read only by GetUserId. The null-forgiving operator there means a missing context throws
-    /// inside the caller's try block rather than being handled on its own.
+    /// Read only by GetUserIdAsync, which falls back on the authentication state when it is
+    /// absent (in the interactive circuit).
     /// </summary>
     [CascadingParameter] private HttpContext? HttpContext { get; set; }
+    [Inject] private Microsoft.AspNetCore.Components.Authorization.AuthenticationStateProvider AuthState { get; set; } = default!;
 
     [Inject] private UserErrorHandler ErrorHandler { get; set; } = default!;
     [Inject] private ILogger<MfaSetup> Logger { get; set; } = default!;
@@ -459,9 +460,9 @@ public class MfaSetup : ComponentBase
         _isProcessing = true;
         try
         {
-            var userId = GetUserId();
+            var userId = await GetUserIdAsync();
 
-            // GetUserId runs inside the try block, so a missing or malformed id claim ends up in
+            // GetUserIdAsync runs inside the try block, so a missing or malformed id claim ends up in
             // the catch, is logged, and its message stored.
             var result = await Sender.Send(new GenerateMfaSetupCommand(userId));
             _secretKey = result.SecretKey;
@@ -511,7 +512,7 @@ public class MfaSetup : ComponentBase
 
         try
         {
-            var userId = GetUserId();
+            var userId = await GetUserIdAsync();
 
             // The raw field is sent as typed, with no trimming or digit parsing.
             var result = await Sender.Send(new VerifyAndEnableMfaCommand(userId, _verificationCode));
@@ -529,7 +530,7 @@ public class MfaSetup : ComponentBase
         }
         catch (Exception ex)
         {
-            // Exceptions, including a failure in GetUserId, are logged and their message shown in
+            // Exceptions, including a failure in GetUserIdAsync, are logged and their message shown in
             // the alert, and the page stays on step 1.
             Logger.LogError(ex, "[Account.MfaSetup] VerifyAndEnable: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
             _errorMessage = ex.Message;
@@ -603,12 +604,15 @@ public class MfaSetup : ComponentBase
     /// cannot be found or parsed. Both callers invoke it inside try blocks, so the exception
     /// becomes a displayed error.
     /// </summary>
-    private Guid GetUserId()
+    private async Task<Guid> GetUserIdAsync()
     {
+        // The cascaded HttpContext exists only while the page prerenders; in the interactive
+        // circuit the user comes from the authentication state.
+        var user = HttpContext?.User ?? (await AuthState.GetAuthenticationStateAsync()).User;
         // The standard NameIdentifier claim is tried first, and the "sub" claim is used only when
         // that claim is absent.
-        var claim = HttpContext!.User.FindFirst(ClaimTypes.NameIdentifier) ??
-                    HttpContext!.User.FindFirst("sub");
+        var claim = user.FindFirst(ClaimTypes.NameIdentifier) ??
+                    user.FindFirst("sub");
         // A claim that exists but is not a Guid fails just like a missing claim, for example a
         // value of "admin" throws the same exception.
         return claim is not null && Guid.TryParse(claim.Value, out var id)

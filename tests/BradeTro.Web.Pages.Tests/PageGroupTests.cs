@@ -1,0 +1,129 @@
+/*
+ * One test a page group of the admin console: every page of the group opens for the signed-in
+ * admin (the prerender runs its initialisation against the real services and database, so a
+ * page that throws answers 500), and where the group's pages list stored records, a record
+ * written first shows up on its page. Plus the sign-in page refusing an empty password.
+ */
+using System.Net;
+using System.Text.RegularExpressions;
+using BradeTro.Web.Services.Portal;
+using MediatR;
+using MelneVex.Identity.Application.Departments.Commands.CreateDepartment;
+using MelneVex.Platform.Domain.Entities;
+using MelneVex.Platform.Infrastructure.Persistence;
+using Microsoft.Extensions.DependencyInjection;
+using PlatformAudit = MelneVex.Platform.Domain.Interfaces.IAuditLogService;
+
+namespace BradeTro.Web.Pages.Tests;
+
+public sealed class PageGroupTests : IClassFixture<PagesFactory>
+{
+    private readonly PagesFactory _factory;
+
+    public PageGroupTests(PagesFactory factory) => _factory = factory;
+
+    private async Task OpensAsync(params string[] routes)
+    {
+        using var client = await _factory.AdminAsync();
+        foreach (var route in routes)
+        {
+            var response = await client.GetAsync(route);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, $"{route} answered {(int)response.StatusCode}");
+        }
+    }
+
+    private async Task<string> PageAsync(string route)
+    {
+        using var client = await _factory.AdminAsync();
+        var response = await client.GetAsync(route);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    private async Task WithScopeAsync(Func<IServiceProvider, Task> action)
+    {
+        using var scope = _factory.Services.CreateScope();
+        await action(scope.ServiceProvider);
+    }
+
+    [Fact]
+    public async Task Identity_admin_pages_open_and_list_a_stored_department()
+    {
+        await WithScopeAsync(sp => sp.GetRequiredService<ISender>().Send(new CreateDepartmentCommand("Dept-Pages-Test", null, "made by the page tests")));
+        Assert.Contains("Dept-Pages-Test", await PageAsync("/admin/departments"));
+        await OpensAsync("/admin/users", "/admin/users/create", "/admin/users/bulk-create", "/admin/roles", "/admin/roles/create", "/admin/access-groups",
+            "/admin/api-resources", "/admin/api-scopes", "/admin/identity-providers", "/admin/audit-logs", "/admin/data-management",
+            "/admin/settings/rate-limiting", "/admin/sso/connected-apps", "/admin/sso/scopes", "/task-center", "/task-center/add-client");
+    }
+
+    [Fact]
+    public async Task Account_pages_open()
+    {
+        await OpensAsync("/account/profile", "/account/change-password", "/account/forgot-password", "/account/verify-email",
+            "/account/mfa-setup", "/account/security-keys", "/account/sessions", "/profile");
+    }
+
+    [Fact]
+    public async Task App_and_container_pages_open_and_list_a_stored_external_app()
+    {
+        await WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<MelneVexDbContext>();
+            db.ExternalApps.Add(new ExternalApp { Slug = "pages-test-app", Name = "PagesTestApp", Subdomain = "pagestest", BaseDomain = "mylan.test", ListenPort = 8099 });
+            await db.SaveChangesAsync();
+        });
+        Assert.Contains("PagesTestApp", await PageAsync("/external-apps"));
+        await OpensAsync("/admin/apps", "/containers", "/containers/pagestest/logs", "/admin/images", "/admin/jobs", "/admin/app-backup/targets");
+    }
+
+    [Fact]
+    public async Task Infrastructure_pages_open()
+    {
+        await OpensAsync("/native/infrastructure", "/admin/infra", "/admin/infra/storage", "/admin/infra/inventory",
+            "/admin/infra/provision/postgres", "/infrastructure", "/infrastructure/promote-postgres", "/storage", "/admin/instance-operations");
+    }
+
+    [Fact]
+    public async Task Network_and_certificate_pages_open()
+    {
+        await OpensAsync("/network/dns-setup", "/proxy", "/proxy-targets", "/settings/certificates");
+    }
+
+    [Fact]
+    public async Task Settings_pages_open_and_list_a_stored_company_bookmark()
+    {
+        await WithScopeAsync(sp => sp.GetRequiredService<PortalBookmarkService>().AddCompanyBookmarkAsync("BookmarkPagesTest", "https://wiki.mylan.test", null));
+        Assert.Contains("BookmarkPagesTest", await PageAsync("/settings/company-bookmarks"));
+        await OpensAsync("/settings", "/settings/webhooks", "/license", "/admin/license-requests", "/admin/security", "/admin/feedback");
+    }
+
+    [Fact]
+    public async Task System_pages_open_and_the_audit_log_lists_a_stored_entry()
+    {
+        await WithScopeAsync(sp => sp.GetRequiredService<PlatformAudit>().LogAsync("pages.test.audit", "pages-test"));
+        Assert.Contains("pages.test.audit", await PageAsync("/audit"));
+        await OpensAsync("/system/health", "/system/diagnostics", "/system/workers", "/notifications", "/admin/operations",
+            "/about", "/access-denied", "/Error", "/admin/tools/token-inspector");
+    }
+
+    [Fact]
+    public async Task Portal_sign_in_page_refuses_an_empty_password()
+    {
+        using var client = _factory.Client("apps.mylan.test");
+        var page = await client.GetAsync("/account/login");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        var token = Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+
+        var response = await client.PostAsync("/account/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__RequestVerificationToken"] = token,
+            ["Email"] = "someone@mylan.test",
+            ["Password"] = "",
+            ["returnUrl"] = "/",
+        }));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Email and password are required.", await response.Content.ReadAsStringAsync());
+        Assert.False(response.Headers.Contains("Set-Cookie") && response.Headers.GetValues("Set-Cookie").Any(c => c.StartsWith(".AspNetCore.Cookies")));
+    }
+}
