@@ -42,6 +42,9 @@ public class ConsoleFactory : WebApplicationFactory<Program>
         Environment.SetEnvironmentVariable("AdaptiveSecurity__ConfigFilePath", Path.Combine(DataPath, "config", "adaptive-security.json"));
         Environment.SetEnvironmentVariable("AppStore__PublicCatalogPath", Path.Combine(Root, "app-store", "public.json"));
         Environment.SetEnvironmentVariable("Redis__DefaultPort", "1");
+        Environment.SetEnvironmentVariable("Backup__Path", Path.Combine(Root, "backups", "restic"));
+        // Pages that place containers need the server's address; loopback stands in for it.
+        Environment.SetEnvironmentVariable("System__ServerIp", "127.0.0.1");
         return base.CreateHost(builder);
     }
 
@@ -82,6 +85,18 @@ public class ConsoleFactory : WebApplicationFactory<Program>
         if (response.StatusCode != System.Net.HttpStatusCode.Redirect || response.Headers.Location?.ToString() != "/")
             throw new InvalidOperationException($"Sign-in at {path} failed: {(int)response.StatusCode} {response.Headers.Location}");
         return client;
+    }
+
+    /// <summary>A client on the admin host signed in as the first-run admin.</summary>
+    public Task<HttpClient> AdminAsync()
+    {
+        var (username, password) = LocalAdmin();
+        return SignedInClientAsync("/auth/local-login", new Dictionary<string, string>
+        {
+            ["localUsername"] = username,
+            ["localPassword"] = password,
+            ["returnUrl"] = "/",
+        });
     }
 
     protected override void Dispose(bool disposing)

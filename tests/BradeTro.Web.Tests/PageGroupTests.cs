@@ -14,13 +14,13 @@ using MelneVex.Platform.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 using PlatformAudit = MelneVex.Platform.Domain.Interfaces.IAuditLogService;
 
-namespace BradeTro.Web.Pages.Tests;
+namespace BradeTro.Web.Tests;
 
-public sealed class PageGroupTests : IClassFixture<PagesFactory>
+public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
 {
-    private readonly PagesFactory _factory;
+    private readonly ConsoleFactory _factory;
 
-    public PageGroupTests(PagesFactory factory) => _factory = factory;
+    public PageGroupTests(ConsoleFactory factory) => _factory = factory;
 
     private async Task OpensAsync(params string[] routes)
     {
@@ -109,7 +109,7 @@ public sealed class PageGroupTests : IClassFixture<PagesFactory>
     [Fact]
     public async Task Portal_sign_in_page_refuses_an_empty_password()
     {
-        using var client = _factory.Client("apps.mylan.test");
+        using var client = _factory.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://apps.mylan.test"), AllowAutoRedirect = false });
         var page = await client.GetAsync("/account/login");
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         var token = Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
