@@ -1,10 +1,20 @@
 /*
  * The program started in-process: it serves /health, publishes the OpenID discovery document,
- * lets the first-run admin sign in locally and refuses a wrong password, and with its database
- * unreachable it sends requests to /setup.
+ * lets the first-run admin sign in locally and refuses a wrong password, lets a user with
+ * two-factor sign in with a password and the current authenticator code (a wrong code is
+ * refused), and with its database unreachable it sends requests to /setup.
  */
 using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using MediatR;
+using MelneVex.Identity.Application.Users.Commands.Mfa;
+using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
+using MelneVex.Identity.Domain.Users;
+using MelneVex.Identity.Infrastructure.Persistence;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using OtpNet;
 
 namespace BradeTro.Web.Tests;
 
@@ -57,6 +67,59 @@ public sealed class StartTests : IClassFixture<ConsoleFactory>
         Assert.Equal("/", signedIn.Headers.Location!.ToString());
         Assert.True(signedIn.Headers.Contains("Set-Cookie"));
     }
+
+    [Fact]
+    public async Task Password_sign_in_with_two_factor_takes_the_current_code_and_refuses_a_wrong_one()
+    {
+        // The identity admin turns two-factor on through the app's own commands.
+        string secret;
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var sender = scope.ServiceProvider.GetRequiredService<ISender>();
+            var user = (await sender.Send(new GetUserForAuthQuery(Email.Of(DataSeeder.DefaultAdminEmail))))!;
+            secret = (await sender.Send(new GenerateMfaSetupCommand(user.Id))).SecretKey;
+            Assert.True((await sender.Send(new VerifyAndEnableMfaCommand(user.Id, CurrentCode(secret)))).Success);
+        }
+
+        // Password sign-in at the Razor login page leaves only the pending cookie and sends the
+        // browser on to the two-factor page, which renders statically with its code form.
+        using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://apps.mylan.test"), AllowAutoRedirect = false });
+        var signIn = await client.PostAsync("/account/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__RequestVerificationToken"] = Token(await client.GetStringAsync("/account/login")),
+            ["Email"] = DataSeeder.DefaultAdminEmail,
+            ["Password"] = _factory.LocalAdmin().Password,
+            ["returnUrl"] = "/",
+        }));
+        Assert.Equal("/account/login-2fa", signIn.Headers.Location!.ToString());
+        Assert.DoesNotContain(SetCookies(signIn), c => c.StartsWith("MelneVex.Auth="));
+        var form = await client.GetStringAsync("/account/login-2fa");
+
+        var wrong = await client.PostAsync("/account/login-2fa", CodeForm(form, "000000"));
+        Assert.Equal(HttpStatusCode.OK, wrong.StatusCode);
+        Assert.Contains("name=\"Code\"", await wrong.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(SetCookies(wrong), c => c.StartsWith("MelneVex.Auth="));
+
+        var right = await client.PostAsync("/account/login-2fa", CodeForm(form, CurrentCode(secret)));
+        Assert.Equal(HttpStatusCode.Redirect, right.StatusCode);
+        Assert.Equal("/", right.Headers.Location!.AbsolutePath);
+        Assert.Contains(SetCookies(right), c => c.StartsWith("MelneVex.Auth="));
+    }
+
+    private static IEnumerable<string> SetCookies(HttpResponseMessage response) =>
+        response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies : [];
+
+    private static string CurrentCode(string secret) => new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+
+    private static string Token(string html) =>
+        Regex.Match(html, "name=\"__RequestVerificationToken\"[^>]*value=\"([^\"]+)\"").Groups[1].Value;
+
+    private static FormUrlEncodedContent CodeForm(string html, string code) => new(new Dictionary<string, string>
+    {
+        ["__RequestVerificationToken"] = Token(html),
+        ["_handler"] = "mfaCode",
+        ["Code"] = code,
+    });
 
     internal static FormUrlEncodedContent Form(string username, string password) => new(FormFields(username, password));
 

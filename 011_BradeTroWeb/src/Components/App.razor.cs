@@ -2,7 +2,8 @@
  * Renders the whole HTML document by building the render tree by hand rather than through Razor
  * markup. Static head content, an inline stylesheet and the script tags are held as string
  * constants and emitted verbatim. The dynamic parts are components: a HeadOutlet in the head and,
- * in the body, the diagnostic error boundary wrapping the router, both in interactive server mode.
+ * in the body, the diagnostic error boundary wrapping the router, both in interactive server mode
+ * unless the routed page is excluded from interactive routing.
  * A localized error banner follows them. The scripts come last in the body, and the inline script
  * defines browser globals that .NET components call through JS interop by name.
  */
@@ -10,12 +11,14 @@ using BradeTro.Web.Services.Portal;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Http;
 
 namespace BradeTro.Web.Components;
 
 /// <summary>
-/// Root component with no parameters; its only injected dependency is the localization service that
-/// supplies the error banner text.
+/// Root component whose only parameter is the cascaded request; its only injected dependency is the
+/// localization service that supplies the error banner text.
 /// </summary>
 public class App : ComponentBase
 {
@@ -63,6 +66,15 @@ public class App : ComponentBase
     [Inject] private ILocalizationService Loc { get; set; } = default!;
 
     /// <summary>
+    /// The request being rendered. A page marked [ExcludeFromInteractiveRouting] (the two-factor
+    /// step, which signs in with cookies) renders statically, without a circuit.
+    /// </summary>
+    [CascadingParameter] private HttpContext HttpContext { get; set; } = default!;
+
+    private IComponentRenderMode? PageRenderMode =>
+        HttpContext.AcceptsInteractiveRouting() ? RenderMode.InteractiveServer : null;
+
+    /// <summary>
     /// Sequence numbers 0 to 29 are hard-coded literals, one per source position. They must stay
     /// constant and in source order because the renderer diffs successive trees by them, so a new
     /// frame needs its own literal and never a value computed at run time. Every OpenElement and
@@ -81,7 +93,7 @@ public class App : ComponentBase
         // HeadOutlet renders head content that pages supply, such as titles. Giving it interactive
         // server mode lets interactive pages keep updating that content after the first render.
         builder.OpenComponent<HeadOutlet>(5);
-        builder.AddComponentRenderMode(RenderMode.InteractiveServer);
+        builder.AddComponentRenderMode(PageRenderMode);
         builder.CloseComponent();
         builder.AddMarkupContent(6, "\n\n    ");
         builder.AddMarkupContent(7, StyleMarkup);
@@ -98,9 +110,9 @@ public class App : ComponentBase
         builder.AddAttribute(11, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenComponent<Routes>(12);
-            // This render mode makes Routes, and with it every page, run interactively over a
-            // server circuit instead of rendering once as static HTML.
-            content.AddComponentRenderMode(RenderMode.InteractiveServer);
+            // This render mode makes Routes, and with it every page not excluded from interactive
+            // routing, run interactively over a server circuit instead of rendering once as static HTML.
+            content.AddComponentRenderMode(PageRenderMode);
             content.CloseComponent();
         }));
         builder.CloseComponent();

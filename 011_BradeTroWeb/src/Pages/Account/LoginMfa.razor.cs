@@ -1,11 +1,12 @@
 /*
- * Runs the second sign-in step as a Blazor component. On initialization it authenticates the
- * SSO.MfaPending cookie to recover the pending user's id and return URL, and otherwise flags the
+ * Runs the second sign-in step as a Blazor component, rendered statically per request (no circuit,
+ * so it can issue cookies) with each code submitted as a form post. On initialization it
+ * authenticates the SSO.MfaPending cookie to recover the pending user's id and return URL, and otherwise flags the
  * session as expired. The render tree shows one of three states: a success alert, an
  * expired-session alert with a link back to login, or the code form with an optional recovery-code
  * panel. Both input paths funnel into VerifyMfa, which sends a verification command through
  * MediatR. On success it reads the email from the pending cookie, signs that cookie out, loads the
- * user, signs in with the Cookies scheme and forces a full page load to the return URL.
+ * user, signs in with the Cookies scheme and redirects to the return URL.
  */
 using MelneVex.Identity.Application.Users.DTOs;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
@@ -17,6 +18,7 @@ using BradeTro.Web.Services.Portal;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
@@ -34,11 +36,13 @@ namespace BradeTro.Web.Pages.Account;
 [AllowAnonymous]
 [Route("/account/login-2fa")]
 [Microsoft.AspNetCore.Components.Layout(typeof(MinimalLayout))]
+[ExcludeFromInteractiveRouting]
 public class LoginMfa : ComponentBase
 {
     /// <summary>
     /// OnInitializedAsync and VerifyMfa dereference this with the null-forgiving operator. Both
-    /// rely on the framework supplying the request context when they run.
+    /// rely on the framework supplying the request context when they run, which it does because
+    /// the page is excluded from interactive routing and renders per request.
     /// </summary>
     [CascadingParameter]
     private HttpContext? HttpContext { get; set; }
@@ -59,11 +63,24 @@ public class LoginMfa : ComponentBase
     private ISender Sender { get; set; } = default!;
 
     /// <summary>
-    /// Holds the six-digit entry. It is kept current by the field's ValueChanged callback and read
-    /// by OnCodeKeyDown and VerifyCode.
+    /// Holds the six-digit entry. VerifyCode sets it from the posted Code and verifies it; the
+    /// field's ValueChanged callback and OnCodeKeyDown only run on a circuit.
     /// </summary>
     private string _code = "";
     private string _recoveryCode = "";
+
+    /// <summary>
+    /// The page renders statically (it signs in with cookies, which a circuit cannot issue), so
+    /// each code arrives as a form post; the recovery panel is opened by the ?recovery=true link.
+    /// </summary>
+    [SupplyParameterFromForm(FormName = "mfaCode")]
+    private string? Code { get; set; }
+
+    [SupplyParameterFromForm(FormName = "mfaRecovery")]
+    private string? RecoveryCode { get; set; }
+
+    [SupplyParameterFromQuery(Name = "recovery")]
+    private bool RecoveryRequested { get; set; }
     /// <summary>
     /// Set for the duration of a VerifyMfa call. It disables both verify buttons and makes the
     /// Enter key a no-op, so a second verification cannot start while one is awaiting.
@@ -179,9 +196,18 @@ public class LoginMfa : ComponentBase
                 }));
                 stackBuilder.CloseComponent();
 
+                // The page renders without a circuit, so the field and the button post a form
+                // named mfaCode, whose Code value VerifyCode reads; Enter submits it too.
+                stackBuilder.OpenElement(114, "form");
+                stackBuilder.AddAttribute(115, "method", "post");
+                stackBuilder.AddAttribute(116, "onsubmit", EventCallback.Factory.Create(this, VerifyCode));
+                stackBuilder.AddNamedEvent("onsubmit", "mfaCode");
+                stackBuilder.OpenComponent<AntiforgeryToken>(117);
+                stackBuilder.CloseComponent();
                 // Immediate makes ValueChanged fire on each keystroke rather than on blur. _code
                 // is then already current when OnKeyDown checks its length for Enter.
                 stackBuilder.OpenComponent<MudTextField<string>>(51);
+                stackBuilder.AddComponentParameter(118, "name", "Code");
                 stackBuilder.AddComponentParameter(52, "Label", (string)Loc["VerificationCode"]);
                 stackBuilder.AddComponentParameter(53, "Placeholder", "000000");
                 // The length cap of 6 matches the exact-length test in OnCodeKeyDown.
@@ -213,7 +239,7 @@ public class LoginMfa : ComponentBase
                 stackBuilder.AddComponentParameter(68, "Variant", Variant.Filled);
                 stackBuilder.AddComponentParameter(69, "Color", Color.Primary);
                 stackBuilder.AddComponentParameter(70, "FullWidth", true);
-                stackBuilder.AddComponentParameter(71, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, VerifyCode));
+                stackBuilder.AddComponentParameter(71, "ButtonType", ButtonType.Submit);
                 stackBuilder.AddComponentParameter(72, "Disabled", _isProcessing);
                 stackBuilder.AddAttribute(73, "ChildContent", (RenderFragment)(buttonBuilder =>
                 {
@@ -228,6 +254,7 @@ public class LoginMfa : ComponentBase
                     buttonBuilder.AddContent(78, Loc["Verify"]);
                 }));
                 stackBuilder.CloseComponent();
+                stackBuilder.CloseElement();
 
                 stackBuilder.OpenComponent<MudDivider>(79);
                 stackBuilder.AddComponentParameter(80, "Class", "my-2");
@@ -238,8 +265,7 @@ public class LoginMfa : ComponentBase
                 stackBuilder.AddAttribute(84, "ChildContent", (RenderFragment)(linkStackBuilder =>
                 {
                     linkStackBuilder.OpenComponent<MudLink>(85);
-                    linkStackBuilder.AddComponentParameter(86, "Href", "javascript:void(0)");
-                    linkStackBuilder.AddComponentParameter(87, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowRecoveryCode));
+                    linkStackBuilder.AddComponentParameter(86, "Href", "/account/login-2fa?recovery=true");
                     linkStackBuilder.AddComponentParameter(88, "Typo", Typo.body2);
                     linkStackBuilder.AddAttribute(89, "ChildContent", (RenderFragment)(linkBuilder =>
                     {
@@ -249,8 +275,8 @@ public class LoginMfa : ComponentBase
                 }));
                 stackBuilder.CloseComponent();
 
-                // The panel appears only after ShowRecoveryCode. No code path sets the flag back
-                // to false, so the panel stays visible for the life of the component.
+                // The panel appears only after ShowRecoveryCode, which runs when the link's
+                // ?recovery=true query is present. No code path sets the flag back to false.
                 if (_showRecoveryInput)
                 {
                     stackBuilder.OpenComponent<MudPaper>(91);
@@ -258,7 +284,14 @@ public class LoginMfa : ComponentBase
                     stackBuilder.AddComponentParameter(93, "Outlined", true);
                     stackBuilder.AddAttribute(94, "ChildContent", (RenderFragment)(recoveryBuilder =>
                     {
+                        recoveryBuilder.OpenElement(119, "form");
+                        recoveryBuilder.AddAttribute(120, "method", "post");
+                        recoveryBuilder.AddAttribute(121, "onsubmit", EventCallback.Factory.Create(this, VerifyRecoveryCode));
+                        recoveryBuilder.AddNamedEvent("onsubmit", "mfaRecovery");
+                        recoveryBuilder.OpenComponent<AntiforgeryToken>(122);
+                        recoveryBuilder.CloseComponent();
                         recoveryBuilder.OpenComponent<MudTextField<string>>(95);
+                        recoveryBuilder.AddComponentParameter(123, "name", "RecoveryCode");
                         recoveryBuilder.AddComponentParameter(96, "Label", (string)Loc["RecoveryCode"]);
                         recoveryBuilder.AddComponentParameter(97, "Placeholder", "XXXX-XXXX");
                         // A cap of 9 fits the four-dash-four shape shown in the placeholder.
@@ -273,13 +306,14 @@ public class LoginMfa : ComponentBase
                         recoveryBuilder.AddComponentParameter(105, "Variant", Variant.Outlined);
                         recoveryBuilder.AddComponentParameter(106, "Color", Color.Primary);
                         recoveryBuilder.AddComponentParameter(107, "Class", "mt-2");
-                        recoveryBuilder.AddComponentParameter(108, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, VerifyRecoveryCode));
+                        recoveryBuilder.AddComponentParameter(108, "ButtonType", ButtonType.Submit);
                         recoveryBuilder.AddComponentParameter(109, "Disabled", _isProcessing);
                         recoveryBuilder.AddAttribute(110, "ChildContent", (RenderFragment)(buttonBuilder =>
                         {
                             buttonBuilder.AddContent(111, Loc["VerifyRecoveryCode"]);
                         }));
                         recoveryBuilder.CloseComponent();
+                        recoveryBuilder.CloseElement();
                     }));
                     stackBuilder.CloseComponent();
                 }
@@ -297,6 +331,10 @@ public class LoginMfa : ComponentBase
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
+        if (RecoveryRequested)
+        {
+            ShowRecoveryCode();
+        }
         // Read pending MFA session from MfaPendingScheme cookie
         var pendingResult = await HttpContext!.AuthenticateAsync("SSO.MfaPending");
         // A null result, a failed authentication or a missing principal all end in the expired
@@ -337,11 +375,13 @@ public class LoginMfa : ComponentBase
     /// </summary>
     private async Task VerifyCode()
     {
+        _code = Code ?? "";
         await VerifyMfa(_code);
     }
 
     private async Task VerifyRecoveryCode()
     {
+        _recoveryCode = RecoveryCode ?? "";
         await VerifyMfa(_recoveryCode);
     }
 
@@ -424,8 +464,8 @@ public class LoginMfa : ComponentBase
                 // The non-empty check must come first because IsLocalReturnUrl indexes the first
                 // character and would throw on an empty string.
                 var redirect = !string.IsNullOrEmpty(_returnUrl) && IsLocalReturnUrl(_returnUrl) ? _returnUrl : "/";
-                // forceLoad issues a full browser request instead of client-side routing, so the
-                // next page loads with the Cookies sign-in in place.
+                // On the static page this answers the form post with a redirect, so the next page
+                // loads with the Cookies sign-in in place.
                 Navigation.NavigateTo(redirect, forceLoad: true);
             }
             else
@@ -435,7 +475,9 @@ public class LoginMfa : ComponentBase
                 _errorMessage = Loc["InvalidCode"];
             }
         }
-        catch (Exception ex)
+        // On the static page NavigateTo ends the request with a NavigationException, which the
+        // framework turns into the redirect, so it passes through.
+        catch (Exception ex) when (ex is not NavigationException)
         {
             // Logs the exception type and message under a fixed prefix, then shows the message to
             // the user in the error alert.
