@@ -72,6 +72,7 @@ public class ConsoleFactory : WebApplicationFactory<Program>
     /// <summary>The first-run admin's name and password as FirstRunService stored them.</summary>
     public (string Username, string Password) LocalAdmin()
     {
+        _ = Services; // the start writes the file, so the host must be up first
         var credentials = JsonSerializer.Deserialize<BradeTro.Web.Services.Setup.LocalAdminCredentials>(
             File.ReadAllText(Path.Combine(DataPath, "local-admin.json")))!;
         return (credentials.Username, credentials.PlainPassword);

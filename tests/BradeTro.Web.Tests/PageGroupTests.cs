@@ -107,6 +107,28 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
     }
 
     [Fact]
+    public async Task Portal_pages_open_for_a_signed_in_identity_user()
+    {
+        using var client = _factory.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://apps.mylan.test"), AllowAutoRedirect = false });
+        var page = await client.GetAsync("/account/login");
+        var token = Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var signIn = await client.PostAsync("/account/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__RequestVerificationToken"] = token,
+            ["Email"] = "admin@localhost.com",
+            ["Password"] = _factory.LocalAdmin().Password,
+            ["returnUrl"] = "/",
+        }));
+        Assert.Equal(HttpStatusCode.Redirect, signIn.StatusCode);
+
+        foreach (var route in new[] { "/", "/Inbox", "/Activity", "/Feedback", "/Profile", "/ChangePassword" })
+        {
+            var response = await client.GetAsync(route);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, $"{route} answered {(int)response.StatusCode} {response.Headers.Location}");
+        }
+    }
+
+    [Fact]
     public async Task Portal_sign_in_page_refuses_an_empty_password()
     {
         using var client = _factory.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://apps.mylan.test"), AllowAutoRedirect = false });
