@@ -12,17 +12,6 @@ using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
 
-/// <summary>Backup state for the admin pages.</summary>
-public sealed record BackupStatus(
-    DateTime? LastBackupTime,
-    bool IsHealthy,
-    string LatestSnapshotId,
-    int SnapshotCount,
-    long? TotalSizeBytes,
-    string? LastError,
-    bool IsRunning,
-    DateTime? NextBackupTime);
-
 /// <summary>Scheduled and on-demand restic backups plus restore jobs.</summary>
 public sealed class BackupEngine : BackgroundService
 {
@@ -61,7 +50,7 @@ public sealed class BackupEngine : BackgroundService
         _logger.LogInformation("[Backup] scheduled backups {State}", enabled ? "enabled" : "disabled");
     }
 
-    public BackupStatus GetStatus() => new(
+    public BackupStatusRecord GetStatus() => new(
         _lastBackupTime,
         _lastError is null,
         _latestSnapshotId,
