@@ -168,7 +168,7 @@ INSERT INTO users (
     failed_login_attempts, lockout_end,
     role_ids
 ) VALUES (
-    '{user.Id.Value}',
+    '{Id(user.Id.Value)}',
     '{EscapeSqlString(user.Email.Value)}',
     '{EscapeSqlString(user.Username.Value)}',
     '{EscapeSqlString(user.Password.Hash)}',
@@ -238,7 +238,7 @@ ON CONFLICT (id) DO UPDATE SET
 INSERT INTO roles (
     id, name, description, is_system, created_at, updated_at, permission_ids
 ) VALUES (
-    '{role.Id.Value}',
+    '{Id(role.Id.Value)}',
     '{EscapeSqlString(role.Name.Value)}',
     {escapedDescription},
     {role.IsSystem},
@@ -285,7 +285,7 @@ ON CONFLICT (id) DO UPDATE SET
 INSERT INTO permissions (
     id, code, name, description, ""group"", is_system, created_at
 ) VALUES (
-    '{permission.Id.Value}',
+    '{Id(permission.Id.Value)}',
     '{EscapeSqlString(permission.Code.Value)}',
     '{EscapeSqlString(permission.Name)}',
     {escapedDescription},
@@ -328,7 +328,7 @@ ON CONFLICT (id) DO UPDATE SET
 INSERT INTO tenants (
     id, code, name, description, is_active, created_at, updated_at
 ) VALUES (
-    '{tenant.Id.Value}',
+    '{Id(tenant.Id.Value)}',
     '{EscapeSqlString(tenant.Code.Value)}',
     '{EscapeSqlString(tenant.Name)}',
     {escapedDescription},
@@ -378,7 +378,7 @@ INSERT INTO ""Settings"" (
     PasswordSpecialCharacters, SiteName, SiteLogo, SiteFooter,
     CreatedAt, UpdatedAt
 ) VALUES (
-    '{setting.Id.Value}',
+    '{Id(setting.Id.Value)}',
     {setting.PasswordMinLength},
     {setting.PasswordMaxLength},
     {setting.PasswordRequireUppercase},
@@ -434,7 +434,7 @@ ON CONFLICT (Id) DO UPDATE SET
 INSERT INTO api_resources (
     Id, Name, DisplayName, Description, CreatedAt
 ) VALUES (
-    '{resource.Id}',
+    '{Id(resource.Id)}',
     '{EscapeSqlString(resource.Name)}',
     {escapedDisplayName},
     {escapedDescription},
@@ -579,6 +579,12 @@ ON CONFLICT (name) DO UPDATE SET
             sb.AppendLine("-- No OpenIddict scopes found.");
         }
     }
+
+    /// <summary>
+    /// An id as the database holds it: EF Core stores a Guid on SQLite as upper-case text, which
+    /// ON CONFLICT (id) must meet exactly; PostgreSQL's uuid reads either case.
+    /// </summary>
+    private static string Id(Guid id) => id.ToString().ToUpperInvariant();
 
     /// <summary>
     /// Turns a value into text that can sit inside a single-quoted SQL literal; callers add the
