@@ -1,7 +1,9 @@
 /*
  * Runs a five-step wizard whose fields are bound to the page markup. NextStep checks the current
- * step index before it advances. CreateAll turns the collected values into OpenIddict scopes and
- * one application descriptor. Existing API resources are found at initialization by reading stored
+ * step index before it advances; leaving the scope step adds the typed scope name. CreateAll turns
+ * the collected values into an API resource (when not stored yet), OpenIddict scopes, one
+ * application descriptor and an access group (new, or the existing one of that name) that allows
+ * the client. Existing API resources are found at initialization by reading stored
  * scope names of the form "resource.suffix". Picking an existing API clears the typed name and
  * loads that API's scopes, which become the client's scope permissions if no new scopes were
  * added. After creation, the generated secret is kept in fields that the success dialog reads, and
@@ -9,6 +11,11 @@
  */
 using System.Security.Cryptography;
 using BradeTro.Web.Services.Portal;
+using MediatR;
+using MelneVex.Identity.Application.AccessGroups.Commands;
+using MelneVex.Identity.Application.AccessGroups.Queries;
+using MelneVex.Identity.Application.ApiResources.Commands;
+using MelneVex.Identity.Application.ApiResources.Queries;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
@@ -91,6 +98,7 @@ public partial class AddClient
     [Inject] private NavigationManager Navigation { get; set; } = default!;
     [Inject] private IOpenIddictScopeManager ScopeManager { get; set; } = default!;
     [Inject] private IOpenIddictApplicationManager ApplicationManager { get; set; } = default!;
+    [Inject] private ISender Sender { get; set; } = default!;
 
     private record StepInfo(string Title, string Description);
 
@@ -146,8 +154,8 @@ public partial class AddClient
 
     private async Task LoadExistingAccessGroups()
     {
-        _existingAccessGroups = new List<AccessGroupInfo>();
-        await Task.CompletedTask;
+        _existingAccessGroups = (await Sender.Send(new ListAccessGroupsQuery()))
+            .Select(g => new AccessGroupInfo(g.Id, g.Name, g.Description)).ToList();
     }
 
     private void SelectExistingApi(ApiResourceInfo api)
@@ -222,6 +230,12 @@ public partial class AddClient
             }
         }
 
+        // The scope name typed in the scope step joins the scopes to create, as a quick-add does.
+        if (_currentStep == 1 && !string.IsNullOrWhiteSpace(_scopeName))
+        {
+            AddRecommendedScope(_scopeName);
+        }
+
         // Auto-fill access group name from client ID if empty
         if (_currentStep == 2 && string.IsNullOrEmpty(_accessGroupName))
         {
@@ -261,8 +275,14 @@ public partial class AddClient
             // are used.
             var scopesToUse = _customScopes.Any() ? _customScopes : _existingScopes;
 
-            // 1. Create scopes
-            foreach (var scopeName in _customScopes)
+            // An API not yet stored becomes an API resource, which /admin/api-resources lists.
+            if (!(await Sender.Send(new ListApiResourcesQuery())).Any(r => r.Name == apiName.ToLowerInvariant()))
+            {
+                await Sender.Send(new CreateApiResourceCommand(apiName, _apiResourceDisplayName, ""));
+            }
+
+            // 1. Create scopes (an existing scope of the selected API is only granted)
+            foreach (var scopeName in _customScopes.Except(_existingScopes))
             {
                 // Each new scope lists the chosen API name as its resource.
                 var descriptor = new OpenIddictScopeDescriptor
@@ -323,6 +343,14 @@ public partial class AddClient
             // Any exception from either manager goes to the catch, which shows its message in the
             // error alert above the buttons.
             await ApplicationManager.CreateAsync(clientDescriptor);
+
+            // 3. Create the access group, or take the existing one of that name, and link the client.
+            var groupId = _existingAccessGroups.FirstOrDefault(g => string.Equals(g.Name, _accessGroupName, StringComparison.OrdinalIgnoreCase))?.Id
+                ?? (await Sender.Send(new CreateAccessGroupCommand(_accessGroupName, _accessGroupDescription))).Id;
+            if (_linkClientToGroup)
+            {
+                await Sender.Send(new AddClientToAccessGroupCommand(groupId, _clientId));
+            }
 
             // Store created values for modal
             _createdClientId = _clientId;
@@ -399,11 +427,13 @@ public partial class AddClient
 
     private class AccessGroupInfo
     {
+        public Guid Id { get; }
         public string Name { get; }
         public string? Description { get; }
 
-        public AccessGroupInfo(string name, string? description)
+        public AccessGroupInfo(Guid id, string name, string? description)
         {
+            Id = id;
             Name = name;
             Description = description;
         }
