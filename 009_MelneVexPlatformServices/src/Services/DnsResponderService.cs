@@ -414,7 +414,10 @@ public class DnsResponderService : BackgroundService
             {
                 try
                 {
-                    var client = new DnsClient(server.Address, server.Port);
+                    // The upstream's port goes to the transports (the int of DnsClient(address, int)
+                    // is a query timeout); 10 s is the library's default timeout.
+                    using var client = new DnsClient(new[] { server.Address },
+                        new IClientTransport[] { new UdpClientTransport(server.Port), new TcpClientTransport(server.Port) }, true, 10000);
                     var response = await client.ResolveAsync(name, recordType, recordClass);
                     if (response != null && response.ReturnCode != ReturnCode.ServerFailure)
                         return response;
