@@ -171,6 +171,10 @@ namespace MelneVex.Platform.Services.Services
                 // includes non-success responses; an exception from PostAsync skips straight to
                 // the catch.
                 config.TriggerCount++;
+                // A reloaded copy of a row that this context already tracks takes the tracked
+                // one's place.
+                var tracked = _db.WebhookConfigs.Local.FirstOrDefault(w => w.Id == config.Id);
+                if (tracked != null && tracked != config) _db.Entry(tracked).State = EntityState.Detached;
                 _db.WebhookConfigs.Update(config);
                 await _db.SaveChangesAsync();
 
