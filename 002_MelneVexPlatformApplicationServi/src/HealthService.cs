@@ -38,7 +38,7 @@ public class HealthService : IHealthService
         );
     }
 
-    private double GetCpuUsage()
+    public double GetCpuUsage()
     {
         try
         {

@@ -7,6 +7,8 @@
  * in instance state, so successive calls on one instance drift rather than jump.
  */
 using System.Net.NetworkInformation;
+using MelneVex.Platform.Application.Services;
+using MelneVex.Platform.Infrastructure.System;
 using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.Services;
@@ -21,6 +23,10 @@ public class SystemStatsService
     private readonly Random _rng = new();
 
     private readonly string? _cpuTempPath = "/sys/class/thermal/thermal_zone0/temp";
+    /// <summary>
+    /// Holds the previous /proc/stat reading, so each CPU figure covers the time since the last one.
+    /// </summary>
+    private readonly HealthService _cpu = new(new SystemExecutor());
 
     // Simulation state
     private double _lastSimulatedTemp = 40.0;
@@ -150,7 +156,7 @@ public class SystemStatsService
                 return Math.Round(15.0 + (_rng.NextDouble() * 25.0), 1);
             }
 
-            return Math.Round((_rng.NextDouble() * 30 + 10), 1);
+            return _cpu.GetCpuUsage();
         }
         catch
         {

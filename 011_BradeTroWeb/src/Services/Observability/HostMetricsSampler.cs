@@ -35,6 +35,10 @@ public sealed class HostMetricsSampler : BackgroundService
     /// Lets only one sample run at a time, whether it comes from the loop or from SampleNowAsync.
     /// </summary>
     private readonly SemaphoreSlim _sampleLock = new(1, 1);
+    /// <summary>
+    /// The loop's health service, which holds the previous /proc/stat reading for on-demand samples.
+    /// </summary>
+    private IHealthService? _healthService;
 
     public HostMetricsSampler(
         IServiceScopeFactory scopeFactory,
@@ -89,7 +93,7 @@ public sealed class HostMetricsSampler : BackgroundService
 
         // One scope and health service serve every loop pass for the worker's whole run.
         using var scope = _scopeFactory.CreateScope();
-        var healthService = scope.ServiceProvider.GetRequiredService<IHealthService>();
+        var healthService = _healthService = scope.ServiceProvider.GetRequiredService<IHealthService>();
 
         // The restart check must run before the first sample overwrites the heartbeat file.
         await SelfReportRestartAsync(stoppingToken);
@@ -132,7 +136,9 @@ public sealed class HostMetricsSampler : BackgroundService
 
     private async Task<SystemMetrics> SampleInternalAsync(CancellationToken ct, IHealthService? healthService = null)
     {
-        // Manual calls come without a health service and resolve one from a new scope.
+        // Manual calls come without a health service and take the loop's, or before the loop has
+        // one, resolve one from a new scope.
+        healthService ??= _healthService;
         if (healthService is null)
         {
             using var scope = _scopeFactory.CreateScope();
