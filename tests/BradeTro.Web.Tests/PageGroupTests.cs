@@ -51,6 +51,9 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
     {
         await WithScopeAsync(sp => sp.GetRequiredService<ISender>().Send(new CreateDepartmentCommand("Dept-Pages-Test", null, "made by the page tests")));
         Assert.Contains("Dept-Pages-Test", await PageAsync("/admin/departments"));
+        var users = await PageAsync("/admin/users");
+        Assert.Contains("Bulk create users", users);
+        Assert.DoesNotContain("BulkCreateUsersTitle", users);
         await OpensAsync("/admin/users", "/admin/users/create", "/admin/users/bulk-create", "/admin/roles", "/admin/roles/create", "/admin/access-groups",
             "/admin/api-resources", "/admin/api-scopes", "/admin/identity-providers", "/admin/audit-logs", "/admin/data-management",
             "/admin/settings/rate-limiting", "/admin/sso/connected-apps", "/admin/sso/scopes", "/task-center", "/task-center/add-client");
