@@ -1,7 +1,8 @@
 /*
  * Platform self-update as the admin console drives it. The running version comes from the entry
  * assembly. An update package (a zip holding a VERSION file, or named after its version) is staged
- * by extracting it under {DataPath}/updates/staged/<version> together with its SHA-256. Applying
+ * by extracting it under {DataPath}/updates/staged/<version> together with the package itself
+ * (package.zip) and its SHA-256, against which the host checks it. Applying
  * writes the apply request that the platform host picks up (PlatformUpdateState); the host reports
  * its progress and history through the same folder, which status and history read back. No online
  * update feed is reachable, so a check compares the running version with the staged ones only.
@@ -45,6 +46,7 @@ public sealed class UpdateService
     private const string VersionFileName = "VERSION";
     private const string ReleaseNotesFileName = "RELEASE_NOTES.md";
     private const string ChecksumFileName = "package.sha256";
+    private const string PackageFileName = "package.zip";
 
     private readonly ILogger<UpdateService> _logger;
     private readonly string _stateDir;
@@ -151,6 +153,7 @@ public sealed class UpdateService
             Directory.CreateDirectory(staged);
             // ExtractToDirectory refuses entries that would land outside the target.
             ZipFile.ExtractToDirectory(tmp, staged);
+            File.Move(tmp, Path.Combine(staged, PackageFileName), overwrite: true);
             await File.WriteAllTextAsync(Path.Combine(staged, ChecksumFileName), sha);
 
             _logger.LogInformation("[Update] Staged {Version} from {File} (sha256 {Sha})", version, fileName, sha);
