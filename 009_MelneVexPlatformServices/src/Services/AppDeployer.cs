@@ -508,8 +508,11 @@ public class AppDeployer : IAppDeployer
                 Log("Containers started (direct)");
 
                 // The primary name comes from the first service declaring container_name, or is
-                // melnevex-app-{appId}; the flag records which, and both end up on the result.
+                // the name the orchestrator gave the main service; the flag records which, and
+                // both end up on the result.
                 var (primaryContainerName, primaryContainerNameResolvedFromCompose) = ExtractPrimaryContainerName(renderedCompose, appId, request.EnvValues);
+                if (!primaryContainerNameResolvedFromCompose && specs.Services.FirstOrDefault(s => s.ServiceName == specs.MainService) is { } main)
+                    primaryContainerName = main.ContainerName;
 
                 // Readiness uses the startup contract when a reader is injected and the runtime
                 // health state otherwise; both allow the container 120 seconds.
@@ -1886,6 +1889,9 @@ public class AppDeployer : IAppDeployer
                     _logger.LogWarning("[update] {InstanceId}: {Warning}", instanceId, w);
             }
 
+            // The new containers are recorded, as on install, so that uninstall finds them.
+            try { await _reconciler.RecordInstanceContainersAsync(instanceId, catalogEntry?.AppId ?? instanceId); }
+            catch (Exception recordEx) { _logger.LogWarning(recordEx, "Failed to record container registry for instance {InstanceId}", instanceId); }
             _logger.LogInformation("Instance {InstanceId} updated successfully", instanceId);
             return new DeploymentResult { Success = true, InstanceId = instanceId, VolumeOwnershipWarnings = direct.VolumeOwnershipWarnings };
         }

@@ -67,8 +67,14 @@ public class ContainerService : IContainerService
 
     public async Task<IEnumerable<ContainerStats>> GetContainerStatsAsync()
     {
-        await Task.CompletedTask;
-        return Array.Empty<ContainerStats>();
+        var stats = new List<ContainerStats>();
+        foreach (var c in await _docker.ListContainersAsync(includeStopped: false))
+        {
+            var s = await _docker.GetContainerStatsAsync(c.Id);
+            stats.Add(new ContainerStats(c.Id, $"{s.CpuPercent:0.00}%", $"{s.MemoryUsageBytes / 1048576.0:0.0} MiB",
+                $"{s.MemoryLimitBytes / 1048576.0:0.0} MiB", $"{(s.MemoryLimitBytes > 0 ? 100.0 * s.MemoryUsageBytes / s.MemoryLimitBytes : 0):0.00}%"));
+        }
+        return stats;
     }
 
     /// <summary>

@@ -1,0 +1,123 @@
+/*
+ * The container jobs of the console against the Docker Engine stand-in (stubs/DockerEngine), which
+ * the factory starts on a socket of its own and names in Docker:SocketPath: image prune keeps
+ * tagged images, a failed pull is reported as failed, container stats come back for a running
+ * container, a compose install without container_name becomes ready, and an uninstall after an
+ * update removes the new container.
+ */
+using System.Net;
+using System.Net.Http.Json;
+using MelneVex.Platform.Domain.Interfaces;
+using MelneVex.Platform.Services.Container;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace BradeTro.Web.Tests;
+
+public sealed class EngineConsoleFactory : ConsoleFactory
+{
+    private readonly string _socket = Path.Combine(Path.GetTempPath(), $"engine-{Guid.NewGuid():N}.sock");
+    private WebApplication? _engine;
+
+    protected override IHost CreateHost(IHostBuilder builder)
+    {
+        _engine = DockerEngine.EngineHost.Build(_socket);
+        _engine.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("Docker__SocketPath", "unix://" + _socket);
+        return base.CreateHost(builder);
+    }
+
+    public IDockerRuntimeService Docker => Services.GetRequiredService<IDockerRuntimeService>();
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Environment.SetEnvironmentVariable("Docker__SocketPath", null);
+        _engine?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
+}
+
+public sealed class ContainerHostTests : IClassFixture<EngineConsoleFactory>
+{
+    private readonly EngineConsoleFactory _factory;
+
+    public ContainerHostTests(EngineConsoleFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task Image_prune_removes_the_untagged_image_and_keeps_tagged_ones()
+    {
+        var docker = _factory.Docker;
+        Assert.True(await docker.PullImageAsync("prune/keep:1"));
+        Assert.True(await docker.PullImageAsync("prune/old:1"));
+        var old = (await docker.InspectImageAsync("prune/old:1"))!.Id;
+        // Tagging the kept image with the old one's name leaves the old image untagged.
+        Assert.True(await docker.TagImageAsync("prune/keep:1", "prune/old", "1"));
+
+        var pruned = await docker.PruneUnusedImagesAsync();
+
+        Assert.Equal(old, Assert.Single(pruned).ImageId);
+        Assert.Contains(await docker.ListImagesAsync(), i => i.RepoTags.Contains("prune/keep:1"));
+    }
+
+    [Fact]
+    public async Task A_failed_pull_is_reported_as_failed()
+    {
+        // On the renderer's dispatcher, as the images page pulls.
+        var result = await Dispatcher.CreateDefault().InvokeAsync(() => _factory.Docker.EnsureLatestImageAsync("nosuch/Thing:1"));
+        Assert.Equal(EnsureLatestImageOutcome.PullFailed, result.Outcome);
+    }
+
+    [Fact]
+    public async Task Container_stats_come_back_for_a_running_container()
+    {
+        var docker = _factory.Docker;
+        Assert.True(await docker.PullImageAsync("stats/app:1"));
+        var created = await docker.CreateContainerAsync(new DockerContainerSpec { Name = "stats-app", Image = "stats/app:1" });
+        await docker.StartContainerAsync(created.ContainerId);
+
+        using var scope = _factory.Services.CreateScope();
+        var stats = await scope.ServiceProvider.GetRequiredService<IContainerService>().GetContainerStatsAsync();
+
+        Assert.NotEqual("0.0 MiB", Assert.Single(stats, s => s.ContainerId == created.ContainerId).MemoryLimit);
+    }
+
+    [Fact]
+    public async Task A_compose_install_without_container_name_becomes_ready()
+    {
+        using var admin = await _factory.AdminAsync();
+        var response = await Deploy(admin, "ready-1");
+
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        var web = await _factory.Docker.InspectContainerAsync("melnevex-ready-1-web");
+        Assert.Equal("running", web!.State);
+    }
+
+    [Fact]
+    public async Task Uninstall_after_an_update_removes_the_new_container()
+    {
+        using var admin = await _factory.AdminAsync();
+        Assert.Equal(HttpStatusCode.OK, (await Deploy(admin, "update-1")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/apps/store/update?appId=update-1", null)).StatusCode);
+        var updated = (await _factory.Docker.InspectContainerAsync("melnevex-update-1-web"))!.Id;
+
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/apps/store/undeploy?appId=update-1", null)).StatusCode);
+
+        Assert.DoesNotContain(await _factory.Docker.ListContainersAsync(), c => c.Id == updated);
+    }
+
+    /// <summary>Installs a one-service compose whose image the operator pulled first (the preflight
+    /// wants it in the local store, since no registry can be reached).</summary>
+    private async Task<HttpResponseMessage> Deploy(HttpClient admin, string instanceId)
+    {
+        Assert.True(await _factory.Docker.PullImageAsync("notes/web:1.0"));
+        return await admin.PostAsJsonAsync("/api/apps/store/deploy", new
+        {
+            InstanceId = instanceId,
+            AppId = "notes",
+            Subdomain = instanceId,
+            ComposeTemplate = "services:\n  web:\n    image: notes/web:1.0\n",
+        });
+    }
+}
