@@ -223,15 +223,19 @@ public static class ContainerApi
     {
         var response = req.HttpContext.Response;
         ContainerRecord? c;
-        int sent;
-        List<(DateTime At, string Line)> lines;
+        int sent = 0;
+        List<(DateTime At, string Line)> lines = new();
         lock (store.Lock)
         {
             c = store.FindContainer(id);
-            if (c is null) { response.StatusCode = 404; return; }
             var tail = int.TryParse(req.Query["tail"], out var t) ? t : int.MaxValue;
-            lines = c.Logs.Skip(Math.Max(0, c.Logs.Count - tail)).ToList();
-            sent = c.Logs.Count;
+            if (c is not null) (lines, sent) = (c.Logs.Skip(Math.Max(0, c.Logs.Count - tail)).ToList(), c.Logs.Count);
+        }
+        if (c is null)
+        {
+            response.StatusCode = 404;
+            await response.WriteAsJsonAsync(new { message = $"No such container: {id}" });
+            return;
         }
         response.ContentType = "application/vnd.docker.multiplexed-stream";
         await response.StartAsync();
@@ -266,10 +270,8 @@ public static class ContainerApi
         List<(string Name, byte[] Data)> files;
         lock (store.Lock)
         {
-            var c = store.FindContainer(id);
-            if (c is null) { response.StatusCode = 404; return; }
             var dir = path.TrimEnd('.').TrimEnd('/') + "/";
-            files = c.Files.Where(f => f.Key == path || f.Key.StartsWith(dir))
+            files = (store.FindContainer(id)?.Files ?? new()).Where(f => f.Key == path || f.Key.StartsWith(dir))
                 .Select(f => (f.Key == path ? Path.GetFileName(path) : f.Key[dir.Length..], f.Value)).ToList();
         }
         if (files.Count == 0)

@@ -1618,10 +1618,10 @@ public class Index : ComponentBase
     /// </summary>
     private async Task HandleTarballLoaded(BradeTro.Web.Components.Shared.ImageTarballLoadResult result)
     {
-        // Switches back to the Local tab only when there was no digest mismatch and no computed
-        // hash was returned; otherwise the Upload tab stays open for the operator to read the
-        // result.
-        if (!result.DigestMismatch && string.IsNullOrEmpty(result.ComputedSha256Hex))
+        // Switches back to the Local tab only when tags were loaded, with no digest mismatch and no
+        // computed hash returned; otherwise the Upload tab stays open for the operator to read the
+        // result (a failed load included).
+        if (!result.DigestMismatch && string.IsNullOrEmpty(result.ComputedSha256Hex) && result.LoadedTags.Count > 0)
             _activeTab = 0;
         await RefreshAll();
     }
