@@ -109,12 +109,12 @@ public sealed class StartTests : IClassFixture<ConsoleFactory>
     private static IEnumerable<string> SetCookies(HttpResponseMessage response) =>
         response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies : [];
 
-    private static string CurrentCode(string secret) => new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+    internal static string CurrentCode(string secret) => new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
 
-    private static string Token(string html) =>
+    internal static string Token(string html) =>
         Regex.Match(html, "name=\"__RequestVerificationToken\"[^>]*value=\"([^\"]+)\"").Groups[1].Value;
 
-    private static FormUrlEncodedContent CodeForm(string html, string code) => new(new Dictionary<string, string>
+    internal static FormUrlEncodedContent CodeForm(string html, string code) => new(new Dictionary<string, string>
     {
         ["__RequestVerificationToken"] = Token(html),
         ["_handler"] = "mfaCode",

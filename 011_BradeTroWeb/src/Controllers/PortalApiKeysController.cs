@@ -69,10 +69,10 @@ public class PortalApiKeysController : ControllerBase
         // A LifetimeDays of 90 becomes TimeSpan.FromDays(90); when it is omitted, expiresIn stays
         // null and no lifetime is passed.
         var expiresIn = payload.LifetimeDays is { } d ? TimeSpan.FromDays(d) : (TimeSpan?)null;
-        var email = User.FindFirstValue(ClaimTypes.Email) ?? "";
-        // createdBy falls back from the Name claim to the Email claim, and then to an empty
-        // string.
-        var name = User.FindFirstValue(ClaimTypes.Name) ?? email;
+        var email = User.FindFirstValue("email") ?? "";
+        // createdBy falls back from the identity's name to the "email" claim, and then to an
+        // empty string.
+        var name = User.Identity?.Name ?? email;
         // The key prefix is the user-key prefix, which ValidateAsync accepts beside the default.
         var result = await _service.CreateAsync(
             name: payload.Name,

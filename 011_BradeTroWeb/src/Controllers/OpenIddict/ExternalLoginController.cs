@@ -11,7 +11,9 @@ using MelneVex.Identity.Application.Common.Interfaces;
 using MelneVex.Identity.Application.IdentityProviders.Queries;
 using MelneVex.Identity.Application.Users.Commands;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
+using MelneVex.Identity.Domain.IdentityProviders;
 using MelneVex.Identity.Domain.Users;
+using BradeTro.Web.Services.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.Google;
@@ -32,11 +34,15 @@ public class ExternalLoginController : Controller
 {
     private readonly ISender _sender;
     private readonly ILicenseService _licenseService;
+    private readonly DynamicOidcSchemes _dynamicOidcSchemes;
+    private readonly IExternalIdpRepository _externalIdps;
 
-    public ExternalLoginController(ISender sender, ILicenseService licenseService)
+    public ExternalLoginController(ISender sender, ILicenseService licenseService, DynamicOidcSchemes dynamicOidcSchemes, IExternalIdpRepository externalIdps)
     {
         _sender = sender;
         _licenseService = licenseService;
+        _dynamicOidcSchemes = dynamicOidcSchemes;
+        _externalIdps = externalIdps;
     }
 
     /// <summary>
@@ -73,6 +79,8 @@ public class ExternalLoginController : Controller
             {
                 return Redirect("/account/login?error=unsupported_provider");
             }
+            // A provider created or edited since the start gets its scheme, or its new options, here.
+            await _dynamicOidcSchemes.RegisterActiveAsync(_externalIdps, HttpContext.RequestAborted);
             scheme = $"DynamicOidc-{idp.Name}";
         }
 

@@ -11,6 +11,7 @@
 using MelneVex.Identity.Application.Users.DTOs;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Application.Users.Commands.Mfa;
+using MelneVex.Identity.Application.Sessions.Commands;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Platform.Services.Services;
 using BradeTro.Web.Components.Layout;
@@ -431,6 +432,7 @@ public class LoginMfa : ComponentBase
                         var claims = new List<Claim>
                         {
                             new Claim("sub", user.Id.ToString()),
+                            new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()),
                             new Claim("name", user.Username),
                             new Claim("email", user.Email),
                             new Claim("FullName", $"{user.FirstName} {user.LastName}".Trim())
@@ -445,7 +447,7 @@ public class LoginMfa : ComponentBase
 
                         // Passing a non-empty authentication type makes identity.IsAuthenticated
                         // true.
-                        var identity = new ClaimsIdentity(claims, "Cookies");
+                        var identity = new ClaimsIdentity(claims, "Cookies", "name", ClaimTypes.Role);
                         var principal = new ClaimsPrincipal(identity);
 
                         // The cookie is non-persistent, so it does not outlive the browser
@@ -455,6 +457,11 @@ public class LoginMfa : ComponentBase
                             IsPersistent = false,
                             ExpiresUtc = DateTimeOffset.UtcNow.AddHours(8)
                         });
+
+                        // Recorded as the password sign-in records it (Login.cshtml.cs).
+                        HttpContext!.Session.SetString("sub", user.Id.ToString());
+                        await Sender.Send(new TrackSessionCommand(user.Id, HttpContext.Session.Id,
+                            HttpContext.Connection.RemoteIpAddress?.ToString() ?? "", HttpContext.Request.Headers.UserAgent.ToString()));
                     }
                 }
 

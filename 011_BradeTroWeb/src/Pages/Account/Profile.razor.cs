@@ -12,6 +12,7 @@ using MelneVex.Identity.Application.Permissions.DTOs;
 using MelneVex.Identity.Application.Permissions.Queries.ListPermissions;
 using MelneVex.Identity.Application.Roles.DTOs;
 using MelneVex.Identity.Application.Roles.Queries.GetRolesWithPermissions;
+using MelneVex.Identity.Application.Users.Commands;
 using MelneVex.Identity.Application.Users.DTOs;
 using MelneVex.Identity.Application.Users.Queries.GetUserById;
 using MelneVex.Platform.Services.Services;
@@ -734,10 +735,12 @@ public class Profile : ComponentBase
 
         try
         {
-            // Simulate save operation
-            await Task.Delay(300);
-            // The edited values stay in _model; this method only waits and then reports the
-            // localized success text.
+            // The names go to the user's record; the active and confirmed flags are sent back as
+            // loaded, and roles, department and groups are left out, so they stay as they are.
+            await Sender.Send(new UpdateUserCommand(_userId, _model.Username, _model.FirstName, _model.LastName,
+                _user!.EmailConfirmed, _user.IsActive));
+            // Reading the user back refreshes the summary column with the stored names.
+            await LoadUserData();
             _successMessage = Loc["ProfileUpdated"];
         }
         catch (Exception ex)

@@ -8,6 +8,7 @@
  * readable messages.
  */
 using MelneVex.Identity.Application.Common.Interfaces;
+using MelneVex.Identity.Application.Sessions.Commands;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Domain.Users;
 using MediatR;
@@ -61,8 +62,8 @@ public class LoginModel : PageModel
     /// Social sign-in shows only when the licence allows it and at least one provider has a
     /// non-empty client id configured.
     /// </summary>
-    public bool GoogleEnabled => !string.IsNullOrEmpty(_configuration["SocialLogin:Google:ClientId"]);
-    public bool MicrosoftEnabled => !string.IsNullOrEmpty(_configuration["SocialLogin:Microsoft:ClientId"]);
+    public bool GoogleEnabled => !string.IsNullOrEmpty(_configuration["Authentication:Google:ClientId"]);
+    public bool MicrosoftEnabled => !string.IsNullOrEmpty(_configuration["Authentication:Microsoft:ClientId"]);
     public bool ShowSocialLogin => _licenseService.IsSocialLoginEnabled() && (GoogleEnabled || MicrosoftEnabled);
 
     /// <summary>
@@ -277,7 +278,8 @@ public class LoginModel : PageModel
             claims.Add(new Claim(ClaimTypes.Role, roleId.ToString()));
         }
 
-        var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
+        // "name" is the name claim type, so User.Identity.Name is the username.
+        var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme, "name", ClaimTypes.Role);
         var principal = new ClaimsPrincipal(identity);
 
         // Session expires after 8 hours
@@ -292,5 +294,11 @@ public class LoginModel : PageModel
                 IsPersistent = isPersistent,
                 ExpiresUtc = expiresUtc
             });
+
+        // The sign-in is recorded under the request's session id, which the sessions page compares
+        // with its own; a stored value keeps that id for the following requests.
+        HttpContext.Session.SetString("sub", user.Id.ToString());
+        await _sender.Send(new TrackSessionCommand(user.Id, HttpContext.Session.Id,
+            HttpContext.Connection.RemoteIpAddress?.ToString() ?? "", Request.Headers.UserAgent.ToString()));
     }
 }
