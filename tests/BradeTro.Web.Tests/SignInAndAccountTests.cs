@@ -18,12 +18,15 @@ using MelneVex.Identity.Application.IdentityProviders.Commands;
 using MelneVex.Identity.Application.Users.Commands.CreateUser;
 using MelneVex.Identity.Application.Users.Commands.Mfa;
 using MelneVex.Identity.Application.Users.Queries.GetUserById;
+using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
+using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Services.Services;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -129,16 +132,20 @@ public sealed class SignInAndAccountTests : IClassFixture<ConsoleFactory>
     [Fact]
     public async Task A_profile_save_is_stored_and_read_back()
     {
-        var id = await CreateUserAsync("profile-user");
+        // The seeded identity admin edits their own profile; the save passes the admin-command
+        // check that the circuit's request runs (its user is the signed-in admin).
+        var id = (await SendAsync(new GetUserForAuthQuery(Email.Of(DataSeeder.DefaultAdminEmail))))!.Id;
+        var user = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, id.ToString()), new Claim(ClaimTypes.Role, "Admin")], "Cookies"));
         // The page renders in a scope of the console, as on a circuit, whose navigation manager
         // the circuit's start would initialize.
         await using var scope = _factory.Services.CreateAsyncScope();
         ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>())
             .Initialize("https://admin.mylan.test/", "https://admin.mylan.test/account/profile");
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = user };
         await using var context = new BunitContext();
         context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
         context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.AddAuthorization().SetAuthorized("profile-user").SetClaims(new Claim(ClaimTypes.NameIdentifier, id.ToString()));
+        context.AddAuthorization().SetAuthorized("admin").SetClaims([.. user.Claims]);
 
         var profile = context.Render<BradeTro.Web.Pages.Account.Profile>();
         profile.WaitForAssertion(() => Assert.NotEmpty(profile.FindAll("input.mud-input-slot")));

@@ -232,6 +232,7 @@ public class ExternalLoginController : Controller
         var claims = new List<Claim>
         {
             new("sub", user.Id.ToString()),
+            new(ClaimTypes.NameIdentifier, user.Id.ToString()),
             new("name", user.Username),
             new("email", user.Email),
             new("FullName", $"{user.FirstName} {user.LastName}".Trim())
@@ -243,7 +244,7 @@ public class ExternalLoginController : Controller
             claims.Add(new Claim(ClaimTypes.Role, roleId.ToString()));
         }
 
-        var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
+        var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme, "name", ClaimTypes.Role);
         var principal = new ClaimsPrincipal(identity);
 
         // A non-persistent session cookie whose ticket expires 8 hours after sign-in.

@@ -59,6 +59,13 @@ public class DynamicOidcSchemes : IConfigureNamedOptions<OpenIdConnectOptions>
         // The provider row admits http and https authorities.
         options.RequireHttpsMetadata = false;
         options.SignInScheme = "ExternalCookie";
+        // The remote handler marks the ticket's ".AuthScheme" with its scheme name; the callback
+        // reads the provider's name there, as Challenge stored it (Google's scheme is its name).
+        options.Events.OnTicketReceived = context =>
+        {
+            context.Properties!.Items[".AuthScheme"] = idp.Name;
+            return Task.CompletedTask;
+        };
     }
 
     public void Configure(OpenIdConnectOptions options) => Configure(Options.DefaultName, options);
