@@ -2,11 +2,14 @@
  * One request to each API controller of the console, signed in as the seeded admin, plus the error
  * path each one guards: API keys (create, list, empty name), key introspection (owner lookup, wrong
  * service token), portal keys (the user's own keys, refused without a user id), licence hub
- * (customer of a key, unknown key), deploy (admin-only, unknown job), metrics and webhooks.
+ * (customer of a key, unknown key), deploy (admin-only, unknown job), metrics and webhooks, and
+ * dynamic client registration under the RFC 7591 field names (a wrong admin token refused).
  */
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using BradeTro.Web.Services.Identity;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BradeTro.Web.Tests;
 
@@ -107,5 +110,36 @@ public sealed class ApiTests : IClassFixture<ConsoleFactory>
         Assert.Equal("cpu", (await metrics.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("metric").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/Webhooks")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_client_registers_under_the_rfc_7591_field_names_and_a_wrong_admin_token_is_refused()
+    {
+        using var client = _factory.CreateAdminClient();
+        HttpRequestMessage Register(string token) => new(HttpMethod.Post, "/connect/register")
+        {
+            Headers = { Authorization = new("Bearer", token) },
+            Content = JsonContent.Create(new
+            {
+                client_name = "Team Wiki",
+                redirect_uris = new[] { "https://wiki.example.test/cb" },
+                grant_types = new[] { "authorization_code", "refresh_token" },
+                scope = "openid profile",
+                metadata = new { melnevex_app_id = "wiki" },
+            }),
+        };
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Register("wrong-token"))).StatusCode);
+
+        var token = _factory.Services.GetRequiredService<SsoAdminTokenService>().Token;
+        var created = await client.SendAsync(Register(token));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var clientId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("client_id").GetString()!;
+        Assert.StartsWith("teamwiki-", clientId);
+
+        using var read = new HttpRequestMessage(HttpMethod.Get, "/connect/register/" + clientId) { Headers = { Authorization = new("Bearer", token) } };
+        var stored = await (await client.SendAsync(read)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("https://wiki.example.test/cb", stored.GetProperty("redirect_uris")[0].GetString());
+        Assert.Equal("wiki", stored.GetProperty("metadata").GetProperty("melnevex_app_id").GetString());
     }
 }

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using OpenIddict.Abstractions;
 using System.Security.Claims;
+using System.Text.Json.Serialization;
 
 namespace BradeTro.Web.Controllers.OpenIddict;
 
@@ -236,15 +237,15 @@ public class DynamicClientRegistrationController : ControllerBase
 }
 
 /// <summary>
-/// Body model for POST. Every property is nullable, so fields missing from the JSON bind as null
-/// and are defaulted in Register.
+/// Body model for POST, under the RFC 7591 field names that the responses use. Every property is
+/// nullable, so fields missing from the JSON bind as null and are defaulted in Register.
 /// </summary>
 public class DcrRegisterRequest
 {
-    public string? ClientName { get; set; }
-    public string[]? RedirectUris { get; set; }
-    public string[]? PostLogoutRedirectUris { get; set; }
-    public string[]? GrantTypes { get; set; }
+    [JsonPropertyName("client_name")] public string? ClientName { get; set; }
+    [JsonPropertyName("redirect_uris")] public string[]? RedirectUris { get; set; }
+    [JsonPropertyName("post_logout_redirect_uris")] public string[]? PostLogoutRedirectUris { get; set; }
+    [JsonPropertyName("grant_types")] public string[]? GrantTypes { get; set; }
     public string? Scope { get; set; }
     public DcrMetadataRequest? Metadata { get; set; }
 }
@@ -255,7 +256,7 @@ public class DcrRegisterRequest
 /// </summary>
 public class DcrMetadataRequest
 {
-    public string? MelneVexAppId { get; set; }
-    public DateTimeOffset? MelneVexInstalledAt { get; set; }
-    public string? MelneVexInstalledBy { get; set; }
+    [JsonPropertyName("melnevex_app_id")] public string? MelneVexAppId { get; set; }
+    [JsonPropertyName("melnevex_installed_at")] public DateTimeOffset? MelneVexInstalledAt { get; set; }
+    [JsonPropertyName("melnevex_installed_by")] public string? MelneVexInstalledBy { get; set; }
 }
