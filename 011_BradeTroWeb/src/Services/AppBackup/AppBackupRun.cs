@@ -16,7 +16,7 @@ public sealed class AppBackupRun
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid JobId { get; set; }
     public string InstanceId { get; set; } = "";
-    public string Trigger { get; set; } = "scheduled"; // scheduled | run-now
+    public string Trigger { get; set; } = "scheduled"; // scheduled | manual
     public string Status { get; set; } = "running";   // running | success | failed
     public DateTime StartedAt { get; set; } = DateTime.UtcNow;
     public DateTime? FinishedAt { get; set; }

@@ -5,7 +5,10 @@
  * closes without cancel, and after a delete. Local and SMB targets are tested against the
  * filesystem. Restic targets are tested by building a repo spec through `AppBackupShipper`,
  * initializing the repo and counting its snapshots. Store and restic calls run inside
- * `ErrorHandler.RunAsync`, each with a title and an operation key.
+ * `ErrorHandler.RunAsync`, each with a title and an operation key. Below the targets, the app-backup
+ * jobs of the job store: New and Edit open JobEditDialog, Run now runs the job through
+ * `AppBackupRunner` as a manual run, Verify loads its newest snapshot's dumps through
+ * `AppBackupVerifyService`, Runs opens RunHistoryDialog and Restore opens RestoreDialog.
  */
 using MelneVex.Platform.Services.Services;
 using BradeTro.Web.Services.AppBackup;
@@ -36,12 +39,17 @@ public class Targets : ComponentBase
     [Inject] private IConfiguration Configuration { get; set; } = null!;
     [Inject] private IAppBackupResticClient Restic { get; set; } = null!;
     [Inject] private IAppBackupTargetStore TargetStore { get; set; } = null!;
+    [Inject] private IAppBackupJobStore JobStore { get; set; } = null!;
+    [Inject] private AppBackupRunner Runner { get; set; } = null!;
+    [Inject] private AppBackupVerifyService Verifier { get; set; } = null!;
     /// <summary>
     /// Starts as an empty list so the table can render before the first load. Each load replaces it
     /// with a new list rather than changing it in place, and keeps the old one when the load yields
     /// null.
     /// </summary>
     private List<AppBackupTarget> _targets = [];
+    /// <summary>The jobs, loaded beside the targets by `LoadAsync` in the same way.</summary>
+    private List<AppBackupJob> _jobs = [];
     /// <summary>
     /// Feeds the table's `Loading` parameter, and only `LoadAsync` sets or clears it.
     /// </summary>
@@ -187,6 +195,84 @@ public class Targets : ComponentBase
             paper.CloseComponent();
         }));
         builder.CloseComponent();
+
+        builder.OpenComponent<MudText>(103);
+        builder.AddComponentParameter(104, "Typo", Typo.h6);
+        builder.AddComponentParameter(105, "Class", "mt-6 mb-2");
+        builder.AddAttribute(106, "ChildContent", (RenderFragment)(text => text.AddContent(107, Loc["AppBackupJobs"])));
+        builder.CloseComponent();
+
+        builder.OpenComponent<MudPaper>(108);
+        builder.AddComponentParameter(109, "Class", "pa-4");
+        builder.AddAttribute(110, "ChildContent", (RenderFragment)(paper =>
+        {
+            paper.OpenComponent<MudButton>(111);
+            paper.AddComponentParameter(112, "Variant", Variant.Filled);
+            paper.AddComponentParameter(113, "Color", Color.Primary);
+            paper.AddComponentParameter(114, "StartIcon", Icons.Material.Filled.Add);
+            paper.AddComponentParameter(115, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenJobAsync(null)));
+            paper.AddAttribute(116, "ChildContent", (RenderFragment)(button => button.AddContent(117, Loc["AppBackupNewJob"])));
+            paper.CloseComponent();
+
+            paper.OpenComponent<MudTable<AppBackupJob>>(118);
+            paper.AddComponentParameter(119, "Items", _jobs);
+            paper.AddComponentParameter(120, "Hover", true);
+            paper.AddComponentParameter(121, "Dense", true);
+            paper.AddComponentParameter(122, "Loading", _loading);
+            paper.AddComponentParameter(123, "HeaderContent", (RenderFragment)(header =>
+            {
+                foreach (var key in new[] { "Name", "AppBackupInstance", "AppBackupSchedule", "AppBackupLastVerify", "Actions" })
+                {
+                    header.OpenComponent<MudTh>(124);
+                    header.AddAttribute(125, "ChildContent", (RenderFragment)(th => th.AddContent(126, Loc[key])));
+                    header.CloseComponent();
+                }
+            }));
+            // As for the targets, each row's buttons capture that row's job.
+            paper.AddComponentParameter(127, "RowTemplate", (RenderFragment<AppBackupJob>)(job => row =>
+            {
+                foreach (var cell in new[] { job.DisplayName, job.InstanceId, job.ScheduleTimeLocal, $"{job.LastVerifyStatus ?? "-"} {job.LastVerifyDetail}" })
+                {
+                    row.OpenComponent<MudTd>(128);
+                    row.AddAttribute(129, "ChildContent", (RenderFragment)(td => td.AddContent(130, cell)));
+                    row.CloseComponent();
+                }
+                row.OpenComponent<MudTd>(131);
+                row.AddAttribute(132, "ChildContent", (RenderFragment)(td =>
+                {
+                    foreach (var (icon, title, action) in new (string, string, Func<Task>)[]
+                    {
+                        (Icons.Material.Filled.PlayArrow, Loc["AppBackupRunNow"], () => RunNowAsync(job)),
+                        (Icons.Material.Filled.FactCheck, Loc["Verify"], () => VerifyAsync(job)),
+                        (Icons.Material.Filled.History, Loc["AppBackupRuns"], () => ShowAsync<RunHistoryDialog>(
+                            $"{Loc["AppBackupRuns"]}: {job.DisplayName}", new DialogParameters { ["JobId"] = job.Id, ["DisplayName"] = job.DisplayName })),
+                        (Icons.Material.Filled.Unarchive, Loc["Restore"], () => ShowAsync<RestoreDialog>(
+                            $"{Loc["Restore"]}: {job.InstanceId}", new DialogParameters { ["InstanceId"] = job.InstanceId, ["JobId"] = job.Id })),
+                        (Icons.Material.Filled.Edit, Loc["Edit"], () => OpenJobAsync(job)),
+                        (Icons.Material.Filled.Delete, Loc["Delete"], () => DeleteJobAsync(job)),
+                    })
+                    {
+                        td.OpenComponent<MudIconButton>(133);
+                        td.AddComponentParameter(134, "Icon", icon);
+                        td.AddComponentParameter(135, "Size", Size.Small);
+                        td.AddComponentParameter(136, "Title", title);
+                        td.AddComponentParameter(137, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, action));
+                        td.CloseComponent();
+                    }
+                }));
+                row.CloseComponent();
+            }));
+            paper.AddComponentParameter(138, "NoRecordsContent", (RenderFragment)(empty =>
+            {
+                empty.OpenComponent<MudAlert>(139);
+                empty.AddComponentParameter(140, "Severity", Severity.Info);
+                empty.AddComponentParameter(141, "Class", "mt-2");
+                empty.AddAttribute(142, "ChildContent", (RenderFragment)(alert => alert.AddContent(143, Loc["AppBackupNoJobs"])));
+                empty.CloseComponent();
+            }));
+            paper.CloseComponent();
+        }));
+        builder.CloseComponent();
     }
 
     /// <summary>
@@ -206,6 +292,7 @@ public class Targets : ComponentBase
             // receives null.
             _targets = await ErrorHandler.RunAsync(() => TargetStore.ListAsync(), Loc["NavAppBackupTargets"], "AppBackupTargets.LoadAsync")
                        ?? _targets;
+            _jobs = await ErrorHandler.RunAsync(() => JobStore.ListAsync(), Loc["AppBackupJobs"], "AppBackupJobs.LoadAsync") ?? _jobs;
         }
         finally
         {
@@ -221,12 +308,18 @@ public class Targets : ComponentBase
     /// </summary>
     private async Task OpenCreateAsync() => await OpenEditAsync(null);
 
-    private async Task OpenEditAsync(AppBackupTarget? target)
+    // `Target` is always set, so in create mode the dialog gets an explicit null.
+    private Task OpenEditAsync(AppBackupTarget? target) =>
+        ShowAsync<TargetEditDialog>(target is null ? "New backup target" : $"Edit {target.Name}", new DialogParameters { ["Target"] = target });
+
+    /// <summary>A null job means create, as for the targets.</summary>
+    private Task OpenJobAsync(AppBackupJob? job) =>
+        ShowAsync<JobEditDialog>(job is null ? Loc["AppBackupNewJob"] : $"{Loc["Edit"]} {job.DisplayName}", new DialogParameters { ["Job"] = job });
+
+    private async Task ShowAsync<TDialog>(string title, DialogParameters parameters) where TDialog : IComponent
     {
-        // `Target` is always set, so in create mode the dialog gets an explicit null.
-        var parameters = new DialogParameters { ["Target"] = target };
         var options = new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true, CloseButton = true };
-        var dialog = await DialogService.ShowAsync<TargetEditDialog>(target is null ? "New backup target" : $"Edit {target.Name}", parameters, options);
+        var dialog = await DialogService.ShowAsync<TDialog>(title, parameters, options);
         // Awaiting `Result` waits until the dialog closes. The list is reloaded only for a result
         // that is not canceled, so backing out of the dialog leaves the table as it was.
         var result = await dialog.Result;
@@ -291,6 +384,30 @@ public class Targets : ComponentBase
             await LoadAsync();
         }, Loc["NavAppBackupTargets"], "AppBackupTargets.DeleteAsync");
     }
+
+    /// <summary>
+    /// A run that fails reaches `RunAsync` as the runner's exception, after the runner has recorded
+    /// it; the history shows both outcomes.
+    /// </summary>
+    private async Task RunNowAsync(AppBackupJob job) => await ErrorHandler.RunAsync(async () =>
+    {
+        await Runner.RunJobAsync(job, "manual", CancellationToken.None);
+        Snackbar.Add(Loc.Format("AppBackupRunDone", job.DisplayName), Severity.Success);
+    }, Loc["AppBackupRunNow"], "AppBackupJobs.RunNowAsync");
+
+    /// <summary>The verify service records its outcome on the job, so the list is reloaded.</summary>
+    private async Task VerifyAsync(AppBackupJob job) => await ErrorHandler.RunAsync(async () =>
+    {
+        var result = await Verifier.VerifyLatestSnapshotAsync(job);
+        Snackbar.Add(result.Summary, result.Status == BackupVerifyStatus.Verified ? Severity.Success : Severity.Warning);
+        await LoadAsync();
+    }, Loc["Verify"], "AppBackupJobs.VerifyAsync");
+
+    private async Task DeleteJobAsync(AppBackupJob job) => await ErrorHandler.RunAsync(async () =>
+    {
+        await JobStore.DeleteAsync(job.Id);
+        await LoadAsync();
+    }, Loc["AppBackupJobs"], "AppBackupJobs.DeleteAsync");
 
     /// <summary>
     /// Local and SMB targets show their raw path. For restic the REST arm is checked first, so a
