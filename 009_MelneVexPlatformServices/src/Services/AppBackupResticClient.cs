@@ -157,7 +157,8 @@ public sealed class AppBackupResticClient(ILogger<AppBackupResticClient> logger)
         var stdoutLines = new List<string>();
         string? lastError = null;
         // Both pipes are drained concurrently so that neither fills up and stalls restic. Every
-        // stdout line is kept, but only the most recent stderr line is retained.
+        // stdout line is kept, but only the most recent non-blank stderr line is retained (restic
+        // ends its fatal message with a blank line).
         var stdoutTask = Task.Run(async () =>
         {
             while (await process.StandardOutput.ReadLineAsync(ct) is { } line)
@@ -170,7 +171,7 @@ public sealed class AppBackupResticClient(ILogger<AppBackupResticClient> logger)
         var stderrTask = Task.Run(async () =>
         {
             while (await process.StandardError.ReadLineAsync(ct) is { } line)
-                lastError = line;
+                if (!string.IsNullOrWhiteSpace(line)) lastError = line;
         }, ct);
 
         // The readers end when their streams close; waiting for the exit afterwards makes ExitCode

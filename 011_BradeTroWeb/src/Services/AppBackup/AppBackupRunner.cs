@@ -116,7 +116,10 @@ public sealed class AppBackupRunner
                     throw new InvalidOperationException("One or more targets failed: " +
                         string.Join("; ", results.Where(r => r.Status == "failed").Select(r => r.TargetName + ": " + r.Detail)));
 
-                await _runs.MarkSuccessAsync(run.Id, collection.StagingDir, collection.TotalBytes, Serialize(steps));
+                // The run keeps the snapshot folder of its first local/SMB target, which a restore
+                // reads back; the staging folder is deleted below.
+                var snapshotDir = results.FirstOrDefault(r => targets.Any(t => t.Id == r.TargetId && t.Type is "local" or "smb"))?.Detail;
+                await _runs.MarkSuccessAsync(run.Id, snapshotDir, collection.TotalBytes, Serialize(steps));
                 return run;
             }
             catch (Exception ex)
