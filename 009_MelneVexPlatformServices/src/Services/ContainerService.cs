@@ -190,7 +190,7 @@ public class ContainerService : IContainerService
     {
         SanitizeInput(containerId, nameof(containerId));
 
-        await foreach (var line in _docker.StreamContainerLogsAsync(containerId, tailLines: 50, cancellationToken))
+        await foreach (var line in _docker.StreamContainerLogsAsync(containerId, tailLines: 0, cancellationToken))
         {
             yield return line;
         }

@@ -22,7 +22,7 @@ public sealed class LogStreamHub : Hub
         _containers = containers;
     }
 
-    /// <summary>Live log lines of the container (id or name), starting with its recent tail.</summary>
+    /// <summary>Live log lines of the container (id or name) written from now on.</summary>
     public async IAsyncEnumerable<string> StreamLogs(string containerId, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         await foreach (var line in _containers.StreamContainerLogsAsync(containerId, cancellationToken))

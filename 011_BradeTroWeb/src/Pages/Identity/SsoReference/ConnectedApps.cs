@@ -164,7 +164,7 @@ public class ConnectedApps : ComponentBase
             header.OpenComponent<MudButton>(44);
             header.AddComponentParameter(45, "Variant", Variant.Filled);
             header.AddComponentParameter(46, "Color", Color.Primary);
-            header.AddComponentParameter(47, "Href", "/admin/clients/create");
+            header.AddComponentParameter(47, "Href", "/task-center/add-client");
             header.AddComponentParameter(48, "StartIcon", AddIcon);
             header.AddAttribute(49, "ChildContent", (RenderFragment)(text =>
             {
@@ -277,7 +277,7 @@ public class ConnectedApps : ComponentBase
                 paper.OpenComponent<MudButton>(107);
                 paper.AddComponentParameter(108, "Variant", Variant.Outlined);
                 paper.AddComponentParameter(109, "Color", Color.Primary);
-                paper.AddComponentParameter(110, "Href", "/admin/clients/create");
+                paper.AddComponentParameter(110, "Href", "/task-center/add-client");
                 paper.AddComponentParameter(111, "StartIcon", AddIcon);
                 paper.AddAttribute(112, "ChildContent", (RenderFragment)(text =>
                 {
@@ -477,9 +477,9 @@ public class ConnectedApps : ComponentBase
                             actions.AddComponentParameter(213, "Icon", EditIcon);
                             actions.AddComponentParameter(214, "Size", Size.Small);
                             actions.AddComponentParameter(215, "Color", Color.Default);
-                            // The client id is escaped so it stays one path segment; for example,
-                            // "my app/1" becomes "/admin/clients/my%20app%2F1".
-                            actions.AddComponentParameter(216, "Href", "/admin/clients/" + Uri.EscapeDataString(context.ClientId));
+                            // The client id is escaped so it stays one query value; for example,
+                            // "my app/1" becomes "/task-center/who-has-access?clientId=my%20app%2F1".
+                            actions.AddComponentParameter(216, "Href", "/task-center/who-has-access?clientId=" + Uri.EscapeDataString(context.ClientId));
                             actions.AddComponentParameter(217, "Title", Loc["EditClient"]);
                             actions.CloseComponent();
                         }));

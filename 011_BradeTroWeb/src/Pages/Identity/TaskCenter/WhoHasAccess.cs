@@ -26,8 +26,8 @@ using MudBlazor;
 namespace BradeTro.Web.Pages.Identity.TaskCenter;
 
 /// <summary>
-/// Only callers meeting the "UsersManage" policy reach the page; the route has no parameters, so
-/// the chosen application lives only in component state and is gone after a reload.
+/// Only callers meeting the "UsersManage" policy reach the page; a clientId query value (the
+/// connected-apps page links one) is chosen on opening, and later choices live in component state.
 /// </summary>
 [Authorize(Policy = "UsersManage")]
 [Route("/task-center/who-has-access")]
@@ -52,6 +52,8 @@ public class WhoHasAccess : ComponentBase
     /// which come straight from repositories.
     /// </summary>
     [Inject] private ISender Sender { get; set; } = default!;
+
+    [SupplyParameterFromQuery] public string? ClientId { get; set; }
 
     /// <summary>
     /// Filled once during initialization and read on every render to build the picker items, in the
@@ -565,11 +567,12 @@ public class WhoHasAccess : ComponentBase
 
     /// <summary>
     /// Runs LoadClientsAsync through ErrorHandler with a localized failure message and a label
-    /// naming this call site; this path never sets _errorMessage.
+    /// naming this call site, then chooses the clientId of the query, if any.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
         await ErrorHandler.RunAsync(LoadClientsAsync, Loc["FailedToLoadClients"], "WhoHasAccess.OnInitializedAsync");
+        if (ClientId is not null) await OnClientSelected(ClientId);
     }
 
     private async Task LoadClientsAsync()
