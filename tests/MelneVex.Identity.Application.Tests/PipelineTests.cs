@@ -1,6 +1,7 @@
 /*
  * The application part as Program joins it (AddApplication): every request reaches a handler, and
- * the validation and admin-command behaviours stop a request before its handler runs.
+ * the validation and admin-command behaviours stop a request before its handler runs; a user
+ * without the admin policy may still update their own names.
  */
 using System.Security.Claims;
 using FluentValidation;
@@ -8,6 +9,7 @@ using MediatR;
 using MelneVex.Identity.Application;
 using MelneVex.Identity.Application.Common.Behaviors;
 using MelneVex.Identity.Application.Common.Exceptions;
+using MelneVex.Identity.Application.Users.Commands;
 using MelneVex.Identity.Application.Users.Commands.CreateUser;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -97,5 +99,22 @@ public class PipelineTests
         var id = Guid.NewGuid();
 
         Assert.Equal(id, await behaviour.Handle(ValidCreate, _ => Task.FromResult(id), default));
+    }
+
+    [Fact]
+    public async Task UpdateUser_OfTheCallersOwnNames_PassesWithoutThePolicy_ButNotForAnotherUserOrWithRoles()
+    {
+        var id = Guid.NewGuid();
+        var plainUser = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, id.ToString()) }, "test"));
+        using var sp = Build(plainUser);
+        var behaviour = new AuthorizationBehavior<UpdateUserCommand, Unit>(
+            sp.GetRequiredService<IHttpContextAccessor>(),
+            sp.GetRequiredService<Microsoft.AspNetCore.Authorization.IAuthorizationService>(),
+            NullLogger<AuthorizationBehavior<UpdateUserCommand, Unit>>.Instance);
+        Task<Unit> Send(UpdateUserCommand command) => behaviour.Handle(command, _ => Task.FromResult(Unit.Value), default);
+
+        Assert.Equal(Unit.Value, await Send(new UpdateUserCommand(id, "bob", "Bob", "Lee", true, true)));
+        await Assert.ThrowsAsync<ForbiddenAccessException>(() => Send(new UpdateUserCommand(Guid.NewGuid(), "ann", "Ann", "Lee", true, true)));
+        await Assert.ThrowsAsync<ForbiddenAccessException>(() => Send(new UpdateUserCommand(id, "bob", "Bob", "Lee", true, true, RoleIds: [Guid.NewGuid()])));
     }
 }

@@ -1,8 +1,10 @@
 /*
  * The admin-command check: a request that implements IAdminCommand runs only when the caller of
- * the current HTTP request satisfies the policy it names. Without an HTTP context (a background
- * job, or a Blazor circuit whose page already carries the [Authorize] policy) the request passes.
+ * the current HTTP request satisfies the policy it names or is the request's self-service user (a
+ * user's own profile). Without an HTTP context (a background job, or a Blazor circuit whose page
+ * already carries the [Authorize] policy) the request passes.
  */
+using System.Security.Claims;
 using MelneVex.Identity.Application.Common.Exceptions;
 using MediatR;
 using Microsoft.AspNetCore.Authorization;
@@ -30,7 +32,8 @@ public sealed class AuthorizationBehavior<TRequest, TResponse> : IPipelineBehavi
 
     public async Task<TResponse> Handle(TRequest request, RequestHandlerDelegate<TResponse> next, CancellationToken cancellationToken)
     {
-        if (request is IAdminCommand adminCommand && _httpContextAccessor.HttpContext?.User is { } user)
+        if (request is IAdminCommand adminCommand && _httpContextAccessor.HttpContext?.User is { } user
+            && !(adminCommand.SelfServiceUserId is { } self && user.FindFirst(ClaimTypes.NameIdentifier)?.Value == self.ToString()))
         {
             var result = await _authorizationService.AuthorizeAsync(user, null, adminCommand.RequiredPolicy);
             if (!result.Succeeded)

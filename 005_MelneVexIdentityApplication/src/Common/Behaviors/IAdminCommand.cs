@@ -11,4 +11,7 @@ namespace MelneVex.Identity.Application.Common.Behaviors;
 public interface IAdminCommand
 {
     string RequiredPolicy { get; }
+
+    /// <summary>The user whose own request passes without the policy (self-service); null for none.</summary>
+    Guid? SelfServiceUserId => null;
 }

@@ -1,7 +1,7 @@
 /*
  * Carries an admin's edit to a user's profile, active flag and email confirmation, and optionally
  * roles, department and groups. Optional fields left out default to null. RequiredPolicy names
- * UsersManage.
+ * UsersManage; a user may send it for their own names (with no roles, department or groups).
  */
 using MelneVex.Identity.Application.Common.Behaviors;
 using MelneVex.Identity.Domain.Departments;
@@ -22,4 +22,5 @@ public sealed record UpdateUserCommand(
     DepartmentId? DepartmentId = null) : IRequest<Unit>, IAdminCommand
 {
     public string RequiredPolicy => "UsersManage";
+    public Guid? SelfServiceUserId => RoleIds is null && Department is null && Groups is null && DepartmentId is null ? UserId : null;
 }

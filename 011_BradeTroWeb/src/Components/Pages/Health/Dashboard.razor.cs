@@ -380,20 +380,12 @@ public partial class Dashboard : ComponentBase, IDisposable
                 _ => 100
             };
 
-            Task<List<TimeSeriesSample>> cpuTask = SafeGetSamples("cpu", from, to, maxPoints);
-            Task<List<TimeSeriesSample>> memTask = SafeGetSamples("memory", from, to, maxPoints);
-            Task<List<TimeSeriesSample>> diskTask = SafeGetSamples("disk", from, to, maxPoints);
-
-            // SafeGetSamples catches its own failures, so this await completes normally. The catch
-            // below mainly covers BuildChartSeries and message formatting.
-            await Task.WhenAll(cpuTask, memTask, diskTask);
-
-            // Task.Result on already-completed tasks — the types are
-            // explicit above so the compiler knows these are real
-            // Result accesses, not tuple ordering.
-            _cpuHistory = cpuTask.Result;
-            _memoryHistory = memTask.Result;
-            _diskHistory = diskTask.Result;
+            // One query after the other: the three share the circuit's one DbContext. SafeGetSamples
+            // catches its own failures, so the catch below mainly covers BuildChartSeries and
+            // message formatting.
+            _cpuHistory = await SafeGetSamples("cpu", from, to, maxPoints);
+            _memoryHistory = await SafeGetSamples("memory", from, to, maxPoints);
+            _diskHistory = await SafeGetSamples("disk", from, to, maxPoints);
 
             BuildChartSeries();
             _chartDataLoaded = true;
