@@ -26,9 +26,13 @@ public class ConsoleFactory : WebApplicationFactory<Program>
 
     protected virtual string ConnectionString => $"Data Source={Path.Combine(Root, "controlplane.db")}";
 
+    /// <summary>Starts the console with first-run setup complete (the data folder's marker file).</summary>
+    public bool SetupComplete { get; init; }
+
     protected override IHost CreateHost(IHostBuilder builder)
     {
         Directory.CreateDirectory(DataPath);
+        if (SetupComplete) File.WriteAllText(Path.Combine(DataPath, ".setup-complete"), "");
         Environment.SetEnvironmentVariable("MelneVex__DataPath", DataPath);
         Environment.SetEnvironmentVariable("LocalCa__DataDir", Path.Combine(Root, "certs"));
         Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", ConnectionString);

@@ -2,9 +2,12 @@
  * The program started in-process: it serves /health, publishes the OpenID discovery document,
  * lets the first-run admin sign in locally and refuses a wrong password, lets a user with
  * two-factor sign in with a password and the current authenticator code (a wrong code is
- * refused), and with its database unreachable it sends requests to /setup.
+ * refused), and with its database unreachable it sends requests to /setup. After setup is
+ * complete the sign-in page answers on the admin and SSO hosts, and a signed-in browser is sent
+ * to /setup while the database is unreachable.
  */
 using System.Net;
+using System.Security.Claims;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using MediatR;
@@ -12,8 +15,11 @@ using MelneVex.Identity.Application.Users.Commands.Mfa;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using OtpNet;
 
 namespace BradeTro.Web.Tests;
@@ -145,6 +151,37 @@ public sealed class DegradedStartTests : IClassFixture<DegradedConsoleFactory>
         Assert.Equal(HttpStatusCode.Redirect, page.StatusCode);
         Assert.Equal("/setup", page.Headers.Location!.ToString());
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/health")).StatusCode);
+    }
+}
+
+public sealed class CompletedSetupTests
+{
+    [Fact]
+    public async Task After_setup_sign_in_answers_on_the_admin_and_sso_hosts_and_degraded_mode_sends_a_signed_in_browser_to_setup()
+    {
+        using (var factory = new ConsoleFactory { SetupComplete = true })
+        {
+            foreach (var (host, path) in new[] { ("admin.mylan.test", "/admin/users"), ("sso.mylan.test", "/") })
+            {
+                using var client = factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://" + host) });
+                var page = await client.GetAsync(path);
+                Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+                Assert.Equal("https://" + host + "/account/login", page.RequestMessage!.RequestUri!.GetLeftPart(UriPartial.Path));
+                Assert.Contains("name=\"Password\"", await page.Content.ReadAsStringAsync());
+            }
+        }
+
+        using (var factory = new DegradedConsoleFactory { SetupComplete = true })
+        {
+            // The cookie the sign-in page writes, protected with this console's keys.
+            var cookie = factory.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get(CookieAuthenticationDefaults.AuthenticationScheme);
+            var identity = new ClaimsIdentity([new Claim("name", "admin"), new Claim("email", DataSeeder.DefaultAdminEmail)], CookieAuthenticationDefaults.AuthenticationScheme);
+            using var client = factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://" + ConsoleFactory.AdminHost) });
+            client.DefaultRequestHeaders.Add("Cookie", cookie.Cookie.Name + "=" + cookie.TicketDataFormat.Protect(new AuthenticationTicket(new ClaimsPrincipal(identity), CookieAuthenticationDefaults.AuthenticationScheme)));
+            var page = await client.GetAsync("/admin/users");
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            Assert.Equal("/setup", page.RequestMessage!.RequestUri!.AbsolutePath);
+        }
     }
 }
 

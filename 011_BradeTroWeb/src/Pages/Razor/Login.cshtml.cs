@@ -4,13 +4,14 @@
  * LDAP is enabled. Every other account is checked against its stored hash and salt. Both paths
  * then require an active account. From there they either issue a short pending cookie and move to
  * the second-factor page, or sign in with the full cookie carrying identity and role claims. A
- * returnUrl is followed only when it is local. OnGet turns error codes from the query string into
- * readable messages.
+ * returnUrl is followed only when it is local or on the LAN domain. OnGet turns error codes from
+ * the query string into readable messages.
  */
 using MelneVex.Identity.Application.Common.Interfaces;
 using MelneVex.Identity.Application.Sessions.Commands;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Domain.Users;
+using MelneVex.Platform.Services.Abstractions;
 using MediatR;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -161,9 +162,9 @@ public class LoginModel : PageModel
             // applies either way.
             await SignInUserAsync(user, RememberMe);
 
-            // IsLocalUrl keeps the redirect on this site. An empty or external returnUrl falls
-            // back to the root.
-            if (!string.IsNullOrEmpty(returnUrl) && Url.IsLocalUrl(returnUrl))
+            // A local returnUrl, or one on the LAN domain (the portal page that sent the browser
+            // to the SSO host's sign-in), is followed. Any other returnUrl falls back to the root.
+            if (!string.IsNullOrEmpty(returnUrl) && Program.IsPlatformReturnUrl(returnUrl, HttpContext.RequestServices.GetRequiredService<ILanDomainProvider>().CurrentDomain))
             {
                 return Redirect(returnUrl);
             }
@@ -221,7 +222,7 @@ public class LoginModel : PageModel
 
         await SignInUserAsync(existingUser, RememberMe);
 
-        if (!string.IsNullOrEmpty(returnUrl) && Url.IsLocalUrl(returnUrl))
+        if (!string.IsNullOrEmpty(returnUrl) && Program.IsPlatformReturnUrl(returnUrl, HttpContext.RequestServices.GetRequiredService<ILanDomainProvider>().CurrentDomain))
         {
             return Redirect(returnUrl);
         }

@@ -3,8 +3,8 @@
  * email claim first, then by a GUID sub or NameIdentifier claim. The transformation then drops an
  * empty role claim and adds an email claim if none came in. It also adds one role-name claim per
  * assigned role and one permission-code claim per distinct permission across those roles.
- * Unauthenticated or unmatched principals are returned untouched. All database work runs
- * synchronously before a completed Task is returned.
+ * Unauthenticated or unmatched principals, and any while the database cannot be read, are
+ * returned untouched. All database work runs synchronously before a completed Task is returned.
  */
 using System.Security.Claims;
 using MelneVex.Identity.Domain.Permissions;
@@ -36,15 +36,23 @@ public class UserClaimsTransformation : IClaimsTransformation
 
         // Look up user by email, or by sub (user id)
         User? user = null;
-        if (!string.IsNullOrEmpty(email))
+        try
         {
-            user = _dbContext.Users.FirstOrDefault(u => u.Email == Email.Of(email));
+            if (!string.IsNullOrEmpty(email))
+            {
+                user = _dbContext.Users.FirstOrDefault(u => u.Email == Email.Of(email));
+            }
+            // This is a fallback used only when the email lookup found nothing. A sub that is not a
+            // GUID is ignored.
+            if (user is null && !string.IsNullOrEmpty(sub) && Guid.TryParse(sub, out var subGuid))
+            {
+                user = _dbContext.Users.FirstOrDefault(u => u.Id == UserId.From(subGuid));
+            }
         }
-        // This is a fallback used only when the email lookup found nothing. A sub that is not a
-        // GUID is ignored.
-        if (user is null && !string.IsNullOrEmpty(sub) && Guid.TryParse(sub, out var subGuid))
+        catch
         {
-            user = _dbContext.Users.FirstOrDefault(u => u.Id == UserId.From(subGuid));
+            // The database is unreachable (degraded mode): the principal goes on untouched, so the
+            // degraded-mode gate can send the request to /setup.
         }
 
         if (user is null)
