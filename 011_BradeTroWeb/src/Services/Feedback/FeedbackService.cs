@@ -1,5 +1,5 @@
 /*
- * Stores feedback submissions in a feedback_submissions table and tries to forward each new one to
+ * Stores feedback submissions in a console_feedback table and tries to forward each new one to
  * a deployed ticketsystem instance. Every public method first calls EnsureSchemaAsync, which
  * creates the table once per service instance. It then opens a new connection from the
  * DefaultConnection string and picks SQLite or PostgreSQL SQL through
@@ -83,13 +83,13 @@ public sealed class FeedbackService : IFeedbackService
         // last_insert_rowid() in the same command, PostgreSQL through RETURNING id.
         cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
             ? """
-                INSERT INTO feedback_submissions
+                INSERT INTO console_feedback
                     (event_id, category, summary, message, page, user_name, status, created_at, relayed)
                     VALUES (@eid, @cat, @sum, @msg, @page, @user, 'New', @created, 0);
                 SELECT last_insert_rowid();
               """
             : """
-                INSERT INTO feedback_submissions
+                INSERT INTO console_feedback
                     (event_id, category, summary, message, page, user_name, status, created_at, relayed)
                     VALUES (@eid, @cat, @sum, @msg, @page, @user, 'New', @created, false)
                     RETURNING id;
@@ -128,9 +128,9 @@ public sealed class FeedbackService : IFeedbackService
         // and id breaks ties between equal created_at values.
         cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
             ? "SELECT id, event_id, category, summary, message, page, user_name, status, created_at, relayed " +
-              $"FROM feedback_submissions ORDER BY created_at DESC, id DESC LIMIT {Math.Max(1, limit)}"
+              $"FROM console_feedback ORDER BY created_at DESC, id DESC LIMIT {Math.Max(1, limit)}"
             : "SELECT id, event_id, category, summary, message, page, user_name, status, created_at, relayed " +
-              $"FROM feedback_submissions ORDER BY created_at DESC, id DESC LIMIT {Math.Max(1, limit)}";
+              $"FROM console_feedback ORDER BY created_at DESC, id DESC LIMIT {Math.Max(1, limit)}";
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
@@ -158,8 +158,8 @@ public sealed class FeedbackService : IFeedbackService
         await using var conn = await ControlPlaneDatabase.OpenAsync(_cs);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
-            ? "UPDATE feedback_submissions SET status = @status WHERE id = @id"
-            : "UPDATE feedback_submissions SET status = @status WHERE id = @id";
+            ? "UPDATE console_feedback SET status = @status WHERE id = @id"
+            : "UPDATE console_feedback SET status = @status WHERE id = @id";
         AddParam(cmd, "@status", status);
         AddParam(cmd, "@id", id);
         // Also returns false when no row has this id, because zero rows are affected.
@@ -238,8 +238,8 @@ public sealed class FeedbackService : IFeedbackService
             await using var conn = await ControlPlaneDatabase.OpenAsync(_cs);
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
-                ? "UPDATE feedback_submissions SET relayed = 1, relayed_at = @now WHERE id = @id"
-                : "UPDATE feedback_submissions SET relayed = true, relayed_at = @now WHERE id = @id";
+                ? "UPDATE console_feedback SET relayed = 1, relayed_at = @now WHERE id = @id"
+                : "UPDATE console_feedback SET relayed = true, relayed_at = @now WHERE id = @id";
             AddParam(cmd, "@now", DateTime.UtcNow);
             AddParam(cmd, "@id", id);
             await cmd.ExecuteNonQueryAsync();
@@ -266,7 +266,7 @@ public sealed class FeedbackService : IFeedbackService
             // conversions in ListAsync depend on these types.
             cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
                 ? """
-                  CREATE TABLE IF NOT EXISTS feedback_submissions (
+                  CREATE TABLE IF NOT EXISTS console_feedback (
                       id         INTEGER PRIMARY KEY AUTOINCREMENT,
                       event_id   TEXT NOT NULL UNIQUE,
                       category   TEXT NOT NULL,
@@ -281,7 +281,7 @@ public sealed class FeedbackService : IFeedbackService
                   );
                   """
                 : """
-                  CREATE TABLE IF NOT EXISTS feedback_submissions (
+                  CREATE TABLE IF NOT EXISTS console_feedback (
                       id         BIGSERIAL PRIMARY KEY,
                       event_id   TEXT NOT NULL UNIQUE,
                       category   TEXT NOT NULL,
@@ -297,7 +297,7 @@ public sealed class FeedbackService : IFeedbackService
                   """;
             await cmd.ExecuteNonQueryAsync();
             _initialized = true;
-            _logger.LogInformation("[Feedback] feedback_submissions ready");
+            _logger.LogInformation("[Feedback] console_feedback ready");
         }
         finally
         {
