@@ -169,6 +169,13 @@ public sealed class CompletedSetupTests
                 Assert.Equal("https://" + host + "/account/login", page.RequestMessage!.RequestUri!.GetLeftPart(UriPartial.Path));
                 Assert.Contains("name=\"Password\"", await page.Content.ReadAsStringAsync());
             }
+
+            // The two-factor step answers on the SSO host, where the sign-in page sends a user with
+            // a pending cookie.
+            var pending = factory.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get("SSO.MfaPending");
+            using var sso = factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://sso.mylan.test") });
+            sso.DefaultRequestHeaders.Add("Cookie", "SSO.MfaPending=" + pending.TicketDataFormat.Protect(new AuthenticationTicket(new ClaimsPrincipal(new ClaimsIdentity([new Claim("sub", Guid.NewGuid().ToString())], "SSO.MfaPending")), "SSO.MfaPending")));
+            Assert.Contains("name=\"Code\"", await sso.GetStringAsync("/account/login-2fa"));
         }
 
         using (var factory = new DegradedConsoleFactory { SetupComplete = true })
