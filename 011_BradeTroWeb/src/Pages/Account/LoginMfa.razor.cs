@@ -13,6 +13,7 @@ using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Application.Users.Commands.Mfa;
 using MelneVex.Identity.Application.Sessions.Commands;
 using MelneVex.Identity.Domain.Users;
+using MelneVex.Platform.Services.Abstractions;
 using MelneVex.Platform.Services.Services;
 using BradeTro.Web.Components.Layout;
 using BradeTro.Web.Services.Portal;
@@ -469,8 +470,10 @@ public class LoginMfa : ComponentBase
                 // unloads shows the success alert instead of the form.
                 _mfaCompleted = true;
                 // The non-empty check must come first because IsLocalReturnUrl indexes the first
-                // character and would throw on an empty string.
-                var redirect = !string.IsNullOrEmpty(_returnUrl) && IsLocalReturnUrl(_returnUrl) ? _returnUrl : "/";
+                // character and would throw on an empty string. A return address on the LAN domain
+                // (the portal page that sent the browser here) is followed as the password step does.
+                var redirect = !string.IsNullOrEmpty(_returnUrl) && (IsLocalReturnUrl(_returnUrl)
+                    || Program.IsPlatformReturnUrl(_returnUrl, HttpContext!.RequestServices.GetRequiredService<ILanDomainProvider>().CurrentDomain)) ? _returnUrl : "/";
                 // On the static page this answers the form post with a redirect, so the next page
                 // loads with the Cookies sign-in in place.
                 Navigation.NavigateTo(redirect, forceLoad: true);
