@@ -97,6 +97,23 @@ public sealed class ApiTests : IClassFixture<ConsoleFactory>
     }
 
     [Fact]
+    public async Task An_introspected_key_lists_when_it_was_last_used()
+    {
+        using var admin = await SeededAdminAsync();
+        var created = await admin.PostAsJsonAsync("/api/portal/apikeys", new { name = "used-key" });
+        var secret = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("secret").GetString()!;
+
+        using var service = _factory.CreateAdminClient();
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/api-keys/introspect") { Content = JsonContent.Create(new { key = secret }) };
+        request.Headers.Add("X-Internal-Service-Token", ConsoleFactory.InternalToken);
+        Assert.Equal(HttpStatusCode.OK, (await service.SendAsync(request)).StatusCode);
+
+        var keys = await admin.GetFromJsonAsync<JsonElement>("/api/portal/apikeys");
+        var key = keys.EnumerateArray().Single(k => k.GetProperty("name").GetString() == "used-key");
+        Assert.Equal(JsonValueKind.String, key.GetProperty("lastUsedAt").ValueKind);
+    }
+
+    [Fact]
     public async Task Deploy_metrics_and_webhooks_answer_the_admin_and_deploy_refuses_anonymous_callers()
     {
         using var anonymous = _factory.CreateAdminClient();

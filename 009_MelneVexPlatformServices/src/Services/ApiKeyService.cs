@@ -166,7 +166,7 @@ public class ApiKeyService
 
     /// <summary>
     /// Validate an api-token. Returns the key record if valid (not revoked, not expired),
-    /// else null. Updates LastUsedAt fire-and-forget on success.
+    /// else null. Updates LastUsedAt on success.
     /// </summary>
     public async Task<ApiKey?> ValidateAsync(string plainText)
     {
@@ -184,8 +184,9 @@ public class ApiKeyService
         // accepted.
         if (key.ExpiresAt is not null && key.ExpiresAt.Value < DateTime.UtcNow) return null;
 
-        // Fire-and-forget: do not block the response on the LastUsedAt UPDATE.
-        _ = Task.Run(async () =>
+        // Awaited: the request-scoped context is disposed when the request ends, so an unawaited
+        // LastUsedAt UPDATE never reached the database.
+        await Task.Run(async () =>
         {
             try
             {
