@@ -139,7 +139,7 @@ public class LogViewer : ComponentBase, IDisposable
     private void RenderBackLink(RenderTreeBuilder builder)
     {
         builder.OpenComponent<MudLink>(0);
-        builder.AddComponentParameter(1, "Href", "/admin/installed");
+        builder.AddComponentParameter(1, "Href", "/admin/apps");
         builder.AddComponentParameter(2, "Color", Color.Primary);
         builder.AddComponentParameter(3, "Underline", Underline.Hover);
         builder.AddComponentParameter(4, "Class", "d-inline-flex align-items-center");
