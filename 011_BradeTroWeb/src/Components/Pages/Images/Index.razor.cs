@@ -860,7 +860,8 @@ public class Index : ComponentBase
                     b2.AddComponentParameter(29, "Size", "Size.Small");
                     b2.AddComponentParameter(30, "Style", "flex:1;");
                     b2.AddComponentParameter(31, "Value", _sourcesDialogEditNewRef);
-                    b2.AddComponentParameter(32, "oninput", EventCallback.Factory.Create<string>(this, v => _sourcesDialogEditNewRef = v));
+                    b2.AddComponentParameter(32, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _sourcesDialogEditNewRef = v));
+                    b2.AddComponentParameter(47, "Immediate", true);
                     b2.CloseComponent();
 
                     b2.OpenComponent<MudButton>(33);
@@ -971,7 +972,8 @@ public class Index : ComponentBase
                 b2.AddComponentParameter(70, "Placeholder", _sourcesDialogCanonicalRef);
                 b2.AddComponentParameter(71, "Style", "flex:1;");
                 b2.AddComponentParameter(72, "Value", _sourcesDialogAddRef);
-                b2.AddComponentParameter(73, "oninput", EventCallback.Factory.Create<string>(this, v => _sourcesDialogAddRef = v));
+                b2.AddComponentParameter(73, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _sourcesDialogAddRef = v));
+                b2.AddComponentParameter(83, "Immediate", true);
                 b2.CloseComponent();
 
                 b2.OpenComponent<MudButton>(74);
