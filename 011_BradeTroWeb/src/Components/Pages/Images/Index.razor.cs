@@ -1491,9 +1491,9 @@ public class Index : ComponentBase
         {
             try
             {
-                // A thrown exception sends control to the catch block, so the success record and
-                // toast below only follow a call that returned normally.
-                await Docker.PullImageAsync(refToPull);
+                // A thrown exception or a failed pull sends control to the catch block, so the
+                // success record and toast below only follow a pull that succeeded.
+                if (!await Docker.PullImageAsync(refToPull)) throw new InvalidOperationException("pull failed");
                 ImageSources.RecordSuccess(ImageSourceStore.CanonicalKey(refToPull), refToPull);
                 Snackbar.Add("Pulled " + refToPull, Severity.Success);
             }
