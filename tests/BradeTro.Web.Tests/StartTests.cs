@@ -3,8 +3,9 @@
  * lets the first-run admin sign in locally and refuses a wrong password, lets a user with
  * two-factor sign in with a password and the current authenticator code (a wrong code is
  * refused), and with its database unreachable it sends requests to /setup. After setup is
- * complete the sign-in page answers on the admin and SSO hosts, and a signed-in browser is sent
- * to /setup while the database is unreachable.
+ * complete the sign-in page answers on the admin and SSO hosts, a signed-in browser is sent to
+ * /setup while the database is unreachable, and a portal user refused an admin endpoint lands on
+ * an access-denied page that answers.
  */
 using System.Net;
 using System.Security.Claims;
@@ -189,6 +190,26 @@ public sealed class CompletedSetupTests
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
             Assert.Equal("/setup", page.RequestMessage!.RequestUri!.AbsolutePath);
         }
+    }
+
+    [Fact]
+    public async Task After_setup_a_portal_user_refused_an_admin_endpoint_lands_on_an_access_denied_page_that_answers()
+    {
+        using var factory = new ConsoleFactory { SetupComplete = true };
+        var cookie = factory.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get(CookieAuthenticationDefaults.AuthenticationScheme);
+        var identity = new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, Guid.NewGuid().ToString()), new Claim("name", "nora")], CookieAuthenticationDefaults.AuthenticationScheme);
+        var header = cookie.Cookie.Name + "=" + cookie.TicketDataFormat.Protect(new AuthenticationTicket(new ClaimsPrincipal(identity), CookieAuthenticationDefaults.AuthenticationScheme));
+        using var apps = factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://apps.mylan.test"), AllowAutoRedirect = false });
+        apps.DefaultRequestHeaders.Add("Cookie", header);
+        var refused = await apps.GetAsync("/api/metrics/oidc/authorize");
+        Assert.Equal(HttpStatusCode.Redirect, refused.StatusCode);
+
+        var target = refused.Headers.Location!;
+        using var next = factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(target.GetLeftPart(UriPartial.Authority)), AllowAutoRedirect = false });
+        next.DefaultRequestHeaders.Add("Cookie", header);
+        var page = await next.GetAsync(target.PathAndQuery);
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("Access Denied", await page.Content.ReadAsStringAsync());
     }
 }
 
