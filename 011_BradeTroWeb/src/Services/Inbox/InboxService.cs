@@ -71,7 +71,7 @@ public sealed class InboxService : IInboxService
         var messages = recipients
             .Select(userId => new InboxMessage
             {
-                Id = ParseGuidOrNew(evt.EventId),
+                Id = recipients.Count == 1 ? ParseGuidOrNew(evt.EventId) : Guid.NewGuid(),
                 UserId = userId,
                 AppId = evt.AppId,
                 InstanceId = evt.InstanceId,
@@ -90,8 +90,9 @@ public sealed class InboxService : IInboxService
             })
             .ToList();
 
-        // Every row built above shares one Id when EventId is a non-empty Guid, whereas a missing
-        // or unparsable EventId gives each recipient its own new Guid. Severity is parsed
+        // A single recipient's row takes EventId as its Id when that is a non-empty Guid, whereas
+        // a fan-out gives each recipient its own new Guid (the Id is the table's primary key, so
+        // rows cannot share it). Severity is parsed
         // case-insensitively and falls back to FYI, and an empty DedupKey is stored as null. How
         // repeated rows are merged is left to UpsertBatchAsync.
         var touched = await _repository.UpsertBatchAsync(messages, ct);
