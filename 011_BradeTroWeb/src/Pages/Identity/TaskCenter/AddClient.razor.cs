@@ -53,6 +53,7 @@ public partial class AddClient
     /// copy button can send it.
     /// </summary>
     private string? _createdClientSecret;
+    private Guid _createdGroupId;
 
     // API Resource
     private string _apiResourceName = "";
@@ -355,6 +356,7 @@ public partial class AddClient
             // Store created values for modal
             _createdClientId = _clientId;
             _createdClientSecret = clientSecret;
+            _createdGroupId = groupId;
 
             // Show success modal instead of navigating
             _showSuccessModal = true;
