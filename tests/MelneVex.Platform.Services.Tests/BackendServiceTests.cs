@@ -150,6 +150,26 @@ public class BackendServiceTests
         Assert.Contains(await restic.ListFilesAsync(snapshot.Id), f => f.EndsWith("notes.txt"));
     }
 
+    [Fact]
+    public async Task Restic_follows_a_changed_backup_path()
+    {
+        if (!File.Exists("/usr/bin/restic") && !File.Exists("/usr/local/bin/restic")) return;
+        using var host = ServicesTestHost.Create();
+        var restic = host.Get<IResticService>();
+        var settings = host.Get<SystemConfigService>();
+        var repo = Path.Combine(host.Folder, "repo");
+        settings.SetAsync("Backup:Path", repo);
+        await restic.InitRepositoryAsync(new BackupRepositoryConfig("local", repo, null, null, null, null, false, null));
+        var source = Directory.CreateDirectory(Path.Combine(host.Folder, "source")).FullName;
+        await restic.BackupAsync(new BackupRequest([source], ["mvx-test"], null), new SyncProgress(_ => { }));
+
+        // A wrong path saved by the admin is used, and so is the corrected one saved after it.
+        settings.SetAsync("Backup:Path", Path.Combine(host.Folder, "missing"));
+        await Assert.ThrowsAnyAsync<Exception>(() => restic.GetSnapshotsAsync());
+        settings.SetAsync("Backup:Path", repo);
+        Assert.Single(await restic.GetSnapshotsAsync());
+    }
+
     private sealed class SyncProgress(Action<BackupProgressInfo> report) : IProgress<BackupProgressInfo>
     {
         public void Report(BackupProgressInfo value) => report(value);

@@ -2,10 +2,9 @@
  * Wraps the restic command-line tool. Each public operation builds an argument string and starts a
  * restic process aimed at the active repository. It then either returns stdout, or throws
  * InvalidOperationException carrying stderr when the exit code is non-zero. Repository settings
- * come from GetConfig, InitRepositoryAsync or SetConfig and are cached in _currentConfig, so every
- * later call reuses them. Backup and restore go through RunResticWithProgressAsync, which turns
- * restic's line-by-line JSON events into IProgress reports, while the listing methods parse one
- * JSON object per line. S3 credentials reach restic through environment variables, and the
+ * come from GetConfig, which reads the Backup keys of system config on every call. Backup and
+ * restore go through RunResticWithProgressAsync, which turns restic's line-by-line JSON events into
+ * IProgress reports, while the listing methods parse one JSON object per line. S3 credentials reach restic through environment variables, and the
  * password through one generated file shared by every command.
  */
 using System.Diagnostics;
@@ -26,8 +25,8 @@ public class ResticService : IResticService
     private readonly SystemConfigService _configService;
 
     /// <summary>
-    /// Null until GetConfig, InitRepositoryAsync or SetConfig fills it. Once set, GetConfig never
-    /// rereads system config, so later edits to the Backup keys don't reach this instance.
+    /// Null until GetConfig, InitRepositoryAsync or SetConfig fills it; GetConfig rereads system
+    /// config on each call, so later edits to the Backup keys reach this instance.
     /// </summary>
     private BackupRepositoryConfig? _currentConfig;
 
@@ -43,8 +42,7 @@ public class ResticService : IResticService
 
     public async Task InitRepositoryAsync(BackupRepositoryConfig config, CancellationToken ct)
     {
-        // Assigned before init runs, so this config stays active for later calls even if init
-        // throws.
+        // Assigned before init runs; later calls read the Backup keys of system config again.
         _currentConfig = config;
         await RunResticAsync("init", config, ct);
         _logger.LogInformation("Restic repository initialized at {Path}", config.Path);
@@ -307,13 +305,7 @@ public class ResticService : IResticService
 
     private BackupRepositoryConfig GetConfig()
     {
-        // Returns the cached settings, so system config is read at most once per instance.
-        if (_currentConfig != null)
-        {
-            return _currentConfig;
-        }
-
-        // Resolve from system config
+        // Resolve from system config on every call, so edits to the Backup keys apply at once
         var extra = _configService.GetConfig().ExtraProperties;
         // Each missing key falls back to a default: type "local", a fixed local path, and null for
         // the S3 fields and CA path.
