@@ -147,6 +147,7 @@ public class BackendServiceTests
         Assert.Contains(reports, r => r.MessageType == "summary" && r.Summary is not null);
         var snapshot = Assert.Single(await restic.GetSnapshotsAsync());
         Assert.Contains("mvx-test", snapshot.Tags);
+        Assert.Equal([source], snapshot.Paths);
         Assert.Contains(await restic.ListFilesAsync(snapshot.Id), f => f.EndsWith("notes.txt"));
     }
 

@@ -42,4 +42,4 @@ public record BackupSummary(
     int DirsChanged,
     int DirsUnmodified,
     double Duration);
-public record ResticSnapshot(string Id, string Time, string Hostname, List<string> Tags, string Path);
+public record ResticSnapshot(string Id, string Time, string Hostname, List<string> Tags, List<string> Paths);

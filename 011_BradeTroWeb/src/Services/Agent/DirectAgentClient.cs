@@ -1783,7 +1783,7 @@ public class DirectAgentClient : IAgentClient
             Time = s.Time,
             Hostname = s.Hostname,
             Tags = s.Tags,
-            Path = s.Path
+            Path = string.Join(", ", s.Paths ?? [])
         }).ToList();
     }
 
