@@ -4,8 +4,9 @@
  * InvalidOperationException carrying stderr when the exit code is non-zero. Repository settings
  * come from GetConfig, which reads the Backup keys of system config on every call. Backup and
  * restore go through RunResticWithProgressAsync, which turns restic's line-by-line JSON events into
- * IProgress reports, while the listing methods parse one JSON object per line. S3 credentials reach restic through environment variables, and the
- * password through one generated file shared by every command.
+ * IProgress reports, while the listing methods parse one JSON object per line. S3 credentials
+ * reach restic through environment variables, and the password through one generated file shared
+ * by every command.
  */
 using System.Diagnostics;
 using System.Text;
@@ -24,12 +25,6 @@ public class ResticService : IResticService
     private readonly ILogger<ResticService> _logger;
     private readonly SystemConfigService _configService;
 
-    /// <summary>
-    /// Null until GetConfig, InitRepositoryAsync or SetConfig fills it; GetConfig rereads system
-    /// config on each call, so later edits to the Backup keys reach this instance.
-    /// </summary>
-    private BackupRepositoryConfig? _currentConfig;
-
     /// <summary>The repository password file, under the configured data path.</summary>
     private readonly string _passwordFilePath;
 
@@ -42,8 +37,6 @@ public class ResticService : IResticService
 
     public async Task InitRepositoryAsync(BackupRepositoryConfig config, CancellationToken ct)
     {
-        // Assigned before init runs; later calls read the Backup keys of system config again.
-        _currentConfig = config;
         await RunResticAsync("init", config, ct);
         _logger.LogInformation("Restic repository initialized at {Path}", config.Path);
     }
@@ -319,16 +312,7 @@ public class ResticService : IResticService
         var usePathStyle = extra.TryGetValue("Backup:UsePathStyle", out var ps) && ps == "true";
         var caCertPath = extra.TryGetValue("Backup:CaCertPath", out var ca) ? ca : null;
 
-        _currentConfig = new BackupRepositoryConfig(type, path, s3Endpoint, s3AccessKey, s3SecretKey, s3Region, usePathStyle, caCertPath);
-        return _currentConfig;
-    }
-
-    /// <summary>
-    /// Replaces the cached settings outright, so the next operation uses this config with no merge.
-    /// </summary>
-    internal void SetConfig(BackupRepositoryConfig config)
-    {
-        _currentConfig = config;
+        return new BackupRepositoryConfig(type, path, s3Endpoint, s3AccessKey, s3SecretKey, s3Region, usePathStyle, caCertPath);
     }
 
     /// <summary>
