@@ -8,13 +8,11 @@
 using System.Net.Http.Json;
 using Bunit;
 using BradeTro.Web.Components.Pages.Admin.AppBackup;
-using BradeTro.Web.Services;
 using BradeTro.Web.Services.AppBackup;
 using MelneVex.Platform.Services.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
-using MudBlazor.Services;
 
 namespace BradeTro.Web.Tests;
 
@@ -32,13 +30,7 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
         await targets.CreateAsync(new AppBackupTarget { Name = "nightly-folder", Type = "local", Path = Path.Combine(_factory.Root, "app-backups") });
 
         using var services = _factory.Services.CreateScope();
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.AddMudServices();
-        // The page's error handler tells the user through this context's snackbar.
-        context.Services.AddScoped<IUserNotifier, MudSnackbarUserNotifier>();
-        context.Services.AddScoped<UserErrorHandler>();
-        context.Services.AddFallbackServiceProvider(services.ServiceProvider);
+        await using var context = ConsoleFactory.PageContext(services.ServiceProvider);
         var host = context.Render(builder =>
         {
             builder.OpenComponent<MudPopoverProvider>(0);

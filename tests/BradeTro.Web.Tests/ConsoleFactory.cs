@@ -6,10 +6,15 @@
  * the tests run one after another (see AssemblyInfo.cs).
  */
 using System.Text.Json;
+using Bunit;
+using BradeTro.Web.Services;
+using MelneVex.Platform.Services.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using MudBlazor.Services;
 
 namespace BradeTro.Web.Tests;
 
@@ -23,6 +28,22 @@ public class ConsoleFactory : WebApplicationFactory<Program>
 
     /// <summary>The shared secret of the internal API-key introspection endpoint.</summary>
     public const string InternalToken = "test-internal-token";
+
+    /// <summary>
+    /// A bUnit context that renders console pages over the started console's services (one scope,
+    /// as on a circuit), with MudBlazor and the snackbar through which a page's error handler tells
+    /// the user.
+    /// </summary>
+    public static BunitContext PageContext(IServiceProvider services)
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddMudServices();
+        context.Services.AddScoped<IUserNotifier, MudSnackbarUserNotifier>();
+        context.Services.AddScoped<UserErrorHandler>();
+        context.Services.AddFallbackServiceProvider(services);
+        return context;
+    }
 
     protected virtual string ConnectionString => $"Data Source={Path.Combine(Root, "controlplane.db")}";
 

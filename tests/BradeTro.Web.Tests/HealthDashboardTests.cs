@@ -5,11 +5,9 @@
  */
 using Bunit;
 using BradeTro.Web.Components.Pages.Health;
-using BradeTro.Web.Services;
 using MelneVex.Platform.Services.Services;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
-using MudBlazor.Services;
 
 namespace BradeTro.Web.Tests;
 
@@ -27,13 +25,7 @@ public sealed class HealthDashboardTests : IClassFixture<PostgresConsoleFactory>
         await using var services = _factory.Services.CreateAsyncScope();
         await services.ServiceProvider.GetRequiredService<TimeSeriesService>().RecordBatchAsync(new (string, double, string?, string?)[]
             { ("cpu", 11.5, "host", "%"), ("memory", 22.5, "host", "%"), ("disk", 33.5, "host", "%") });
-        await using var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.AddMudServices();
-        // The page's error handler tells the user through this context's snackbar.
-        context.Services.AddScoped<IUserNotifier, MudSnackbarUserNotifier>();
-        context.Services.AddScoped<UserErrorHandler>();
-        context.Services.AddFallbackServiceProvider(services.ServiceProvider);
+        await using var context = ConsoleFactory.PageContext(services.ServiceProvider);
 
         var page = context.Render(builder =>
         {
