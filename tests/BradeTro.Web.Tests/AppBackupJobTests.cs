@@ -5,7 +5,6 @@
  * that succeeded, with the snapshot folder the restore reads back. And a second run of a job to a
  * restic repository (Debian's restic) backs up into the repository that the first run made.
  */
-using System.Net.Http.Json;
 using Bunit;
 using BradeTro.Web.Components.Pages.Admin.AppBackup;
 using BradeTro.Web.Services.AppBackup;
@@ -25,7 +24,7 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
     [Fact]
     public async Task A_job_created_and_run_from_the_page_records_a_successful_run_with_its_snapshot()
     {
-        await DeployAsync("wiki-1");
+        await _factory.DeployAsync("wiki-1");
         var targets = _factory.Services.GetRequiredService<IAppBackupTargetStore>();
         await targets.CreateAsync(new AppBackupTarget { Name = "nightly-folder", Type = "local", Path = Path.Combine(_factory.Root, "app-backups") });
 
@@ -42,9 +41,9 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
         });
         host.FindAll("button").Single(b => b.TextContent.Trim() == "New job").Click();
         host.WaitForAssertion(() => Assert.NotEmpty(host.FindAll(".mud-dialog")));
-        Pick(host, 0, "(wiki-1)");
+        ConsoleFactory.Pick(host, ".mud-dialog", 0, "(wiki-1)");
         host.Find(".mud-dialog input:not([readonly])").Change("Wiki nightly");
-        Pick(host, 1, "nightly-folder");
+        ConsoleFactory.Pick(host, ".mud-dialog", 1, "nightly-folder");
         // Save is enabled once the form has validated the picked values.
         host.WaitForAssertion(() => Assert.False(host.FindAll(".mud-dialog button").Single(b => b.TextContent.Trim() == "Save").HasAttribute("disabled")));
         host.FindAll(".mud-dialog button").Single(b => b.TextContent.Trim() == "Save").Click();
@@ -60,7 +59,7 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
     [Fact]
     public async Task A_second_run_to_a_restic_target_backs_up_into_the_repository_the_first_made()
     {
-        await DeployAsync("wiki-2");
+        await _factory.DeployAsync("wiki-2");
         var target = new AppBackupTarget { Name = "restic-repo", Type = "restic", Path = Path.Combine(_factory.Root, "restic-repo") };
         PlatformSecrets.PersistSecretToCanonicalFile(_factory.Services.GetRequiredService<IConfiguration>(),
             AppBackupTargetSecrets.PasswordFileNameFor(target.Id), "repo-secret", null);
@@ -76,14 +75,6 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
         Assert.Equal("success", (await _factory.Services.GetRequiredService<IAppBackupRunStore>().GetAsync(second.Id))!.Status);
     }
 
-    /// <summary>Opens the dialog's select number <paramref name="index"/> and clicks the option
-    /// whose text holds <paramref name="text"/>.</summary>
-    private static void Pick<T>(IRenderedComponent<T> host, int index, string text) where T : Microsoft.AspNetCore.Components.IComponent
-    {
-        host.FindAll(".mud-dialog .mud-select .mud-input-control")[index].MouseDown();
-        host.WaitForAssertion(() => host.FindAll(".mud-popover-open .mud-list-item").First(i => i.TextContent.Contains(text)).Click());
-    }
-
     private static async Task<T> WaitForAsync<T>(Func<Task<T?>> probe)
     {
         for (var i = 0; i < 100; i++)
@@ -92,27 +83,5 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
             await Task.Delay(100);
         }
         throw new TimeoutException();
-    }
-
-    /// <summary>Installs a one-service contract package, so that its .env is rendered beside the
-    /// compose file (the backup reads it); its image is pulled first, since no registry is
-    /// reached.</summary>
-    private async Task DeployAsync(string instanceId)
-    {
-        var package = Path.Combine(_factory.Root, "packages", instanceId);
-        Directory.CreateDirectory(package);
-        await File.WriteAllTextAsync(Path.Combine(package, "compose.yaml"), "services:\n  web:\n    image: wiki/web:2.0\n");
-        Assert.True(await _factory.Docker.PullImageAsync("wiki/web:2.0"));
-        using var admin = await _factory.AdminAsync();
-        var response = await admin.PostAsJsonAsync("/api/apps/store/deploy", new
-        {
-            InstanceId = instanceId,
-            AppId = "wiki",
-            Subdomain = instanceId,
-            ComposeTemplate = "compose.yaml",
-            ContractPath = Path.Combine(package, "compose.contract.json"),
-            EnvValues = new Dictionary<string, string> { ["WIKI_TITLE"] = "Team wiki" },
-        });
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
     }
 }

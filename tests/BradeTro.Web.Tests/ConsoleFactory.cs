@@ -45,6 +45,14 @@ public class ConsoleFactory : WebApplicationFactory<Program>
         return context;
     }
 
+    /// <summary>Opens the select number <paramref name="index"/> under <paramref name="scope"/> and
+    /// clicks the option whose text holds <paramref name="text"/>.</summary>
+    public static void Pick<T>(IRenderedComponent<T> host, string scope, int index, string text) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        host.FindAll(scope + " .mud-select .mud-input-control")[index].MouseDown();
+        host.WaitForAssertion(() => host.FindAll(".mud-popover-open .mud-list-item").First(i => i.TextContent.Contains(text)).Click());
+    }
+
     protected virtual string ConnectionString => $"Data Source={Path.Combine(Root, "controlplane.db")}";
 
     /// <summary>Starts the console with first-run setup complete (the data folder's marker file).</summary>

@@ -16,7 +16,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace BradeTro.Web.Tests;
 
-public sealed class EngineConsoleFactory : ConsoleFactory
+public class EngineConsoleFactory : ConsoleFactory
 {
     private readonly string _socket = Path.Combine(Path.GetTempPath(), $"engine-{Guid.NewGuid():N}.sock");
     private WebApplication? _engine;
@@ -30,6 +30,28 @@ public sealed class EngineConsoleFactory : ConsoleFactory
     }
 
     public IDockerRuntimeService Docker => Services.GetRequiredService<IDockerRuntimeService>();
+
+    /// <summary>Installs a one-service contract package of the app through the console's install
+    /// endpoint, so that its .env is rendered beside the compose file (the backup reads it); its
+    /// image is pulled first, since no registry is reached.</summary>
+    public async Task DeployAsync(string instanceId, string appId = "wiki")
+    {
+        var package = Path.Combine(Root, "packages", instanceId);
+        Directory.CreateDirectory(package);
+        await File.WriteAllTextAsync(Path.Combine(package, "compose.yaml"), "services:\n  web:\n    image: wiki/web:2.0\n");
+        Assert.True(await Docker.PullImageAsync("wiki/web:2.0"));
+        using var admin = await AdminAsync();
+        var response = await admin.PostAsJsonAsync("/api/apps/store/deploy", new
+        {
+            InstanceId = instanceId,
+            AppId = appId,
+            Subdomain = instanceId,
+            ComposeTemplate = "compose.yaml",
+            ContractPath = Path.Combine(package, "compose.contract.json"),
+            EnvValues = new Dictionary<string, string> { ["WIKI_TITLE"] = "Team wiki" },
+        });
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+    }
 
     protected override void Dispose(bool disposing)
     {

@@ -36,6 +36,8 @@ public static class AdminNavRegistry
                 new AdminNavItem { NameLiteral = "Containers", Icon = Icons.Material.Filled.ViewInAr, Href = "/containers" },
                 new AdminNavItem { NameLiteral = "Images", Icon = Icons.Material.Filled.Layers, Href = "/admin/images" },
                 new AdminNavItem { NameLiteral = "Instance operations", Icon = Icons.Material.Filled.PlaylistPlay, Href = "/admin/instance-operations" },
+                new AdminNavItem { NameLiteral = "App event grants", Icon = Icons.Material.Filled.SyncAlt, Href = "/admin/app-events/grants" },
+                new AdminNavItem { NameLiteral = "App event violations", Icon = Icons.Material.Filled.ReportProblem, Href = "/admin/app-events/violations" },
                 new AdminNavItem { NameLiteral = "App backups", Icon = Icons.Material.Filled.Backup, Href = "/admin/app-backup/targets" },
                 new AdminNavItem { NameLiteral = "Proxy routes", Icon = Icons.Material.Filled.AltRoute, Href = "/proxy", ExactLink = true },
                 new AdminNavItem { NameLiteral = "Proxy targets", Icon = Icons.Material.Filled.CallSplit, Href = "/proxy-targets" },
