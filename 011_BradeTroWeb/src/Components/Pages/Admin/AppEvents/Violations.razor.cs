@@ -2,9 +2,10 @@
  * Backs the admin page of dead-lettered app events, the page the relay's ops alerts name. LoadAsync
  * reads the violations under the status, reason and app filters, the open counts (in total and per
  * app) and the stored relay policies; the apps listed with their mode are those with a stored
- * policy, an open violation or a listed row. A row click opens ViolationPayloadDialog; Replay and
- * Dismiss go through AppEventReplayService and say the delivered count or the refusal; the mode
- * toggle stores Enforce or Observe through the policy store. Every action reloads the page.
+ * policy, an open violation or one of the latest rows under no filter. A row click opens
+ * ViolationPayloadDialog; Replay and Dismiss go through AppEventReplayService and say the delivered
+ * count or the refusal; the mode toggle stores Enforce or Observe through the policy store. Every
+ * action reloads the page.
  */
 using BradeTro.Web.Services.AppEvents;
 using BradeTro.Web.Services.Portal;
@@ -51,7 +52,9 @@ public partial class Violations
             _openCount = await Repository.CountOpenAsync();
             _openByApp = await Repository.CountOpenByAppAsync();
             _modes = (await Policies.ListAsync()).ToDictionary(p => p.AppId, p => p.Mode, StringComparer.OrdinalIgnoreCase);
-            _apps = _modes.Keys.Concat(_openByApp.Keys).Concat(_violations.Select(v => v.AppId))
+            // The apps come from the unfiltered rows, so that a filter hides no app's policy or item.
+            var recent = _status is null && _reason is null && _app is null ? _violations : await Repository.ListAsync();
+            _apps = _modes.Keys.Concat(_openByApp.Keys).Concat(recent.Select(v => v.AppId))
                 .Where(a => !string.IsNullOrEmpty(a))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Order(StringComparer.OrdinalIgnoreCase)
