@@ -1,11 +1,11 @@
 /*
  * Sign-in and the own account, through the console as it starts: a user signed in with a TOTP
  * code changes their password; API keys record who created them; a sign-in adds a session that
- * /account/sessions lists; a profile save is stored and read back; an external OpenID Connect
- * provider's challenge stays behind the social-login gate, and with the gate open its
- * DynamicOidc scheme is found and sends the browser to the provider; the Google button and
- * handler follow one setting; and on PostgreSQL the connection count stays bounded over many
- * requests.
+ * /account/sessions lists; a profile save is stored and read back; the reset page sets a password
+ * that then signs in and refuses a wrong token; an external OpenID Connect provider's challenge
+ * stays behind the social-login gate, and with the gate open its DynamicOidc scheme is found and
+ * sends the browser to the provider; the Google button and handler follow one setting; and on
+ * PostgreSQL the connection count stays bounded over many requests.
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -155,6 +155,33 @@ public sealed class SignInAndAccountTests : IClassFixture<ConsoleFactory>
         var updated = scope.ServiceProvider.GetRequiredService<ILocalizationService>()["ProfileUpdated"];
         profile.WaitForAssertion(() => Assert.Contains(updated, profile.Markup));
         Assert.Equal("Renamed", (await SendAsync(new GetUserByIdQuery(id)))!.FirstName);
+    }
+
+    [Fact]
+    public async Task The_reset_page_sets_a_password_that_then_signs_in_and_refuses_a_wrong_token()
+    {
+        await CreateUserAsync("reset-user");
+        await using var scope = _factory.Services.CreateAsyncScope();
+        // The token as ForgotPasswordCommand sets it (behind the e-mail licence gate), through the
+        // user's own method.
+        var users = scope.ServiceProvider.GetRequiredService<IUserRepository>();
+        var user = (await users.GetByEmailAsync(Email.Of("reset-user@mylan.test")))!;
+        var token = user.GeneratePasswordResetToken();
+        users.Update(user);
+        await scope.ServiceProvider.GetRequiredService<MelneVex.Identity.Application.Common.Interfaces.IUnitOfWork>().SaveChangesAsync();
+
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        var done = scope.ServiceProvider.GetRequiredService<ILocalizationService>()["PasswordResetDone"];
+        foreach (var (given, expected) in new[] { ("wrong-token", "Invalid or expired reset token."), (token, done) })
+        {
+            context.Services.GetRequiredService<NavigationManager>().NavigateTo("/account/reset-password?token=" + given);
+            var page = context.Render<BradeTro.Web.Pages.Account.ResetPassword>();
+            foreach (var field in page.FindAll("input.mud-input-slot"))
+                field.Change("Reset-Passw0rd!");
+            page.Find("button").Click();
+            page.WaitForAssertion(() => Assert.Contains(expected, page.Markup));
+        }
+        using var _ = await SignedInAsync("reset-user@mylan.test", "Reset-Passw0rd!");
     }
 
     [Fact]
