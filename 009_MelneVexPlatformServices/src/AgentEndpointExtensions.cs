@@ -637,6 +637,18 @@ public static class AgentEndpointExtensions
             return Results.Ok(new { version });
         }).RequireAuthorization();
         
+        endpoints.MapPost("/api/updates/stage", async (IFormFile? file, UpdateService updateService) =>
+        {
+            // The package comes as the multipart file "file" and is staged under its version; the
+            // status from StageFromFileAsync is returned with 200, as apply does, also when it
+            // says the package was refused. A form without the file is rejected with 400.
+            if (file is null)
+                return Results.BadRequest(new { error = "An update package is required (multipart file \"file\")" });
+            await using var package = file.OpenReadStream();
+            var status = await updateService.StageFromFileAsync(package, file.FileName);
+            return Results.Ok(status);
+        }).RequireAuthorization().DisableAntiforgery();
+
         endpoints.MapPost("/api/updates/check", async (UpdateService updateService) =>
         {
             // Checking for updates is a POST and returns the service's update info unchanged.

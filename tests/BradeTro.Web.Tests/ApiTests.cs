@@ -3,7 +3,8 @@
  * path each one guards: API keys (create, list, empty name), key introspection (owner lookup, wrong
  * service token), portal keys (the user's own keys, refused without a user id), licence hub
  * (customer of a key, unknown key), deploy (admin-only, unknown job), metrics and webhooks, and
- * dynamic client registration under the RFC 7591 field names (a wrong admin token refused).
+ * dynamic client registration under the RFC 7591 field names (a wrong admin token refused), and
+ * an uploaded update package, staged and then reported by the update check.
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -127,6 +128,22 @@ public sealed class ApiTests : IClassFixture<ConsoleFactory>
         Assert.Equal("cpu", (await metrics.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("metric").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/Webhooks")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_uploaded_update_package_is_staged_and_is_what_check_reports()
+    {
+        using var admin = await SeededAdminAsync();
+        using var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(ConsoleFactory.Zip(("VERSION", "99.2.0"))), "file", "update.zip" },
+        };
+        var staged = await (await admin.PostAsync("/api/updates/stage", form)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("staged", staged.GetProperty("stage").GetString());
+
+        var check = await (await admin.PostAsync("/api/updates/check", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("99.2.0", check.GetProperty("latestVersion").GetString());
+        Assert.True(check.GetProperty("updateAvailable").GetBoolean());
     }
 
     [Fact]

@@ -125,6 +125,17 @@ public class ConsoleFactory : WebApplicationFactory<Program>
         });
     }
 
+    /// <summary>A zip package holding the given files, as an operator uploads one.</summary>
+    public static byte[] Zip(params (string Name, string Content)[] files)
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+            foreach (var (name, content) in files)
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open()))
+                    w.Write(content);
+        return ms.ToArray();
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
