@@ -2,13 +2,16 @@
  * The container jobs of the console against the Docker Engine stand-in (stubs/DockerEngine), which
  * the factory starts on a socket of its own and names in Docker:SocketPath: image prune keeps
  * tagged images, a failed pull is reported as failed, container stats come back for a running
- * container, a compose install without container_name becomes ready, and an uninstall after an
- * update removes the new container.
+ * container, a compose install without container_name becomes ready, an uninstall after an update
+ * removes the new container, and a legacy package (compose.yaml.template) installs through the
+ * install job.
  */
 using System.Net;
 using System.Net.Http.Json;
 using MelneVex.Platform.Domain.Interfaces;
+using MelneVex.Platform.Services.AppStore;
 using MelneVex.Platform.Services.Container;
+using MelneVex.Platform.Services.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -105,6 +108,27 @@ public sealed class ContainerHostTests : IClassFixture<EngineConsoleFactory>
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/apps/store/undeploy?appId=update-1", null)).StatusCode);
 
         Assert.DoesNotContain(await _factory.Docker.ListContainersAsync(), c => c.Id == updated);
+    }
+
+    [Fact]
+    public async Task A_legacy_package_installs_through_the_install_job()
+    {
+        Assert.True(await _factory.Docker.PullImageAsync("notes/web:1.0"));
+        await _factory.Services.GetRequiredService<AppPackageStore>().SavePackageFromStreamAsync("legacy.zip", new MemoryStream(ConsoleFactory.Zip(
+            ("manifest.json", """{"appId":"legacy","name":"Legacy","version":"1.0.0","ports":{"internal":80,"protocol":"http"}}"""),
+            ("config-schema.json", """{"appId":"legacy","fields":[]}"""),
+            ("compose.yaml.template", "services:\n  web:\n    image: notes/web:1.0\n    ports:\n      - \"{{HOST_PORT}}:80\"\n"))));
+        var jobs = _factory.Services.GetRequiredService<InstallJobService>();
+
+        var id = await jobs.EnqueueAsync("legacy", "1.0.0", "notes/web:1.0", "legacy-1", "mylan.test", "legacy-1", reinstall: false, new Dictionary<string, string>());
+        var job = await jobs.GetFromDbAsync(id);
+        for (var i = 0; i < 120 && job!.FinishedAt is null; i++)
+        {
+            await Task.Delay(500);
+            job = await jobs.GetFromDbAsync(id);
+        }
+
+        Assert.True(job!.Status == "Completed", job.ErrorMessage + "\n" + job.OutputText);
     }
 
     /// <summary>Installs a one-service compose whose image the operator pulled first (the preflight

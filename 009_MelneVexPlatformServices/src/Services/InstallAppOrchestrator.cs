@@ -428,8 +428,8 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
             {
                 // The default auth label appears only in this log line; ClientAuthMethod goes to
                 // the deployer as-is, even when null. In the request, contract apps use
-                // ComposeFilePath and fall back to ComposeTemplatePath, while legacy apps always
-                // use the template. Scopes are joined with spaces, so ["openid","profile"] becomes
+                // ComposeFilePath and fall back to ComposeTemplatePath, while legacy apps pass the
+                // template's text. Scopes are joined with spaces, so ["openid","profile"] becomes
                 // "openid profile", and an empty list becomes null. The contract file is read
                 // twice, once for secret names and once for roles.
                 onLog?.Invoke($"[orchestrator] routing through SSO deployer (auth={ssoSchema.ClientAuthMethod ?? "client_secret_basic"})");
@@ -443,7 +443,7 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
                     InstanceId = instanceId,
                     Subdomain = request.Subdomain,
                     BaseDomain = request.BaseDomain,
-                    ComposeTemplate = isContract ? package.ComposeFilePath ?? package.ComposeTemplatePath! : package.ComposeTemplatePath!,
+                    ComposeTemplate = isContract ? package.ComposeFilePath ?? package.ComposeTemplatePath! : composeYaml,
                     // Legacy {{var}} map only — contract apps pass nothing here.
                     Variables = isContract ? null : new Dictionary<string, string>(envValues, StringComparer.OrdinalIgnoreCase),
                     ContractPath = isContract ? package.ContractPath : null,
@@ -495,14 +495,15 @@ public sealed class InstallAppOrchestrator : IInstallAppOrchestrator
                     InstanceId: instanceId);
             }
 
-            // The plain path always prefers ComposeFilePath, for legacy packages too. It sends no
-            // DeclaredRoles or KeepData, and ct is not handed to DeployAppAsync.
+            // As on the SSO path, contract apps pass the compose file's path and legacy apps the
+            // template's text. It sends no DeclaredRoles or KeepData, and ct is not handed to
+            // DeployAppAsync.
             onLog?.Invoke($"[orchestrator] routing through plain (non-SSO) deployer (format={(isContract ? "contract" : "legacy")})");
             var plain = await _deployer.DeployAppAsync(new AppDeployRequest
             {
                 AppId = appId,
                 InstanceId = instanceId,
-                ComposeTemplate = package.ComposeFilePath ?? package.ComposeTemplatePath!,
+                ComposeTemplate = isContract ? package.ComposeFilePath ?? package.ComposeTemplatePath! : composeYaml,
                 // Legacy {{var}} map only — contract apps pass nothing here.
                 Variables = isContract ? null : new Dictionary<string, string>(envValues, StringComparer.OrdinalIgnoreCase),
                 Subdomain = request.Subdomain,
