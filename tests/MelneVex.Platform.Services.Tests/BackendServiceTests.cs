@@ -116,6 +116,7 @@ public class BackendServiceTests
         var get = await redis.ExecuteCommandAsync(instance.Id, dbIndex, ["GET", key]);
         Assert.True(get.Success, get.Error);
         Assert.Equal("v1", get.Result);
+        Assert.Equal(["v1", "v1"], (await redis.ExecuteCommandAsync(instance.Id, dbIndex, ["MGET", key, key])).ResultList);
         var bad = await redis.ExecuteCommandAsync(instance.Id, dbIndex, ["NOSUCHCOMMAND"]);
         Assert.False(bad.Success);
 

@@ -533,9 +533,11 @@ public class RedisService : IRedisService, IDisposable
                     break;
                 default:
                     // Other whitelisted commands are sent with the caller's original spelling and
-                    // the remaining arguments passed through unchanged.
+                    // the remaining arguments passed through unchanged; an array reply (HGETALL,
+                    // LRANGE, SMEMBERS, ...) comes back as its elements in the list.
                     var result = await db.ExecuteAsync(args[0], args.Skip(1).Cast<object>().ToArray());
-                    resultStr = result.ToString();
+                    if (result.Length >= 0) resultList = ((RedisResult[])result!).Select(r => r.ToString()).ToList();
+                    else resultStr = result.ToString();
                     break;
             }
 
