@@ -25,7 +25,7 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
     [Fact]
     public async Task A_job_created_and_run_from_the_page_records_a_successful_run_with_its_snapshot()
     {
-        await DeployAsync("wiki-1");
+        await DeployAsync(_factory, "wiki-1");
         var targets = _factory.Services.GetRequiredService<IAppBackupTargetStore>();
         await targets.CreateAsync(new AppBackupTarget { Name = "nightly-folder", Type = "local", Path = Path.Combine(_factory.Root, "app-backups") });
 
@@ -60,7 +60,7 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
     [Fact]
     public async Task A_second_run_to_a_restic_target_backs_up_into_the_repository_the_first_made()
     {
-        await DeployAsync("wiki-2");
+        await DeployAsync(_factory, "wiki-2");
         var target = new AppBackupTarget { Name = "restic-repo", Type = "restic", Path = Path.Combine(_factory.Root, "restic-repo") };
         PlatformSecrets.PersistSecretToCanonicalFile(_factory.Services.GetRequiredService<IConfiguration>(),
             AppBackupTargetSecrets.PasswordFileNameFor(target.Id), "repo-secret", null);
@@ -97,13 +97,13 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
     /// <summary>Installs a one-service contract package, so that its .env is rendered beside the
     /// compose file (the backup reads it); its image is pulled first, since no registry is
     /// reached.</summary>
-    private async Task DeployAsync(string instanceId)
+    internal static async Task DeployAsync(EngineConsoleFactory factory, string instanceId)
     {
-        var package = Path.Combine(_factory.Root, "packages", instanceId);
+        var package = Path.Combine(factory.Root, "packages", instanceId);
         Directory.CreateDirectory(package);
         await File.WriteAllTextAsync(Path.Combine(package, "compose.yaml"), "services:\n  web:\n    image: wiki/web:2.0\n");
-        Assert.True(await _factory.Docker.PullImageAsync("wiki/web:2.0"));
-        using var admin = await _factory.AdminAsync();
+        Assert.True(await factory.Docker.PullImageAsync("wiki/web:2.0"));
+        using var admin = await factory.AdminAsync();
         var response = await admin.PostAsJsonAsync("/api/apps/store/deploy", new
         {
             InstanceId = instanceId,

@@ -22,6 +22,11 @@ public interface IAgentClient
     Task<bool> UpdateStorageRootAsync(string storageRoot);
     Task<bool> UpdateServerIpAsync(string serverIp);
     Task<bool> ResetSystemConfigAsync();
+    Task<LanDomainMigrationResult> MigrateLanDomainAsync(
+        string newDomain,
+        IProgress<(string Phase, int Completed, int Total, string? CurrentAppId)>? progress = null,
+        CancellationToken cancellationToken = default,
+        string? actualCurrentDomain = null);
 
     Task<List<DeployedAppDto>> GetDeployedAppsAsync();
 
