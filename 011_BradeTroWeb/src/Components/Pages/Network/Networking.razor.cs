@@ -70,8 +70,10 @@ public partial class Networking : ComponentBase
             (_phase, _completed, _total, _currentApp) = p;
             _ = InvokeAsync(StateHasChanged);
         });
+        // Most of the migration's steps run synchronously, so it runs on the thread pool; on the
+        // circuit it would hold the renderer until the end and no progress would show.
         _result = await ErrorHandler.RunAsync(
-            () => Agent.MigrateLanDomainAsync(_newDomain, progress),
+            () => Task.Run(() => Agent.MigrateLanDomainAsync(_newDomain, progress)),
             "Failed to change the LAN domain", nameof(ChangeDomain));
         _migrating = false;
         await LoadDomainAsync();
