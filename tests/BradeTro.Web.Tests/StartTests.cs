@@ -2,12 +2,14 @@
  * The program started in-process: it serves /health, publishes the OpenID discovery document,
  * lets the first-run admin sign in locally and refuses a wrong password, lets a user with
  * two-factor sign in with a password and the current authenticator code (a wrong code is
- * refused), and with its database unreachable it sends requests to /setup. After setup is
- * complete the sign-in page answers on the admin and SSO hosts, a signed-in browser is sent to
- * /setup while the database is unreachable, and a portal user refused an admin endpoint lands on
- * an access-denied page that answers.
+ * refused), answers a request that fails with the error page and its request id, and with its
+ * database unreachable it sends requests to /setup. After setup is complete the sign-in page
+ * answers on the admin and SSO hosts, a signed-in browser is sent to /setup while the database is
+ * unreachable (from the SSO host to the admin host's), and a portal user refused an admin
+ * endpoint lands on an access-denied page that answers.
  */
 using System.Net;
+using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -113,6 +115,16 @@ public sealed class StartTests : IClassFixture<ConsoleFactory>
         Assert.Contains(SetCookies(right), c => c.StartsWith("MelneVex.Auth="));
     }
 
+    [Fact]
+    public async Task A_request_that_fails_answers_the_error_page_with_its_request_id()
+    {
+        // Adding a PostgreSQL instance that refuses the connection throws in the endpoint.
+        using var admin = await _factory.AdminAsync();
+        var failed = await admin.PostAsJsonAsync("/api/postgres/instances", new { name = "pg", host = "127.0.0.1", port = 1, adminUser = "postgres", adminPassword = "x" });
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Matches("Request ID:</strong> <code>[0-9a-f-]+</code>", await failed.Content.ReadAsStringAsync());
+    }
+
     private static IEnumerable<string> SetCookies(HttpResponseMessage response) =>
         response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies : [];
 
@@ -189,6 +201,12 @@ public sealed class CompletedSetupTests
             var page = await client.GetAsync("/admin/users");
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
             Assert.Equal("/setup", page.RequestMessage!.RequestUri!.AbsolutePath);
+
+            // The SSO host, where /setup does not answer after setup, sends the browser there too.
+            using var sso = factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://sso.mylan.test") });
+            var setup = await sso.GetAsync("/");
+            Assert.Equal(HttpStatusCode.OK, setup.StatusCode);
+            Assert.Equal("https://" + ConsoleFactory.AdminHost + "/setup", setup.RequestMessage!.RequestUri!.GetLeftPart(UriPartial.Path));
         }
     }
 
