@@ -10,53 +10,23 @@ using Bunit;
 using BradeTro.Web.Components.Pages.Admin.AppEvents;
 using BradeTro.Web.Services.AppEvents;
 using BradeTro.Web.Services.Inbox;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using MudBlazor;
 using NATS.Client.JetStream.Models;
 using NATS.Net;
 
 namespace BradeTro.Web.Tests;
 
-/// <summary>The console with the Docker Engine stand-in and NATS:Url set to the test server.</summary>
-public sealed class NatsEngineConsoleFactory : EngineConsoleFactory
+public sealed class AppEventGrantsTests : IClassFixture<NatsConsoleFactory>
 {
-    public static string? Nats => Environment.GetEnvironmentVariable("MELNEVEX_TEST_NATS");
+    private readonly NatsConsoleFactory _factory;
 
-    protected override IHost CreateHost(IHostBuilder builder)
-    {
-        Environment.SetEnvironmentVariable("NATS__Url", Nats);
-        return base.CreateHost(builder);
-    }
-
-    protected override void ConfigureWebHost(IWebHostBuilder builder)
-    {
-        base.ConfigureWebHost(builder);
-        // The test hands each event to the handler that the subscriber calls: the subscriber's
-        // durable consumer has a fixed name, which every console on the server would share.
-        builder.ConfigureTestServices(services =>
-            services.Remove(services.Single(d => d.ImplementationType == typeof(AppEventsNatsSubscriber))));
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        base.Dispose(disposing);
-        Environment.SetEnvironmentVariable("NATS__Url", null);
-    }
-}
-
-public sealed class AppEventGrantsTests : IClassFixture<NatsEngineConsoleFactory>
-{
-    private readonly NatsEngineConsoleFactory _factory;
-
-    public AppEventGrantsTests(NatsEngineConsoleFactory factory) => _factory = factory;
+    public AppEventGrantsTests(NatsConsoleFactory factory) => _factory = factory;
 
     [Fact]
     public async Task A_grant_made_on_the_page_relays_the_source_apps_events_to_the_target_until_it_is_revoked()
     {
-        if (NatsEngineConsoleFactory.Nats is null) return;
+        if (NatsConsoleFactory.Url is null) return;
         var run = Guid.NewGuid().ToString("N")[..8];
         var (source, target) = ("crm" + run, "hub" + run + "-1");
         await _factory.DeployAsync(source + "-1", source);
@@ -104,7 +74,7 @@ public sealed class AppEventGrantsTests : IClassFixture<NatsEngineConsoleFactory
         Assert.Equal(AppEventMessageAction.Ack,
             await handler.ProcessAsync(AppEventSubjects.For(source, evt.EventType), JsonSerializer.Serialize(evt), 1));
 
-        await using var nats = new NatsClient(NatsEngineConsoleFactory.Nats!);
+        await using var nats = new NatsClient(NatsConsoleFactory.Url!);
         var stream = await nats.CreateJetStreamContext().GetStreamAsync(AppEventRelayPublisher.StreamName,
             new StreamInfoRequest { SubjectsFilter = subject });
         return stream.Info.State.Subjects is { } counts && counts.TryGetValue(subject, out var count) ? count : 0;

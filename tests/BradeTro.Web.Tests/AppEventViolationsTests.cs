@@ -17,8 +17,9 @@ using NATS.Net;
 
 namespace BradeTro.Web.Tests;
 
-/// <summary>The console with NATS:Url set to the server of MELNEVEX_TEST_NATS.</summary>
-public sealed class NatsConsoleFactory : ConsoleFactory
+/// <summary>The console with the Docker Engine stand-in and NATS:Url set to the server of
+/// MELNEVEX_TEST_NATS.</summary>
+public sealed class NatsConsoleFactory : EngineConsoleFactory
 {
     public static string? Url => Environment.GetEnvironmentVariable("MELNEVEX_TEST_NATS");
 
