@@ -3,11 +3,12 @@
  * the factory starts on a socket of its own and names in Docker:SocketPath: image prune keeps
  * tagged images, a failed pull is reported as failed, container stats come back for a running
  * container, a compose install without container_name becomes ready, an uninstall after an update
- * removes the new container, and a legacy package (compose.yaml.template) installs through the
- * install job.
+ * removes the new container, a legacy package (compose.yaml.template) installs through the
+ * install job, and a contract package installed with a chosen image binds the port of its route.
  */
 using System.Net;
 using System.Net.Http.Json;
+using MelneVex.Licensing.Models;
 using MelneVex.Platform.Domain.Interfaces;
 using MelneVex.Platform.Services.AppStore;
 using MelneVex.Platform.Services.Container;
@@ -135,14 +136,34 @@ public sealed class ContainerHostTests : IClassFixture<EngineConsoleFactory>
     [Fact]
     public async Task A_legacy_package_installs_through_the_install_job()
     {
+        await InstallAsync("legacy", ("compose.yaml.template", "services:\n  web:\n    image: notes/web:1.0\n    ports:\n      - \"{{HOST_PORT}}:80\"\n"));
+    }
+
+    [Fact]
+    public async Task A_contract_package_installed_with_a_chosen_image_binds_the_port_its_route_names()
+    {
+        await InstallAsync("picked",
+            ("compose.contract.json", """{"appId":"picked","env":{"required":[],"secrets":[]}}"""),
+            ("compose.yaml", "services:\n  web:\n    image: notes/web:0.9\n    ports:\n      - \"8080:80\"\n"));
+
+        var route = _factory.Services.GetRequiredService<IProxyRouteService>().GetRoutes().Single(r => r.RouteId == "route-picked-1");
+        var container = Assert.Single(await _factory.Docker.ListContainersAsync(new Dictionary<string, string> { ["melnevex.instance-id"] = "picked-1" }));
+        var inspect = await _factory.Docker.InspectContainerAsync(container.Id);
+        Assert.Equal("notes/web:1.0", inspect!.Image);
+        Assert.Equal($"{new Uri(route.Destination).Port}:80/tcp", Assert.Single(inspect.PortMappings));
+    }
+
+    /// <summary>Saves a package of the app with the given compose files and runs the install job for
+    /// instance &lt;appId&gt;-1 with the image notes/web:1.0 chosen, which the operator pulled first.</summary>
+    private async Task InstallAsync(string appId, params (string Name, string Content)[] compose)
+    {
         Assert.True(await _factory.Docker.PullImageAsync("notes/web:1.0"));
-        await _factory.Services.GetRequiredService<AppPackageStore>().SavePackageFromStreamAsync("legacy.zip", new MemoryStream(ConsoleFactory.Zip(
-            ("manifest.json", """{"appId":"legacy","name":"Legacy","version":"1.0.0","ports":{"internal":80,"protocol":"http"}}"""),
-            ("config-schema.json", """{"appId":"legacy","fields":[]}"""),
-            ("compose.yaml.template", "services:\n  web:\n    image: notes/web:1.0\n    ports:\n      - \"{{HOST_PORT}}:80\"\n"))));
+        await _factory.Services.GetRequiredService<AppPackageStore>().SavePackageFromStreamAsync(appId + ".zip", new MemoryStream(ConsoleFactory.Zip(compose.Prepend(
+            ("manifest.json", $$$"""{"appId":"{{{appId}}}","name":"{{{appId}}}","version":"1.0.0","ports":{"internal":80,"protocol":"http"}}""")).Prepend(
+            ("config-schema.json", $$"""{"appId":"{{appId}}","fields":[]}""")).ToArray())));
         var jobs = _factory.Services.GetRequiredService<InstallJobService>();
 
-        var id = await jobs.EnqueueAsync("legacy", "1.0.0", "notes/web:1.0", "legacy-1", "mylan.test", "legacy-1", reinstall: false, new Dictionary<string, string>());
+        var id = await jobs.EnqueueAsync(appId, "1.0.0", "notes/web:1.0", appId + "-1", "mylan.test", appId + "-1", reinstall: false, new Dictionary<string, string>());
         var job = await jobs.GetFromDbAsync(id);
         for (var i = 0; i < 120 && job!.FinishedAt is null; i++)
         {

@@ -2171,7 +2171,9 @@ public class AppDeployer : IAppDeployer
         var lines = compose.Split('\n');
         var sb = new StringBuilder();
         // inPorts and portsIndent track one open ports list at a time; the list closes at the
-        // first non-blank line indented no deeper than its ports: key.
+        // first non-blank line indented less than its ports: key, or as deep and not a "- " item
+        // (YamlDotNet, which writes the compose after an image override, puts items at the key's
+        // indent).
         bool inPorts = false;
         int portsIndent = -1;
 
@@ -2196,9 +2198,10 @@ public class AppDeployer : IAppDeployer
 
             if (inPorts)
             {
-                // List items must be indented deeper than ports: to be rewritten; the closing line
-                // falls through and is copied as-is.
-                if (indent <= portsIndent && !string.IsNullOrWhiteSpace(stripped))
+                // List items must be indented deeper than ports:, or as deep with a leading "- ", to
+                // be rewritten; the closing line falls through and is copied as-is.
+                if (!string.IsNullOrWhiteSpace(stripped)
+                    && (indent < portsIndent || (indent == portsIndent && !stripped.StartsWith("- ", StringComparison.Ordinal))))
                 {
                     inPorts = false;
                     // Fall through: line is the next key, not a port.
