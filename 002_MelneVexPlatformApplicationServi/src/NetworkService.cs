@@ -147,6 +147,11 @@ public class NetworkService : INetworkService
             return new CommandResult(1, "", "Hostname cannot be empty");
         }
 
+        if (!IsSingleLine(hostname) || !IsSingleLine(ipAddress))
+        {
+            return new CommandResult(1, "", "Invalid alias");
+        }
+
         var currentAliases = await GetAliasesAsync();
         if (currentAliases.Contains(hostname))
         {
@@ -168,6 +173,11 @@ public class NetworkService : INetworkService
 
     public async Task<CommandResult> RemoveAliasAsync(string hostname)
     {
+        if (string.IsNullOrWhiteSpace(hostname))
+        {
+            return new CommandResult(1, "", "Hostname cannot be empty");
+        }
+
         if (!await _fileHandler.FileExistsAsync(AvahiHostsPath))
         {
             return new CommandResult(1, "", "No aliases found");
@@ -176,7 +186,8 @@ public class NetworkService : INetworkService
         var content = await _fileHandler.ReadFileAsync(AvahiHostsPath);
         await _fileHandler.BackupFileAsync(AvahiHostsPath);
         
-        var lines = content.Split('\n').Where(line => !line.Contains(hostname));
+        var lines = content.Split('\n').Where(line =>
+            (line.Split('\t', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "") != hostname);
         await _fileHandler.WriteFileAsync(AvahiHostsPath, string.Join("\n", lines));
 
         return new CommandResult(0, $"Alias {hostname} removed successfully", "");
