@@ -39,7 +39,7 @@ public class SystemdService : ISystemdService
 
         foreach (var line in lines)
         {
-            var parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var parts = line.Trim().TrimStart('●', '*').Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length >= 4)
             {
                 var serviceName = parts[0].EndsWith(".service") ? parts[0][..^".service".Length] : parts[0];
@@ -47,7 +47,7 @@ public class SystemdService : ISystemdService
                 var activeState = parts[2];
                 var subState = parts[3];
 
-                var statusCommand = $"systemctl show {serviceName} --property=ActiveEnterTimestamp,MainPID --value";
+                var statusCommand = $"systemctl show {serviceName} --property=ActiveEnterTimestamp,MainPID";
                 var statusResult = await _executor.ExecuteSudoAsync(statusCommand);
                 
                 var activeTimestamp = ParseTimestamp(statusResult.StandardOutput);
@@ -76,7 +76,10 @@ public class SystemdService : ISystemdService
     private DateTime? ParseTimestamp(string output)
     {
         if (string.IsNullOrEmpty(output)) return null;
-        if (DateTime.TryParse(output.Trim(), out var result))
+        var line = output.Split('\n').FirstOrDefault(l => l.StartsWith("ActiveEnterTimestamp="));
+        // systemd writes "Mon 2024-01-15 10:30:45 UTC" in the host's zone; the weekday and zone name don't parse.
+        var parts = line?["ActiveEnterTimestamp=".Length..].Trim().Split(' ');
+        if (parts is { Length: >= 3 } && DateTime.TryParse($"{parts[1]} {parts[2]}", null, System.Globalization.DateTimeStyles.AssumeLocal, out var result))
             return result;
         return null;
     }
