@@ -31,7 +31,7 @@ public class SystemExecutor : ISystemExecutor
 
     private async Task<CommandResult> ExecuteCommandAsync(string command, bool useSudo)
     {
-        var processCommand = useSudo ? $"sudo -S {command.Replace("\"", "\\\"")}" : command;
+        var processCommand = useSudo ? $"sudo -S {command.Replace("\"", "\\\"")}" : command.Replace("\"", "\\\"");
         
         var startInfo = new ProcessStartInfo
         {
