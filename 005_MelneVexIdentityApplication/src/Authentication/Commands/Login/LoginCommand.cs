@@ -194,13 +194,12 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, LoginResult>
             await _unitOfWork.SaveChangesAsync(cancellationToken);
 
             // The failed attempt has already been recorded on the user, with a limit of 5 and a
-            // 15-minute span. The Error text here differs from the unknown-user message, but the
-            // ErrorCode is the same.
+            // 15-minute span. The Error text and ErrorCode here match the unknown-user result.
             return new LoginResult
             {
                 Success = false,
                 ErrorCode = "INVALID_CREDENTIALS",
-                Error = "Invalid email or password"
+                Error = "Invalid username/email or password"
             };
         }
 
