@@ -40,6 +40,7 @@ public class CreateExternalIdpCommandValidator : AbstractValidator<CreateExterna
 
         // Protocol is compared after lowercasing, so "OIDC" or "Saml" passes and "oauth2" fails.
         RuleFor(x => x.Protocol)
+            .Cascade(CascadeMode.Stop)
             .NotEmpty().WithMessage("Protocol is required")
             .Must(p => p.ToLowerInvariant() == "oidc" || p.ToLowerInvariant() == "saml")
             .WithMessage("Protocol must be either 'oidc' or 'saml'");
