@@ -68,6 +68,7 @@ public class AssignUsersToRoleCommandHandler : IRequestHandler<AssignUsersToRole
 
         // Asked with 0 and int.MaxValue so that every user is considered in the loop below.
         var allUsers = await _userRepository.ListAsync(0, int.MaxValue, cancellationToken);
+        var changedUsers = new List<User>();
 
         foreach (var user in allUsers)
         {
@@ -82,19 +83,24 @@ public class AssignUsersToRoleCommandHandler : IRequestHandler<AssignUsersToRole
             {
                 user.AssignRole(roleId);
                 _userRepository.Update(user);
-                await _eventPublisher.PublishAsync("USERS.updated", SsoEventDtoFactory.ToSsoSyncDto(user, roleNames));
+                changedUsers.Add(user);
             }
             else if (!shouldHave && has)
             {
                 user.RemoveRole(roleId);
                 _userRepository.Update(user);
-                await _eventPublisher.PublishAsync("USERS.updated", SsoEventDtoFactory.ToSsoSyncDto(user, roleNames));
+                changedUsers.Add(user);
             }
         }
 
-        // One save covers every assignment and removal; the events above were already sent before
-        // it runs.
+        // One save covers every assignment and removal; the events are sent only after it
+        // succeeds.
         await _unitOfWork.SaveChangesAsync(cancellationToken);
+
+        foreach (var user in changedUsers)
+        {
+            await _eventPublisher.PublishAsync("USERS.updated", SsoEventDtoFactory.ToSsoSyncDto(user, roleNames));
+        }
 
         return Unit.Value;
     }
