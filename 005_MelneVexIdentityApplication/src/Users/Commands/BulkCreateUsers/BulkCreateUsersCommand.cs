@@ -40,6 +40,8 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
     private readonly IUnitOfWork _unitOfWork;
     private readonly ISettingsRepository _settingsRepository;
     private readonly ILogger<BulkCreateUsersCommandHandler> _logger;
+    private readonly HashSet<string> _batchEmails = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _batchUsernames = new(StringComparer.OrdinalIgnoreCase);
 
     public BulkCreateUsersCommandHandler(
         IUserRepository userRepository,
@@ -58,6 +60,8 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
     public async Task<IReadOnlyList<BulkCreateUserResult>> Handle(BulkCreateUsersCommand request, CancellationToken cancellationToken)
     {
         var results = new List<BulkCreateUserResult>(request.Entries.Count);
+        _batchEmails.Clear();
+        _batchUsernames.Clear();
         var settings = await _settingsRepository.GetAsync(cancellationToken);
         // When no settings are stored, PasswordOptions.Default governs generation and validation
         // for the whole batch.
@@ -94,11 +98,12 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
         // The trimmed address is used for lookup and creation, but the result always reports the
         // entry's email exactly as supplied.
         var email = Email.Of(entry.Email.Trim());
-        if (await _userRepository.ExistsByEmailAsync(email, ct))
+        var emailKey = entry.Email.Trim();
+        if (_batchEmails.Contains(emailKey) || await _userRepository.ExistsByEmailAsync(email, ct))
             return new BulkCreateUserResult(entry.Email, false, null, "Email already exists");
 
         var username = ResolveUsername(entry);
-        if (await _userRepository.ExistsByUsernameAsync(username, ct))
+        if (_batchUsernames.Contains(username.Value) || await _userRepository.ExistsByUsernameAsync(username, ct))
             return new BulkCreateUserResult(entry.Email, false, null, $"Username '{username.Value}' already exists");
 
         // The same options drive both generation and Password.Create, so the generated value is
@@ -114,6 +119,8 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
         user.SetGroups([]);
         user.Deactivate(); // Identity stays inactive until an administrator activates it.
 
+        _batchEmails.Add(emailKey);
+        _batchUsernames.Add(username.Value);
         _userRepository.Add(user);
         _logger.LogInformation("[USER] Bulk-created deactivated user {Email}", entry.Email);
 
