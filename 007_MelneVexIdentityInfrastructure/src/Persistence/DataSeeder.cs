@@ -159,26 +159,41 @@ public static class DataSeeder
         adminRole.GrantPermission(documentWrite.Id);
         adminRole.GrantPermission(documentDelete.Id);
 
+        // Roles or permissions left from an earlier run are kept and completed by EnsureSystemRolesAsync.
+        var hasSystemData = await context.Roles.AnyAsync(r => r.Name == RoleName.Of(DefaultAdminUsername) || r.Name == RoleName.Of("user"))
+            || await context.Permissions.AnyAsync();
+
         // Assign admin role to admin user
-        newAdmin.AssignRole(adminRole.Id);
+        if (!hasSystemData)
+        {
+            newAdmin.AssignRole(adminRole.Id);
+        }
 
         // Save to database
         context.Users.Add(newAdmin);
         // The user role is added here even though nothing references it yet, so both system roles
         // exist after the first run.
-        context.Roles.AddRange(adminRole, userRole);
-        context.Permissions.AddRange(
-            usersManage,
-            clientsManage,
-            rolesManage,
-            permissionsManage,
-            documentRead,
-            documentWrite,
-            documentDelete);
+        if (!hasSystemData)
+        {
+            context.Roles.AddRange(adminRole, userRole);
+            context.Permissions.AddRange(
+                usersManage,
+                clientsManage,
+                rolesManage,
+                permissionsManage,
+                documentRead,
+                documentWrite,
+                documentDelete);
+        }
 
-        // A single save writes the user, both roles and all seven permissions together. EF Core
-        // runs it in one transaction by default, so a failure leaves none of them stored.
+        // On a fresh database a single save writes the user, both roles and all seven permissions
+        // together. EF Core runs it in one transaction by default, so a failure leaves none of them stored.
         await context.SaveChangesAsync();
+
+        if (hasSystemData)
+        {
+            await EnsureSystemRolesAsync(context);
+        }
 
         Console.WriteLine("============================================");
         Console.WriteLine("MelneVex - Admin User Created");
