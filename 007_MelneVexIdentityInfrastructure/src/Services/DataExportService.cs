@@ -597,16 +597,11 @@ ON CONFLICT (name) DO UPDATE SET
         if (string.IsNullOrEmpty(value))
             return string.Empty;
 
-        // Backslashes are doubled first, so the backslashes added for line breaks and tabs below
-        // are not doubled a second time. For example, O'Brien followed by a newline becomes
-        // O''Brien\n, with the quote doubled and the newline replaced by a backslash and the
-        // letter n.
+        // Only single quotes are doubled; backslashes, line breaks and tabs are kept as they are,
+        // since a plain quoted literal takes them literally. For example, O'Brien becomes
+        // O''Brien.
         return value
-            .Replace("\\", "\\\\")
-            .Replace("'", "''")
-            .Replace("\r", "\\r")
-            .Replace("\n", "\\n")
-            .Replace("\t", "\\t");
+            .Replace("'", "''");
     }
 
     /// <summary>
@@ -615,8 +610,8 @@ ON CONFLICT (name) DO UPDATE SET
     /// </summary>
     private static string SerializeToJson<T>(T obj)
     {
-        // Doubles backslashes and single quotes as EscapeSqlString does, but leaves control
-        // characters alone because the JSON output already escapes them.
+        // Doubles backslashes and single quotes, and leaves control characters alone because the
+        // JSON output already escapes them.
         return JsonSerializer.Serialize(obj).Replace("\\", "\\\\").Replace("'", "''");
     }
 
