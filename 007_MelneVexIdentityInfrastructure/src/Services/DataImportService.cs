@@ -63,7 +63,7 @@ public class DataImportService : IDataImportService
         
         try
         {
-            await connection.OpenAsync(cancellationToken);
+            await _context.Database.OpenConnectionAsync(cancellationToken);
             
             await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
             
@@ -71,7 +71,7 @@ public class DataImportService : IDataImportService
             {
                 foreach (var statement in statements)
                 {
-                    var trimmedStatement = statement.Trim();
+                    var trimmedStatement = StripLeadingComments(statement.Trim());
                     if (string.IsNullOrWhiteSpace(trimmedStatement) || IsCommentOrEmpty(trimmedStatement))
                     {
                         continue;
@@ -132,7 +132,7 @@ public class DataImportService : IDataImportService
         }
         finally
         {
-            await connection.DisposeAsync();
+            await _context.Database.CloseConnectionAsync();
         }
     }
     
@@ -164,13 +164,6 @@ public class DataImportService : IDataImportService
             {
                 currentStatement.Append(c);
                 escapeNext = false;
-                continue;
-            }
-            
-            if (c == '\\' && inString)
-            {
-                currentStatement.Append(c);
-                escapeNext = true;
                 continue;
             }
             
@@ -213,6 +206,31 @@ public class DataImportService : IDataImportService
         var trimmed = statement.TrimStart();
         return trimmed.StartsWith("/*") ||
                statement.Split('\n').All(line => string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith("--"));
+    }
+    
+    /// <summary>
+    /// Removes comment lines and blocks that precede a SQL statement.
+    /// </summary>
+    private static string StripLeadingComments(string statement)
+    {
+        var s = statement.TrimStart();
+        while (true)
+        {
+            if (s.StartsWith("--"))
+            {
+                var nl = s.IndexOf('\n');
+                s = nl < 0 ? string.Empty : s.Substring(nl + 1).TrimStart();
+            }
+            else if (s.StartsWith("/*"))
+            {
+                var end = s.IndexOf("*/", 2, StringComparison.Ordinal);
+                s = end < 0 ? string.Empty : s.Substring(end + 2).TrimStart();
+            }
+            else
+            {
+                return s;
+            }
+        }
     }
     
     /// <summary>
