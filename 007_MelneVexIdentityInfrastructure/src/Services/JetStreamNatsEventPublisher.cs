@@ -35,7 +35,7 @@ public sealed class JetStreamNatsEventPublisher : INatsEventPublisher, IAsyncDis
 
     // Tracks last notification time per subject so a downed NATS server
     // doesn't spam the user. Cleared on successful publish.
-    private readonly Dictionary<string, DateTime> _lastNotifiedAt = new();
+    private readonly ConcurrentDictionary<string, DateTime> _lastNotifiedAt = new();
     private static readonly TimeSpan NotificationThrottle = TimeSpan.FromHours(1);
 
     public JetStreamNatsEventPublisher(
@@ -136,11 +136,12 @@ public sealed class JetStreamNatsEventPublisher : INatsEventPublisher, IAsyncDis
         try
         {
             var pubAck = await _jetStream.PublishAsync(subject, payload);
+            pubAck.EnsureSuccess();
             sw.Stop();
             _logger.LogInformation("[NATS] Published to {Subject} (seq={Seq})", subject, pubAck.Seq);
             await LogPublishAsync(subject, summary, payload, true, null, sw.ElapsedMilliseconds, (long)pubAck.Seq);
             // Reset notification throttle on success so a future failure notifies again.
-            _lastNotifiedAt.Remove(subject);
+            _lastNotifiedAt.TryRemove(subject, out _);
             return NatsPublishResult.Succeeded();
         }
         catch (Exception ex)
