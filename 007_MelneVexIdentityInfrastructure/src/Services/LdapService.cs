@@ -45,7 +45,7 @@ public class LdapService(
                     connection.StartTls();
                 }
 
-                var userDn = ResolveUserDn(username, config);
+                var userDn = FindUserDn(connection, username, config) ?? ResolveUserDn(username, config);
                 connection.Bind(userDn, password);
 
                 if (!connection.Bound)
@@ -315,6 +315,40 @@ public class LdapService(
             PhoneAttribute = section["PhoneAttribute"] ?? "telephoneNumber",
             GroupAttribute = section["GroupAttribute"] ?? "memberOf"
         };
+    }
+
+    private static string? FindUserDn(LdapConnection connection, string username, LdapConfig config)
+    {
+        if (username.Contains(',') || username.Contains('=') || string.IsNullOrEmpty(config.SearchBase))
+        {
+            return null;
+        }
+
+        try
+        {
+            if (!string.IsNullOrEmpty(config.BindDn) && !string.IsNullOrEmpty(config.BindPassword))
+            {
+                connection.Bind(config.BindDn, config.BindPassword);
+            }
+
+            var results = connection.Search(
+                config.SearchBase,
+                LdapConnection.ScopeSub,
+                config.UserSearchFilter.Replace("{0}", username),
+                null,
+                false);
+
+            if (results.HasMore())
+            {
+                return results.Next().Dn;
+            }
+        }
+        catch (LdapException)
+        {
+            // Fall back to the constructed DN
+        }
+
+        return null;
     }
 
     private string ResolveUserDn(string username, LdapConfig config)
