@@ -212,8 +212,8 @@ public sealed class NatsMonitoringService
     }
 
     /// <summary>
-    /// Scans for runs of digits and dots. Each run is weighted by the letter that ends it: h by
-    /// 3600, m by 60 and s by 1. Any other letter only ends the run. For example, "1h2m3.5s" gives
+    /// Scans for runs of digits and dots. Each run is weighted by the letter that ends it: y by
+    /// 31536000, d by 86400, h by 3600, m by 60 and s by 1. Any other letter only ends the run. For example, "1h2m3.5s" gives
     /// 3600 + 120 + 3.5 = 3723.5. Empty input returns 0.
     /// </summary>
     private static long ParseGoDurationSeconds(string? value)
@@ -232,6 +232,8 @@ public sealed class NatsMonitoringService
             {
                 switch (c)
                 {
+                    case 'y': total += amount * 365 * 86400; break;
+                    case 'd': total += amount * 86400; break;
                     case 'h': total += amount * 3600; break;
                     case 'm': total += amount * 60; break;
                     case 's': total += amount; break;
