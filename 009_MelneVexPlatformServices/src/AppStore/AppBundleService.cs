@@ -458,8 +458,8 @@ public sealed class AppBundleService : IAppBundleService
     {
         var header = new byte[TarBlockSize];
 
-        // Encoded as ASCII; the reader decodes this field as UTF-8, which agrees for ASCII bytes.
-        var nameBytes = Encoding.ASCII.GetBytes(name);
+        // Encoded as UTF-8, the same encoding the reader uses to decode this field.
+        var nameBytes = Encoding.UTF8.GetBytes(name);
         if (nameBytes.Length > 100) // PaxHeaders are out of scope for the bundle format.
         {
             nameBytes = nameBytes[..100];
