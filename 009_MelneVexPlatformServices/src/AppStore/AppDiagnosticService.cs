@@ -719,12 +719,13 @@ public sealed class AppDiagnosticService : IAppDiagnosticService
             // own netns.
             var curlOutput = await _docker.ExecAsync(
                 containerId,
-                $"curl -s -o /dev/null -w 'HTTP_CODE:%{{http_code}}' --max-time 3 http://127.0.0.1:{actualListenPort} 2>&1 || " +
-                $"echo 'curl not available'",
+                $"if command -v curl >/dev/null 2>&1; then " +
+                $"curl -s -o /dev/null -w 'HTTP_CODE:%{{http_code}}' --max-time 3 http://127.0.0.1:{actualListenPort} 2>&1; " +
+                $"else echo 'curl not available'; fi",
                 ct);
 
             // The command prints 'HTTP_CODE:' plus curl's status code, or the fallback text if
-            // curl exits non-zero. Output starting with a 2xx or 3xx code counts as responding,
+            // curl is not installed. Output starting with a 2xx or 3xx code counts as responding,
             // e.g. 'HTTP_CODE:302' passes.
             var codeMatch = curlOutput.Trim();
             if (codeMatch.StartsWith("HTTP_CODE:2") || codeMatch.StartsWith("HTTP_CODE:3"))
@@ -760,19 +761,35 @@ public sealed class AppDiagnosticService : IAppDiagnosticService
             }
 
             // ── Step C: mismatch check — does the app port match compose ports? ─
-            if (actualListenPort != expectedPort)
+            var expectedContainerPort = expectedPort;
+            try
             {
-                // Any difference between the parsed port and expectedPort is critical; the
-                // suggested mapping keeps expectedPort on the left and puts the parsed port on the
-                // right, e.g. 3000 against 8082 suggests '8082:3000'.
+                var mapInspect = await _docker.InspectContainerAsync(containerId, ct);
+                foreach (var mapEntry in mapInspect?.PortMappings ?? Array.Empty<string>())
+                {
+                    var mapParts = mapEntry.Split(':');
+                    if (mapParts.Length >= 2 && mapParts[0] == expectedPort.ToString() &&
+                        int.TryParse(mapParts[1].Split('/')[0], out var mappedPort) && mappedPort > 0)
+                    {
+                        expectedContainerPort = mappedPort;
+                        break;
+                    }
+                }
+            }
+            catch { }
+            if (actualListenPort != expectedContainerPort)
+            {
+                // Any difference between the parsed port and the container port that expectedPort
+                // maps to is critical; the suggested mapping keeps expectedPort on the left and
+                // puts the parsed port on the right, e.g. 3000 against 8082 suggests '8082:3000'.
                 checks.Add(new DiagnosticCheck
                 {
                     Title = $"PORT MISMATCH: app listens on {actualListenPort}, compose maps to {expectedPort}",
                     Severity = DiagnosticSeverity.Critical,
                     Description = $"The app inside the container is bound to port {actualListenPort}, but the compose port mapping is " +
-                                  $"`{expectedPort}:8080` (or similar). YARP will try to connect to the wrong port inside the container " +
+                                  $"`{expectedPort}:{expectedContainerPort}` (or similar). YARP will try to connect to the wrong port inside the container " +
                                   $"and get refused/reset.",
-                    SuggestedFix = $"Update the compose file's port mapping from `{expectedPort}:8080` to `{expectedPort}:{actualListenPort}` " +
+                    SuggestedFix = $"Update the compose file's port mapping from `{expectedPort}:{expectedContainerPort}` to `{expectedPort}:{actualListenPort}` " +
                                    $"and reinstall."
                 });
             }
