@@ -320,7 +320,7 @@ public sealed class CatalogPackageMaterializer
                     // container_name: melnevex-${MELNEVEX_SUBDOMAIN}-db with the quotes dropped. This
                     // runs before the global replace, so container names follow the subdomain
                     // rather than the app id.
-                    lines[i] = line[..^value.Length] + "melnevex-${MELNEVEX_SUBDOMAIN}" + suffix;
+                    lines[i] = line.TrimEnd()[..^value.Length] + "melnevex-${MELNEVEX_SUBDOMAIN}" + suffix;
                 }
             }
         }
