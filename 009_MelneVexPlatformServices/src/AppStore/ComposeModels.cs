@@ -249,17 +249,19 @@ public class ComposeService
             {
                 // The entry is split on every ':'. Only one, two or three segments are handled,
                 // and an entry with any other count adds nothing to the result.
-                var parts = p.Split(':');
+                var slashIdx = p.IndexOf('/');
+                var protocol = slashIdx < 0 ? "tcp" : p[(slashIdx + 1)..];
+                var parts = (slashIdx < 0 ? p : p[..slashIdx]).Split(':');
                 // A port segment that does not parse as an integer becomes 0 instead of raising an
-                // error. Protocol is set to tcp in every branch, and a container-only entry leaves
-                // HostPort at 0 and HostIP null.
+                // error. Protocol comes from a "/proto" suffix or defaults to tcp, and a
+                // container-only entry leaves HostPort at 0 and HostIP null.
                 if (parts.Length == 1)
                 {
                     // "80" → container-only
                     result.Add(new ComposePortMapping
                     {
                         ContainerPort = int.TryParse(parts[0], out var c1) ? c1 : 0,
-                        Protocol = "tcp",
+                        Protocol = protocol,
                     });
                 }
                 else if (parts.Length == 2)
@@ -269,7 +271,7 @@ public class ComposeService
                     {
                         HostPort = int.TryParse(parts[0], out var h2) ? h2 : 0,
                         ContainerPort = int.TryParse(parts[1], out var c2) ? c2 : 0,
-                        Protocol = "tcp",
+                        Protocol = protocol,
                     });
                 }
                 else if (parts.Length == 3)
@@ -280,7 +282,7 @@ public class ComposeService
                         HostIP = parts[0],
                         HostPort = int.TryParse(parts[1], out var h3) ? h3 : 0,
                         ContainerPort = int.TryParse(parts[2], out var c3) ? c3 : 0,
-                        Protocol = "tcp",
+                        Protocol = protocol,
                     });
                 }
             }
