@@ -145,7 +145,7 @@ public static class ComposeYamlEditor
                         ["melnevex.internal-port"] = internalPort.ToString(),
                     };
 
-                    if (svc.TryGetValue("labels", out var labelsObj))
+                    if (svc.TryGetValue("labels", out var labelsObj) && labelsObj != null)
                     {
                         // Mapping form: existing labels stay and platform keys overwrite matches.
                         if (labelsObj is Dictionary<object, object> labelsDict)
