@@ -140,7 +140,7 @@ public sealed partial class DirectRunOrchestrator : IAppOrchestrator
                     }
                     // Removes the containers of the services that completed before the failure,
                     // then reports it.
-                    await RollbackAsync(createdIds, ct);
+                    await RollbackAsync(createdIds, CancellationToken.None);
                     return new OrchestrationResult(false, serviceName, ex.Message, createdIds, volumeOwnershipWarnings);
                 }
             }
@@ -204,7 +204,7 @@ public sealed partial class DirectRunOrchestrator : IAppOrchestrator
                 onLog?.Invoke($"[orchestrator] keep-on-failure: leaving {createdIds.Count} container(s) in place for {instanceId} after exception");
                 return new OrchestrationResult(false, null, ex.Message, createdIds, volumeOwnershipWarnings);
             }
-            await RollbackAsync(createdIds, ct);
+            await RollbackAsync(createdIds, CancellationToken.None);
             return new OrchestrationResult(false, null, ex.Message, createdIds, volumeOwnershipWarnings);
         }
     }
