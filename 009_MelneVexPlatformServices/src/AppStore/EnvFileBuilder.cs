@@ -79,7 +79,16 @@ public sealed class EnvFileBuilder
             Directory.CreateDirectory(dir);
 
         var tmp = targetPath + ".tmp";
-        await File.WriteAllTextAsync(tmp, content, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false), ct);
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows())
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        if (File.Exists(tmp))
+            File.Delete(tmp);
+        await using (var stream = new FileStream(tmp, options))
+        await using (var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)))
+        {
+            await writer.WriteAsync(content.AsMemory(), ct);
+        }
 
         // Set mode 0600 before rename so the file never exists in a world-readable state.
         try
