@@ -110,6 +110,7 @@ public sealed class ImageMatcher
         // RepoTag only when the request already carried both a registry and a tag, e.g.
         // registry.local/app:2.
         var requestedRef = $"{reg}/{name}:{tag}";
+        if (string.IsNullOrEmpty(tag)) tag = "latest";
 
         // Pass 1: exact RepoTag match.
         foreach (var img in localImages)
@@ -213,12 +214,12 @@ public sealed class ImageMatcher
         var firstSlash = s.IndexOf('/');
         if (firstSlash < 0) return ("", s);
         // The first segment is treated as a registry when it contains
-        // a '.' (e.g. docker.io, registry.local, gcr.io) or is
-        // "localhost". A bare org name does not.
+        // a '.' (e.g. docker.io, registry.local, gcr.io) or a ':' (a port),
+        // or is "localhost". A bare org name does not.
         var maybeReg = s[..firstSlash];
         // Only the first segment is examined, so gcr.io/team/app yields registry gcr.io and name
         // team/app, while team/app keeps both segments as its name.
-        if (maybeReg.Contains('.') || string.Equals(maybeReg, "localhost", StringComparison.OrdinalIgnoreCase))
+        if (maybeReg.Contains('.') || maybeReg.Contains(':') || string.Equals(maybeReg, "localhost", StringComparison.OrdinalIgnoreCase))
         {
             return (maybeReg, s[(firstSlash + 1)..]);
         }
