@@ -1,7 +1,8 @@
 /*
  * Before deployment, scans the raw compose template for image lines and probes the registry of
  * each image that is neither templated nor in the local image set, using a TCP connect to port 443
- * with a three-second limit. A failed probe adds a critical "image_not_pullable" entry. The local
+ * (or the port given in the reference) with a three-second limit. A failed probe adds a critical
+ * "image_not_pullable" entry. The local
  * set is built once per run from the Docker image list plus any refs the context marks as
  * pre-pulled. If listing local images fails, the error is logged and the check continues with the
  * context refs alone.
@@ -167,7 +168,7 @@ public sealed class ImagePreflightCheck : IOrderedPreflightCheck
     }
 
     /// <summary>
-    /// Attempts a TCP connect to the registry host on its standard HTTP port (443 for HTTPS).
+    /// Attempts a TCP connect to the registry host on its explicit port, or 443 (HTTPS) when none is given.
     /// Returns true if we can open a socket — does NOT validate authentication.
     /// </summary>
     private static async Task<bool> CanReachRegistryAsync(string registry)
@@ -189,10 +190,18 @@ public sealed class ImagePreflightCheck : IOrderedPreflightCheck
         if (host == "docker.io")
             host = "registry-1.docker.io";
 
+        var port = 443;
+        var colon = host.LastIndexOf(':');
+        if (colon > host.LastIndexOf(']') && int.TryParse(host.Substring(colon + 1), out var explicitPort))
+        {
+            port = explicitPort;
+            host = host.Substring(0, colon);
+        }
+
         try
         {
             using var client = new TcpClient();
-            var connectTask = client.ConnectAsync(host, 443);
+            var connectTask = client.ConnectAsync(host, port);
             var timeoutTask = Task.Delay(TimeSpan.FromSeconds(3));
 
             // A connect that completes within three seconds and leaves the client connected
