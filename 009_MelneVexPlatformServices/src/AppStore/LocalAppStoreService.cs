@@ -221,7 +221,19 @@ public sealed class LocalAppStoreService
                 return false;
             // The downloaded text is written as received, not re-serialized, so the cache holds
             // exactly what the origin served and is parsed again on each read.
-            await File.WriteAllTextAsync(PublicCatalogPath, json, ct);
+            // The text goes to a sibling temporary file first and then replaces the cache in one
+            // move, so readers only ever see a complete file.
+            var tmpPath = PublicCatalogPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                await File.WriteAllTextAsync(tmpPath, json, ct);
+                File.Move(tmpPath, PublicCatalogPath, overwrite: true);
+            }
+            catch
+            {
+                File.Delete(tmpPath);
+                throw;
+            }
             _logger.LogInformation("[AppStore] Refreshed public catalog from {Url} ({N} apps)", url, apps.Count);
             return true;
         }
