@@ -65,7 +65,8 @@ public sealed class PackageParser
     private static AppManifest? ReadManifestFromZip(Stream fs)
     {
         using var zip = new ZipArchive(fs, ZipArchiveMode.Read, leaveOpen: true);
-        var entry = zip.GetEntry("manifest.json");
+        var entry = zip.GetEntry("manifest.json")
+            ?? zip.Entries.FirstOrDefault(e => e.Name == "manifest.json");
         if (entry is null) return null;
         using var src = entry.Open();
         using var ms = new MemoryStream();
@@ -372,7 +373,9 @@ public sealed class PackageParser
                 var pad = size % 512 == 0 ? 0 : 512 - (size % 512);
                 if (pad > 0) tarStream.Seek(pad, SeekOrigin.Current);
 
-                if (baseName == name || cleanName == name)
+                // Skip PAX extended/global header records ('x' / 'g').
+                bool isPaxHeader = header[156] == (byte)'x' || header[156] == (byte)'g';
+                if (!isPaxHeader && (baseName == name || cleanName == name))
                     return new TarEntry(baseName, data);
             }
         }
