@@ -86,12 +86,11 @@ namespace MelneVex.Platform.Services.AppStore
             // Only set when the underlying value is present.
             if (!string.IsNullOrEmpty(SsoAuthority))
             {
-                // The baseDomain alias depends on SSO being configured: with an empty
-                // SsoAuthority, `platform.domain.baseDomain` is never set, even though
-                // `baseDomain` always is.
+                // The baseDomain alias is set separately below, so it does not depend on
+                // SSO being configured.
                 dict["platform.sso.authority"]   = SsoAuthority;
-                dict["platform.domain.baseDomain"] = BaseDomain;
             }
+            if (!string.IsNullOrEmpty(BaseDomain)) dict["platform.domain.baseDomain"] = BaseDomain;
             // Each SSO alias checks its own value, so a client id without a secret yields
             // `platform.sso.clientId` but no `platform.sso.clientSecret`.
             if (!string.IsNullOrEmpty(SsoClientId)) dict["platform.sso.clientId"]     = SsoClientId;
