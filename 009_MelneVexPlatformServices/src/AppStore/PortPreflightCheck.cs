@@ -26,7 +26,7 @@ public sealed class PortPreflightCheck : IOrderedPreflightCheck
     /// because we just need to know if ANY host port collides).
     /// </summary>
     private static readonly Regex PortMappingRegex = new(
-        @"^\s*-\s*[""']?(?<mapping>\d{1,5}(?::\d{1,5}){0,2}(?:/\w+)?)[""']?\s*$",
+        @"^\s*-\s*[""']?(?<mapping>(?:\d{1,3}(?:\.\d{1,3}){3}:)?\d{1,5}(?::\d{1,5}){0,2}(?:/\w+)?)[""']?\s*$",
         RegexOptions.Multiline | RegexOptions.Compiled);
 
     public PortPreflightCheck(SystemConfigService configService)
