@@ -118,6 +118,9 @@ public abstract record ProvisionResult
     {
         public override bool IsSuccess => false;
 
+        public override string ToString()
+            => $"FailureRecord {{ IsSuccess = {IsSuccess}, Resource = {Resource}, Error = {Error} }}";
+
         /// <summary>
         /// Reading Info on a failure throws InvalidOperationException naming the resource and the
         /// error. Code that skips the type check therefore fails at this read instead of receiving
