@@ -31,6 +31,7 @@ public static class BackupEndpointHelpers
         foreach (var file in files.Where(f => f.Type == "dir").OrderBy(f => f.Path))
         {
             var parts = file.Path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) continue;
             var node = new SnapshotTreeNode(
                 Name: parts.Last(),
                 Path: file.Path,
