@@ -107,7 +107,7 @@ public static class SetupEndpoints
                 using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={path}");
                 var csb = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(conn.ConnectionString)
                 {
-                    Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly,
+                    Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite,
                     Cache = Microsoft.Data.Sqlite.SqliteCacheMode.Shared,
                 };
                 conn.ConnectionString = csb.ToString();
