@@ -45,21 +45,15 @@ public static class SystemConfigEndpoints
                 using (var writer = new System.Text.Json.Utf8JsonWriter(stream, writerOptions))
                 {
                     writer.WriteStartObject();
+                    var ssoSeen = false;
+                    var sslSeen = false;
                     foreach (var property in doc.RootElement.EnumerateObject())
                     {
+                        ssoSeen |= property.NameEquals("SSO");
+                        sslSeen |= property.NameEquals("Ssl");
                         if (property.NameEquals("SSO"))
                         {
-                            writer.WritePropertyName("SSO");
-                            writer.WriteStartObject();
-                            if (update.Authority is not null)
-                                writer.WriteString("Authority", update.Authority);
-                            if (update.BaseDomain is not null)
-                                writer.WriteString("BaseDomain", update.BaseDomain);
-                            if (update.DefaultScopes is not null)
-                                writer.WriteString("DefaultScopes", update.DefaultScopes);
-                            if (update.AdminToken is not null)
-                                writer.WriteString("AdminToken", update.AdminToken);
-                            writer.WriteEndObject();
+                            WriteSsoSection(writer, update, property.Value);
                         }
                         else if (property.NameEquals("Ssl") && update.TrustedCaPath is not null)
                         {
@@ -73,6 +67,16 @@ public static class SystemConfigEndpoints
                         {
                             property.WriteTo(writer);
                         }
+                    }
+                    if (!ssoSeen && (update.Authority ?? update.BaseDomain ?? update.DefaultScopes ?? update.AdminToken) is not null)
+                        WriteSsoSection(writer, update, null);
+                    if (!sslSeen && update.TrustedCaPath is not null)
+                    {
+                        writer.WritePropertyName("Ssl");
+                        writer.WriteStartObject();
+                        writer.WriteString("TrustedRootCertificate", update.TrustedCaPath);
+                        writer.WriteBoolean("BypassCertificateValidation", update.BypassCertValidation ?? false);
+                        writer.WriteEndObject();
                     }
                     writer.WriteEndObject();
                     writer.Flush();
@@ -99,6 +103,33 @@ public static class SystemConfigEndpoints
         }).RequireAuthorization();
 
         return endpoints;
+    }
+
+    private static void WriteSsoSection(System.Text.Json.Utf8JsonWriter writer, SsoConfigUpdate update, System.Text.Json.JsonElement? existing)
+    {
+        writer.WritePropertyName("SSO");
+        writer.WriteStartObject();
+        if (existing?.ValueKind == System.Text.Json.JsonValueKind.Object)
+        {
+            foreach (var item in existing.Value.EnumerateObject())
+            {
+                if ((item.NameEquals("Authority") && update.Authority is not null)
+                    || (item.NameEquals("BaseDomain") && update.BaseDomain is not null)
+                    || (item.NameEquals("DefaultScopes") && update.DefaultScopes is not null)
+                    || (item.NameEquals("AdminToken") && update.AdminToken is not null))
+                    continue;
+                item.WriteTo(writer);
+            }
+        }
+        if (update.Authority is not null)
+            writer.WriteString("Authority", update.Authority);
+        if (update.BaseDomain is not null)
+            writer.WriteString("BaseDomain", update.BaseDomain);
+        if (update.DefaultScopes is not null)
+            writer.WriteString("DefaultScopes", update.DefaultScopes);
+        if (update.AdminToken is not null)
+            writer.WriteString("AdminToken", update.AdminToken);
+        writer.WriteEndObject();
     }
 }
 
