@@ -37,7 +37,7 @@ public enum SecurityLevel
 /// </summary>
 public enum RequiredAuthLevel
 {
-    /// <summary>No authentication required (home network, user-configured).</summary>
+    /// <summary>No authentication required.</summary>
     None,
     /// <summary>Standard username + password login required.</summary>
     Standard,
@@ -232,7 +232,7 @@ public class AdaptiveSecurityService
 
         return level switch
         {
-            SecurityLevel.Home => RequiredAuthLevel.None,
+            SecurityLevel.Home => RequiredAuthLevel.Standard,
             SecurityLevel.LocalNetwork => RequiredAuthLevel.Standard,
             SecurityLevel.Remote => _config.RemoteRequires2FA
                 ? RequiredAuthLevel.RequireFull2FA
