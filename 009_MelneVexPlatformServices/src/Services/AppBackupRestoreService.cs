@@ -60,8 +60,9 @@ public sealed class AppBackupRestoreService : IAppBackupRestoreService
             catch (Exception ex) { _logger.LogWarning(ex, "Stop failed for {Container}", c.Name); }
         }
 
-        // Everything inside this try runs with the containers stopped. The finally below restarts
-        // them whatever happens here.
+        // Everything inside this try runs with the containers stopped, except an own Postgres
+        // container that the database step starts. The finally below restarts them whatever
+        // happens here.
         try
         {
             // -- Postgres (sql.gz → docker cp + drop/create + psql) ------------
@@ -131,7 +132,7 @@ public sealed class AppBackupRestoreService : IAppBackupRestoreService
             steps.Add("Restarting containers");
             foreach (var c in containers)
             {
-                try { await _docker.StartContainerAsync(c.Id, ct); }
+                try { await _docker.StartContainerAsync(c.Id, CancellationToken.None); }
                 catch (Exception ex) { _logger.LogWarning(ex, "Start failed for {Container}", c.Name); }
             }
         }
@@ -155,6 +156,14 @@ public sealed class AppBackupRestoreService : IAppBackupRestoreService
         var pg = own
                  ?? await _locator.FindSharedInfraContainerAsync("postgres")
                  ?? throw new InvalidOperationException("No postgres container found to restore into.");
+        // The instance's own Postgres container was stopped with the others, so it has to be
+        // running again, and accepting connections, before anything can be run inside it.
+        if (own is not null)
+        {
+            await _docker.StartContainerAsync(own.Id, ct);
+            await _docker.ExecAsync(own.Id,
+                "sh -c 'for i in $(seq 30); do pg_isready -U postgres -q && break; sleep 1; done'", ct);
+        }
 
         // Both values are put into shell commands, so any character outside letters, digits, "_",
         // "." and "-" stops the restore before anything is dropped. An empty owner passes the
@@ -189,8 +198,8 @@ public sealed class AppBackupRestoreService : IAppBackupRestoreService
             // With ON_ERROR_STOP, psql stops at the first failing statement. Because stderr is
             // merged and only the last 20 lines are kept, the error text ends up in psqlOut.
             var psqlOut = await _docker.ExecAsync(pg.Id,
-                $"sh -c 'gunzip -c /tmp/melnevex_restore.sql.gz | psql -U postgres -d {database} -v ON_ERROR_STOP=1 " +
-                "2>&1 | tail -20'", ct);
+                $"sh -c 'if gunzip -t /tmp/melnevex_restore.sql.gz >/dev/null 2>&1; then gunzip -c /tmp/melnevex_restore.sql.gz | psql -U postgres -d {database} -v ON_ERROR_STOP=1 " +
+                "2>&1 | tail -20; else echo ERROR: dump failed to decompress; fi'", ct);
             // The match ignores case, so any "error" text in the kept tail fails the restore,
             // including text inside restored data that psql echoes.
             if (psqlOut.Contains("ERROR", StringComparison.OrdinalIgnoreCase))
