@@ -195,7 +195,7 @@ public sealed class AppUndeployer
                         // The progress callback forwards each message from the root helper into
                         // this logger.
                         await _rootFileOps.DeleteDirectoryContentsRootAssistedAsync(
-                            instanceId,
+                            Path.Combine(_configService.GetConfig().DefaultStorageRoot, "apps", instanceId),
                             onLog: msg => _logger.LogInformation("[Undeploy] {Message}", msg));
                     }
 
@@ -226,6 +226,10 @@ public sealed class AppUndeployer
                     {
                         _logger.LogInformation("[Undeploy] {InstanceId}: data backed up to {BackupPath}",
                             instanceId, backupPath);
+                        await _rootFileOps.DeleteDirectoryContentsRootAssistedAsync(
+                            appDir,
+                            onLog: msg => _logger.LogInformation("[Undeploy] {Message}", msg));
+                        await RemoveInstanceDataAsync(instanceId);
                     }
 
                     break;
@@ -466,8 +470,10 @@ public sealed class AppUndeployer
                 // block ended.
                 using var idScope = _scopeFactory?.CreateScope();
                 var containerSvc = idScope?.ServiceProvider.GetService<InstalledAppContainerService>();
+                var removedIds = new HashSet<string>(containerIdsToRemove, StringComparer.OrdinalIgnoreCase);
+                removedIds.ExceptWith(failedIds);
                 if (containerSvc is not null)
-                    await containerSvc.RemoveByContainerIdsAsync(containerIdsToRemove);
+                    await containerSvc.RemoveByContainerIdsAsync(removedIds);
             }
             catch (Exception ex)
             {
