@@ -43,8 +43,10 @@ public static class BashExecutor
         string error;
         try
         {
-            output = await process.StandardOutput.ReadToEndAsync(ct);
-            error = await process.StandardError.ReadToEndAsync(ct);
+            var outputTask = process.StandardOutput.ReadToEndAsync(ct);
+            var errorTask = process.StandardError.ReadToEndAsync(ct);
+            output = await outputTask;
+            error = await errorTask;
             await process.WaitForExitAsync(ct);
         }
         catch (OperationCanceledException)
@@ -83,8 +85,10 @@ public static class BashExecutor
         string error;
         try
         {
-            output = await process.StandardOutput.ReadToEndAsync(ct);
-            error = await process.StandardError.ReadToEndAsync(ct);
+            var outputTask = process.StandardOutput.ReadToEndAsync(ct);
+            var errorTask = process.StandardError.ReadToEndAsync(ct);
+            output = await outputTask;
+            error = await errorTask;
             await process.WaitForExitAsync(ct);
         }
         catch (OperationCanceledException)
