@@ -291,6 +291,10 @@ public sealed class CatalogReconciler
                     // Counted before the prune check, so a row pruned below also shows up as still
                     // in repair in the summary.
                     stillRepair++;
+                    // The count stops at AutoPruneMinFailures: each count also moves
+                    // LastReconciledAt, which the grace period below is measured from.
+                    if (entry.ReconcilerConsecutiveFailures < AutoPruneMinFailures)
+                        await _catalog.RecordMissingContainerAsync(entry.InstanceId);
 
                     // Auto-prune: an app that has been stuck in needs_repair for a long time
                     // and that never had a container in the meantime is almost certainly an
