@@ -146,6 +146,12 @@ public class DnsResponderService : BackgroundService
                     });
                     _logger.LogDebug("Seeded DNS record: {Hostname} -> {Ip}", hostname, serverIp);
                 }
+                else if (existing.Source == "platform-default" && !string.IsNullOrEmpty(serverIp) && existing.IpAddress != serverIp)
+                {
+                    existing.IpAddress = serverIp;
+                    existing.UpdatedAt = DateTime.UtcNow;
+                    _logger.LogDebug("Updated DNS record: {Hostname} -> {Ip}", hostname, serverIp);
+                }
             }
             await _dbContext.SaveChangesAsync();
         }
