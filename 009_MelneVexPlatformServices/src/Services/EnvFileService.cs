@@ -89,10 +89,14 @@ public sealed class EnvFileService : IEnvFileService
             // Strip a single surrounding pair of quotes.
             if (v.Length >= 2)
             {
-                // Only one matching outer pair is removed, and inner escape sequences are left as
-                // written. For example, "a b" becomes a b, while a single quote character on its
-                // own stays.
-                if ((v[0] == '"' && v[^1] == '"') || (v[0] == '\'' && v[^1] == '\''))
+                // Only one matching outer pair is removed. Inside double quotes, \" becomes ",
+                // matching what the writer produces; other escape sequences are left as written.
+                // For example, "a b" becomes a b, while a single quote character on its own stays.
+                if (v[0] == '"' && v[^1] == '"')
+                {
+                    v = v[1..^1].Replace("\\\"", "\"");
+                }
+                else if (v[0] == '\'' && v[^1] == '\'')
                 {
                     v = v[1..^1];
                 }
