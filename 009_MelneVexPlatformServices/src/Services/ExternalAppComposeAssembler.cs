@@ -263,9 +263,12 @@ public static class ExternalAppComposeAssembler
         var newEnv = new YamlMappingNode();
         foreach (var (key, value) in existing)
         {
-            // The new scalars have an unspecified style, so WriteNode emits them as plain-implicit
-            // and leaves quoting to the emitter.
-            newEnv.Add(new YamlScalarNode(key), new YamlScalarNode(value));
+            // Keys have an unspecified style, so WriteNode emits them as plain-implicit; non-empty
+            // values are double-quoted so they stay strings, and empty values keep the unspecified style.
+            newEnv.Add(new YamlScalarNode(key), new YamlScalarNode(value)
+            {
+                Style = string.IsNullOrEmpty(value) ? ScalarStyle.Any : ScalarStyle.DoubleQuoted
+            });
         }
         // Assigning through the indexer replaces the old node whatever its shape, or adds the key
         // if the service had no environment.
