@@ -225,10 +225,10 @@ public sealed class ExternalAppDeployService
             return new ExternalAppDeployStatus(ExternalAppRunState.Stopped, details);
         }
 
-        // Matches Up as a case-insensitive substring in each output line; a single matching line
+        // Matches Up as a case-sensitive whole word in each output line; a single matching line
         // makes the whole app Running.
         var running = details.Split('\n')
-            .Any(line => line.Contains("Up", StringComparison.OrdinalIgnoreCase));
+            .Any(line => System.Text.RegularExpressions.Regex.IsMatch(line, @"\bUp\b"));
         return new ExternalAppDeployStatus(
             running ? ExternalAppRunState.Running : ExternalAppRunState.Stopped, details);
     }
