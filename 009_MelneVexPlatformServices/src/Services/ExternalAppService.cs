@@ -245,6 +245,9 @@ public sealed class ExternalAppService
             // exception.
             app.Status = ExternalAppStatus.Error;
             app.LastError = firstError;
+            // A failure record names only the failed resource, so the ones created before it are
+            // unknown; the flag makes DeleteAsync deprovision them.
+            app.InfraProvisioned = true;
             await _db.SaveChangesAsync(ct);
             throw new InvalidOperationException($"Infra provisioning failed for '{app.Slug}': {firstError}");
         }
