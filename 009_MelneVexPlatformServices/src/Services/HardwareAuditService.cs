@@ -105,7 +105,7 @@ public class HardwareAuditService
     }
 
     /// <summary>
-    /// Reports 'OK' when any file under /dev/bus/usb has a line containing both '10c4' and 'ea90',
+    /// Reports 'OK' when any file under /dev/bus/usb has a device descriptor with vendor 0x10c4 and product 0xea90,
     /// otherwise 'MISSING'. Files that cannot be read count as non-matches, and the search stops at
     /// the first hit.
     /// </summary>
@@ -113,21 +113,20 @@ public class HardwareAuditService
     {
         try
         {
-            var usbDevices = Directory.GetFiles("/dev/bus/usb", "**/*", SearchOption.AllDirectories);
+            var usbDevices = Directory.GetFiles("/dev/bus/usb", "*", SearchOption.AllDirectories);
             var cp2112 = usbDevices.FirstOrDefault(d =>
             {
                 try
                 {
                     if (File.Exists(d))
                     {
-                        var content = File.ReadAllText(d);
-                        var lines = content.Split('\n');
-                        foreach (var line in lines)
+                        // Device descriptor: idVendor at bytes 8-9, idProduct at bytes 10-11 (little-endian).
+                        var bytes = File.ReadAllBytes(d);
+                        if (bytes.Length >= 12 &&
+                            bytes[8] == 0xC4 && bytes[9] == 0x10 &&
+                            bytes[10] == 0x90 && bytes[11] == 0xEA)
                         {
-                            if (line.Contains("10c4") && line.Contains("ea90"))
-                            {
-                                return true;
-                            }
+                            return true;
                         }
                     }
                     return false;
