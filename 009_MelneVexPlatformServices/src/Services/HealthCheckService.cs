@@ -73,21 +73,21 @@ public sealed class AppHealthService
                     return true;
 
                 // Check if chain contains our root CA
-                if (sslPolicyErrors.HasFlag(System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) &&
+                if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors &&
                     chain != null)
                 {
                     // A chain error is accepted when any element of the built chain has the same
                     // thumbprint as the loaded root CA.
                     foreach (var element in chain.ChainElements)
                     {
-                        if (element.Certificate.Thumbprint == rootCa.Thumbprint)
+                        if (element.Certificate.Thumbprint == rootCa.Thumbprint &&
+                            Array.TrueForAll(chain.ChainStatus, s => s.Status == X509ChainStatusFlags.UntrustedRoot))
                             return true;
                     }
                 }
 
                 // Fallback: manual chain build with root CA in trust store
-                if (sslPolicyErrors.HasFlag(System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) ||
-                    sslPolicyErrors.HasFlag(System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors))
+                if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
                 {
                     // Builds a second chain that trusts only the platform root with revocation
                     // checks off; any exception while doing so is swallowed and the certificate is
