@@ -65,6 +65,9 @@ public sealed class SecretsVaultService : ISecretsVaultService
     /// </summary>
     private DateTime _lastModified;
 
+    // Set when an existing vault file could not be loaded; PersistVault then refuses to write.
+    private bool _vaultLoadFailed;
+
     // File layout
     private const string VaultFileName = "vault.enc";
     private const string Pbkdf2SaltFile = "export.key";
@@ -714,10 +717,11 @@ public sealed class SecretsVaultService : ISecretsVaultService
         catch (Exception ex)
         {
             // Any failure, including a file that EncryptionHelper cannot decrypt, is logged and
-            // replaced by an empty vault, which the next persisting call then writes over the
-            // existing file.
+            // replaced by an empty vault, which PersistVault will not write over the existing
+            // file.
             _logger.LogError(ex, "[SecretsVault] Failed to load vault from {Path}. Starting with empty vault.", _vaultPath);
             _vault = new Dictionary<string, Dictionary<string, SecretEntry>>();
+            _vaultLoadFailed = true;
         }
     }
 
@@ -729,6 +733,9 @@ public sealed class SecretsVaultService : ISecretsVaultService
     {
         try
         {
+            if (_vaultLoadFailed)
+                throw new InvalidOperationException("The existing vault file could not be loaded; it will not be overwritten.");
+
             // The entire dictionary is encrypted and rewritten on each call, so the cost grows
             // with the total number of secrets.
             var encrypted = EncryptionHelper.EncryptObject(_vault);
