@@ -83,13 +83,18 @@ public sealed class IncidentService
 
             lock (_gate)
             {
-                // Clearing replaces the cache wholesale, so an entry that Open added while the
-                // query was running is dropped unless the database also returned it. If two
+                // Entries that Open added while the query was running are kept and take
+                // precedence over loaded rows for the same instance. If two
                 // unresolved rows share an InstanceId, the later one in the list wins.
+                var added = _open.ToArray();
                 _open.Clear();
                 foreach (var inc in openIncidents)
                 {
                     _open[inc.InstanceId] = inc;
+                }
+                foreach (var kv in added)
+                {
+                    _open[kv.Key] = kv.Value;
                 }
             }
 
