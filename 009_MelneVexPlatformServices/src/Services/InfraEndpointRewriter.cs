@@ -26,6 +26,7 @@ public static class InfraEndpointRewriter
         var newHost = RewriteHost(parsed.Host);
         if (newHost == parsed.Host) return url;
         var pathAndQuery = parsed.AbsolutePath == "/" ? parsed.Query : parsed.PathAndQuery;
-        return $"{parsed.Scheme}://{newHost}:{parsed.Port}{pathAndQuery}";
+        var userInfo = string.IsNullOrEmpty(parsed.UserInfo) ? "" : parsed.UserInfo + "@";
+        return $"{parsed.Scheme}://{userInfo}{newHost}:{parsed.Port}{pathAndQuery}";
     }
 }
