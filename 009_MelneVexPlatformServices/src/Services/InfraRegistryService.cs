@@ -1373,9 +1373,11 @@ public class InfraRegistryService : IInfraRegistryService
         if (!all.TryGetValue(serviceType, out var def))
             return (false, $"no infra definition registered for '{serviceType}'");
 
-        // The saved ContainerName is used as it stands; unlike the other operations there is no
-        // melnevex-<type> fallback here.
-        var containerName = def.ContainerName;
+        // The saved ContainerName is used when set; otherwise it falls back to melnevex-<type>,
+        // as in the other operations.
+        var containerName = string.IsNullOrEmpty(def.ContainerName)
+            ? $"melnevex-{serviceType}"
+            : def.ContainerName;
         // Lists every container without a name filter and matches exactly after stripping the
         // leading '/'.
         var existing = await _docker!.ListContainersAsync(null, null, includeStopped: true, ct);
