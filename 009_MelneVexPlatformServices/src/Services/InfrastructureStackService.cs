@@ -364,8 +364,8 @@ public class InfrastructureStackService : IInfrastructureStackService
             var dataDir = _config["MelneVex:DataDir"] ?? "/data/config";
             var configFile = Path.Combine(dataDir, "appsettings.registry.json");
             // The doubled braces produce literal braces, so docker.io gives { "Infrastructure": {
-            // "Registry": "docker.io" } }. The registry value is inserted as it is given.
-            var json = $"{{ \"Infrastructure\": {{ \"Registry\": \"{registry}\" }} }}";
+            // "Registry": "docker.io" } }. The registry value is inserted as an escaped JSON string.
+            var json = $"{{ \"Infrastructure\": {{ \"Registry\": {System.Text.Json.JsonSerializer.Serialize(registry)} }} }}";
             // Replaces the whole file each time. A missing directory raises an exception that
             // reaches the caller, and then no log line is written.
             await File.WriteAllTextAsync(configFile, json);
