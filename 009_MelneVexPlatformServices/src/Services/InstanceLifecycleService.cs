@@ -443,7 +443,9 @@ public sealed class InstanceLifecycleService(
         try
         {
             using var doc = System.Text.Json.JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("dependencies", out var deps))
+            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object &&
+                doc.RootElement.TryGetProperty("dependencies", out var deps) &&
+                deps.ValueKind == System.Text.Json.JsonValueKind.Object)
             {
                 foreach (var dep in deps.EnumerateObject())
                 {
@@ -451,10 +453,13 @@ public sealed class InstanceLifecycleService(
                     // {"dependencies":{"db":{"status":"down","error":"timeout"}}} gives "db:
                     // timeout", and without an error it gives "db: down"; entries with no status
                     // are skipped.
-                    if (dep.Value.TryGetProperty("status", out var s) &&
+                    if (dep.Value.ValueKind == System.Text.Json.JsonValueKind.Object &&
+                        dep.Value.TryGetProperty("status", out var s) &&
+                        s.ValueKind is System.Text.Json.JsonValueKind.String or System.Text.Json.JsonValueKind.Null &&
                         !string.Equals(s.GetString(), "up", StringComparison.OrdinalIgnoreCase))
                     {
-                        var err = dep.Value.TryGetProperty("error", out var e) ? e.GetString() : null;
+                        var err = dep.Value.TryGetProperty("error", out var e) &&
+                            e.ValueKind == System.Text.Json.JsonValueKind.String ? e.GetString() : null;
                         return $"{dep.Name}: {err ?? "down"}";
                     }
                 }
