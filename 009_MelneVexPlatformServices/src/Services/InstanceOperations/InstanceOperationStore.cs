@@ -223,6 +223,7 @@ public sealed class InstanceOperationStore : IInstanceOperationStore
             var idType = isSqlite ? "TEXT" : "UUID";
             var ts = isSqlite ? "TEXT" : "TIMESTAMPTZ";
             var boolType = isSqlite ? "INTEGER" : "BOOLEAN";
+            var boolFalse = isSqlite ? "0" : "FALSE";
             await using var cmd = connection.CreateCommand();
             // All three statements go in one command and use IF NOT EXISTS, so rerunning them
             // after a restart or from another store object leaves existing tables and indexes
@@ -233,8 +234,8 @@ public sealed class InstanceOperationStore : IInstanceOperationStore
                     instance_id   TEXT NOT NULL,
                     operation     TEXT NOT NULL,
                     status        TEXT NOT NULL,
-                    preserve_sso  {boolType} NOT NULL DEFAULT 0,
-                    keep_data     {boolType} NOT NULL DEFAULT 0,
+                    preserve_sso  {boolType} NOT NULL DEFAULT {boolFalse},
+                    keep_data     {boolType} NOT NULL DEFAULT {boolFalse},
                     job_id        BIGINT NULL,
                     started_by    TEXT NOT NULL DEFAULT '',
                     started_at    {ts} NOT NULL,
