@@ -240,6 +240,7 @@ public class KestrelCertificateSelector
         // once.
         _cache.Clear();
         _wildcardCert = null;
+        _wildcardPath = null;
         _wildcardLoadTime = DateTime.MinValue;
     }
 
