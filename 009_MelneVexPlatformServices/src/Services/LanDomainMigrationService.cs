@@ -5,7 +5,7 @@
  * steps in a fixed order through RunStepAsync, which records a result and a completed-step flag on
  * a per-app AppMigrationContext. If a step throws, CompensateAsync undoes the completed steps in
  * reverse, using the original values that the steps saved on that context. After the loop,
- * old-domain DNS records are removed, and the config is written only if some app succeeded or
+ * old-domain DNS records go only if every app moved, and the config is written only if some app succeeded or
  * there were no apps. Default DNS records move only after that config write. The caller's catch
  * reads the failed app's step list from the instance field _lastFailedCtx, which MigrateAppAsync
  * sets just before it rethrows.
@@ -106,8 +106,8 @@ public sealed class LanDomainMigrationService
         // - It updated all apps but the config write failed
         // If the catalog holds a single domain, that is taken as the source domain.
         var catalogEntries = await _catalog.ListAsync();
-        // Only entries with a non-blank Domain are kept. This same list later becomes the full set
-        // of migration targets, so an app with no domain is never touched.
+        // Only entries with a non-blank Domain are kept. The migration targets are later drawn
+        // from this list, so an app with no domain is never touched.
         var appsWithDomain = catalogEntries
             .Where(e => !string.IsNullOrWhiteSpace(e.Domain))
             .ToList();
@@ -150,11 +150,9 @@ public sealed class LanDomainMigrationService
         {
             // Mixed: some apps are on config domain, others on a different domain.
             // This is the "partial migration" scenario. Use the config domain as the source.
-            // The apps on the other domain will be migrated too.
             oldDomain = configDomain;
             // With several base domains the config domain is the source. Apps under other domains
-            // still enter the loop, because the target list is not filtered; BuildContext then
-            // takes their first label as the subdomain.
+            // are left out of the target list and stay where they are.
             warnings.Add(
                 $"Catalog contains apps on multiple domains: {string.Join(", ", distinctDomains)}. " +
                 $"Migration will target apps still on '{oldDomain}'.");
@@ -209,9 +207,11 @@ public sealed class LanDomainMigrationService
         // One result per target app, in catalog order, holding either its step list or its
         // failure.
         var appResults = new List<AppMigrationResult>();
-        // Every entry with a domain is a target, whatever its base domain, so total (reported as
-        // Total and AppsTotal) can include apps that were not under oldDomain.
-        var appTargets = appsWithDomain;
+        // Only entries under oldDomain are targets, so total (reported as Total and AppsTotal)
+        // counts just those apps.
+        var appTargets = appsWithDomain
+            .Where(e => e.Domain.EndsWith("." + oldDomain, StringComparison.OrdinalIgnoreCase))
+            .ToList();
         int total = appTargets.Count;
         int current = 0;
 
@@ -285,7 +285,8 @@ public sealed class LanDomainMigrationService
         // gives 2 failed.
         int failed = total - migrated;
 
-        // Remove old-domain DNS records regardless of how many apps were migrated.
+        // Remove old-domain DNS records only when every target app was migrated.
+        if (migrated == total)
         try
         {
             // This runs before the commit decision. A failure here is only logged and never added
@@ -440,9 +441,9 @@ public sealed class LanDomainMigrationService
             // not included.
             _logger.LogError(ex, "[LanDomainMigration] App {App} failed during migration, compensating {Count} completed step(s)",
                 ctx.Entry.InstanceId, ctx.CompletedSteps.Count);
-            // Compensation receives the same token as the migration, so a cancelled run
-            // compensates with an already-cancelled token.
-            await CompensateAsync(ctx, ct);
+            // Compensation runs without the migration's token, so a cancelled run still
+            // rolls back fully.
+            await CompensateAsync(ctx, CancellationToken.None);
             // Mark completed steps as compensated
             for (int i = 0; i < ctx.StepResults.Count; i++)
             {
