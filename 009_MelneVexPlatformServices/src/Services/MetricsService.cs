@@ -222,10 +222,14 @@ public sealed class MetricsService : BackgroundService
     {
         try
         {
-            // On Unix the root of any absolute path is "/", so DriveInfo reports the volume
-            // mounted at the root; on Windows it is the data path's drive letter.
+            // The mounted volume with the longest root containing the data path is used; when none
+            // matches, the path's root ("/" on Unix, the drive letter on Windows) is used.
             var diskRoot = Path.GetFullPath(dataPath);
-            var drive = Path.GetPathRoot(diskRoot) ?? "/";
+            var drive = System.IO.DriveInfo.GetDrives()
+                .Select(d => d.Name)
+                .Where(n => diskRoot == n || diskRoot.StartsWith(n.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                .OrderByDescending(n => n.Length)
+                .FirstOrDefault() ?? Path.GetPathRoot(diskRoot) ?? "/";
             var di = new System.IO.DriveInfo(drive);
             var pct = di.TotalSize > 0 ? Math.Round(100.0 * (di.TotalSize - di.AvailableFreeSpace) / di.TotalSize, 1) : 0;
             // Disk figures reuse the memory fields: used bytes (total size minus space available
