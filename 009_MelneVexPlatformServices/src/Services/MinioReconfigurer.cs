@@ -535,7 +535,9 @@ public class MinioReconfigurer
                     "find the expected :9000 binding after a {Budget}s retry window — the --address " +
                     "fix may not have taken effect, OR minio is taking unusually long to init. " +
                     "Probe summary: {Summary}",
-                    post.Status, string.Join(' ', args), 30, post.Summary);
+                    post.Status,
+                    string.Join(' ', args.Select(a => a.StartsWith("MINIO_ROOT_PASSWORD=", StringComparison.Ordinal) ? "MINIO_ROOT_PASSWORD=***" : a)),
+                    30, post.Summary);
                 return result;
             }
 
