@@ -311,10 +311,12 @@ public class NetworkService
 
             if (!success)
             {
-                await RollbackAsync(backupId);
+                var rolledBack = await RollbackAsync(backupId);
                 result.Success = false;
-                result.Message = $"Change failed, automatically rolled back";
-                await _oledService.DisplayAsync("ROLLBACK", description);
+                result.Message = rolledBack
+                    ? $"Change failed, automatically rolled back"
+                    : $"Change failed, rollback failed";
+                await _oledService.DisplayAsync(rolledBack ? "ROLLBACK" : "ROLLBACK FAIL", description);
                 return result;
             }
 
@@ -332,9 +334,10 @@ public class NetworkService
         {
             // The nested try logs a failed rollback, so the original error message still reaches
             // the result and the display.
+            var rolledBack = false;
             try
             {
-                await RollbackAsync(backupId);
+                rolledBack = await RollbackAsync(backupId);
             }
             catch (Exception rollbackEx)
             {
@@ -342,8 +345,10 @@ public class NetworkService
             }
 
             result.Success = false;
-            result.Message = $"Error: {ex.Message}. Rolled back.";
-            await _oledService.DisplayAsync("NET ERROR", "Rolled back");
+            result.Message = rolledBack
+                ? $"Error: {ex.Message}. Rolled back."
+                : $"Error: {ex.Message}. Rollback failed.";
+            await _oledService.DisplayAsync("NET ERROR", rolledBack ? "Rolled back" : "Rollback failed");
             return result;
         }
     }
@@ -565,8 +570,8 @@ public class NetworkService
                 if (healthCheck.Contains("FAIL") || !healthCheck.Contains("ok"))
                 {
                     _logger.LogError("NetworkFailsafe: Health check failed, rolling back...");
-                    await RollbackAsync(backupId);
-                    await _oledService.DisplayAsync("AUTO ROLLBACK", description);
+                    var rolledBack = await RollbackAsync(backupId);
+                    await _oledService.DisplayAsync(rolledBack ? "AUTO ROLLBACK" : "ROLLBACK FAIL", description);
                 }
                 else
                 {
