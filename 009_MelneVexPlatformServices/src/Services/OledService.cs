@@ -202,7 +202,13 @@ public class OledService
             ClearScreen();
             var page0 = CreateTextLine(line1, 0);
             var page2 = CreateTextLine(line2, 2);
+            SendCommand(0xB0);
+            SendCommand(0x00);
+            SendCommand(0x10);
             SendData(page0);
+            SendCommand(0xB2);
+            SendCommand(0x00);
+            SendCommand(0x10);
             SendData(page2);
             // Records the last write time in local time.
             _lastDisplayTime = DateTime.Now;
@@ -390,9 +396,10 @@ public class OledService
         var charIndex = character - 0x20;
         // Codes below 0x20 or past the table's glyph count give 0, a blank column.
         if (charIndex < 0 || charIndex >= font.Length / 5) return 0;
-        // column % 5 maps the 8 columns given to a character onto the glyph's 5 bytes; for
-        // example, a space (0x20) gives charIndex 0, and column 6 reads font[1].
-        var colIndex = charIndex * 5 + (column % 5);
+        // Columns 0-4 of a character read the glyph's 5 bytes and columns 5-7 stay blank; for
+        // example, a space (0x20) gives charIndex 0, and column 1 reads font[1].
+        if (column >= 5) return 0;
+        var colIndex = charIndex * 5 + column;
         return (colIndex < font.Length) ? font[colIndex] : (byte)0;
     }
 
