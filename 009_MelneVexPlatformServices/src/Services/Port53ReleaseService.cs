@@ -42,7 +42,7 @@ public class Port53ReleaseService
         var result = new Port53Status { IsFree = true };
 
         // 1. Read listener state via ss (iproute2, always present on Ubuntu/Debian)
-        var (_, ssOut, _) = await RunProcessAsync("ss", "-tulnp 'sport = :53'", ct);
+        var (_, ssOut, _) = await RunProcessAsync("ss", "-tulnp \"sport = :53\"", ct);
         // Lines are parsed only when the output contains UNCONN, the state ss shows for
         // unconnected UDP sockets. A line counts as a holder only if ExtractProcessOwner finds a
         // name in it, so rows without a users field are skipped.
