@@ -166,6 +166,22 @@ public class PostgresService : IPostgresService
     private static string QuoteIdentifier(string name)
         => "\"" + (name ?? string.Empty).Replace("\"", "\"\"") + "\"";
 
+    private async Task<int> CountTablesAsync(PostgresInstance instance, string databaseName)
+    {
+        try
+        {
+            using var tcConn = new NpgsqlConnection(GetConnectionString(instance, databaseName));
+            await tcConn.OpenAsync();
+            using var tcCmd = tcConn.CreateCommand();
+            tcCmd.CommandText = "SELECT count(*) FROM pg_tables WHERE schemaname NOT IN ('pg_catalog', 'information_schema') AND tablename NOT LIKE 'pg_%'";
+            return Convert.ToInt32(await tcCmd.ExecuteScalarAsync());
+        }
+        catch (NpgsqlException)
+        {
+            return 0;
+        }
+    }
+
     private static bool IsSafePrivilege(string privilege)
         => !string.IsNullOrWhiteSpace(privilege) && privilege.All(ch => char.IsLetter(ch) || ch == ' ' || ch == ',');
 
@@ -366,7 +382,7 @@ public class PostgresService : IPostgresService
                 Owner = reader.GetString(1),
                 Encoding = reader.GetString(2),
                 SizeBytes = reader.GetInt64(3),
-                TableCount = reader.GetInt32(4)
+                TableCount = await CountTablesAsync(instance, reader.GetString(0))
             });
         }
 
@@ -1115,7 +1131,7 @@ public class PostgresService : IPostgresService
         // List databases named {slug}_db that are owned by {slug}_app roles.
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = @"
-            SELECT d.datname, pg_catalog.pg_get_userbyid(d.datdba) as owner, d.datcreated::text as created
+            SELECT d.datname, pg_catalog.pg_get_userbyid(d.datdba) as owner, NULL::text as created
             FROM pg_database d
             WHERE d.datistemplate = false
               AND d.datname LIKE '%_db'
@@ -1144,7 +1160,7 @@ public class PostgresService : IPostgresService
                 ConnectionString = BuildAppConnectionString(instance, dbName, owner, password),
                 Host = instance.Host,
                 Port = instance.Port,
-                CreatedAt = DateTime.TryParse(reader.GetString(2), out var d) ? d : DateTime.UtcNow,
+                CreatedAt = !reader.IsDBNull(2) && DateTime.TryParse(reader.GetString(2), out var d) ? d : DateTime.UtcNow,
                 GrantedPrivileges = new() { "CONNECT on database", "USAGE + CREATE on schema public", "OWNER of schema public" }
             });
         }
