@@ -112,7 +112,13 @@ public sealed class ProcessRunner : IProcessRunner
         }
         else
         {
-            await exitTask;
+            try { await exitTask; }
+            catch (OperationCanceledException)
+            {
+                try { process.Kill(entireProcessTree: true); }
+                catch (Exception ex) { _logger.LogWarning(ex, "[ProcessRunner] kill on cancellation failed"); }
+                throw;
+            }
         }
 
         // The parameterless WaitForExit also waits for the asynchronous readers to finish, so both
