@@ -179,18 +179,28 @@ public class RedisService : IRedisService, IDisposable
         };
 
         var opts = BuildOptions(instance);
-        // No try/catch: a connect or INFO failure propagates to the caller and nothing is
-        // registered, because storing happens only after both queries succeed.
+        // A connect or INFO failure propagates to the caller and nothing is registered, because
+        // storing happens only after both queries succeed; an INFO failure disposes the new
+        // multiplexer first.
         var multiplexer = await ConnectionMultiplexer.ConnectAsync(opts);
 
-        var server = multiplexer.GetServer(multiplexer.GetEndPoints()[0]);
-        var infoGroups = await server.InfoAsync("server");
-        var serverGroup = infoGroups.FirstOrDefault();
-        var version = serverGroup?.FirstOrDefault(x => x.Key == "redis_version").Value ?? "Unknown";
+        string version, role;
+        try
+        {
+            var server = multiplexer.GetServer(multiplexer.GetEndPoints()[0]);
+            var infoGroups = await server.InfoAsync("server");
+            var serverGroup = infoGroups.FirstOrDefault();
+            version = serverGroup?.FirstOrDefault(x => x.Key == "redis_version").Value ?? "Unknown";
 
-        var replInfoGroups = await server.InfoAsync("replication");
-        var replGroup = replInfoGroups.FirstOrDefault();
-        var role = replGroup?.FirstOrDefault(x => x.Key == "role").Value ?? "unknown";
+            var replInfoGroups = await server.InfoAsync("replication");
+            var replGroup = replInfoGroups.FirstOrDefault();
+            role = replGroup?.FirstOrDefault(x => x.Key == "role").Value ?? "unknown";
+        }
+        catch
+        {
+            multiplexer.Dispose();
+            throw;
+        }
 
         var fullInstance = instance with { IsConnected = true, Version = version, Role = role, LastChecked = DateTime.UtcNow };
         // Stored as connected with the version and role read just above.
@@ -357,7 +367,7 @@ public class RedisService : IRedisService, IDisposable
     }
 
     /// <summary>
-    /// Collects up to pageSize matching keys and looks up each one's TTL, type and size
+    /// Collects one SCAN batch of matching keys and looks up each one's TTL, type and size
     /// individually.
     /// </summary>
     public async Task<RedisKeyPage> ScanKeysAsync(string instanceId, int database, string pattern, int cursor, int pageSize)
@@ -367,9 +377,11 @@ public class RedisService : IRedisService, IDisposable
         var server = conn.Multiplexer.GetServer(conn.Multiplexer.GetEndPoints()[0]);
 
         var results = new List<RedisKeyInfo>();
-        // Passes pageSize as the server-side batch hint; the loop itself stops once enough keys
-        // are gathered.
-        await foreach (var key in server.KeysAsync(database, pattern, pageSize))
+        // One SCAN from the caller's cursor with pageSize as the server-side batch hint; every key
+        // of the batch is kept and the server's next cursor is returned, 0 marking the end.
+        var scan = (RedisResult[])(await db.ExecuteAsync("SCAN", cursor, "MATCH", pattern ?? "*", "COUNT", pageSize))!;
+        var nextCursor = (long)scan[0];
+        foreach (var key in (RedisKey[])scan[1]!)
         {
             // Three extra round trips per key, so a page of 100 keys costs about 300 calls beyond
             // the scan.
@@ -378,8 +390,9 @@ public class RedisService : IRedisService, IDisposable
             long size = 0;
             try
             {
-                var sizeResult = await db.DebugObjectAsync(key);
-                size = (long)sizeResult;
+                var sizeResult = (string?)await db.DebugObjectAsync(key);
+                var sizeField = sizeResult?.Split(' ').FirstOrDefault(p => p.StartsWith("serializedlength:"));
+                if (sizeField != null) long.TryParse(sizeField["serializedlength:".Length..], out size);
             }
             catch { }
 
@@ -390,11 +403,9 @@ public class RedisService : IRedisService, IDisposable
                 Ttl = ttl,
                 SizeBytes = size,
             });
-
-            if (results.Count >= pageSize) break;
         }
 
-        return new RedisKeyPage { Cursor = 0, Finished = true, Keys = results };
+        return new RedisKeyPage { Cursor = (int)nextCursor, Finished = nextCursor == 0, Keys = results };
     }
 
     /// <summary>
