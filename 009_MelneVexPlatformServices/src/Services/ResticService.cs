@@ -271,7 +271,7 @@ public class ResticService : IResticService
             ? $"s3:{config.S3Endpoint}/{config.Path}"
             : config.Path;
 
-        var args = $"copy --from-repo {QuoteArg(sourceRepoUri)} {QuoteArg(targetRepo)} --json";
+        var args = $"copy --repo {QuoteArg(targetRepo)} --json";
         // Source credentials go under the plain AWS names and target credentials under
         // RESTIC_-prefixed names, so the two sets stay apart in one environment.
         var psi = CreateResticProcessWithTarget(args, config, targetConfig);
@@ -281,9 +281,20 @@ public class ResticService : IResticService
 
         // Same completion handling as RunResticAsync: the output is read in full, and a non-zero
         // exit is logged and thrown with the stderr text.
-        var output = await process.StandardOutput.ReadToEndAsync(ct);
-        var error = await process.StandardError.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct);
+        var outputTask = process.StandardOutput.ReadToEndAsync(ct);
+        var errorTask = process.StandardError.ReadToEndAsync(ct);
+        string error;
+        try
+        {
+            await outputTask;
+            error = await errorTask;
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
 
         if (process.ExitCode != 0)
         {
@@ -316,7 +327,7 @@ public class ResticService : IResticService
     }
 
     /// <summary>
-    /// Reads all of stdout, then all of stderr, then waits for exit, all cancellable through ct. It
+    /// Reads all of stdout and stderr together, then waits for exit, all cancellable through ct. It
     /// returns stdout only on exit code 0.
     /// </summary>
     private async Task<string> RunResticAsync(string args, BackupRepositoryConfig config, CancellationToken ct)
@@ -324,9 +335,20 @@ public class ResticService : IResticService
         using var process = CreateResticProcess(args, config);
         process.Start();
 
-        var output = await process.StandardOutput.ReadToEndAsync(ct);
-        var error = await process.StandardError.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct);
+        var outputTask = process.StandardOutput.ReadToEndAsync(ct);
+        var errorTask = process.StandardError.ReadToEndAsync(ct);
+        string output, error;
+        try
+        {
+            output = await outputTask;
+            error = await errorTask;
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
 
         if (process.ExitCode != 0)
         {
@@ -405,8 +427,16 @@ public class ResticService : IResticService
 
         // Both streams must hit end-of-file before checking the exit code, so every event is
         // reported first.
-        await Task.WhenAll(stdoutTask, stderrTask);
-        await process.WaitForExitAsync(ct);
+        try
+        {
+            await Task.WhenAll(stdoutTask, stderrTask);
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
 
         if (process.ExitCode != 0)
         {
@@ -472,8 +502,8 @@ public class ResticService : IResticService
             ? $"s3:{sourceConfig.S3Endpoint}/{sourceConfig.Path}"
             : sourceConfig.Path;
 
-        // Prefixes the source repository as --from-repo ahead of the given arguments.
-        var fullArgs = $"--from-repo {QuoteArg(sourceRepoUri)} {args}";
+        // Appends the source repository as --from-repo after the given arguments.
+        var fullArgs = $"{args} --from-repo {QuoteArg(sourceRepoUri)}";
 
         var psi = new ProcessStartInfo
         {
@@ -489,7 +519,7 @@ public class ResticService : IResticService
         psi.Environment["RESTIC_PASSWORD_FILE"] = passwordFile;
         // Both the source and the target are given the same password file, so a copy assumes both
         // repositories use this one password.
-        psi.Environment["RESTIC_PASSWORD_FILE2"] = passwordFile;
+        psi.Environment["RESTIC_FROM_PASSWORD_FILE"] = passwordFile;
 
         // Source credentials
         if (sourceConfig.Type.Equals("s3", StringComparison.OrdinalIgnoreCase))
