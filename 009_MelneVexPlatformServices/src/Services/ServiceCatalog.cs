@@ -66,7 +66,7 @@ public static class ServiceCatalog
                 "    POSTGRES_PASSWORD: {password}\n" +
                 "    POSTGRES_DB: {database}\n" +
                 "  volumes:\n" +
-                "    - {data_dir}/pgdata:/var/lib/postgresql/data:{volume_suffix}\n" +
+                "    - {data_dir}/pgdata:/var/lib/postgresql/data{volume_suffix}\n" +
                 "  networks:\n" +
                 "    - melnevex_private_lan"
         },
@@ -96,7 +96,7 @@ public static class ServiceCatalog
                 "  restart: unless-stopped\n" +
                 "  command: redis-server --requirepass {password}\n" +
                 "  volumes:\n" +
-                "    - {data_dir}/redis-data:/data:{volume_suffix}\n" +
+                "    - {data_dir}/redis-data:/data{volume_suffix}\n" +
                 "  networks:\n" +
                 "    - melnevex_private_lan"
         },
@@ -163,7 +163,7 @@ public static class ServiceCatalog
                 "    MINIO_ROOT_USER: {access_key}\n" +
                 "    MINIO_ROOT_PASSWORD: {secret_key}\n" +
                 "  volumes:\n" +
-                "    - {data_dir}/minio-data:/data:{volume_suffix}\n" +
+                "    - {data_dir}/minio-data:/data{volume_suffix}\n" +
                 "  networks:\n" +
                 "    - melnevex_private_lan"
         },
