@@ -234,6 +234,16 @@ public class SystemService
                 {
 // Try to extract number from line
                     var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    // An attribute table row starts with its numeric ID, and its raw value is the
+                    // tenth column, so that column is read instead of the first number.
+                    if (parts.Length >= 10 && int.TryParse(parts[0], out _))
+                    {
+                        if (int.TryParse(parts[9], out int raw) && raw > 0 && raw < 200)
+                        {
+                            return raw;
+                        }
+                        continue;
+                    }
                     foreach (var part in parts)
                     {
                         // The first token on a matching line that parses as an integer above 0 and
