@@ -134,6 +134,8 @@ public class User : AggregateRoot<UserId>
         var oldEmail = Email;
         Email = newEmail;
         EmailConfirmed = false;
+        EmailVerificationToken = null;
+        EmailVerificationTokenExpiry = null;
         UpdatedAt = DateTimeOffset.UtcNow;
         RaiseDomainEvent(new UserEmailChangedDomainEvent(Id, oldEmail, newEmail));
     }
