@@ -24,11 +24,18 @@ public class BlazorDiagnosticErrorBoundary : ErrorBoundary
     [Inject] private IServiceProvider Services { get; set; } = default!;
 
     /// <summary>
-    /// Always renders ChildContent; this override never renders ErrorContent.
+    /// Renders ChildContent until an error is caught, then the base error UI (ErrorContent).
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        builder.AddContent(0, ChildContent);
+        if (CurrentException is null)
+        {
+            builder.AddContent(0, ChildContent);
+        }
+        else
+        {
+            base.BuildRenderTree(builder);
+        }
     }
 
     protected override Task OnErrorAsync(Exception exception)
