@@ -38,7 +38,7 @@ public class ChangePasswordDialog : ComponentBase
     /// </summary>
     protected void Save()
     {
-        if (_passwordMismatch)
+        if (_passwordMismatch || _newPassword != _confirmPassword)
             return;
         // The result data is the plain string from the first field, with no trimming or other
         // checks.
