@@ -276,7 +276,7 @@ public class ExternalAppDialog : ComponentBase
         _name = value;
         // Whitespace-only counts as missing, matching the check in OnSaveClick.
         _nameError = string.IsNullOrWhiteSpace(value);
-        if (!_slugTouched)
+        if (!_slugTouched && _app == null)
         {
             _slug = ToSlug(value);
             // A name made only of punctuation or spaces yields an empty slug, so both fields show
