@@ -342,9 +342,13 @@ public class Targets : ComponentBase
                     throw new ArgumentException("Target has no path");
                 }
                 // `CreateDirectory` returns normally when the folder already exists and creates it
-                // when missing. The success message appears only if this call does not throw;
-                // otherwise `RunAsync` receives the exception.
+                // when missing, so a probe file is then written and removed. The success message
+                // appears only if none of these calls throw; otherwise `RunAsync` receives the
+                // exception.
                 Directory.CreateDirectory(target.Path);
+                var probe = System.IO.Path.Combine(target.Path, $".write-test-{Guid.NewGuid():N}");
+                System.IO.File.WriteAllText(probe, string.Empty);
+                System.IO.File.Delete(probe);
                 Snackbar.Add($"'{target.Name}' is writable.", Severity.Success);
                 return;
             }
