@@ -27,8 +27,8 @@ namespace BradeTro.Web.Components.Pages.Admin.Jobs;
 public class InstallJobDetail : ComponentBase
 {
     /// <summary>
-    /// Bound from the {JobId:long} route segment. It is read only in OnInitializedAsync; the
-    /// rollback handlers use _job.Id instead.
+    /// Bound from the {JobId:long} route segment. It is read only in OnInitializedAsync and
+    /// OnParametersSetAsync; the rollback handlers use _job.Id instead.
     /// </summary>
     [Parameter] public long JobId { get; set; }
     /// <summary>
@@ -776,6 +776,21 @@ public class InstallJobDetail : ComponentBase
         // notifications list does not lead to the missing job again.
         if (_job is null)
             NavManager.NavigateTo("/notifications", replace: true);
+    }
+
+    /// <summary>
+    /// Navigation to another job id on this same route reuses the component, so a JobId that no
+    /// longer matches the loaded job triggers a reload here.
+    /// </summary>
+    protected override async Task OnParametersSetAsync()
+    {
+        if (_job is not null && _job.Id != JobId)
+        {
+            _job = await Jobs.GetFromDbAsync(JobId);
+            RefreshUpgradeFacts();
+            if (_job is null)
+                NavManager.NavigateTo("/notifications", replace: true);
+        }
     }
 
     /// <summary>
