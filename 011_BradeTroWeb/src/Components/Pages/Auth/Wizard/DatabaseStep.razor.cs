@@ -408,7 +408,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                 // types.
                 field.AddComponentParameter(5, "Immediate", true);
                 field.AddComponentParameter(6, "Value", State.ExtHost);
-                field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, value => State.ExtHost = value));
+                field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { State.ExtHost = value; State.ClearTest(); }));
                 field.CloseComponent();
             }));
 
@@ -423,7 +423,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                 field.AddComponentParameter(5, "Max", 65535);
                 field.AddComponentParameter(6, "Immediate", true);
                 field.AddComponentParameter(7, "Value", State.ExtPort);
-                field.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<int>(this, value => State.ExtPort = value));
+                field.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { State.ExtPort = value; State.ClearTest(); }));
                 field.CloseComponent();
             }));
 
@@ -438,7 +438,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                 field.AddComponentParameter(4, "Required", true);
                 field.AddComponentParameter(5, "RequiredError", Loc["DbNameRequired"]);
                 field.AddComponentParameter(6, "Value", State.ExtDatabase);
-                field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, value => State.ExtDatabase = value));
+                field.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { State.ExtDatabase = value; State.ClearTest(); }));
                 field.CloseComponent();
             }));
 
@@ -449,7 +449,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                 field.AddComponentParameter(2, "Variant", Variant.Outlined);
                 field.AddComponentParameter(3, "FullWidth", true);
                 field.AddComponentParameter(4, "Value", State.ExtUsername);
-                field.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, value => State.ExtUsername = value));
+                field.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { State.ExtUsername = value; State.ClearTest(); }));
                 field.CloseComponent();
             }));
 
@@ -461,7 +461,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                 field.AddComponentParameter(3, "FullWidth", true);
                 field.AddComponentParameter(4, "InputType", InputType.Password);
                 field.AddComponentParameter(5, "Value", State.ExtPassword);
-                field.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, value => State.ExtPassword = value));
+                field.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { State.ExtPassword = value; State.ClearTest(); }));
                 field.CloseComponent();
             }));
 
@@ -476,7 +476,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                     row.OpenComponent<MudCheckBox<bool>>(0);
                     row.AddComponentParameter(1, "Label", Loc["DbUseSsl"]);
                     row.AddComponentParameter(2, "Value", State.ExtUseSsl);
-                    row.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => State.ExtUseSsl = value));
+                    row.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { State.ExtUseSsl = value; State.ClearTest(); }));
                     row.CloseComponent();
 
                     row.OpenComponent<MudTooltip>(4);
@@ -505,7 +505,7 @@ public class DatabaseStep : ComponentBase, IWizardStep
                     field.AddComponentParameter(3, "FullWidth", true);
                     field.AddComponentParameter(4, "HelperText", Loc["DbRootCaPathHelp"]);
                     field.AddComponentParameter(5, "Value", State.ExtRootCaPath);
-                    field.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, value => State.ExtRootCaPath = value));
+                    field.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { State.ExtRootCaPath = value; State.ClearTest(); }));
                     field.CloseComponent();
                 }));
             }
