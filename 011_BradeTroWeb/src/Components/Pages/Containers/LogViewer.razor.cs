@@ -214,7 +214,7 @@ public class LogViewer : ComponentBase, IDisposable
         builder.OpenComponent<MudTextField<string>>(24);
         builder.AddComponentParameter(25, "Label", Loc["Search"]);
         builder.AddComponentParameter(26, "Variant", Variant.Outlined);
-        builder.AddComponentParameter(27, "Size", "Size.Small");
+        builder.AddComponentParameter(27, "Size", Size.Small);
         builder.AddComponentParameter(28, "Style", "width:200px;");
         builder.AddComponentParameter(29, "Clearable", true);
         builder.AddComponentParameter(30, "Value", _searchText);
