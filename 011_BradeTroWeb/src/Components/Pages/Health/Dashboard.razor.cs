@@ -100,6 +100,7 @@ public partial class Dashboard : ComponentBase, IDisposable
     /// refresh repaints through SafeInvokeAsync.
     /// </summary>
     private System.Timers.Timer? _appHealthTimer;
+    private bool _disposed;
 
     /// <summary>
     /// One table row per installed app instance. Port already holds the resolved value, the host
@@ -133,8 +134,19 @@ public partial class Dashboard : ComponentBase, IDisposable
         await RefreshAppHealthAsync();
         // Interval in milliseconds. The timer keeps firing every 30 seconds until Dispose stops
         // it.
+        if (_disposed) return;
         _appHealthTimer = new System.Timers.Timer(30_000);
-        _appHealthTimer.Elapsed += async (_, _) => await RefreshAppHealthAsync();
+        _appHealthTimer.Elapsed += async (_, _) =>
+        {
+            try
+            {
+                await RefreshAppHealthAsync();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning(ex, "[Dashboard] timed app health refresh threw");
+            }
+        };
         _appHealthTimer.Start();
     }
 
@@ -498,6 +510,7 @@ public partial class Dashboard : ComponentBase, IDisposable
     {
         // The timer is stopped before it is disposed. A tick already running can still finish, and
         // its repaint is absorbed by SafeInvokeAsync.
+        _disposed = true;
         _appHealthTimer?.Stop();
         _appHealthTimer?.Dispose();
         MetricsSampler.OnSampled -= OnSamplerSampled;
@@ -609,10 +622,9 @@ public partial class Dashboard : ComponentBase, IDisposable
     /// <summary>
     /// Background timer callbacks run on a thread-pool thread that does NOT
     /// hold the Blazor renderer's synchronization context. Plain
-    /// StateHasChanged() throws InvalidOperationException — and because the
-    /// async void timer lambda (await RefreshAppHealthAsync()) has no outer
-    /// try/catch, it would escape the runtime as an unhandled exception that
-    /// can tear down the circuit. InvokeAsync marshals the state-change + paint
+    /// StateHasChanged() throws InvalidOperationException — and the async void
+    /// timer lambda (await RefreshAppHealthAsync()) would only log it, so the
+    /// refresh would end without a repaint. InvokeAsync marshals the state-change + paint
     /// back onto the renderer's thread; the inner try/catch covers the rare
     /// case of the circuit/component being torn down mid-flight (e.g. the user
     /// navigated away while a refresh was in flight).
