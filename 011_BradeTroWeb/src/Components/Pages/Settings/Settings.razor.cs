@@ -844,9 +844,9 @@ public class Settings : ComponentBase
             {
                 writer.WriteStartObject();
 
-                // Top-level properties are copied in their original order. The loop only replaces
-                // an existing SSO property; if the file has none, the file is written back with
-                // the same properties and the new values are not stored.
+                // Top-level properties are copied in their original order. The loop replaces an
+                // existing SSO property; if the file has none, an SSO section is appended after
+                // the loop.
                 foreach (var property in doc.RootElement.EnumerateObject())
                 {
                     if (property.NameEquals("SSO"))
@@ -868,6 +868,16 @@ public class Settings : ComponentBase
                         // re-indented, so the file's original formatting is not preserved.
                         property.WriteTo(writer);
                     }
+                }
+
+                if (!doc.RootElement.TryGetProperty("SSO", out _))
+                {
+                    writer.WritePropertyName("SSO");
+                    writer.WriteStartObject();
+                    writer.WriteString("Authority", _ssoAuthority);
+                    if (!string.IsNullOrWhiteSpace(_ssoCookieDomain))
+                        writer.WriteString("CookieDomain", _ssoCookieDomain);
+                    writer.WriteEndObject();
                 }
 
                 writer.WriteEndObject();
