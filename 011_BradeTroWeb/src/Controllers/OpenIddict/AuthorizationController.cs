@@ -169,7 +169,8 @@ namespace BradeTro.Web.Controllers.OpenIddict
                 case ConsentTypes.Explicit when authorizations.Any():
                     return await SignInAsync(result.Principal, subject, request.GetScopes(), request.ClientId ?? string.Empty);
 
-                case ConsentTypes.Explicit when request.HasParameter("consent") &&
+                case ConsentTypes.Explicit when HttpMethods.IsPost(Request.Method) &&
+                    request.HasParameter("consent") &&
                     request.GetParameter("consent")?.ToString() == "yes":
                     {
                         // Reaching this case means the list was empty, so a new permanent
@@ -196,8 +197,9 @@ namespace BradeTro.Web.Controllers.OpenIddict
                         authenticationSchemes: [OpenIddictServerAspNetCoreDefaults.AuthenticationScheme],
                         properties: null);
 
-                // Any other consent value, or none, renders the consent page again; for example
-                // consent=maybe shows the page just as a first visit does.
+                // Any other consent value, none, or a yes not posted from the page renders the
+                // consent page again; for example consent=maybe shows the page just as a first
+                // visit does.
                 case ConsentTypes.Explicit:
                     var clientDisplayName = await _applicationManager.GetDisplayNameAsync(application) ?? request.ClientId ?? string.Empty;
                     return Content(_consentPage.RenderHtml(Request, clientDisplayName, request.GetScopes()), "text/html; charset=utf-8");
