@@ -131,6 +131,15 @@ public class TokenController : Controller
             return Forbid(OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
         }
 
+        var currentUser = Guid.TryParse(result.Principal.GetClaim(OpenIddictConstants.Claims.Subject), out var userId)
+            ? await _userRepository.GetByIdAsync(UserId.From(userId))
+            : null;
+
+        if (currentUser == null || !currentUser.IsActive)
+        {
+            return Forbid(OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
+        }
+
         var identity = new ClaimsIdentity(result.Principal.Claims, OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
 
         // Re-derive resources from the carried-forward scopes so the aud claim is preserved
