@@ -20,6 +20,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using MudBlazor;
 using System.ComponentModel.DataAnnotations;
+using System.Linq.Expressions;
 
 namespace BradeTro.Web.Pages.Identity.ApiResources;
 
@@ -230,6 +231,7 @@ public class Create : ComponentBase
             form.AddComponentParameter(56, "Class", "mb-4");
             form.AddComponentParameter(57, "HelperText", "Unique identifier (e.g., 'dms-api', 'pss-api')");
             form.AddComponentParameter(58, "Value", _model.Name);
+            form.AddComponentParameter(111, "For", (Expression<Func<string>>)(() => _model.Name));
             // Each field's ValueChanged lambda writes straight into _model, so _model always holds
             // what was last typed. Only Name is marked Required on the field itself, and its error
             // text matches the model attribute's message.
@@ -242,6 +244,7 @@ public class Create : ComponentBase
             form.AddComponentParameter(63, "Variant", Variant.Outlined);
             form.AddComponentParameter(64, "Class", "mb-4");
             form.AddComponentParameter(65, "Value", _model.DisplayName);
+            form.AddComponentParameter(112, "For", (Expression<Func<string>>)(() => _model.DisplayName));
             form.AddComponentParameter(66, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.DisplayName = value));
             form.CloseComponent();
             form.AddMarkupContent(67, "\n                    ");
@@ -252,6 +255,7 @@ public class Create : ComponentBase
             form.AddComponentParameter(71, "Class", "mb-4");
             form.AddComponentParameter(72, "Lines", 2);
             form.AddComponentParameter(73, "Value", _model.Description);
+            form.AddComponentParameter(113, "For", (Expression<Func<string>>)(() => _model.Description));
             form.AddComponentParameter(74, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.Description = value));
             form.CloseComponent();
         }));
