@@ -169,9 +169,8 @@ public class Index : ComponentBase
                 item.OpenComponent<MudButton>(0);
                 item.AddComponentParameter(1, "Variant", Variant.Outlined);
                 item.AddComponentParameter(2, "Color", Color.Primary);
-                // Reloads with the current filters and the current _page; the page number is left
-                // unchanged here.
-                item.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadLogs));
+                // Reloads with the current filters, starting again from page 1.
+                item.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _page = 1; return LoadLogs(); }));
                 item.AddComponentParameter(4, "StartIcon", Icons.Material.Filled.Search);
                 item.AddAttribute(5, "ChildContent", (RenderFragment)(label => label.AddContent(0, Loc["Search"])));
                 item.CloseComponent();
