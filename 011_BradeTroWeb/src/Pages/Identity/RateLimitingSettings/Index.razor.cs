@@ -124,35 +124,25 @@ public partial class Index : ComponentBase
 
             writer.WriteStartObject();
 
-            // Top-level properties keep their order; a RateLimiting entry is written only where
-            // the file already has one, and it then holds exactly the three subsections below.
+            // Top-level properties keep their order; an existing RateLimiting entry is replaced in
+            // place, otherwise one is added at the end, and it holds exactly three subsections.
+            var wroteRateLimiting = false;
             foreach (var property in config.RootElement.EnumerateObject())
             {
                 if (property.Name == "RateLimiting")
                 {
-                    writer.WritePropertyName("RateLimiting");
-                    writer.WriteStartObject();
-                    writer.WritePropertyName("TokenEndpoint");
-                    writer.WriteStartObject();
-                    writer.WriteNumber("PermitLimit", _tokenPermitLimit);
-                    writer.WriteNumber("WindowMinutes", _tokenWindow);
-                    writer.WriteEndObject();
-                    writer.WritePropertyName("AuthEndpoint");
-                    writer.WriteStartObject();
-                    writer.WriteNumber("PermitLimit", _authPermitLimit);
-                    writer.WriteNumber("WindowMinutes", _authWindow);
-                    writer.WriteEndObject();
-                    writer.WritePropertyName("General");
-                    writer.WriteStartObject();
-                    writer.WriteNumber("PermitLimit", _generalPermitLimit);
-                    writer.WriteNumber("WindowMinutes", _generalWindow);
-                    writer.WriteEndObject();
-                    writer.WriteEndObject();
+                    WriteRateLimiting(writer);
+                    wroteRateLimiting = true;
                 }
                 else
                 {
                     property.WriteTo(writer);
                 }
+            }
+
+            if (!wroteRateLimiting)
+            {
+                WriteRateLimiting(writer);
             }
 
             writer.WriteEndObject();
@@ -175,6 +165,28 @@ public partial class Index : ComponentBase
         {
             _isSaving = false;
         }
+    }
+
+    private void WriteRateLimiting(Utf8JsonWriter writer)
+    {
+        writer.WritePropertyName("RateLimiting");
+        writer.WriteStartObject();
+        writer.WritePropertyName("TokenEndpoint");
+        writer.WriteStartObject();
+        writer.WriteNumber("PermitLimit", _tokenPermitLimit);
+        writer.WriteNumber("WindowMinutes", _tokenWindow);
+        writer.WriteEndObject();
+        writer.WritePropertyName("AuthEndpoint");
+        writer.WriteStartObject();
+        writer.WriteNumber("PermitLimit", _authPermitLimit);
+        writer.WriteNumber("WindowMinutes", _authWindow);
+        writer.WriteEndObject();
+        writer.WritePropertyName("General");
+        writer.WriteStartObject();
+        writer.WriteNumber("PermitLimit", _generalPermitLimit);
+        writer.WriteNumber("WindowMinutes", _generalWindow);
+        writer.WriteEndObject();
+        writer.WriteEndObject();
     }
 
     /// <summary>
