@@ -8,6 +8,7 @@
  * the form.
  */
 using System.ComponentModel.DataAnnotations;
+using System.Linq.Expressions;
 using MelneVex.Identity.Application.Roles.Commands;
 using MelneVex.Platform.Services.Domain;
 using MelneVex.Platform.Services.Services;
@@ -255,6 +256,7 @@ public class Create : ComponentBase
             form.AddComponentParameter(16, "HelperText", Localizer["RoleNameFormat"].Value);
             form.AddComponentParameter(17, "Value", _model.Name);
             form.AddComponentParameter(18, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.Name = value));
+            form.AddComponentParameter(56, "For", (Expression<Func<string>>)(() => _model.Name));
             form.CloseComponent();
 
             // This filter field has no model binding and no Required flag, so it never affects
@@ -317,6 +319,7 @@ public class Create : ComponentBase
             form.AddComponentParameter(53, "Class", "mb-4");
             form.AddComponentParameter(54, "Value", _model.Description);
             form.AddComponentParameter(55, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.Description = value));
+            form.AddComponentParameter(57, "For", (Expression<Func<string>>)(() => _model.Description));
             form.CloseComponent();
         }));
         // Captures the MudForm instance so HandleSubmit can call ValidateAsync on it.
