@@ -125,6 +125,11 @@ public partial class Details
             _assignedUsers = result.AssignedUsers;
             _breadcrumbs[2] = new BreadcrumbItem(_roleName, href: null, disabled: true);
         }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, "[Roles.Details] LoadRole: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
+            _errorMessage = $"Error loading role: {ex.Message}";
+        }
         finally
         {
             // Runs even if the query throws, so the spinner is always cleared.
