@@ -54,7 +54,7 @@ public class ConnectedApps : ComponentBase
 
     /// <summary>
     /// Null means the rows are still loading, and the render code shows a spinner for it. LoadAsync
-    /// assigns an empty list first, fills it, and then replaces it with a sorted copy, so any
+    /// fills a local list first and then assigns a sorted copy of it here, so any
     /// non-null value is the one the table binds to.
     /// </summary>
     private List<ConnectedAppRow>? _apps;
@@ -556,6 +556,8 @@ public class ConnectedApps : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         await ErrorHandler.RunAsync(LoadAsync, Loc["FailedToLoadClients"], $"{nameof(ConnectedApps)}.{nameof(OnInitializedAsync)}");
+        // A failed load leaves _apps null; an empty list then ends the spinner.
+        _apps ??= new List<ConnectedAppRow>();
     }
 
     /// <summary>
@@ -567,7 +569,7 @@ public class ConnectedApps : ComponentBase
     private async Task LoadAsync()
     {
         // A fresh list is created on each call, so a reload never appends to earlier rows.
-        _apps = new List<ConnectedAppRow>();
+        var apps = new List<ConnectedAppRow>();
         // This call is outside the per-entry try, so a failure here leaves LoadAsync and is
         // handled by ErrorHandler.RunAsync instead of producing partial rows with warnings.
         var entries = await AppInstances.ListAllClientsWithStatusAsync();
@@ -607,7 +609,7 @@ public class ConnectedApps : ComponentBase
 
             // Repository fields are copied into the row unchanged; only Scopes comes from
             // OpenIddict.
-            _apps.Add(new ConnectedAppRow(
+            apps.Add(new ConnectedAppRow(
                 entry.ClientId,
                 entry.DisplayName,
                 entry.FullDomain,
@@ -617,7 +619,7 @@ public class ConnectedApps : ComponentBase
         }
 
         // Regular apps before self-auth (platform internal) ones, each group alphabetical
-        _apps = _apps
+        _apps = apps
             .OrderBy(a => a.IsSelfAuth ? 1 : 0)
             .ThenBy(a => a.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ToList();
