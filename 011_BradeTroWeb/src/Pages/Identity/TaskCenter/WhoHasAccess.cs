@@ -76,6 +76,10 @@ public class WhoHasAccess : ComponentBase
     /// </summary>
     private bool _loadingReport;
     /// <summary>
+    /// Incremented on each selection so that only the most recent load writes its results.
+    /// </summary>
+    private int _reportVersion;
+    /// <summary>
     /// Set only when building the report fails, and cleared at the start of each new selection, so
     /// an old error does not outlive a retry.
     /// </summary>
@@ -602,6 +606,7 @@ public class WhoHasAccess : ComponentBase
         // Selection, loading flag and error are set before the first await, so the render Blazor
         // does when the handler yields already shows the spinner and no stale alert.
         _selectedClientId = clientId;
+        var version = ++_reportVersion;
         _loadingReport = true;
         _errorMessage = null;
 
@@ -612,6 +617,8 @@ public class WhoHasAccess : ComponentBase
             var allUsers = await UserRepository.GetAllAsync();
             var roles = await Sender.Send(new ListRolesQuery());
             var allAccessGroups = await AccessGroupRepository.ListAsync();
+            if (version != _reportVersion)
+                return;
 
             // Find role IDs for this client
             var clientRoles = roles
@@ -691,13 +698,15 @@ public class WhoHasAccess : ComponentBase
             Logger.LogError(ex, "[WhoHasAccess] OnClientSelected: {ExType}: {ExMessage}", ex.GetType().Name, ex.Message);
             // The alert text is the localized failure prefix followed by the exception message,
             // and it renders above the picker on the next render.
-            _errorMessage = Loc["FailedToLoadAccessReport"] + ": " + ex.Message;
+            if (version == _reportVersion)
+                _errorMessage = Loc["FailedToLoadAccessReport"] + ": " + ex.Message;
         }
         finally
         {
-            // Clearing the flag in finally ensures the spinner goes away on both paths; Blazor
-            // re-renders once the event handler completes.
-            _loadingReport = false;
+            // Clearing the flag in finally ensures the spinner goes away on both paths once the
+            // latest load ends; Blazor re-renders once the event handler completes.
+            if (version == _reportVersion)
+                _loadingReport = false;
         }
     }
 
