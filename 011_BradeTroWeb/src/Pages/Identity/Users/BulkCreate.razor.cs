@@ -578,8 +578,9 @@ public class BulkCreate : ComponentBase
         paper.CloseComponent();
 
         paper.OpenComponent<MudAlert>(704);
-        // Success severity when every entry was created, Warning as soon as any entry failed.
-        paper.AddComponentParameter(705, "Severity", results.All(r => r.Created) ? Severity.Success : Severity.Warning);
+        // Success severity when every entry was created, Warning as soon as any entry failed or,
+        // with an empty list, the send failed.
+        paper.AddComponentParameter(705, "Severity", results.Count > 0 && results.All(r => r.Created) ? Severity.Success : Severity.Warning);
         paper.AddComponentParameter(706, "Class", "mb-3");
         paper.AddAttribute(707, "ChildContent", (RenderFragment)(summary =>
             summary.AddContent(708, Localizer["BulkCreateUsersSummary", results.Count(r => r.Created), results.Count(r => !r.Created)].Value)));
