@@ -1,9 +1,10 @@
 /*
  * Renders the admin list of user accounts as a hand-built Blazor render tree, and only callers who
- * meet the UsersManage policy can open it. On initialization it sends one ListUsersQuery through
- * MediatR, keeps the returned page in _result and builds the department choices from it. Every
- * later search or department filter runs in memory over that single result, so no further query is
- * sent. BuildRenderTree lays out three sections, and RenderUsers shows one of four states: a
+ * meet the UsersManage policy can open it. On initialization it sends ListUsersQuery through
+ * MediatR page by page, keeps the first page in _result, gathers the users of every page and builds
+ * the department choices from them. Every later search or department filter runs in memory over
+ * those users, so no further query is sent. BuildRenderTree lays out three sections, and
+ * RenderUsers shows one of four states: a
  * spinner, an empty-state prompt, a no-match message or the table. The filter controls write
  * SearchText and _departmentFilter through their callbacks, and each re-render computes the
  * filtered list again from those two values.
@@ -62,19 +63,30 @@ public class Index : ComponentBase
     /// Filled once in OnInitializedAsync and read by the department select in RenderFilters.
     /// </summary>
     private readonly List<string> _departments = [];
+    /// <summary>
+    /// Users from every page returned in OnInitializedAsync, read by GetFilteredUsers.
+    /// </summary>
+    private readonly List<UserListDto> _users = [];
 
     protected override async Task OnInitializedAsync()
     {
         // Blazor renders once while this await is pending, which is why RenderUsers must handle a
-        // null _result. The search box and department filter only ever see the items in this one
-        // result.
+        // null _result. The search box and department filter see the users gathered from every
+        // page.
         _result = await Sender.Send(new ListUsersQuery(1, 500));
+        _users.AddRange(_result.Items);
+        var page = _result;
+        for (var pageNumber = 2; page.Items.Count() == 500; pageNumber++)
+        {
+            page = await Sender.Send(new ListUsersQuery(pageNumber, 500));
+            _users.AddRange(page.Items);
+        }
 
         // Drops null and blank departments, then merges names that differ only in letter case,
         // keeping the first spelling seen. Cast<string> only changes the static type, because the
         // nulls are already gone. Example: "Sales", "sales", null and "IT" become "IT" and
         // "Sales".
-        var departments = _result.Items
+        var departments = _users
             .Select(u => u.Department)
             .Where(d => !string.IsNullOrWhiteSpace(d))
             .Cast<string>()
@@ -106,8 +118,8 @@ public class Index : ComponentBase
         // Lee" matches no one whose name is only split across FirstName and LastName, because no
         // single field contains the space.
         var users = string.IsNullOrWhiteSpace(SearchText)
-            ? result.Items.ToList()
-            : result.Items.Where(u =>
+            ? _users.ToList()
+            : _users.Where(u =>
                     u.Email.Contains(SearchText, StringComparison.OrdinalIgnoreCase) ||
                     u.Username.Contains(SearchText, StringComparison.OrdinalIgnoreCase) ||
                     (u.FirstName?.Contains(SearchText, StringComparison.OrdinalIgnoreCase) ?? false) ||
