@@ -49,10 +49,12 @@ public sealed class AppBackupSchedulerWorker : BackgroundService
         {
             try
             {
-                // The delay comes first, so no job can fire during the first minute after startup.
+                // The delay comes first and waits until the next clock minute begins, so no job can
+                // fire in the minute the service starts.
                 // Cancellation during the wait surfaces as OperationCanceledException and ends the
                 // loop.
-                await Task.Delay(TimeSpan.FromMinutes(1), stoppingToken);
+                var untilNextMinute = TimeSpan.FromTicks(TimeSpan.TicksPerMinute - DateTime.Now.Ticks % TimeSpan.TicksPerMinute);
+                await Task.Delay(untilNextMinute, stoppingToken);
                 var today = DateOnly.FromDateTime(DateTime.Now);
                 foreach (var job in await _jobs.ListEnabledAsync())
                 {
