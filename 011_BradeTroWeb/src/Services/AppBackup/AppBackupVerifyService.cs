@@ -223,7 +223,7 @@ public sealed class AppBackupVerifyService
         // errors are searched in the output instead. ON_ERROR_STOP
         // still stops at the first one — the remainder is scratch.
         var output = await docker.ExecAsync(pg.Id,
-            $"sh -c 'gunzip -c {dumpInContainer} | psql -U postgres -d {scratchDb} -v ON_ERROR_STOP=1 2>&1 | tail -5'", ct);
+            $"sh -c 'if gunzip -t {dumpInContainer} >/dev/null 2>&1; then gunzip -c {dumpInContainer} | psql -U postgres -d {scratchDb} -v ON_ERROR_STOP=1 2>&1 | tail -5; else echo ERROR: dump failed to decompress; fi'", ct);
         // The output holds only the last five lines, with stderr merged in. Because ON_ERROR_STOP
         // halts at the first error, that error lands among those final lines.
         if (output.Contains("ERROR", StringComparison.OrdinalIgnoreCase)
