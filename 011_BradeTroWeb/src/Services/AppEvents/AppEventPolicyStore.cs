@@ -109,7 +109,7 @@ public sealed class AppEventPolicyStore : IAppEventPolicyStore
         var loaded = new Dictionary<string, AppEventPolicy>(StringComparer.OrdinalIgnoreCase);
         await using var connection = await ControlPlaneDatabase.OpenAsync(_connectionString, ct);
         await using var cmd = connection.CreateCommand();
-        cmd.CommandText = "SELECT app_id, mode, updated_at FROM app_event_policies";
+        cmd.CommandText = "SELECT app_id, mode, updated_at FROM app_event_policies ORDER BY updated_at";
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
         {
@@ -123,7 +123,7 @@ public sealed class AppEventPolicyStore : IAppEventPolicyStore
             if (updatedAt.Kind != DateTimeKind.Utc)
                 updatedAt = DateTime.SpecifyKind(updatedAt, DateTimeKind.Utc);
             // Indexer assignment, so two rows whose app_id differs only by case collapse into one
-            // entry, and the later row read wins.
+            // entry, and the later row read wins. Rows are read oldest first, so the newest row wins.
             loaded[appId] = new AppEventPolicy(appId, mode, updatedAt);
         }
 
