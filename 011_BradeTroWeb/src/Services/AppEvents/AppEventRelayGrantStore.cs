@@ -85,7 +85,7 @@ public sealed class AppEventRelayGrantStore : IAppEventRelayGrantStore
         cmd.AddWithValue("@source_app_id", sourceAppId);
         cmd.AddWithValue("@event_type_filter", eventTypeFilter);
         cmd.AddWithValue("@target_instance_id", targetInstanceId);
-        cmd.AddWithValue("@created_by", createdBy);
+        cmd.AddWithValue("@created_by", createdBy ?? "");
         cmd.AddWithValue("@created_at", DateTime.UtcNow);
         await cmd.ExecuteNonQueryAsync(ct);
         // Resetting the load time after the write makes the next read hit the database, so the new
