@@ -127,10 +127,10 @@ public class AppEventRelayService
 
             foreach (var grant in grants)
             {
-                // Built from the envelope's own AppId rather than the derived appId. Example:
-                // target "inst2", AppId "crm", eventType "order.created" gives
+                // Built from the derived appId, the same value the grants were matched on. Example:
+                // target "inst2", appId "crm", eventType "order.created" gives
                 // "melnevex.inst2.events.crm.order.created".
-                var subject = DeliverySubject(grant.TargetInstanceId, evt.AppId, eventType);
+                var subject = DeliverySubject(grant.TargetInstanceId, appId, eventType);
                 // Per-grant isolation: one grant's publish failure must not suppress the
                 // remaining grants' relay. The publisher doesn't normally throw on publish
                 // failure, but guard here so the loop continues regardless.
