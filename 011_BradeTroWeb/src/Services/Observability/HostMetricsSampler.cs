@@ -139,10 +139,10 @@ public sealed class HostMetricsSampler : BackgroundService
         // Manual calls come without a health service and take the loop's, or before the loop has
         // one, resolve one from a new scope.
         healthService ??= _healthService;
+        using var ownedScope = healthService is null ? _scopeFactory.CreateScope() : null;
         if (healthService is null)
         {
-            using var scope = _scopeFactory.CreateScope();
-            healthService = scope.ServiceProvider.GetRequiredService<IHealthService>();
+            healthService = ownedScope!.ServiceProvider.GetRequiredService<IHealthService>();
         }
 
         var metrics = await healthService.GetSystemMetricsAsync();
