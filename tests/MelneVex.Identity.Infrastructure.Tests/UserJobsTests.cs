@@ -7,6 +7,7 @@ using MelneVex.Identity.Application.Authentication.Commands.Login;
 using MelneVex.Identity.Application.Authentication.Commands.RefreshToken;
 using MelneVex.Identity.Application.Common.Exceptions;
 using MelneVex.Identity.Application.Users.Commands;
+using MelneVex.Identity.Application.Users.Commands.BulkCreateUsers;
 using MelneVex.Identity.Application.Users.Commands.CreateUser;
 using MelneVex.Identity.Application.Users.Queries.GetUserById;
 using MelneVex.Identity.Application.Users.Queries.ListUsers;
@@ -61,6 +62,16 @@ public class UserJobsTests
         Assert.Null(await host.SendAsync(new GetUserByIdQuery(ids[2])));
         await Assert.ThrowsAsync<NotFoundException>(() => host.SendAsync(new DeleteUserCommand(ids[2])));
         Assert.Equal(2, (await host.SendAsync(new ListUsersQuery())).TotalCount);
+    }
+
+    [Fact]
+    public async Task Bulk_create_keeps_the_batch_when_two_entries_share_an_email()
+    {
+        await using var host = await IdentityTestHost.CreateAsync();
+        var results = await host.SendAsync(new BulkCreateUsersCommand([new("erin@example.test"), new("ERIN@example.test")]));
+
+        Assert.Equal(new[] { true, false }, results.Select(r => r.Created));
+        Assert.Equal(1, (await host.SendAsync(new ListUsersQuery(Page: 1, PageSize: 10))).TotalCount);
     }
 
     [Fact]
