@@ -28,6 +28,12 @@ public class SystemTests
     }
 
     [Fact]
+    public async Task Executor_PassesDoubleQuotesToBash()
+    {
+        Assert.Equal("a  b", (await new SystemExecutor().ExecuteAsync("echo \"a  b\"")).StandardOutput);
+    }
+
+    [Fact]
     public async Task Executor_ReportsFailureAndTimeout()
     {
         var executor = new SystemExecutor();
