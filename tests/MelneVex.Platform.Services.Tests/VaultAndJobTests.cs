@@ -54,6 +54,20 @@ public class VaultAndJobTests
     }
 
     [Fact]
+    public async Task Vault_does_not_write_over_a_vault_file_it_could_not_read()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "mvx-services-tests", Guid.NewGuid().ToString("N"));
+        var vaultFile = Path.Combine(folder, "vault", "vault.enc");
+        Directory.CreateDirectory(Path.GetDirectoryName(vaultFile)!);
+        File.WriteAllText(vaultFile, "not-a-vault");
+        using var host = ServicesTestHost.Create(folder: folder);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => host.Get<ISecretsVaultService>().StoreSecretAsync(
+            new SecretStoreRequest { AppId = "wiki", Key = "k", Value = "v", Type = "generic" }, "tester"));
+        Assert.Equal("not-a-vault", File.ReadAllText(vaultFile));
+    }
+
+    [Fact]
     public async Task InstallJobs_move_from_queued_to_running_to_completed_with_their_output()
     {
         using var host = ServicesTestHost.Create();
