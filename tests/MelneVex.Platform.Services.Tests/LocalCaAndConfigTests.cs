@@ -115,4 +115,21 @@ public class LocalCaAndConfigTests
         Assert.DoesNotContain(moved, r => r.Hostname.EndsWith("home.test"));
         Assert.Contains(moved, r => r.Hostname == "sso.lan.test" && r.IpAddress == "192.0.2.21");
     }
+
+    [Fact]
+    public void Dns_responder_moves_its_default_records_to_a_changed_server_ip()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "mvx-services-tests", Guid.NewGuid().ToString("N"));
+        var settings = new Dictionary<string, string?>
+        {
+            ["System:BaseLanDomain"] = "home.test",
+            ["System:ServerIp"] = "192.0.2.20",
+        };
+        using (var first = ServicesTestHost.Create(settings, folder))
+            Assert.Contains(first.Get<DnsResponderService>().GetRecords(), r => r.Hostname == "sso.home.test" && r.IpAddress == "192.0.2.20");
+
+        settings["System:ServerIp"] = "192.0.2.22";
+        using var second = ServicesTestHost.Create(settings, folder);
+        Assert.Contains(second.Get<DnsResponderService>().GetRecords(), r => r.Hostname == "sso.home.test" && r.IpAddress == "192.0.2.22");
+    }
 }
