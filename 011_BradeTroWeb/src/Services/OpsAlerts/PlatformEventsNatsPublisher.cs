@@ -79,7 +79,7 @@ public sealed class PlatformEventsNatsPublisher : IAsyncDisposable
             // Runs before every publish, so the JetStream publish has a stream bound to the
             // subject. The cost is a lookup round trip on each call.
             await EnsureStreamAsync(js);
-            await js.PublishAsync(subject, json);
+            (await js.PublishAsync(subject, json)).EnsureSuccess();
 
             _logger.LogInformation("[NATS] Published platform event {Title} to {Subject}", evt.Title, subject);
             return true;
