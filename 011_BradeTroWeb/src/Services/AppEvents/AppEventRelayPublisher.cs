@@ -89,7 +89,7 @@ public class AppEventRelayPublisher : IAsyncDisposable
             // The stream is checked on every publish, which costs one stream lookup before each
             // message.
             await EnsureStreamAsync(js);
-            await js.PublishAsync(subject, payloadJson);
+            (await js.PublishAsync(subject, payloadJson)).EnsureSuccess();
             _logger.LogInformation("[AppEvents] relayed event to {Subject}", subject);
             return true;
         }
