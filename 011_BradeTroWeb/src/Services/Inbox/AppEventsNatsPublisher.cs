@@ -69,7 +69,7 @@ public sealed class AppEventsNatsPublisher : IAsyncDisposable
             string json = JsonSerializer.Serialize(evt);
 
             await EnsureStreamAsync(js, ct);
-            await js.PublishAsync(subject, json, cancellationToken: ct);
+            (await js.PublishAsync(subject, json, cancellationToken: ct)).EnsureSuccess();
 
             _logger.LogInformation("[NATS] Published app event {EventId} to {Subject}", evt.EventId, subject);
             return true;
