@@ -83,6 +83,24 @@ public class DataAndSecurityJobsTests
     }
 
     [Fact]
+    public async Task Backslashes_and_line_breaks_survive_export_and_import()
+    {
+        const string description = "C:\\temp\\'s notes; see\nthe second line";
+        await using var source = await IdentityTestHost.CreateAsync();
+        await source.SendAsync(new CreateRoleCommand("paths", null, description));
+        var script = await source.InScopeAsync(sp => sp.GetRequiredService<IDataExportService>().ExportToSqlScriptAsync());
+
+        await using var target = await IdentityTestHost.CreateAsync();
+        var result = await target.InScopeAsync(sp =>
+        {
+            var import = sp.GetRequiredService<IDataImportService>();
+            return import.ImportFromSqlScriptAsync(script, import.GenerateConfirmationCode());
+        });
+        Assert.True(result.Success, result.Message + string.Join("\n", result.Errors));
+        Assert.Equal(description, Assert.Single(await target.SendAsync(new ListRolesQuery())).Description);
+    }
+
+    [Fact]
     public async Task Totp_setup_is_enabled_only_with_a_current_code()
     {
         await using var host = await IdentityTestHost.CreateAsync();
