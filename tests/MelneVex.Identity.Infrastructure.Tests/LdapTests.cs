@@ -60,4 +60,27 @@ public class LdapTests
         var again = await identity.SendAsync(new SyncLdapUsersCommand());
         Assert.Equal((0, 2), (again.Created, again.Updated));
     }
+
+    [Fact]
+    public async Task Directory_users_sign_in_by_an_attribute_that_is_not_in_their_dn()
+    {
+        var server = Environment.GetEnvironmentVariable("MELNEVEX_TEST_LDAP");
+        if (string.IsNullOrEmpty(server))
+            return;
+
+        await using var identity = await IdentityTestHost.CreateAsync(new Dictionary<string, string?>
+        {
+            ["Ldap:Enabled"] = "true",
+            ["Ldap:Host"] = server.Split(':')[0],
+            ["Ldap:Port"] = server.Split(':')[1],
+            ["Ldap:BindDn"] = "cn=admin,dc=example,dc=test",
+            ["Ldap:BindPassword"] = "admin-secret",
+            ["Ldap:SearchBase"] = "ou=people,dc=example,dc=test",
+            ["Ldap:UserSearchFilter"] = "(mail={0})",
+            ["Ldap:UsernameAttribute"] = "mail",
+        });
+
+        var signedIn = await identity.InScopeAsync(sp => sp.GetRequiredService<ILdapService>().AuthenticateAsync("pat@example.test", "pat-secret"));
+        Assert.True(signedIn.Success, signedIn.ErrorMessage);
+    }
 }
