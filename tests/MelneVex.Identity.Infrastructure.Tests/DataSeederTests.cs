@@ -1,6 +1,7 @@
 /*
  * DataSeeder on an empty database: the admin user, both system roles, the default permissions
- * granted to the admin role and the default department tree, and a second run that adds nothing.
+ * granted to the admin role and the default department tree, a second run that adds nothing, and
+ * a run after the admin was deleted that recreates it beside the kept roles.
  */
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
@@ -48,6 +49,28 @@ public class DataSeederTests
             Assert.Equal(19, departments.Count);
             var engineering = departments.Single(d => d.Name == "Engineering");
             Assert.Equal(3, departments.Count(d => d.ParentId == engineering.Id));
+            return 0;
+        });
+    }
+
+    [Fact]
+    public async Task Seeding_after_the_admin_was_deleted_recreates_it_with_the_admin_role()
+    {
+        await using var host = await IdentityTestHost.CreateAsync();
+        await host.InScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IdentityDbContext>();
+            await DataSeeder.SeedAsync(db);
+            db.Users.Remove(await db.Users.SingleAsync());
+            return await db.SaveChangesAsync();
+        });
+
+        Assert.True(await host.InScopeAsync(sp => DataSeeder.SeedAsync(sp.GetRequiredService<IdentityDbContext>())));
+        await host.InScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<IdentityDbContext>();
+            var adminRole = (await db.Roles.ToListAsync()).Single(r => r.Name.Value == "admin");
+            Assert.Equal(adminRole.Id, Assert.Single((await db.Users.SingleAsync()).RoleIds));
             return 0;
         });
     }
