@@ -329,7 +329,9 @@ public sealed class LocalCaService
     private static void WriteFileAtomic(string path, byte[] content, bool secret)
     {
         var tmp = path + ".tmp";
-        File.WriteAllBytes(tmp, content);
+        File.Delete(tmp);
+        using (var fs = new FileStream(tmp, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = secret && !OperatingSystem.IsWindows() ? UnixFileMode.UserRead | UnixFileMode.UserWrite : null }))
+            fs.Write(content);
         if (secret && !OperatingSystem.IsWindows())
             File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         File.Move(tmp, path, overwrite: true);
