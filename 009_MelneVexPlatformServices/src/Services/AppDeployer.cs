@@ -2418,7 +2418,9 @@ public class AppDeployer : IAppDeployer
             // The .tmp file replaces an existing sidecar or is renamed into place; if that fails,
             // the old sidecar is deleted and the rename retried, so readers see either the old or
             // the new file except during that fallback.
-            File.WriteAllText(tmpPath, json);
+            File.Delete(tmpPath);
+            using (var w = new StreamWriter(new FileStream(tmpPath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+                w.Write(json);
             try
             {
                 if (File.Exists(sidecarPath)) File.Replace(tmpPath, sidecarPath, destinationBackupFileName: null);
