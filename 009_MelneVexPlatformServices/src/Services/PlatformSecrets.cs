@@ -855,7 +855,8 @@ public static class PlatformSecrets
         }
         // The value is written exactly as given, with no trailing newline, and any previous
         // content is replaced.
-        File.WriteAllText(filePath, value);
+        using (var w = new StreamWriter(new FileStream(filePath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+            w.Write(value);
 
         // Restrict the secret to owner read/write (0600).
         // Windows has no Unix file modes, so it is skipped there.
