@@ -94,13 +94,14 @@ public class SsoAdminTokenService
         try
         {
             Directory.CreateDirectory(dataPath);
-            File.WriteAllText(tokenFilePath, _currentToken);
+            using (var w = new StreamWriter(new FileStream(tokenFilePath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+                w.Write(_currentToken);
 
             // Restrict file mode on Unix; skipped on Windows.
             try
             {
-                // Owner read/write is applied after the write. If this step fails, the file keeps
-                // its default mode and the failure is logged only at debug level.
+                // A new file is already created owner read/write; this also narrows an older one.
+                // If this step fails, the failure is logged only at debug level.
                 if (!OperatingSystem.IsWindows())
                 {
                     File.SetUnixFileMode(tokenFilePath,
