@@ -57,7 +57,8 @@ public class SetupTokenService
         try
         {
             Directory.CreateDirectory(_dataDir);
-            File.WriteAllText(_tokenPath, generated);
+            using (var w = new StreamWriter(new FileStream(_tokenPath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+                w.Write(generated);
             try
             {
                 // Restricts the file to owner read and write; any failure, such as on Windows
