@@ -68,6 +68,18 @@ public class OrchestrationTests : IDisposable
     }
 
     [Fact]
+    public async Task Install_RollsBackStartedContainers_WhenCancelled()
+    {
+        using var cts = new CancellationTokenSource();
+        var result = await _sp.GetRequiredService<IAppOrchestrator>().InstallAsync("notes-1", Specs(),
+            line => { if (line.StartsWith("[orchestrator] run web")) cts.Cancel(); }, cts.Token);
+
+        Assert.False(result.Success);
+        var db = Assert.Single(result.CreatedContainerIds);
+        Assert.Contains(_engine.Recorder.Calls, c => c == $"RemoveContainerAsync:{db}");
+    }
+
+    [Fact]
     public async Task PortAllocator_HandsOutTheLowestFreePort_AndReusesReleasedOnes()
     {
         var ports = _sp.GetRequiredService<PortAllocator>();

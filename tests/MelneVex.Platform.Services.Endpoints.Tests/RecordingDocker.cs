@@ -24,6 +24,8 @@ public class RecordingDocker : DispatchProxy
     protected override object? Invoke(MethodInfo? method, object?[]? args)
     {
         var name = method!.Name;
+        // A cancelled token fails the call before it reaches the engine, as the real client does.
+        if (args?.OfType<CancellationToken>().Any(t => t.IsCancellationRequested) == true) throw new OperationCanceledException();
         var first = args is { Length: > 0 } ? args[0] switch { string s => s, DockerContainerSpec d => d.Name, _ => null } : null;
         lock (Calls) Calls.Add(first is null ? name : $"{name}:{first}");
         object? result = name switch
