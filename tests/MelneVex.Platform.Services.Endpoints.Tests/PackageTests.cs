@@ -72,6 +72,23 @@ public class PackageTests : IDisposable
     }
 
     [Fact]
+    public async Task Preflight_FlagsAnAllocatedHostPortBoundToAnAddress()
+    {
+        await _sp.GetRequiredService<PortAllocator>().RegisterAppPortAsync("other-1", 39100);
+        var report = await _sp.GetRequiredService<IPreflightChecker>().CheckAsync(
+            "services:\n  web:\n    image: nginx:1.27\n    ports:\n      - \"127.0.0.1:39100:80\"\n", new[] { "nginx:1.27" }, Array.Empty<string>());
+        Assert.Contains(report.Issues, i => i.Code == "port_already_allocated");
+    }
+
+    [Fact]
+    public async Task Parser_ReadsTheManifestOfAZipWithATopFolder()
+    {
+        var path = Path.Combine(_data.Root, "nested.zip");
+        await File.WriteAllBytesAsync(path, Packages.Zip(("notes/manifest.json", Packages.Manifest("notes", "1.0.0"))));
+        Assert.Equal("notes", (await _sp.GetRequiredService<PackageParser>().ReadManifestAsync(path))?.AppId);
+    }
+
+    [Fact]
     public async Task ContractPreflight_RequiresProvidableAndDeclaredVariables()
     {
         var dir = Directory.CreateDirectory(Path.Combine(_data.Root, "contract")).FullName;
