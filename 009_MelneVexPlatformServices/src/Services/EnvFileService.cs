@@ -187,9 +187,11 @@ public sealed class EnvFileService : IEnvFileService
         var tmp = EnvPath + ".tmp";
         // Writing to a sibling .tmp file and then moving it over the target means readers see
         // either the old file or the new complete file, never a partly written one.
-        File.WriteAllLines(tmp, existing);
-        // Permissions are set on the temp file before the move, so on Linux the final file has
-        // owner-only read/write from the moment it appears. Other systems keep their default mode.
+        File.Delete(tmp);
+        using (var w = new StreamWriter(new FileStream(tmp, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsLinux() ? UnixFileMode.UserRead | UnixFileMode.UserWrite : null })))
+            foreach (var line in existing) w.WriteLine(line);
+        // On Linux the temp file is created owner-only read/write, so the secrets are never readable
+        // by others, and the final file has that mode from the moment it appears. Other systems keep their default mode.
         if (OperatingSystem.IsLinux())
         {
             // Restrict to rw for owner, nothing else.
