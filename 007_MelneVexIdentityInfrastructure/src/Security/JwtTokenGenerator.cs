@@ -80,8 +80,9 @@ public class JwtTokenGenerator : ITokenGenerator
         try
         {
             Directory.CreateDirectory(dataPath);
-            File.WriteAllText(keyFile, generated);
-            // The file is written before its mode is narrowed.
+            using (var w = new StreamWriter(new FileStream(keyFile, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+                w.Write(generated);
+            // A new file is created owner read/write; one that was there already is narrowed here.
             TryRestrictFilePermissions(keyFile);
             _logger.LogInformation(
                 "[JWT] Jwt:SecretKey was not configured. Generated a new key and persisted it to {Path}. " +
