@@ -172,6 +172,27 @@ public class BackendServiceTests
         Assert.Single(await restic.GetSnapshotsAsync());
     }
 
+    [Fact]
+    public async Task Restic_copies_snapshots_into_another_repository()
+    {
+        if (!File.Exists("/usr/bin/restic") && !File.Exists("/usr/local/bin/restic")) return;
+        using var host = ServicesTestHost.Create();
+        var restic = host.Get<IResticService>();
+        var settings = host.Get<SystemConfigService>();
+        var (repo, offsite) = (Path.Combine(host.Folder, "repo"), Path.Combine(host.Folder, "offsite"));
+        var offsiteConfig = new BackupRepositoryConfig("local", offsite, null, null, null, null, false, null);
+        settings.SetAsync("Backup:Path", repo);
+        await restic.InitRepositoryAsync(new BackupRepositoryConfig("local", repo, null, null, null, null, false, null));
+        await restic.InitRepositoryAsync(offsiteConfig);
+        var source = Directory.CreateDirectory(Path.Combine(host.Folder, "source")).FullName;
+        await restic.BackupAsync(new BackupRequest([source], ["mvx-test"], null), new SyncProgress(_ => { }));
+
+        await restic.CopyAsync(offsite, offsiteConfig);
+
+        settings.SetAsync("Backup:Path", offsite);
+        Assert.Contains("mvx-test", Assert.Single(await restic.GetSnapshotsAsync()).Tags);
+    }
+
     private sealed class SyncProgress(Action<BackupProgressInfo> report) : IProgress<BackupProgressInfo>
     {
         public void Report(BackupProgressInfo value) => report(value);
