@@ -72,6 +72,27 @@ public class BackendServiceTests
     }
 
     [Fact]
+    public async Task Postgres_lists_app_databases()
+    {
+        using var host = PostgresHost();
+        if (host is null) return;
+        var pg = host.Get<IPostgresService>();
+        var slug = "mvxa" + Guid.NewGuid().ToString("N")[..8];
+        await pg.CreateUserAsync("default", slug + "_app", "pw" + slug, []);
+        await pg.CreateDatabaseAsync("default", slug + "_db", slug + "_app");
+        try
+        {
+            var app = Assert.Single(await pg.ListAppDatabasesAsync("default"), a => a.AppSlug == slug);
+            Assert.Equal(slug + "_app", app.RoleName);
+        }
+        finally
+        {
+            await pg.DropDatabaseAsync("default", slug + "_db");
+            await pg.DropUserAsync("default", slug + "_app");
+        }
+    }
+
+    [Fact]
     public async Task Postgres_refuses_writes_through_the_query_console_and_unknown_instances()
     {
         using var host = PostgresHost();
