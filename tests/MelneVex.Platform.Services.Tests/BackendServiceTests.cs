@@ -147,6 +147,28 @@ public class BackendServiceTests
     }
 
     [Fact]
+    public async Task Redis_scan_pages_reach_every_key()
+    {
+        var endpoint = Environment.GetEnvironmentVariable("MELNEVEX_TEST_REDIS");
+        if (string.IsNullOrEmpty(endpoint)) return;
+        using var host = ServicesTestHost.Create();
+        var redis = host.Get<IRedisService>();
+        var instance = await redis.AddInstanceAsync("test", endpoint.Split(':')[0], int.Parse(endpoint.Split(':')[1]), null, 0);
+        var prefix = "mvx:scan:" + Guid.NewGuid().ToString("N") + ":";
+        string[] keys = [prefix + "a", prefix + "b", prefix + "c"];
+        foreach (var k in keys) await redis.SetValueAsync(instance.Id, 9, k, "v", TimeSpan.FromMinutes(5));
+
+        var found = new List<string>();
+        RedisKeyPage page = new() { Cursor = 0 };
+        do
+        {
+            page = await redis.ScanKeysAsync(instance.Id, 9, prefix + "*", page.Cursor, 1);
+            found.AddRange(page.Keys.Select(k => k.Key));
+        } while (!page.Finished);
+        Assert.Equal(keys, found.Order());
+    }
+
+    [Fact]
     public async Task Restic_backs_up_into_a_local_repository_and_lists_the_snapshot()
     {
         if (!File.Exists("/usr/bin/restic") && !File.Exists("/usr/local/bin/restic")) return;
