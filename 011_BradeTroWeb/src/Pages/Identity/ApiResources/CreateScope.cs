@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using MelneVex.Identity.Application.ApiResources;
 using MelneVex.Platform.Services.Services;
@@ -191,6 +192,7 @@ namespace BradeTro.Web.Pages.Identity.ApiResources
             form.AddComponentParameter(65, "HelperText", "A unique identifier (e.g., 'dms-api.read', 'dms-api.write')");
             form.AddComponentParameter(66, "Value", _model.Name);
             form.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => _model.Name = value));
+            form.AddComponentParameter(68, "For", (Expression<Func<string>>)(() => _model.Name));
             form.CloseComponent();
 
             form.OpenComponent<MudTextField<string>>(69);
@@ -199,6 +201,7 @@ namespace BradeTro.Web.Pages.Identity.ApiResources
             form.AddComponentParameter(72, "Class", "mb-4");
             form.AddComponentParameter(73, "Value", _model.DisplayName);
             form.AddComponentParameter(74, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => _model.DisplayName = value));
+            form.AddComponentParameter(75, "For", (Expression<Func<string>>)(() => _model.DisplayName));
             form.CloseComponent();
 
             form.OpenComponent<MudTextField<string>>(76);
@@ -208,6 +211,7 @@ namespace BradeTro.Web.Pages.Identity.ApiResources
             form.AddComponentParameter(80, "Lines", 2);
             form.AddComponentParameter(81, "Value", _model.Description);
             form.AddComponentParameter(82, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => _model.Description = value));
+            form.AddComponentParameter(83, "For", (Expression<Func<string>>)(() => _model.Description));
             form.CloseComponent();
 
             form.OpenComponent<MudSelect<string>>(84);
