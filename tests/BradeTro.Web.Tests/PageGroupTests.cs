@@ -2,12 +2,15 @@
  * One test a page group of the admin console: every page of the group opens for the signed-in
  * admin (the prerender runs its initialisation against the real services and database, so a
  * page that throws answers 500), and where the group's pages list stored records, a record
- * written first shows up on its page. Plus the sign-in page refusing an empty password.
+ * written first shows up on its page. Plus the sign-in page refusing an empty password and the
+ * API resource form refusing a name outside its pattern.
  */
 using System.Net;
 using System.Text.RegularExpressions;
 using BradeTro.Web.Services.Portal;
+using Bunit;
 using MediatR;
+using MelneVex.Identity.Application.ApiResources.Queries;
 using MelneVex.Identity.Application.Departments.Commands.CreateDepartment;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure.Persistence;
@@ -57,6 +60,18 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
         await OpensAsync("/admin/users", "/admin/users/create", "/admin/users/bulk-create", "/admin/roles", "/admin/roles/create", "/admin/access-groups",
             "/admin/api-resources", "/admin/api-scopes", "/admin/identity-providers", "/admin/audit-logs", "/admin/data-management",
             "/admin/settings/rate-limiting", "/admin/sso/connected-apps", "/admin/sso/scopes", "/task-center", "/task-center/add-client");
+    }
+
+    [Fact]
+    public async Task The_api_resource_form_sends_no_name_outside_its_pattern()
+    {
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        var page = context.Render<BradeTro.Web.Pages.Identity.ApiResources.Create>();
+        page.FindAll("input")[0].Change("bad name-api");
+        page.FindAll("button").Last().Click();
+        page.WaitForAssertion(() => Assert.Contains("Name can only contain letters", page.Markup));
+        Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<ISender>().Send(new ListApiResourcesQuery()), r => r.Name == "bad name-api");
     }
 
     [Fact]
