@@ -2,8 +2,8 @@
  * One test a page group of the admin console: every page of the group opens for the signed-in
  * admin (the prerender runs its initialisation against the real services and database, so a
  * page that throws answers 500), and where the group's pages list stored records, a record
- * written first shows up on its page. Plus the sign-in page refusing an empty password and the
- * API resource form refusing a name outside its pattern.
+ * written first shows up on its page. Plus the sign-in page refusing an empty password, the API
+ * resource form refusing a name outside its pattern and the audit log search starting at page 1.
  */
 using System.Net;
 using System.Text.RegularExpressions;
@@ -12,6 +12,8 @@ using Bunit;
 using MediatR;
 using MelneVex.Identity.Application.ApiResources.Queries;
 using MelneVex.Identity.Application.Departments.Commands.CreateDepartment;
+using MelneVex.Identity.Domain.Audit;
+using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure.Persistence;
 using Microsoft.Extensions.DependencyInjection;
@@ -72,6 +74,30 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
         page.FindAll("button").Last().Click();
         page.WaitForAssertion(() => Assert.Contains("Name can only contain letters", page.Markup));
         Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<ISender>().Send(new ListApiResourcesQuery()), r => r.Name == "bad name-api");
+    }
+
+    [Fact]
+    public async Task The_audit_log_search_from_a_later_page_shows_its_match()
+    {
+        await using var scope = _factory.Services.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<IdentityDbContext>();
+        foreach (var email in Enumerable.Repeat("filler@mylan.test", 51).Append("needle@mylan.test"))
+            db.AuditLogs.Add(AuditLog.Create("test.entry", "Test", null, email, null, null, null, null, null));
+        await db.SaveChangesAsync();
+        var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        var page = context.Render(builder =>
+        {
+            builder.OpenComponent<MudBlazor.MudPopoverProvider>(0);
+            builder.CloseComponent();
+            builder.OpenComponent<BradeTro.Web.Pages.Identity.AuditLogs.Index>(1);
+            builder.CloseComponent();
+        });
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == loc["Next"]).Click());
+        page.WaitForAssertion(() => Assert.Contains("Page 2 of", page.Markup));
+        page.Find("input[placeholder='Search actor email...']").Change("needle@");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == loc["Search"]).Click();
+        page.WaitForAssertion(() => Assert.Contains("needle@mylan.test", page.Markup));
     }
 
     [Fact]
