@@ -7,6 +7,8 @@
  */
 using System.Net;
 using System.Text.RegularExpressions;
+using Bunit;
+using BradeTro.Web.Components.Pages.Admin.Jobs;
 using BradeTro.Web.Services.Portal;
 using Bunit;
 using MediatR;
@@ -118,6 +120,24 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
         });
         Assert.Contains("PagesTestApp", await PageAsync("/external-apps"));
         await OpensAsync("/admin/apps", "/containers", "/containers/pagestest/logs", "/admin/images", "/admin/jobs", "/admin/app-backup/targets");
+    }
+
+    [Fact]
+    public async Task A_job_page_navigated_to_another_job_shows_that_job()
+    {
+        await using var services = _factory.Services.CreateAsyncScope();
+        var db = services.ServiceProvider.GetRequiredService<MelneVexDbContext>();
+        var first = new DeploymentJob { CommandType = "INSTALL_APP_ASYNC", Status = "Failed", ErrorMessage = "first-job-error" };
+        var second = new DeploymentJob { CommandType = "INSTALL_APP_ASYNC", Status = "Failed", ErrorMessage = "second-job-error" };
+        db.DeploymentJobs.AddRange(first, second);
+        await db.SaveChangesAsync();
+        await using var context = ConsoleFactory.PageContext(services.ServiceProvider);
+
+        var page = context.Render<InstallJobDetail>(p => p.Add(x => x.JobId, first.Id));
+        page.WaitForAssertion(() => Assert.Contains("first-job-error", page.Markup));
+        page.Render(p => p.Add(x => x.JobId, second.Id));
+
+        page.WaitForAssertion(() => Assert.Contains("second-job-error", page.Markup));
     }
 
     [Fact]
