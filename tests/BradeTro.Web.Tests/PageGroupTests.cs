@@ -1,9 +1,10 @@
 /*
  * One test a page group of the admin console: every page of the group opens for the signed-in
  * admin (the prerender runs its initialisation against the real services and database, so a
- * page that throws answers 500), and where the group's pages list stored records, a record
- * written first shows up on its page. Plus the sign-in page refusing an empty password, the API
- * resource form refusing a name outside its pattern and the audit log search starting at page 1.
+ * page that throws answers 500 or the error boundary's error UI), and where the group's pages
+ * list stored records, a record written first shows up on its page. Plus the sign-in page
+ * refusing an empty password, the API resource form refusing a name outside its pattern and the
+ * audit log search starting at page 1.
  */
 using System.Net;
 using System.Text.RegularExpressions;
@@ -36,6 +37,7 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
         {
             var response = await client.GetAsync(route);
             Assert.True(response.StatusCode == HttpStatusCode.OK, $"{route} answered {(int)response.StatusCode}");
+            Assert.DoesNotContain("blazor-error-boundary", await response.Content.ReadAsStringAsync());
         }
     }
 
@@ -44,7 +46,9 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
         using var client = await _factory.AdminAsync();
         var response = await client.GetAsync(route);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return await response.Content.ReadAsStringAsync();
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.DoesNotContain("blazor-error-boundary", body);
+        return body;
     }
 
     private async Task WithScopeAsync(Func<IServiceProvider, Task> action)
