@@ -6,13 +6,17 @@
  * database unreachable it sends requests to /setup. After setup is complete the sign-in page
  * answers on the admin and SSO hosts, a signed-in browser is sent to /setup while the database is
  * unreachable (from the SSO host to the admin host's), and a portal user refused an admin
- * endpoint lands on an access-denied page that answers.
+ * endpoint lands on an access-denied page that answers. In the setup wizard, a database field
+ * edited after a passed connection test asks for a new test.
  */
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Bunit;
+using BradeTro.Web.Components.Pages.Auth.Wizard;
+using BradeTro.Web.Services.Portal;
 using MediatR;
 using MelneVex.Identity.Application.Users.Commands.Mfa;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
@@ -113,6 +117,30 @@ public sealed class StartTests : IClassFixture<ConsoleFactory>
         Assert.Equal(HttpStatusCode.Redirect, right.StatusCode);
         Assert.Equal("/", right.Headers.Location!.AbsolutePath);
         Assert.Contains(SetCookies(right), c => c.StartsWith("MelneVex.Auth="));
+    }
+
+    [Fact]
+    public async Task A_setup_database_field_edited_after_a_passed_test_asks_for_a_new_test()
+    {
+        await using var services = _factory.Services.CreateAsyncScope();
+        await using var context = ConsoleFactory.PageContext(services.ServiceProvider);
+        var state = new SetupWizardState { DbChoice = "external", ExtHost = "db1", ExtDatabase = "apps", ExtUsername = "app", ExtTest = SetupWizardState.TestStatus.Success };
+        var page = context.Render(builder =>
+        {
+            builder.OpenComponent<MudBlazor.MudPopoverProvider>(0);
+            builder.CloseComponent();
+            builder.OpenComponent<DatabaseStep>(1);
+            builder.AddComponentParameter(2, "State", state);
+            builder.AddComponentParameter(3, "Loc", services.ServiceProvider.GetRequiredService<ILocalizationService>());
+            builder.AddComponentParameter(4, "ServiceProvider", services.ServiceProvider);
+            builder.CloseComponent();
+        });
+        var step = page.FindComponent<DatabaseStep>();
+        Assert.True(step.Instance.IsValid);
+
+        step.Find("input[value='db1']").Input("db2");
+
+        Assert.False(step.Instance.IsValid);
     }
 
     [Fact]
