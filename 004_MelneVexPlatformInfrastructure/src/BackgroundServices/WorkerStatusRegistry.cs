@@ -144,27 +144,27 @@ public sealed class WorkerStatusRegistry : IWorkerStatusRegistry
         var entry = GetOrCreate(name);
         lock (entry)
         {
-            var b = entry.Status;
+            var before = entry.Status;
             var now = DateTime.UtcNow;
             // Unlike Report, every call raises Changed, even when the state stays the same. For
             // example, a Degraded worker with RunCount 4 that runs successfully becomes Running
             // with RunCount 5, and its ErrorCount is left unchanged.
             WorkerStatus after = error is null
-                ? b with
+                ? before with
                 {
                     // A healthy run after Degraded re-marks the worker as Running (auto-recovery).
-                    State = b.State == WorkerState.Degraded || b.State == WorkerState.Unknown ? WorkerState.Running : b.State,
+                    State = before.State == WorkerState.Degraded || before.State == WorkerState.Unknown ? WorkerState.Running : before.State,
                     LastRunAtUtc = now, LastSuccessAtUtc = now, LastReportAtUtc = now,
-                    RunCount = b.RunCount + 1
+                    RunCount = before.RunCount + 1
                 }
-                : b with
+                : before with
                 {
-                    State = b.State == WorkerState.Paused ? b.State : WorkerState.Degraded,
+                    State = before.State == WorkerState.Paused ? before.State : WorkerState.Degraded,
                     LastRunAtUtc = now, LastError = error, LastErrorAtUtc = now, LastReportAtUtc = now,
-                    RunCount = b.RunCount + 1, ErrorCount = b.ErrorCount + 1
+                    RunCount = before.RunCount + 1, ErrorCount = before.ErrorCount + 1
                 };
             entry.Status = after;
-            Changed?.Invoke(new WorkerStatusChange(b, after));
+            Changed?.Invoke(new WorkerStatusChange(before, after));
         }
     }
 
