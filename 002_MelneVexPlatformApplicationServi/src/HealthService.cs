@@ -243,7 +243,7 @@ public class HealthService : IHealthService
         }
         
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var result2 = stats.Select(s =>
+        var statsWithRates = stats.Select(s =>
         {
             var prev = _lastNetworkStats.FirstOrDefault(p => p.Name == s.Name);
             if (prev != null && _lastNetworkSampleTime > 0)
@@ -263,7 +263,7 @@ public class HealthService : IHealthService
         _lastNetworkStats = stats;
         _lastNetworkSampleTime = now;
         
-        return result2;
+        return statsWithRates;
     }
 
     private async Task<string> GetInterfaceIpAddressAsync(string interfaceName)
