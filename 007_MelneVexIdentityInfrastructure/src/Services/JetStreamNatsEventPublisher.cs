@@ -202,8 +202,8 @@ public sealed class JetStreamNatsEventPublisher : INatsEventPublisher, IAsyncDis
         try
         {
             using var scope = _scopeFactory.CreateScope();
-            var logger = scope.ServiceProvider.GetRequiredService<SsoEventPublishLogService>();
-            await logger.LogAsync(subject, summary, json, success, errorMessage, durationMs, sequence);
+            var publishLog = scope.ServiceProvider.GetRequiredService<SsoEventPublishLogService>();
+            await publishLog.LogAsync(subject, summary, json, success, errorMessage, durationMs, sequence);
         }
         catch (Exception ex)
         {
@@ -249,9 +249,9 @@ public sealed class JetStreamNatsEventPublisher : INatsEventPublisher, IAsyncDis
 
     private static bool TryGetString(JsonDocument doc, string propertyName, out string value)
     {
-        if (doc.RootElement.TryGetProperty(propertyName, out var value2) && value2.ValueKind == JsonValueKind.String)
+        if (doc.RootElement.TryGetProperty(propertyName, out var property) && property.ValueKind == JsonValueKind.String)
         {
-            value = value2.GetString() ?? string.Empty;
+            value = property.GetString() ?? string.Empty;
             return true;
         }
 
