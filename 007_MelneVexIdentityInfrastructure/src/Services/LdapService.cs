@@ -217,7 +217,7 @@ public class LdapService(
 
         // Load group mappings to resolve LDAP group names → portal Role IDs at sync time
         var mappings = await _groupMappingRepository.GetAllAsync(ct);
-        var mappingDict = mappings.ToLookup(m => m.LdapGroup, m => m.RoleId);
+        var groupRoles = mappings.ToLookup(m => m.LdapGroup, m => m.RoleId);
 
         var created = 0;
         var updated = 0;
@@ -267,7 +267,7 @@ public class LdapService(
                         ldapUser.LastName,
                         ldapUser.DistinguishedName);
 
-                    ApplyGroupRoles(user, (ldapUser as LdapDirectoryEntry)?.Groups ?? [], mappingDict);
+                    ApplyGroupRoles(user, (ldapUser as LdapDirectoryEntry)?.Groups ?? [], groupRoles);
 
                     _userRepository.Add(user);
                     created++;
@@ -474,13 +474,13 @@ public class LdapService(
     private static void ApplyGroupRoles(
         User user,
         IReadOnlyList<string> groups,
-        ILookup<string, RoleId> mappingDict)
+        ILookup<string, RoleId> groupRoles)
     {
         foreach (var group in groups)
         {
-            if (mappingDict.Contains(group))
+            if (groupRoles.Contains(group))
             {
-                foreach (var roleId in mappingDict[group])
+                foreach (var roleId in groupRoles[group])
                 {
                     user.AssignRole(roleId);
                 }
