@@ -63,7 +63,7 @@ public class LdapService(
             }
             catch (LdapException ex)
             {
-                if (ex.ResultCode == 49)
+                if (ex.ResultCode == LdapException.InvalidCredentials)
                 {
                     return LdapAuthenticationResult.Failed("Invalid credentials.");
                 }
