@@ -90,7 +90,7 @@ public sealed class SsoEventsStreamProvisioner : IHostedService
             // Failed, so an unrelated error never triggers a create.
             try
             {
-                await js.GetStreamAsync("SSO_EVENTS", cancellationToken: cancellationToken);
+                await js.GetStreamAsync(StreamName, cancellationToken: cancellationToken);
                 _logger.LogDebug("[NATS] Stream {Stream} already exists.", StreamName);
                 return new SsoStreamProvisionResult
                 {
