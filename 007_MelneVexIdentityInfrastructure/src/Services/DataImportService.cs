@@ -29,7 +29,6 @@ public class DataImportService : IDataImportService
     /// <returns>ImportResult with success status and any errors.</returns>
     public async Task<ImportResult> ImportFromSqlScriptAsync(string sqlScript, string confirmationCode, CancellationToken cancellationToken = default)
     {
-        var result = new ImportResult();
         var errors = new List<string>();
         var statementsExecuted = 0;
         
