@@ -62,25 +62,25 @@ public sealed class NatsMonitoringService
 
         try
         {
-            // The body is non-null whenever ok is true. A JSON "null" body makes v null, so v!
+            // The body is non-null whenever ok is true. A JSON "null" body makes varz null, so varz!
             // throws and the catch below reports it.
-            var v = JsonSerializer.Deserialize<VarzDto>(body!, JsonOpts);
+            var varz = JsonSerializer.Deserialize<VarzDto>(body!, JsonOpts);
             // JetStreamEnabled depends only on whether the "jetstream" object is present in the
             // response.
             return new NatsServerStatus
             {
                 Reachable = true,
-                ServerId = v!.ServerId,
-                Version = v.Version,
-                Uptime = v.Uptime,
-                Connections = v.Connections,
-                TotalConnections = v.TotalConnections,
-                InMsgs = v.InMsgs,
-                OutMsgs = v.OutMsgs,
-                InBytes = v.InBytes,
-                OutBytes = v.OutBytes,
-                SlowConsumers = v.SlowConsumers,
-                JetStreamEnabled = v.JetStream is not null,
+                ServerId = varz!.ServerId,
+                Version = varz.Version,
+                Uptime = varz.Uptime,
+                Connections = varz.Connections,
+                TotalConnections = varz.TotalConnections,
+                InMsgs = varz.InMsgs,
+                OutMsgs = varz.OutMsgs,
+                InBytes = varz.InBytes,
+                OutBytes = varz.OutBytes,
+                SlowConsumers = varz.SlowConsumers,
+                JetStreamEnabled = varz.JetStream is not null,
             };
         }
         catch (Exception ex)
@@ -103,8 +103,8 @@ public sealed class NatsMonitoringService
 
         try
         {
-            var z = JsonSerializer.Deserialize<ConnzDto>(body!, JsonOpts);
-            return (z!.Connections ?? [])
+            var connz = JsonSerializer.Deserialize<ConnzDto>(body!, JsonOpts);
+            return (connz!.Connections ?? [])
                 .Select(c => new NatsConnectionInfo
                 {
                     Name = c.Name ?? "",
@@ -142,10 +142,10 @@ public sealed class NatsMonitoringService
 
         try
         {
-            var j = JsonSerializer.Deserialize<JszDto>(body!, JsonOpts);
+            var jsz = JsonSerializer.Deserialize<JszDto>(body!, JsonOpts);
             // Streams from every account are flattened into one list. Only a stream named
             // SSO_EVENTS, in any casing, is marked as the platform stream.
-            var streams = j!.AllStreams.Select(s => new NatsStreamInfo
+            var streams = jsz!.AllStreams.Select(s => new NatsStreamInfo
             {
                 Name = s.Name ?? "",
                 Subjects = s.Config?.Subjects ?? [],
