@@ -226,9 +226,8 @@ public static class AgentServiceExtensions
         services.AddSingleton<AdaptiveSecurityService>();
         services.AddSingleton<DnsResponderService>();
         services.AddSingleton<SharedNetworkService>();
-        // Control-plane infrastructure stacks: PostgreSQL + Redis (Phase 1 of
-        // the startup-infrastructure refactor). LiteDB and MinIO are out of
-        // scope today.
+        // Control-plane infrastructure stacks: PostgreSQL + Redis. LiteDB and
+        // MinIO are out of scope today.
         services.AddSingleton<IPostgresService, PostgresService>();
         services.AddSingleton<IRedisService, RedisService>();
         services.AddSingleton<ControlPlaneBackendReconciler>();
@@ -284,7 +283,7 @@ public static class AgentServiceExtensions
         services.AddSingleton<IAppBackupSliceCollector, AppBackupSliceCollector>();
         services.AddSingleton<IAppBackupRestoreService, AppBackupRestoreService>();
 
-        // Phase 1 — read-only Infrastructure inventory aggregator. Scoped so the
+        // Read-only Infrastructure inventory aggregator. Scoped so the
         // response cache lifetime aligns with one HTTP request from the Apps tab.
         // Replaces today's "OLED service offline" banner and the unbranded
         // Casdoor secret string with branded, controller-aware health rows.
@@ -306,7 +305,7 @@ public static class AgentServiceExtensions
         // lifecycle, and backup-restore paths.
         services.AddSingleton<PostDeploySetupService>();
 
-        // Phase 5c finishing touches: a NullUserNotifier singleton so
+        // A NullUserNotifier singleton so
         // SsoAwareDeploymentService can resolve IUserNotifier from the auto-
         // generated catalog-secret banner. But: IUserNotifier is owned by the
         // Dashboard's SignalR hub, so Services only sees the no-op stub at
@@ -323,7 +322,7 @@ public static class AgentServiceExtensions
         // matches a single HTTP request.
         services.AddScoped<UserErrorHandler>();
 
-        // Phase F — dnsmasq landlord-subnet migration. Scoped so its DI graph
+        // Dnsmasq landlord-subnet migration. Scoped so its DI graph
         // (LiteDB context, IDnsmasqConfigService, etc.) lines up with one HTTP
         // request from CatalogController.RegenerateDnsmasqAsync. The legacy
         // LanDomainMigrationShim was removed once the migration's convergence

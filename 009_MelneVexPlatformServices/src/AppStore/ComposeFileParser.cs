@@ -34,7 +34,7 @@ public sealed record ServiceSpec
 
     public string Restart { get; init; } = "unless-stopped";
 
-    // ── Phase 1: additional fields from compose ──
+    // ── Additional fields from compose ──
     public List<string> Command { get; init; } = new();
     public List<string> Entrypoint { get; init; } = new();
     public List<string> ExtraHosts { get; init; } = new();

@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 namespace MelneVex.Platform.Services.AppStore;
 
 /// <summary>
-/// P3 implementation (ADR-0006 §2.4.3): validates the compose.contract.json
+/// Validates the compose.contract.json
 /// against the compose.yaml + capabilities the platform currently provides.
 ///
 /// The check fails-closed: every contract env var must be either
@@ -102,7 +102,7 @@ public sealed class ContractPreflightCheck : IOrderedPreflightCheck
         // case, `${db_host}` counts as declared when env.required lists DB_HOST.
         var requiredSet = new HashSet<string>(contract.Env.Required, StringComparer.OrdinalIgnoreCase);
 
-        // ── Per-var provider check (ADR-0006 §2.4.3 item 3) ──────────────────
+        // ── Per-var provider check ──────────────────
         // Each contract env var must resolve, in order:
         //   1. The package's own declared schema field (any package), OR
         //   2. Something the platform can provide for it.

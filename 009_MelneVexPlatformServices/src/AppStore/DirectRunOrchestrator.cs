@@ -153,7 +153,7 @@ public sealed partial class DirectRunOrchestrator : IAppOrchestrator
             {
                 onLog?.Invoke($"[orchestrator] waiting for {mainForHealth.ServiceName} to become healthy");
 
-                // Gap-012 close-out: if a StartupContractReader is wired, the contract's
+                // If a StartupContractReader is wired, the contract's
                 // `ready` verdict is handed to the wait as the gating signal.
                 Func<CancellationToken, Task<bool>>? contractReady = null;
                 if (_contractReader is not null)
@@ -261,7 +261,7 @@ public sealed partial class DirectRunOrchestrator : IAppOrchestrator
         // already include the version label.
         var dockerSpec = ToDockerSpec(spec);
 
-        // Gap-012 Task 3: infra preflight for the MAIN service, before AppContainerRuntime.
+        // Infra preflight for the MAIN service, before AppContainerRuntime.
         if (_preflight is not null && spec.IsMain)
         {
             // If none of the slug labels yields a non-blank value, the preflight is skipped

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace MelneVex.Platform.Services.AppStore;
 
 /// <summary>
-/// Gap-012 close-out: writes a per-app .env from declared required env names + a resolved value
+/// Writes a per-app .env from declared required env names + a resolved value
 /// map.
 ///
 /// Invariants enforced:

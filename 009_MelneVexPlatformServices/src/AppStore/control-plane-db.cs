@@ -9,9 +9,9 @@ namespace MelneVex.Platform.Services.AppStore;
 
 /// <summary>
 /// Connection helper for the App Store's local control-plane tables.
-/// Phase 1 supports a durable SQLite file/volume for Hub-local relationships
+/// Supports a durable SQLite file/volume for Hub-local relationships
 /// and keeps PostgreSQL connection strings usable by the same call sites.
-/// This phase does not move the broader app registry or junction tables.
+/// It does not move the broader app registry or junction tables.
 /// </summary>
 public static class ControlPlaneDatabase
 {
