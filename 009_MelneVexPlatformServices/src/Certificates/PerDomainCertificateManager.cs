@@ -69,8 +69,7 @@ public class PerDomainCertificateManager
             return ManagedCertificateResult.Ok(primary, "Certificate already ready and not due for renewal.");
         }
 
-        var result = await IssueAsync(primary, source, sanNames, ct);
-        return result;
+        return await IssueAsync(primary, source, sanNames, ct);
     }
 
     /// <summary>Force a re-issue for the domain.</summary>
@@ -84,15 +83,13 @@ public class PerDomainCertificateManager
 
         // Unlike EnsureAsync, this skips the store lookup and always issues, even when the current
         // certificate is ready.
-        var result = await IssueAsync(primary, source, sanNames, ct);
-        return result;
+        return await IssueAsync(primary, source, sanNames, ct);
     }
 
     /// <summary>All per-domain certificate records, ordered by domain.</summary>
     public async Task<List<ManagedCertificate>> ListAsync(CancellationToken ct = default)
     {
-        var all = await _store.GetAllAsync(ct);
-        return all;
+        return await _store.GetAllAsync(ct);
     }
 
     /// <summary>
@@ -257,8 +254,7 @@ public class PerDomainCertificateManager
         // Each domain gets its own ACME working directory, CertDataDir/acme/<domain>, so
         // concurrent or repeated issuances for different hosts do not share files.
         var workingDir = System.IO.Path.Combine(config.CertDataDir, "acme", domain);
-        var result = await AcmeHelper.ProvisionCertificateAsync(config, workingDir, _logger);
-        return result;
+        return await AcmeHelper.ProvisionCertificateAsync(config, workingDir, _logger);
     }
 
     // Custom path: accept either a single .pfx (subject matches domain) or a CRT + key combination.
