@@ -42,7 +42,7 @@ public sealed class ImagePreflightCheck : IOrderedPreflightCheck
     /// <summary>
     /// Sort key among ordered preflight checks; PortPreflightCheck uses 500.
     /// </summary>
-    public int Order => 400;
+    public int Order => PreflightOrders.Image;
 
     public ImagePreflightCheck(IDockerRuntimeService docker, ILogger<ImagePreflightCheck> logger)
     {

@@ -36,7 +36,7 @@ namespace MelneVex.Platform.Services.AppStore;
 public sealed class PlaceholderPreflightCheck : IOrderedPreflightCheck
 {
     public string Name => "Placeholder";
-    public int Order => 300;
+    public int Order => PreflightOrders.Placeholder;
 
     /// <summary>
     /// Platform-reserved placeholder names. These names are

@@ -18,7 +18,7 @@ public sealed class PortPreflightCheck : IOrderedPreflightCheck
     private readonly SystemConfigService _configService;
 
     public string Name => "Port";
-    public int Order => 500;
+    public int Order => PreflightOrders.Port;
 
     /// <summary>
     /// Matches lines like "- 39100:5432" or "- '39100:5432/tcp'" or "- 39100:5432:8085"

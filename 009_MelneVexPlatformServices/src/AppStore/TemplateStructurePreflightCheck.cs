@@ -11,7 +11,7 @@ namespace MelneVex.Platform.Services.AppStore;
 public sealed class TemplateStructurePreflightCheck : IOrderedPreflightCheck
 {
     public string Name => "TemplateStructure";
-    public int Order => 100;
+    public int Order => PreflightOrders.Structure;
 
     private readonly TemplateStructureValidator _structure;
     private readonly ILogger<TemplateStructurePreflightCheck> _logger;

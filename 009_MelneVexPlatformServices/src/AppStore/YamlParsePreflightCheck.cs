@@ -21,7 +21,7 @@ namespace MelneVex.Platform.Services.AppStore;
 public sealed class YamlParsePreflightCheck : IOrderedPreflightCheck
 {
     public string Name => "YamlParse";
-    public int Order => 200;
+    public int Order => PreflightOrders.YamlParse;
 
     private readonly ILogger<YamlParsePreflightCheck> _logger;
 
