@@ -589,11 +589,11 @@ public static class AgentEndpointExtensions
                 // GetDirectories lists only the immediate subfolders of _content; deeper levels
                 // are not walked.
                 var directories = Directory.GetDirectories(contentPath);
-                var dirInfo = new List<object>();
+                var dirEntries = new List<object>();
                 
                 foreach (var dir in directories)
                 {
-                    var dirInfo2 = new Dictionary<string, object>
+                    var dirEntry = new Dictionary<string, object>
                     {
                         ["Name"] = Path.GetFileName(dir),
                         ["FullPath"] = dir,
@@ -605,25 +605,25 @@ public static class AgentEndpointExtensions
                         // GetFiles is non-recursive, so each entry lists only the files directly
                         // inside that subfolder. Each file's size is its length in bytes.
                         var files = Directory.GetFiles(dir);
-                        var fileInfo = new List<object>();
+                        var fileEntries = new List<object>();
                         foreach (var file in files)
                         {
-                            fileInfo.Add(new Dictionary<string, object>
+                            fileEntries.Add(new Dictionary<string, object>
                             {
                                 ["Name"] = Path.GetFileName(file),
                                 ["FullPath"] = file,
                                 ["Size"] = new FileInfo(file).Length
                             });
                         }
-                        dirInfo2["Files"] = fileInfo;
+                        dirEntry["Files"] = fileEntries;
                     }
                     
-                    dirInfo.Add(dirInfo2);
+                    dirEntries.Add(dirEntry);
                 }
                 
                 // The ContentDirectories key exists only when _content exists, so callers must
                 // treat it as optional.
-                result["ContentDirectories"] = dirInfo;
+                result["ContentDirectories"] = dirEntries;
             }
             
             return Results.Ok(result);
