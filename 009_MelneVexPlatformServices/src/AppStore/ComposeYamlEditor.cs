@@ -161,9 +161,7 @@ public static class ComposeYamlEditor
                             var converted = new Dictionary<object, object>();
                             foreach (var item in labelsList)
                             {
-                                string? ks = item != null ? item.ToString() : null;
-                                if (ks == null) ks = "";
-                                var kv = ks;
+                                var kv = item?.ToString() ?? "";
                                 int eq = kv.IndexOf('=');
                                 if (eq > 0)
                                 {
