@@ -50,7 +50,7 @@ public class JobEditDialog : ComponentBase
     private IReadOnlyCollection<Guid> _selectedTargetIds = new List<Guid>();
 
     private List<InstalledAppRecord> _installedApps = [];
-    private List<AppBackupTarget> _targets1 = [];
+    private List<AppBackupTarget> _targets = [];
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -117,7 +117,7 @@ public class JobEditDialog : ComponentBase
             form.AddAttribute(40, "ChildContent", (RenderFragment)(items =>
             {
                 // Each option's value is the target Id, and its label reads as "Name (Type)".
-                foreach (var t in _targets1)
+                foreach (var t in _targets)
                 {
                     items.OpenComponent<MudSelectItem<Guid>>(41);
                     items.AddComponentParameter(42, "Value", t.Id);
@@ -170,7 +170,7 @@ public class JobEditDialog : ComponentBase
         {
             var apps = await InstalledApps.ListAsync();
             _installedApps = apps.ToList();
-            _targets1 = await Targets.ListAsync();
+            _targets = await Targets.ListAsync();
         }, "App backup job editor", "AppBackupJobEdit.LoadAsync");
         // This runs after the load, so an existing job's values are bound to selects that already
         // hold their options.
