@@ -2,7 +2,7 @@
  * Draws a horizontal row of numbered avatars, one per wizard step, styled by position relative to
  * CurrentStep. Earlier steps show a check mark in the success colour, the current step is filled
  * primary, and later steps are outlined. Clicks on either the avatar or the title block go through
- * OnStepClickClickedAsync. That method ignores the current step and otherwise raises OnStepClick
+ * OnStepClickedAsync. That method ignores the current step and otherwise raises OnStepClick
  * with the zero-based index, leaving it to the parent whether to navigate. Vertical dividers
  * separate the steps and are tinted with the success colour after completed steps.
  */
@@ -28,7 +28,7 @@ public class WizardStepHeader : ComponentBase
     /// A click on the step already shown returns early, so the parent is never asked to move to
     /// where it already is.
     /// </summary>
-    private async Task OnStepClickClickedAsync(int target)
+    private async Task OnStepClickedAsync(int target)
     {
         if (target == CurrentStep) return;
         await OnStepClick.InvokeAsync(target);
@@ -69,7 +69,7 @@ public class WizardStepHeader : ComponentBase
                 tooltip.AddComponentParameter(13, "Class", isClickable ? "cursor-pointer" : "");
                 // The click handler is attached to every avatar; isClickable only controls the
                 // pointer cursor class.
-                tooltip.AddComponentParameter(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnStepClickClickedAsync(index)));
+                tooltip.AddComponentParameter(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnStepClickedAsync(index)));
                 tooltip.AddComponentParameter(15, "ChildContent", (RenderFragment)(avatar =>
                 {
                     if (isCompleted)
@@ -92,7 +92,7 @@ public class WizardStepHeader : ComponentBase
             builder.OpenElement(20, "div");
             builder.AddAttribute(21, "class", "ml-2 flex-grow-1");
             builder.AddAttribute(22, "style", isClickable ? "cursor: pointer;" : "");
-            builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnStepClickClickedAsync(index)));
+            builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnStepClickedAsync(index)));
 
             builder.OpenComponent<MudText>(24);
             builder.AddComponentParameter(25, "Typo", Typo.subtitle2);
