@@ -56,11 +56,11 @@ public class BlazorDiagnosticErrorBoundary : ErrorBoundary
             navTypeName = Nav?.GetType().FullName ?? "(null)";
             // Backing field _initialized is internal but may not be accessible in a given
             // ASP.NET version. Guard the reflection so the boundary still works if it's removed.
-            var navInitialized_ = typeof(NavigationManager).GetField(
+            var initializedField = typeof(NavigationManager).GetField(
                 "_initialized",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             object? navBox;
-            navBox = navInitialized_?.GetValue(Nav);
+            navBox = initializedField?.GetValue(Nav);
             // This is false both when the flag is false and when the field is absent, because
             // GetValue is then skipped and navBox stays null.
             navInitialized = navBox is bool navInitializedBool && navInitializedBool;
