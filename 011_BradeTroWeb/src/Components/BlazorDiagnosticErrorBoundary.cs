@@ -59,8 +59,7 @@ public class BlazorDiagnosticErrorBoundary : ErrorBoundary
             var initializedField = typeof(NavigationManager).GetField(
                 "_initialized",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            object? navBox;
-            navBox = initializedField?.GetValue(Nav);
+            object? navBox = initializedField?.GetValue(Nav);
             // This is false both when the flag is false and when the field is absent, because
             // GetValue is then skipped and navBox stays null.
             navInitialized = navBox is bool navInitializedBool && navInitializedBool;

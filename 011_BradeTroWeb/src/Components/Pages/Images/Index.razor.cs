@@ -1304,8 +1304,7 @@ public class Index : ComponentBase
             var previousTag = $"{tag}-prev-{shortSha}";
             // The tag is applied to the previous image ID, not to the name, because after the pull
             // the name already points at the new image.
-            var ok = await Docker.TagImageAsync(previousSha, repo, previousTag);
-            return ok;
+            return await Docker.TagImageAsync(previousSha, repo, previousTag);
         }
         catch (Exception ex)
         {
