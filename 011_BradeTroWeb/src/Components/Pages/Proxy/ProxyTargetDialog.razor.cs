@@ -79,34 +79,34 @@ public class ProxyTargetDialog : ComponentBase
                 stack.AddMarkupContent(10, "\n\n            ");
 
                 stack.OpenComponent<MudTextField<string>>(11);
-                stack.AddComponentParameter(12, "Label", (string)Loc["ProxyTargetName"]);
+                stack.AddComponentParameter(12, "Label", Loc["ProxyTargetName"]);
                 stack.AddComponentParameter(13, "Value", _name);
                 stack.AddComponentParameter(14, "ValueChanged", EventCallback.Factory.Create<string>(this, OnNameChanged));
                 stack.AddComponentParameter(15, "Required", true);
                 stack.AddComponentParameter(16, "Error", _nameError);
-                stack.AddComponentParameter(17, "ErrorText", (string)Loc["ProxyTargetNameRequired"]);
-                stack.AddComponentParameter(18, "HelperText", (string)Loc["ProxyTargetNameHelp"]);
+                stack.AddComponentParameter(17, "ErrorText", Loc["ProxyTargetNameRequired"]);
+                stack.AddComponentParameter(18, "HelperText", Loc["ProxyTargetNameHelp"]);
                 stack.AddComponentParameter(19, "Variant", Variant.Outlined);
                 stack.AddComponentParameter(20, "Immediate", true);
                 stack.CloseComponent();
                 stack.AddMarkupContent(21, "\n\n            ");
 
                 stack.OpenComponent<MudTextField<string>>(22);
-                stack.AddComponentParameter(23, "Label", (string)Loc["ProxyTargetSlug"]);
+                stack.AddComponentParameter(23, "Label", Loc["ProxyTargetSlug"]);
                 stack.AddComponentParameter(24, "Value", _slug);
                 stack.AddComponentParameter(25, "ValueChanged", EventCallback.Factory.Create<string>(this, OnSlugChanged));
                 stack.AddComponentParameter(26, "Required", true);
                 stack.AddComponentParameter(27, "Error", _slugError);
-                stack.AddComponentParameter(28, "ErrorText", (string)Loc["ProxyTargetSlugRequired"]);
-                stack.AddComponentParameter(29, "HelperText", (string)Loc["ProxyTargetSlugHelp"]);
+                stack.AddComponentParameter(28, "ErrorText", Loc["ProxyTargetSlugRequired"]);
+                stack.AddComponentParameter(29, "HelperText", Loc["ProxyTargetSlugHelp"]);
                 stack.AddComponentParameter(30, "Variant", Variant.Outlined);
                 stack.AddComponentParameter(31, "Immediate", true);
                 stack.CloseComponent();
                 stack.AddMarkupContent(32, "\n\n            ");
 
                 stack.OpenComponent<MudTextField<string>>(33);
-                stack.AddComponentParameter(34, "Label", (string)Loc["ProxyTargetSubdomainLabel"]);
-                stack.AddComponentParameter(35, "HelperText", (string)Loc["ProxyTargetSubdomainHelp"]);
+                stack.AddComponentParameter(34, "Label", Loc["ProxyTargetSubdomainLabel"]);
+                stack.AddComponentParameter(35, "HelperText", Loc["ProxyTargetSubdomainHelp"]);
                 stack.AddComponentParameter(36, "Variant", Variant.Outlined);
                 stack.AddComponentParameter(37, "Value", _subdomain);
                 // Left blank, the subdomain is replaced with the normalized slug at create time.
@@ -115,7 +115,7 @@ public class ProxyTargetDialog : ComponentBase
                 stack.AddMarkupContent(39, "\n\n            ");
 
                 stack.OpenComponent<MudTextField<string>>(40);
-                stack.AddComponentParameter(41, "Label", (string)Loc["ProxyTargetDescription"]);
+                stack.AddComponentParameter(41, "Label", Loc["ProxyTargetDescription"]);
                 stack.AddComponentParameter(42, "Variant", Variant.Outlined);
                 stack.AddComponentParameter(43, "Value", _description);
                 stack.AddComponentParameter(44, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _description = value));
@@ -131,8 +131,8 @@ public class ProxyTargetDialog : ComponentBase
                     grid.AddAttribute(51, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<MudTextField<string>>(52);
-                        item.AddComponentParameter(53, "Label", (string)Loc["ProxyTargetHost"]);
-                        item.AddComponentParameter(54, "HelperText", (string)Loc["ProxyTargetHostHelp"]);
+                        item.AddComponentParameter(53, "Label", Loc["ProxyTargetHost"]);
+                        item.AddComponentParameter(54, "HelperText", Loc["ProxyTargetHostHelp"]);
                         item.AddComponentParameter(55, "Variant", Variant.Outlined);
                         item.AddComponentParameter(56, "Value", _targetHost);
                         item.AddComponentParameter(57, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _targetHost = value));
@@ -149,8 +149,8 @@ public class ProxyTargetDialog : ComponentBase
                         // Bound as an int with a numeric input; there is no range check here, so
                         // any int the field accepts is passed straight to CreateAsync.
                         item.OpenComponent<MudTextField<int>>(63);
-                        item.AddComponentParameter(64, "Label", (string)Loc["ProxyTargetPort"]);
-                        item.AddComponentParameter(65, "HelperText", (string)Loc["ProxyTargetPortHelp"]);
+                        item.AddComponentParameter(64, "Label", Loc["ProxyTargetPort"]);
+                        item.AddComponentParameter(65, "HelperText", Loc["ProxyTargetPortHelp"]);
                         item.AddComponentParameter(66, "Variant", Variant.Outlined);
                         item.AddComponentParameter(67, "InputType", InputType.Number);
                         item.AddComponentParameter(68, "Value", _targetPort);

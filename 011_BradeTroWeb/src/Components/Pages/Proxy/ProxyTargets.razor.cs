@@ -292,7 +292,7 @@ public class ProxyTargets : ComponentBase
             // host "app01" with port 8080 shows as app01:8080.
             b.AddContent(135, target.TargetHost);
             b.AddContent(136, ":");
-            b.AddContent(137, (object)target.TargetPort);
+            b.AddContent(137, target.TargetPort);
             b.CloseElement();
         }));
         builder.CloseComponent();
@@ -307,7 +307,7 @@ public class ProxyTargets : ComponentBase
             // opens it in a new tab.
             b.AddComponentParameter(143, "Href", "https://" + target.Fqdn);
             b.AddComponentParameter(144, "Target", "_blank");
-            b.AddComponentParameter(145, "Title", (object)Loc["ProxyTargetsOpen"]);
+            b.AddComponentParameter(145, "Title", Loc["ProxyTargetsOpen"]);
             b.CloseComponent();
             b.AddMarkupContent(146, "\n                        ");
             b.OpenComponent<MudIconButton>(147);
@@ -316,7 +316,7 @@ public class ProxyTargets : ComponentBase
             // The lambda captures this row's target, so each delete button acts on its own entry
             // and not on the last row rendered.
             b.AddComponentParameter(150, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteTarget(target)));
-            b.AddComponentParameter(151, "Title", (object)Loc["ProxyTargetsDelete"]);
+            b.AddComponentParameter(151, "Title", Loc["ProxyTargetsDelete"]);
             b.CloseComponent();
         }));
         builder.CloseComponent();

@@ -639,7 +639,7 @@ public class CertificateManagement : ComponentBase
                     b2.OpenComponent<MudTd>(288);
                     b2.AddComponentParameter(289, "DataLabel", Loc["ManagedCertificatesColumnMode"]);
                     // Mode is cast to object so AddContent renders the enum's text.
-                    b2.AddAttribute(290, "ChildContent", (RenderFragment)(b3 => b3.AddContent(291, (object)context.Mode)));
+                    b2.AddAttribute(290, "ChildContent", (RenderFragment)(b3 => b3.AddContent(291, context.Mode)));
                     b2.CloseComponent();
                     b2.AddMarkupContent(292, "\n                ");
                     b2.OpenComponent<MudTd>(293);

@@ -73,7 +73,7 @@ public class StorageStep : ComponentBase, IWizardStep
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<MudStack>(0);
-        __builder.AddComponentParameter(1, "Spacing", (int)3);
+        __builder.AddComponentParameter(1, "Spacing", 3);
         __builder.AddAttribute(2, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
         {
             __builder2.OpenComponent<MudText>(3);
