@@ -334,7 +334,7 @@ public class AppDeployer : IAppDeployer
                 // {{HOST_PORT}} with the allocated port. Example with port 18080: a ports entry
                 // "8080:80" becomes {{HOST_PORT}}:80 and then 18080:80.
                 renderedCompose = InjectSharedNetwork(renderedCompose);
-                // ADR-0008 (Stage 17.4): rewrite literal host:container port
+                // Rewrite literal host:container port
                 // bindings to the templated form ({{HOST_PORT}}:...) so every
                 // host bind uses the allocated port.
                 renderedCompose = RewriteLiteralHostPorts(renderedCompose);
@@ -347,7 +347,7 @@ public class AppDeployer : IAppDeployer
                 // introduces {{HOST_PORT}} tokens that only get their number here.
                 renderedCompose = renderedCompose.Replace("{{HOST_PORT}}", port.ToString());
 
-                // ADR-003: stamp melnevex.* labels on the main service so the
+                // Stamp melnevex.* labels on the main service so the
                 // container itself is self-describing. This removes any
                 // query-time dependency on PortAllocator for k8s-style
                 // reconcilers — the labels are the source of truth.
@@ -408,7 +408,7 @@ public class AppDeployer : IAppDeployer
                 state.ComposeWritten = true;
                 Log("compose.yaml committed (direct mode)");
 
-                // ADR-004: resolve ${VAR} references from the request's env
+                // Resolve ${VAR} references from the request's env
                 // values, guarded against platform host values listed in the
                 // storage root's .env, so the direct orchestrator gets the
                 // env block, network stanza and sidecars in one pass.
@@ -460,7 +460,7 @@ public class AppDeployer : IAppDeployer
                     // inspection.
                     if (request.KeepOnFailure)
                     {
-                        // ADR-005: record the orchestrator's created containers so
+                        // Record the orchestrator's created containers so
                         // Undeploy/Recreate can find them when knownContainerId is
                         // missing from the declarative record.
                         try
@@ -615,7 +615,7 @@ public class AppDeployer : IAppDeployer
                 // in the install-started message.
                 deployResult2.VolumeOwnershipWarnings = direct.VolumeOwnershipWarnings;
 
-                // ADR-004: write install-env sidecar so a later Recreate can
+                // Write install-env sidecar so a later Recreate can
                 // re-build the exact per-service env dict without having to
                 // remember which process env vars the original install used.
                 // Without this, recreate falls through to
@@ -624,7 +624,7 @@ public class AppDeployer : IAppDeployer
                 // / ${PG_*} reference in compose resolves to "".
                 TryWriteInstallEnvSidecar(instanceId, request.EnvValues, request.Variables);
 
-                // ADR-005: persist the catalog entry last so the reconciler
+                // Persist the catalog entry last so the reconciler
                 // sees this app as installed only once every side effect has
                 // landed.
                 try
@@ -648,7 +648,7 @@ public class AppDeployer : IAppDeployer
                     _logger.LogError(catEx, "Failed to write catalog entry for {AppId}; reconciler will recover", appId);
                 }
 
-                // ADR-005: record which container names the orchestrator
+                // Record which container names the orchestrator
                 // created for this install so the reconciler can find them
                 // on later Undeploy/Recreate calls even if the declarative
                 // InstanceRecord hasn't been reconciled yet. Non-fatal if
@@ -2158,7 +2158,7 @@ public class AppDeployer : IAppDeployer
         return sb.ToString();
     }
 
-    // ─── ADR-0008: host port binding shape rewriter ─────────────────────────
+    // ─── Host port binding shape rewriter ─────────────────────────
 
     /// <summary>
     /// Rewrites literal host bindings inside compose <c>ports:</c> lists to
@@ -2371,7 +2371,7 @@ public class AppDeployer : IAppDeployer
     }
 
     /// <summary>
-    /// ADR-004: writes a 0600 JSON sidecar with the fully-resolved per-service env
+    /// Writes a 0600 JSON sidecar with the fully-resolved per-service env
     /// dict produced by PlatformEnvProvider. Recreate() reads this
     /// back instead of falling through to Environment.GetEnvironmentVariable:
     /// in a daemon-hosted process the values never exist as process env vars —
@@ -2669,7 +2669,7 @@ public class AppDeployer : IAppDeployer
     }
 
     /// <summary>
-    /// ADR-004: copies refreshed env values into the main service spec only
+    /// Copies refreshed env values into the main service spec only
     /// when the original compose/package template did not declare them.
     /// Compose values and operator-set required fields are not mutated.
     /// </summary>

@@ -32,7 +32,7 @@ public sealed class AppUndeployer
     private readonly IDockerRuntimeService _docker;
     private readonly AppCatalogService _catalog;
     /// <summary>
-    /// Null when not injected; step 6c is then skipped entirely.
+    /// Null when not injected; dropping the app's secrets is then skipped entirely.
     /// </summary>
     private readonly IAppSecretCatalog? _secretCatalog;
     /// <summary>

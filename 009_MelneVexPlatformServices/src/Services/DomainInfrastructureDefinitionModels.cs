@@ -36,13 +36,13 @@ public record InfraDefinition
 
     /// <summary>
     /// Bind-mount specifications in "hostPath:containerPath" format for
-    /// StorageKind.Shared / StorageKind.LocalPath resources (§19.3.1).
+    /// StorageKind.Shared / StorageKind.LocalPath resources.
     /// </summary>
     public List<string> VolumeMounts { get; init; } = new();
 
     /// <summary>
     /// Named-volume specifications in "volumeName:containerPath" format for
-    /// StorageKind.Named resources (§19.3.1) AND StorageKind.PerApp resources.
+    /// StorageKind.Named resources AND StorageKind.PerApp resources.
     /// For PerApp, resolved by <see cref="Container.IDockerRuntimeService.ResolveInfraDefinition"/>
     /// into a per-instance volume name like
     /// "melnevex-{instanceId}-{serviceType}-{resourceName}".
@@ -50,7 +50,7 @@ public record InfraDefinition
     public List<string> NamedVolumes { get; init; } = new();
 
     /// <summary>
-    /// Storage strategy for this service (§19.3.1). Defaults to
+    /// Storage strategy for this service. Defaults to
     /// <see cref="StorageKind.Named"/> for compatibility with the four
     /// canonical infra services (postgres, redis, minio, nats) — keeping
     /// existing Docker volume names unchanged.

@@ -120,7 +120,7 @@ public sealed class ExternalAppDeployService
     {
         var app = await GetOrThrowAsync(id, ct);
 
-        // Stage B: merge provisioned shared-infra connection info when present.
+        // Merge provisioned shared-infra connection info when present.
         var glue = new Dictionary<string, string>(StringComparer.Ordinal);
         // Stays null when no OIDC client is registered, which the assembler receives as no SSO
         // host.
@@ -138,7 +138,7 @@ public sealed class ExternalAppDeployService
             }
         }
 
-        // Stage C: the client secret is not written into the bundle; the
+        // The client secret is not written into the bundle; the
         // operator replaces the placeholder with the real value.
         if (!string.IsNullOrEmpty(app.OidcClientId))
         {

@@ -211,7 +211,7 @@ public sealed class ExternalAppService
     }
 
     /// <summary>
-    /// Stage B: provisions the shared Postgres / Redis / MinIO / NATS slice the app
+    /// Provisions the shared Postgres / Redis / MinIO / NATS slice the app
     /// asks for, then caches the contract-shaped connection info encrypted for the
     /// Assemble step.
     /// </summary>
@@ -279,7 +279,7 @@ public sealed class ExternalAppService
     }
 
     /// <summary>
-    /// Stage C: registers a confidential OIDC client against the app's
+    /// Registers a confidential OIDC client against the app's
     /// <c>https://{Subdomain}.{BaseDomain}/signin-oidc</c> redirect URI, stores the
     /// secret encrypted, and returns the client_id + secret for the one-time UI reveal.
     /// </summary>
@@ -340,7 +340,7 @@ public sealed class ExternalAppService
     }
 
     /// <summary>
-    /// Stage D: registers the per-app YARP route mapping
+    /// Registers the per-app YARP route mapping
     /// <c>{Subdomain}.{BaseDomain}</c> to <c>127.0.0.1:{ListenPort}</c> and
     /// persists the flag so restore-on-startup re-applies it. Also kicks off a
     /// background issuance attempt for the per-domain managed certificate;

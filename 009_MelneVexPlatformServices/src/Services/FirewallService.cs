@@ -102,7 +102,7 @@ public interface IInfraRegistryService
     /// </summary>
     Task<string> ApplyNatsUsersAsync(CancellationToken ct = default);
 
-    // Spec D §4.3 — regeneriert die gemanagte redis-users.acl (alle Redis-Tenants aus
+    // Regeneriert die gemanagte redis-users.acl (alle Redis-Tenants aus
     // der AppCredentialCatalog) und aktualisiert das `--aclfile` in der laufenden
     // MelneVex-Redis-Compose-Definition.
     //
@@ -136,7 +136,7 @@ public interface IInfraRegistryService
     /// </summary>
     Task<int> ReconcileHostPortForwardsAsync(MelneVex.Platform.Services.Container.PortWatchOptions options, CancellationToken ct = default);
 
-    // Spec G — graceful scoped service restart (no SSH escape hatch for operators).
+    // Graceful scoped service restart (no SSH escape hatch for operators).
     Task<(bool ok, string message)> RestartServiceAsync(string serviceType, CancellationToken ct = default);
 }
 
@@ -236,7 +236,7 @@ public interface IPerAppConnectionValidator
 {
     Task<IReadOnlyList<ConnectionValidationResult>> ValidateAsync(MelneVex.Platform.Services.Domain.ProvisionResult provision, CancellationToken ct = default);
 
-    /// <summary>Spec E Abschnitt 5.4 — login-less zweite Erfolgsdefinition neben dem
+    /// <summary>Login-less zweite Erfolgsdefinition neben dem
     /// bestehenden login-basierten Check: probiert die zur Laufzeit gespeicherten Secrets
     /// (AppSecretRecord) direkt gegen Postgres/Redis/MinIO/NATS, OHNE anzunehmen ein
     /// bereits-laufender Container habe ein Passwort-Tupel irgendwo persistiert.</summary>
@@ -290,7 +290,7 @@ public interface IPostgresService
     // Cheap probe (one round-trip).
     Task<bool> CanCreateDatabasesAsync(string instanceId, CancellationToken cancellationToken = default);
 
-    // Task E2-E — same CanCreateDatabasesAsync probe PLUS whether the probe connected as the
+    // Same CanCreateDatabasesAsync probe PLUS whether the probe connected as the
     // melnevexRoleName override rather than the `melnevex` default (host overrides win). Lets the
     // validator + InfraSetupPage Node banner name the role correctly instead of always saying "melnevex".
     Task<PostgresConnectionProbe?> ProbeConnectionAsync(string instanceId, CancellationToken cancellationToken = default);
@@ -339,7 +339,7 @@ public interface IPostgresService
     /// </summary>
     Task DropAppDatabaseAsync(string instanceId, string databaseName, string roleName);
 
-    // ADR-031 Matrix-2 — slot columns. Override emits a 4th element in EXT_PG; reader back-compats
+    // Slot columns. Override emits a 4th element in EXT_PG; reader back-compats
     // to derive slot from db_name suffix when unset.
     Task<AppDatabaseInfo> CreateAppDatabaseAsync(string instanceId, string appName, string appSlug, string? slot);
     /// <summary>
@@ -347,25 +347,25 @@ public interface IPostgresService
     /// </summary>
     Task DropAppDatabaseForSlotAsync(string instanceId, string appSlug, string? slot);
 
-    /// <summary>ADR-031 Matrix-2 §3.4 — grants CREATEDB at runtime via ALTER ROLE (not via
+    /// <summary>Grants CREATEDB at runtime via ALTER ROLE (not via
     /// initdb). Idempotent on the Postgres side.</summary>
     Task GrantCreatedbAsync(string instanceId, string roleName, CancellationToken cancellationToken = default);
 
-    /// <summary>ADR-031 Matrix-2 §4.3.1 — defensive counterpart to GrantCreatedbAsync for the
+    /// <summary>Defensive counterpart to GrantCreatedbAsync for the
     /// uninstall path.</summary>
     Task RevokeCreatedbAsync(string instanceId, string roleName, CancellationToken cancellationToken = default);
 
-    /// <summary>ADR-031 Matrix-2 §3.6 — read-only role introspection for the Slot 3
+    /// <summary>Read-only role introspection for the Slot 3
     /// PG-Role-Inspector UI panel. Returns null when the connection fails (instance unreachable, adminUser lacks
     /// CONNECT privilege, etc.) so the caller can degrade the UI gracefully.</summary>
     Task<PostgresRolePrivileges?> GetRolePrivilegesAsync(string instanceId, string roleName, CancellationToken cancellationToken = default);
 
-    // Spec D §6.5 — reset backup: sets the app role's connection-LOGIN password only (NOT
+    // Reset backup: sets the app role's connection-LOGIN password only (NOT
     // SUPERUSER/CREATEDB — those are granted once at initdb via infra/postgres/create-melnevex-role.sql
     // / k8s/infrastructure/postgres-bootstrap.yaml). Canonical path is Invoke-AppBackendReset.ps1.
     Task<MelnevexRoleReconcileResult> ReconcileMelnevexRoleAsync(CancellationToken cancellationToken = default);
 
-    // Session/Lock management (Step 2.3)
+    // Session/Lock management
     Task<List<PostgresConnection>> GetActiveConnectionsAsync(string instanceId, string? databaseName = null, CancellationToken cancellationToken = default);
 
     // Configuration
@@ -427,7 +427,7 @@ public interface IRedisService
     // Console/Command Execution
     Task<RedisCommandResult> ExecuteCommandAsync(string instanceId, int database, string[] args);
 
-    /// <summary>Spec D §6.5 — nur sofern gemanagtes Passwort fehlt (Skip bei bereits gesetztem config.json).
+    /// <summary>Nur sofern gemanagtes Passwort fehlt (Skip bei bereits gesetztem config.json).
     /// Canonical: Invoke-AppBackendReset.ps1.</summary>
     Task<RedisRequirepassReconcileResult> ReconcileRequirepassAsync(CancellationToken cancellationToken = default);
 }
@@ -512,7 +512,7 @@ public interface ISecretsVaultService
     Task<VaultStatus> GetVaultStatusAsync(CancellationToken ct = default);
 }
 
-/// <summary>Spec F — Liefert eine Liste aller Shared-Infra-Services die vom Catalog-
+/// <summary>Liefert eine Liste aller Shared-Infra-Services die vom Catalog-
 /// Reconcile verwaltet werden, plus pro Service eine Anzeige welche Apps aktuell damit
 /// verdrahtet sind. Wird vom AdminController fuer /api/admin/infra/shared-services
 /// genutzt und vom CredentialResetDialog fuer die Bestaetigungs-Anzeige beim Reset.
@@ -525,7 +525,7 @@ public interface ISharedInfraCatalogService
     Task<IReadOnlyList<SharedInfraServiceInfo>> ListAsync(CancellationToken ct = default);
     Task<SharedInfraServiceInfo?> GetAsync(string serviceType, CancellationToken ct = default);
 
-    // Spec G — zentrale Statusaggregation je Shared-Service (AppStore ∪ InfraRegistry
+    // Zentrale Statusaggregation je Shared-Service (AppStore ∪ InfraRegistry
     // ∪ konfigurierte Container), gespeist vom laufenden InfraHealthBackgroundService.
     Task<IReadOnlyDictionary<string, SharedInfraStatus>> GetAllStatusAsync(CancellationToken ct = default);
     /// <summary>

@@ -235,7 +235,7 @@ public class OledService
     }
 
     /// <summary>
-    /// Displays DNS service status (sprint 3).
+    /// Displays DNS service status.
     /// </summary>
     public async Task DisplayDnsStatusAsync(bool isHealthy, string? errorMessage = null)
     {
@@ -247,7 +247,7 @@ public class OledService
     }
 
     /// <summary>
-    /// Checks DNS upstream reachability (sprint 3).
+    /// Checks DNS upstream reachability.
     /// </summary>
     public async Task<bool> CheckDnsHealthAsync(int timeoutMs = 3000)
     {
@@ -279,7 +279,7 @@ public class OledService
     }
 
     /// <summary>
-    /// Displays service deployment status (sprint 4).
+    /// Displays service deployment status.
     /// </summary>
     public async Task DisplaySystemStatusAsync(string service1, string service2)
     {

@@ -22,8 +22,8 @@ namespace MelneVex.Platform.Services.Services;
 ///  - <c>GeneralSettingsService</c> (platform-wide tenants → <c>platform.json</c>)
 ///
 /// Path: <c>{dataPath}/instances/{iid}/config/app-settings.json</c>. That dir is
-/// shared 1:1 with the app via the <c>{iid}/config</c> bind mount (per
-/// instance-layout-plan.md M9.10), so melnevex (root) and the app (uid 1000) both
+/// shared 1:1 with the app via the <c>{iid}/config</c> bind mount,
+/// so melnevex (root) and the app (uid 1000) both
 /// access the same inode — same lesson as <c>instance.env</c> (was crash-looping
 /// the app with EACCES when central-path tempted us; settled back to in-instance).
 /// </summary>

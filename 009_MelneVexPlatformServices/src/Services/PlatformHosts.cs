@@ -29,7 +29,7 @@ public static class PlatformHosts
     /// True when <paramref name="host"/> is one of MelneVex's own platform hosts for the
     /// configured base domain: the bare base domain itself or one of the fixed
     /// subdomains (admin/sso/apps). <paramref name="baseDomain"/> may be empty
-    /// (platform not configured / W4 bootstrap) — then there is never a match.
+    /// (platform not configured / bootstrap) — then there is never a match.
     /// </summary>
     public static bool IsPlatformHost(string? host, string? baseDomain)
     {

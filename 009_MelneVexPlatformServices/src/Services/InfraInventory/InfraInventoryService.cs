@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 namespace MelneVex.Platform.Services.Services.InfraInventory;
 
 /// <summary>
-/// Inventory Inspector Phase 3 - observed-state collector. Interrogates
+/// Inventory Inspector observed-state collector. Interrogates
 /// each infrastructure service over its own client surface: postgres via
 /// Npgsql, redis via StackExchange.Redis (ACL LIST), minio via the S3
 /// SDK, nats via the JetStream monitoring HTTP API.

@@ -13,10 +13,10 @@ public interface IInstanceOperationService
 {
     /// <summary>
     /// Erstelle oder reutilisiere einen aktiven Operation-Eintrag fuer (instanceId, type).
-    /// Spec A Task B6 — <paramref name="preserveSsoIdentity"/> wird bei der ersten Anlage
+    /// <paramref name="preserveSsoIdentity"/> wird bei der ersten Anlage
     /// fixiert und (im zugehoerigen UndeployWithSsoAsync) von Step "DeleteSsoClient"
     /// gelesen. True: SSO-Client + Audit-Eintrag bleiben ueber den Undeploy hinaus
-    /// erhalten (Stage-B-Use-Case: reinstall-mit-Plattform-Token).
+    /// erhalten (Use-Case: reinstall-mit-Plattform-Token).
     /// <paramref name="keepData"/> entspricht <c>UndeployDataHandling.Keep</c>.
     /// Beides per Spec implizit fuer <see cref="Entities.InstanceOperationType.Upgrade"/>;
     /// Restore + Wipe verwenden Defaults.
