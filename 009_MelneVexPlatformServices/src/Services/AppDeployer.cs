@@ -607,13 +607,13 @@ public class AppDeployer : IAppDeployer
 
                 // RegisterRoutesAsync always returns Success = true, so this becomes the success
                 // result once the extra fields below are filled in.
-                var deployResult2 = await RegisterRoutesAsync(instanceId, request.Subdomain, port, lanDomain, appDataDirLabel, appComposeDir);
+                var deployResult = await RegisterRoutesAsync(instanceId, request.Subdomain, port, lanDomain, appDataDirLabel, appComposeDir);
                 state.RoutesRegistered = true;
                 // Preserve preflight warnings from the orchestrator so
                 // callers (recreate path, install endpoints, deploy logs)
                 // can surface the same diagnostic the operator just saw
                 // in the install-started message.
-                deployResult2.VolumeOwnershipWarnings = direct.VolumeOwnershipWarnings;
+                deployResult.VolumeOwnershipWarnings = direct.VolumeOwnershipWarnings;
 
                 // Write install-env sidecar so a later Recreate can
                 // re-build the exact per-service env dict without having to
@@ -636,7 +636,7 @@ public class AppDeployer : IAppDeployer
                     {
                         InstanceId = instanceId,
                         AppId = appId,
-                        Domain = deployResult2.Domain,
+                        Domain = deployResult.Domain,
                         Port = port,
                         ComposeDir = appComposeDir,
                         DataDir = appDataDirLabel,
@@ -664,16 +664,16 @@ public class AppDeployer : IAppDeployer
                     _logger.LogWarning(recordEx, "Failed to record container registry for {AppId} instance {InstanceId}", appId, instanceId);
                 }
 
-                deployResult2.PrimaryContainerName = primaryContainerName;
-                deployResult2.PrimaryContainerNameResolvedFromCompose = primaryContainerNameResolvedFromCompose;
-                deployResult2.RenderedCompose = renderedCompose;
-                deployResult2.InstanceId = instanceId;
-                _logger.LogInformation("App {AppId} (instance {InstanceId}) deployed at {Domain}:{Port}", appId, instanceId, deployResult2.Domain, port);
+                deployResult.PrimaryContainerName = primaryContainerName;
+                deployResult.PrimaryContainerNameResolvedFromCompose = primaryContainerNameResolvedFromCompose;
+                deployResult.RenderedCompose = renderedCompose;
+                deployResult.InstanceId = instanceId;
+                _logger.LogInformation("App {AppId} (instance {InstanceId}) deployed at {Domain}:{Port}", appId, instanceId, deployResult.Domain, port);
 
                 // Audit writes are skipped entirely when no scope factory was injected.
-                await AuditAsync("app.deployed", "app-instance", instanceId, $"appId={appId}; domain={deployResult2.Domain}; port={port}; container={primaryContainerName}");
+                await AuditAsync("app.deployed", "app-instance", instanceId, $"appId={appId}; domain={deployResult.Domain}; port={port}; container={primaryContainerName}");
 
-                return deployResult2;
+                return deployResult;
             }
             catch (Exception ex)
             {

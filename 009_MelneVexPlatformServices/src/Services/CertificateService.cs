@@ -63,10 +63,10 @@ public class CertificateService
                 .Replace("-----BEGIN CERTIFICATE-----", "")
                 .Replace("-----END CERTIFICATE-----", "")
                 .Trim();
-            var caCert2 = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(caCertParts));
+            var loadedCaCert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(caCertParts));
             // The issuer passed to req.Create must carry its private key, so the loaded
             // certificate is paired with the CA key here.
-            var caCert = caCert2.CopyWithPrivateKey(caKey);
+            var caCert = loadedCaCert.CopyWithPrivateKey(caKey);
 
             // Generate new wildcard leaf certificate
             var wildcardDomain = $"*.{newDomain}";

@@ -151,7 +151,7 @@ public sealed class CredentialHealthService : ICredentialHealthService
         // ServerDrift either way.
         if (!probeOk || !serverExists)
         {
-            string? recommended3 = !probeOk
+            string? driftReason = !probeOk
                 ? $"The credential probe failed on the live server " +
                   $"({stateRow.LastProbeResult ?? "unknown"}). The canonical file " +
                   $"still holds the value the running app is using, but the " +
@@ -161,7 +161,7 @@ public sealed class CredentialHealthService : ICredentialHealthService
             return new CredentialHealth(appSlug,
                 Service: service,
                 State:                 CredentialHealthState.ServerDrift,
-                DriftReason:            recommended3,
+                DriftReason:            driftReason,
                 LastProbeResult:       stateRow.LastProbeResult,
                 LastProbeDiagnostic:   stateRow.LastProbeDiagnostic,
                 LastProbeAt:           ParseIso(stateRow.LastProbeAt),

@@ -279,10 +279,10 @@ public sealed class MetricsService : BackgroundService
             MemLimitBytes: null,
             State: null,
             Health: null);
-        var jsonl2 = JsonSerializer.Serialize(line);
+        var jsonl = JsonSerializer.Serialize(line);
         // This method has no try block, unlike the host captures, so an exception here ends the
         // pass before the host samples and pruning run.
-        await File.AppendAllTextAsync(todayFile, jsonl2 + "\n", Encoding.UTF8, ct);
+        await File.AppendAllTextAsync(todayFile, jsonl + "\n", Encoding.UTF8, ct);
     }
 
     /// <summary>

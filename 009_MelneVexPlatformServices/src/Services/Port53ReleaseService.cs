@@ -293,15 +293,15 @@ public class Port53ReleaseService
             // The pause gives the restarted daemon time to drop its listener before the port is
             // probed again; the reported Success is that second detection's IsFree.
             await Task.Delay(TimeSpan.FromSeconds(1), ct);
-            var detect2 = await DetectAsync(ct);
+            var detectAfterRelease = await DetectAsync(ct);
 
             return new Port53ReleaseResult
             {
-                Success = detect2.IsFree,
-                Message = detect2.IsFree
+                Success = detectAfterRelease.IsFree,
+                Message = detectAfterRelease.IsFree
                     ? "Port 53 released. systemd-resolved is still running and forwarding DNS to upstream (1.1.1.1, 8.8.8.8)."
-                    : $"Released but port 53 is still in use by: {string.Join(", ", detect2.Holders.Select(h => h.ProcessName))}",
-                Instructions = detect2.IsFree
+                    : $"Released but port 53 is still in use by: {string.Join(", ", detectAfterRelease.Holders.Select(h => h.ProcessName))}",
+                Instructions = detectAfterRelease.IsFree
                     ? ["Port 53 is now free for MelneVex to bind. Click 'Enable DNS' to start the responder."]
                     : ["Try again or check the holder manually."]
             };
