@@ -21,7 +21,7 @@ namespace MelneVex.Platform.Services.Services.Usage;
 /// </summary>
 public sealed class UsageTrackingService : IUsageTrackingService
 {
-    private readonly string _cs;
+    private readonly string _connectionString;
     private readonly ILogger<UsageTrackingService> _logger;
     /// <summary>
     /// Set only after CREATE TABLE succeeds, so a failed attempt is retried on the next call.
@@ -34,7 +34,7 @@ public sealed class UsageTrackingService : IUsageTrackingService
         ILogger<UsageTrackingService> logger)
     {
         // A missing connection string fails at construction, not on the first tracking call.
-        _cs = configuration.GetConnectionString("DefaultConnection")
+        _connectionString = configuration.GetConnectionString("DefaultConnection")
               ?? throw new InvalidOperationException("Connection string 'DefaultConnection' not found.");
         _logger = logger;
     }
@@ -46,12 +46,12 @@ public sealed class UsageTrackingService : IUsageTrackingService
         try
         {
             await EnsureSchemaAsync();
-            var isSqlite = ControlPlaneDatabase.IsSqlite(_cs);
+            var isSqlite = ControlPlaneDatabase.IsSqlite(_connectionString);
             // The day key is the UTC date as yyyy-MM-dd text; SQLite stores it as is, so string
             // comparison in GetSinceAsync follows date order, and PostgreSQL casts it with ::date.
             var day = DateTime.UtcNow.ToString("yyyy-MM-dd");
 
-            await using var conn = await ControlPlaneDatabase.OpenAsync(_cs, CancellationToken.None);
+            await using var conn = await ControlPlaneDatabase.OpenAsync(_connectionString, CancellationToken.None);
             await using var cmd = conn.CreateCommand();
             // The first call of a day inserts count 1, and later calls hit the primary key and add
             // one. The PostgreSQL form names usage_counters.count so the increment reads the
@@ -86,11 +86,11 @@ public sealed class UsageTrackingService : IUsageTrackingService
         // while days of 1, 0 or below clamp to today only.
         var since = DateTime.UtcNow.Date.AddDays(-Math.Max(0, days - 1)).ToString("yyyy-MM-dd");
         var rows = new List<UsageCounterRow>();
-        await using var conn = await ControlPlaneDatabase.OpenAsync(_cs, CancellationToken.None);
+        await using var conn = await ControlPlaneDatabase.OpenAsync(_connectionString, CancellationToken.None);
         await using var cmd = conn.CreateCommand();
         // to_char turns the PostgreSQL date back into the yyyy-MM-dd text SQLite keeps, so both
         // return the same day format.
-        cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
+        cmd.CommandText = ControlPlaneDatabase.IsSqlite(_connectionString)
             ? "SELECT operation, day, count, last_used_at FROM usage_counters WHERE day >= @since ORDER BY operation, day"
             : "SELECT operation, to_char(day, 'YYYY-MM-DD') AS day, count, last_used_at FROM usage_counters WHERE day >= @since::date ORDER BY operation, day";
         AddParam(cmd, "@since", since);
@@ -112,9 +112,9 @@ public sealed class UsageTrackingService : IUsageTrackingService
         try
         {
             await EnsureSchemaAsync();
-            await using var conn = await ControlPlaneDatabase.OpenAsync(_cs, CancellationToken.None);
+            await using var conn = await ControlPlaneDatabase.OpenAsync(_connectionString, CancellationToken.None);
             await using var cmd = conn.CreateCommand();
-            cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
+            cmd.CommandText = ControlPlaneDatabase.IsSqlite(_connectionString)
                 ? "SELECT MIN(day) FROM usage_counters"
                 : "SELECT MIN(day) FROM usage_counters";
             var v = await cmd.ExecuteScalarAsync();
@@ -142,9 +142,9 @@ public sealed class UsageTrackingService : IUsageTrackingService
         try
         {
             if (_initialized) return;
-            await using var conn = await ControlPlaneDatabase.OpenAsync(_cs, CancellationToken.None);
+            await using var conn = await ControlPlaneDatabase.OpenAsync(_connectionString, CancellationToken.None);
             await using var cmd = conn.CreateCommand();
-            cmd.CommandText = ControlPlaneDatabase.IsSqlite(_cs)
+            cmd.CommandText = ControlPlaneDatabase.IsSqlite(_connectionString)
                 ? """
                     CREATE TABLE IF NOT EXISTS usage_counters (
                         operation    TEXT NOT NULL,
