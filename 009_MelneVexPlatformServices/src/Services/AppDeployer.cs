@@ -342,7 +342,7 @@ public class AppDeployer : IAppDeployer
                 // GID 2000 is the melnevex service group from the OS layer.
                 // The app OS user must be a member of this group to write to
                 // the shared storage volume.
-                renderedCompose = InjectFsGroup(renderedCompose, 2000);
+                renderedCompose = InjectFsGroup(renderedCompose, MelneVexFsGroup.Id);
                 // This replace must follow both port rewrites, because RewriteLiteralHostPorts
                 // introduces {{HOST_PORT}} tokens that only get their number here.
                 renderedCompose = renderedCompose.Replace("{{HOST_PORT}}", port.ToString());

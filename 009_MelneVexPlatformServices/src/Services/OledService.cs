@@ -335,7 +335,7 @@ public class OledService
             SendCommand((byte)(0xB0 + y));
             SendCommand(0x00);
             SendCommand(0x10);
-            var emptyRow = new byte[128];
+            var emptyRow = new byte[Width];
             Array.Fill(emptyRow, (byte)0);
             SendData(emptyRow);
         }
@@ -359,7 +359,7 @@ public class OledService
                 // Character i fills columns i*8 to i*8+7; for example, the third character (i=2)
                 // fills columns 16 to 23.
                 int bufferIdx = i * 8 + col;
-                if (bufferIdx < 128)
+                if (bufferIdx < Width)
                     buffer[bufferIdx] = GetCharBitmap(charCode, col);
             }
         }
