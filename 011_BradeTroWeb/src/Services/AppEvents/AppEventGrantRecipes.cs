@@ -62,7 +62,7 @@ public static class AppEventGrantRecipes
     /// <paramref name="deployedInstances"/> maps each deployed instance id to its app id.
     /// </summary>
     public static List<GrantRecipe> Build(
-        IEnumerable<(string Instance, string AppId)> observedSubjects,
+        IEnumerable<(string AppId, string EventType)> observedSubjects,
         IReadOnlyList<AppEventRelayGrant> grants,
         IReadOnlyList<(string Instance, string AppId)> deployedInstances)
     {
@@ -77,8 +77,8 @@ public static class AppEventGrantRecipes
         var recipes = new List<GrantRecipe>();
         // Sources: every feedback poster (a distinct subject with event type feedback.created).
         var sources = observedSubjects
-            .Where(s => string.Equals(s.Item2, FeedbackEventType, StringComparison.Ordinal))
-            .Select(s => s.Item1)
+            .Where(s => string.Equals(s.EventType, FeedbackEventType, StringComparison.Ordinal))
+            .Select(s => s.AppId)
             .Distinct(StringComparer.OrdinalIgnoreCase);
         foreach (var sourceAppId in sources.OrderBy(s => s, StringComparer.OrdinalIgnoreCase))
         {
