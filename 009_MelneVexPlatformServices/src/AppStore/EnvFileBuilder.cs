@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using MelneVex.Platform.Services.Services;
 using Microsoft.Extensions.Logging;
 
 namespace MelneVex.Platform.Services.AppStore;
@@ -79,12 +80,9 @@ public sealed class EnvFileBuilder
             Directory.CreateDirectory(dir);
 
         var tmp = targetPath + ".tmp";
-        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows())
-            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
         if (File.Exists(tmp))
             File.Delete(tmp);
-        await using (var stream = new FileStream(tmp, options))
+        await using (var stream = OwnerOnlyFile.Open(tmp, FileMode.CreateNew))
         await using (var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)))
         {
             await writer.WriteAsync(content.AsMemory(), ct);

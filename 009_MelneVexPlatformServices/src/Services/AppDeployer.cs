@@ -2419,7 +2419,7 @@ public class AppDeployer : IAppDeployer
             // the old sidecar is deleted and the rename retried, so readers see either the old or
             // the new file except during that fallback.
             File.Delete(tmpPath);
-            using (var w = new StreamWriter(new FileStream(tmpPath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+            using (var w = new StreamWriter(OwnerOnlyFile.Open(tmpPath, FileMode.CreateNew)))
                 w.Write(json);
             try
             {

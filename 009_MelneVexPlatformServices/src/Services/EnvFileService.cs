@@ -188,10 +188,10 @@ public sealed class EnvFileService : IEnvFileService
         // Writing to a sibling .tmp file and then moving it over the target means readers see
         // either the old file or the new complete file, never a partly written one.
         File.Delete(tmp);
-        using (var w = new StreamWriter(new FileStream(tmp, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsLinux() ? UnixFileMode.UserRead | UnixFileMode.UserWrite : null })))
+        using (var w = new StreamWriter(OwnerOnlyFile.Open(tmp, FileMode.CreateNew)))
             foreach (var line in existing) w.WriteLine(line);
-        // On Linux the temp file is created owner-only read/write, so the secrets are never readable
-        // by others, and the final file has that mode from the moment it appears. Other systems keep their default mode.
+        // The temp file is created owner-only read/write (outside Windows), so the secrets are never
+        // readable by others, and the final file has that mode from the moment it appears.
         if (OperatingSystem.IsLinux())
         {
             // Restrict to rw for owner, nothing else.

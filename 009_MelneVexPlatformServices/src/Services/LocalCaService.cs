@@ -330,7 +330,7 @@ public sealed class LocalCaService
     {
         var tmp = path + ".tmp";
         File.Delete(tmp);
-        using (var fs = new FileStream(tmp, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = secret && !OperatingSystem.IsWindows() ? UnixFileMode.UserRead | UnixFileMode.UserWrite : null }))
+        using (var fs = secret ? OwnerOnlyFile.Open(tmp, FileMode.CreateNew) : File.Create(tmp))
             fs.Write(content);
         if (secret && !OperatingSystem.IsWindows())
             File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);

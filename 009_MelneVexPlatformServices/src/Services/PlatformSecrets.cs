@@ -855,7 +855,7 @@ public static class PlatformSecrets
         }
         // The value is written exactly as given, with no trailing newline, and any previous
         // content is replaced.
-        using (var w = new StreamWriter(new FileStream(filePath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+        using (var w = new StreamWriter(OwnerOnlyFile.Open(filePath, FileMode.Create)))
             w.Write(value);
 
         // Restrict the secret to owner read/write (0600).

@@ -6,6 +6,7 @@
  * appsettings.json in the application base directory, so later reads of SSO:AdminToken return the
  * same value. Construction throws when no token is configured and DataPath is missing.
  */
+using MelneVex.Platform.Services.Services;
 using System.Text.Json;
 
 namespace BradeTro.Web.Services.Identity;
@@ -94,7 +95,7 @@ public class SsoAdminTokenService
         try
         {
             Directory.CreateDirectory(dataPath);
-            using (var w = new StreamWriter(new FileStream(tokenFilePath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+            using (var w = new StreamWriter(OwnerOnlyFile.Open(tokenFilePath, FileMode.Create)))
                 w.Write(_currentToken);
 
             // Restrict file mode on Unix; skipped on Windows.

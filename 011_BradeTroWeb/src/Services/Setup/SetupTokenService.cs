@@ -5,6 +5,7 @@
  * MelneVex:DataPath setting and .setup-complete flag as FirstRunService, but falls back to a default
  * directory instead of throwing.
  */
+using MelneVex.Platform.Services.Services;
 using Microsoft.Extensions.Configuration;
 using System.Security.Cryptography;
 
@@ -57,7 +58,7 @@ public class SetupTokenService
         try
         {
             Directory.CreateDirectory(_dataDir);
-            using (var w = new StreamWriter(new FileStream(_tokenPath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite })))
+            using (var w = new StreamWriter(OwnerOnlyFile.Open(_tokenPath, FileMode.Create)))
                 w.Write(generated);
             try
             {
