@@ -283,18 +283,8 @@ public class ResticService : IResticService
         // exit is logged and thrown with the stderr text.
         var outputTask = process.StandardOutput.ReadToEndAsync(ct);
         var errorTask = process.StandardError.ReadToEndAsync(ct);
-        string error;
-        try
-        {
-            await outputTask;
-            error = await errorTask;
-            await process.WaitForExitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            throw;
-        }
+        await WaitForResticAsync(process, Task.WhenAll(outputTask, errorTask), ct);
+        var error = await errorTask;
 
         if (process.ExitCode != 0)
         {
@@ -337,18 +327,9 @@ public class ResticService : IResticService
 
         var outputTask = process.StandardOutput.ReadToEndAsync(ct);
         var errorTask = process.StandardError.ReadToEndAsync(ct);
-        string output, error;
-        try
-        {
-            output = await outputTask;
-            error = await errorTask;
-            await process.WaitForExitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            throw;
-        }
+        await WaitForResticAsync(process, Task.WhenAll(outputTask, errorTask), ct);
+        var output = await outputTask;
+        var error = await errorTask;
 
         if (process.ExitCode != 0)
         {
@@ -427,22 +408,31 @@ public class ResticService : IResticService
 
         // Both streams must hit end-of-file before checking the exit code, so every event is
         // reported first.
-        try
-        {
-            await Task.WhenAll(stdoutTask, stderrTask);
-            await process.WaitForExitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            throw;
-        }
+        await WaitForResticAsync(process, Task.WhenAll(stdoutTask, stderrTask), ct);
 
         if (process.ExitCode != 0)
         {
             // lastError can be null if restic wrote nothing to stderr, giving a message with only
             // the exit code.
             throw new InvalidOperationException($"Restic command failed (exit {process.ExitCode}): {lastError}");
+        }
+    }
+
+    /// <summary>
+    /// Waits for the given stream reads, then for restic to exit; when ct cancels the wait, restic
+    /// and its child processes are killed before the cancellation reaches the caller.
+    /// </summary>
+    private static async Task WaitForResticAsync(Process process, Task reads, CancellationToken ct)
+    {
+        try
+        {
+            await reads;
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
         }
     }
 
