@@ -45,39 +45,25 @@ public static class SystemConfigEndpoints
                 using (var writer = new System.Text.Json.Utf8JsonWriter(stream, writerOptions))
                 {
                     writer.WriteStartObject();
-                    var ssoSeen = false;
-                    var sslSeen = false;
                     foreach (var property in doc.RootElement.EnumerateObject())
                     {
-                        ssoSeen |= property.NameEquals("SSO");
-                        sslSeen |= property.NameEquals("Ssl");
                         if (property.NameEquals("SSO"))
                         {
                             WriteSsoSection(writer, update, property.Value);
                         }
                         else if (property.NameEquals("Ssl") && update.TrustedCaPath is not null)
                         {
-                            writer.WritePropertyName("Ssl");
-                            writer.WriteStartObject();
-                            writer.WriteString("TrustedRootCertificate", update.TrustedCaPath);
-                            writer.WriteBoolean("BypassCertificateValidation", update.BypassCertValidation ?? false);
-                            writer.WriteEndObject();
+                            WriteSslSection(writer, update);
                         }
                         else
                         {
                             property.WriteTo(writer);
                         }
                     }
-                    if (!ssoSeen && (update.Authority ?? update.BaseDomain ?? update.DefaultScopes ?? update.AdminToken) is not null)
+                    if (!doc.RootElement.TryGetProperty("SSO", out _) && (update.Authority ?? update.BaseDomain ?? update.DefaultScopes ?? update.AdminToken) is not null)
                         WriteSsoSection(writer, update, null);
-                    if (!sslSeen && update.TrustedCaPath is not null)
-                    {
-                        writer.WritePropertyName("Ssl");
-                        writer.WriteStartObject();
-                        writer.WriteString("TrustedRootCertificate", update.TrustedCaPath);
-                        writer.WriteBoolean("BypassCertificateValidation", update.BypassCertValidation ?? false);
-                        writer.WriteEndObject();
-                    }
+                    if (!doc.RootElement.TryGetProperty("Ssl", out _) && update.TrustedCaPath is not null)
+                        WriteSslSection(writer, update);
                     writer.WriteEndObject();
                     writer.Flush();
                     var newJson = System.Text.Encoding.UTF8.GetString(stream.ToArray());
@@ -103,6 +89,15 @@ public static class SystemConfigEndpoints
         }).RequireAuthorization();
 
         return endpoints;
+    }
+
+    private static void WriteSslSection(System.Text.Json.Utf8JsonWriter writer, SsoConfigUpdate update)
+    {
+        writer.WritePropertyName("Ssl");
+        writer.WriteStartObject();
+        writer.WriteString("TrustedRootCertificate", update.TrustedCaPath);
+        writer.WriteBoolean("BypassCertificateValidation", update.BypassCertValidation ?? false);
+        writer.WriteEndObject();
     }
 
     private static void WriteSsoSection(System.Text.Json.Utf8JsonWriter writer, SsoConfigUpdate update, System.Text.Json.JsonElement? existing)

@@ -126,13 +126,11 @@ public partial class Index : ComponentBase
 
             // Top-level properties keep their order; an existing RateLimiting entry is replaced in
             // place, otherwise one is added at the end, and it holds exactly three subsections.
-            var wroteRateLimiting = false;
             foreach (var property in config.RootElement.EnumerateObject())
             {
                 if (property.Name == "RateLimiting")
                 {
                     WriteRateLimiting(writer);
-                    wroteRateLimiting = true;
                 }
                 else
                 {
@@ -140,7 +138,7 @@ public partial class Index : ComponentBase
                 }
             }
 
-            if (!wroteRateLimiting)
+            if (!config.RootElement.TryGetProperty("RateLimiting", out _))
             {
                 WriteRateLimiting(writer);
             }
