@@ -75,11 +75,9 @@ public class Index : ComponentBase
         // page.
         _result = await Sender.Send(new ListUsersQuery(1, 500));
         _users.AddRange(_result.Items);
-        var page = _result;
-        for (var pageNumber = 2; page.Items.Count() == 500; pageNumber++)
+        for (var pageNumber = 2; pageNumber <= _result.TotalPages; pageNumber++)
         {
-            page = await Sender.Send(new ListUsersQuery(pageNumber, 500));
-            _users.AddRange(page.Items);
+            _users.AddRange((await Sender.Send(new ListUsersQuery(pageNumber, 500))).Items);
         }
 
         // Drops null and blank departments, then merges names that differ only in letter case,
