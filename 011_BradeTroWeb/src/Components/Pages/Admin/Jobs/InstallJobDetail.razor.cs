@@ -785,12 +785,7 @@ public class InstallJobDetail : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         if (_job is not null && _job.Id != JobId)
-        {
-            _job = await Jobs.GetFromDbAsync(JobId);
-            RefreshUpgradeFacts();
-            if (_job is null)
-                NavManager.NavigateTo("/notifications", replace: true);
-        }
+            await OnInitializedAsync();
     }
 
     /// <summary>
