@@ -51,7 +51,7 @@ public class AdminJobsTests
     }
 
     [Fact]
-    public async Task Access_group_holds_members_and_allowed_clients()
+    public async Task Access_group_holds_members_and_allowed_clients_and_is_renamed()
     {
         await using var host = await IdentityTestHost.CreateAsync();
         var group = await host.SendAsync(new CreateAccessGroupCommand("Finance-Apps", "finance"));
@@ -66,6 +66,9 @@ public class AdminJobsTests
         Assert.Equal("finance-apps", details!.Name);
         Assert.Equal(new[] { "ledger" }, details.AllowedClients);
         Assert.Equal(userId, Assert.Single(details.Users).Id);
+
+        await host.SendAsync(new UpdateAccessGroupCommand(group.Id, "Ledger-Apps", "ledger"));
+        Assert.Equal("ledger-apps", (await host.SendAsync(new GetAccessGroupByIdQuery(group.Id)))!.Name);
     }
 
     [Fact]

@@ -50,6 +50,12 @@ public class AccessGroup : AggregateRoot<AccessGroupId>
         UpdatedAt = DateTimeOffset.UtcNow;
     }
 
+    public void UpdateName(AccessGroupName name)
+    {
+        Name = name;
+        UpdatedAt = DateTimeOffset.UtcNow;
+    }
+
     public void AllowClient(string clientId)
     {
         // Null, empty or blank IDs are ignored silently rather than rejected.

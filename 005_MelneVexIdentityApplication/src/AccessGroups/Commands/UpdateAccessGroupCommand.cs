@@ -1,7 +1,8 @@
 /*
- * Changes an existing access group's description and returns its refreshed details. The handler
- * wraps the raw Guid as an AccessGroupId, loads the group, throws NotFoundException when it is
- * missing, applies the description through the domain object and commits through the unit of work.
+ * Changes an existing access group's name and description and returns its refreshed details. The
+ * handler wraps the raw Guid as an AccessGroupId, loads the group, throws NotFoundException when it
+ * is missing, applies the name and description through the domain object and commits through the
+ * unit of work.
  */
 using MelneVex.Identity.Application.AccessGroups.DTOs;
 using MelneVex.Identity.Application.Common.Behaviors;
@@ -48,6 +49,7 @@ public class UpdateAccessGroupCommandHandler : IRequestHandler<UpdateAccessGroup
 
         // The loaded group is changed in place, and the handler makes no separate repository
         // update call before saving.
+        group.UpdateName(AccessGroupName.Of(request.Name));
         group.UpdateDescription(request.Description);
         await _unitOfWork.SaveChangesAsync(cancellationToken);
 
