@@ -224,6 +224,20 @@ public class BackupEndpointTests(AgentApiFixture api) : IClassFixture<AgentApiFi
     }
 
     [Fact]
+    public async Task Backup_ConfigLeavesSecretsOut_AndSavingWhatItReadKeepsThem()
+    {
+        Assert.True((await api.Client.PutAsJsonAsync("/api/backup/config",
+            new { s3AccessKey = "ak", s3SecretKey = "sk", replicationS3SecretKey = "rsk", notificationSmtpPass = "pw" })).IsSuccessStatusCode);
+        var read = await api.Client.GetFromJsonAsync<Dictionary<string, object?>>("/api/backup/config");
+        Assert.Equal("ak", read!["s3AccessKey"]?.ToString());
+        Assert.All(new[] { "s3SecretKey", "replicationS3SecretKey", "notificationSmtpPass" }, k => Assert.Null(read[k]));
+
+        Assert.True((await api.Client.PutAsJsonAsync("/api/backup/config", read)).IsSuccessStatusCode);
+        var config = api.Services.GetRequiredService<SystemConfigService>();
+        Assert.Equal(new[] { "sk", "rsk", "pw" }, new[] { "Backup:S3SecretKey", "Backup:Replication:S3SecretKey", "Backup:Notifications:SmtpPass" }.Select(config.GetAsync));
+    }
+
+    [Fact]
     public async Task Backup_RefusesARestoreWithAnUnknownModeOrWithoutPaths()
     {
         var unknown = await api.Client.PostAsJsonAsync("/api/backup/restore", new { mode = "everything" });

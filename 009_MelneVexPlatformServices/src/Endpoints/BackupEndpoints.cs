@@ -144,7 +144,9 @@ public static class BackupEndpoints
                 Path: props.TryGetValue("Backup:Path", out var p) ? p : "/data/backups/restic",
                 S3Endpoint: props.TryGetValue("Backup:S3Endpoint", out var s3e) ? s3e : null,
                 S3AccessKey: props.TryGetValue("Backup:S3AccessKey", out var s3ak) ? s3ak : null,
-                S3SecretKey: props.TryGetValue("Backup:S3SecretKey", out var s3sk) ? s3sk : null,
+                // The secret key, the replication secret key and the SMTP password are write-only:
+                // they are left out (null), which the update endpoint reads as "keep the stored value".
+                S3SecretKey: null,
                 S3Region: props.TryGetValue("Backup:S3Region", out var s3r) ? s3r : null,
                 UsePathStyle: props.TryGetValue("Backup:UsePathStyle", out var ups) && ups == "true",
                 CaCertPath: props.TryGetValue("Backup:CaCertPath", out var ca) ? ca : null,
@@ -162,14 +164,14 @@ public static class BackupEndpoints
                 ReplicationS3Endpoint: props.TryGetValue("Backup:Replication:S3Endpoint", out var rs3e) ? rs3e : null,
                 ReplicationPath: props.TryGetValue("Backup:Replication:Path", out var rp) ? rp : null,
                 ReplicationS3AccessKey: props.TryGetValue("Backup:Replication:S3AccessKey", out var rs3ak) ? rs3ak : null,
-                ReplicationS3SecretKey: props.TryGetValue("Backup:Replication:S3SecretKey", out var rs3sk) ? rs3sk : null,
+                ReplicationS3SecretKey: null,
                 ReplicationS3Region: props.TryGetValue("Backup:Replication:S3Region", out var rs3r) ? rs3r : null,
                 ReplicationUsePathStyle: props.TryGetValue("Backup:Replication:UsePathStyle", out var rups) && rups == "true",
                 NotificationsEnabled: props.TryGetValue("Backup:Notifications:Enabled", out var ne) && ne == "true",
                 NotificationSmtpHost: props.TryGetValue("Backup:Notifications:SmtpHost", out var nsh) ? nsh : null,
                 NotificationSmtpPort: props.TryGetValue("Backup:Notifications:SmtpPort", out var nsp) ? int.Parse(nsp) : 587,
                 NotificationSmtpUser: props.TryGetValue("Backup:Notifications:SmtpUser", out var nsu) ? nsu : null,
-                NotificationSmtpPass: props.TryGetValue("Backup:Notifications:SmtpPass", out var nspw) ? nspw : null,
+                NotificationSmtpPass: null,
                 NotificationFromEmail: props.TryGetValue("Backup:Notifications:FromEmail", out var nfe) ? nfe : null,
                 NotificationToEmail: props.TryGetValue("Backup:Notifications:ToEmail", out var nte) ? nte : null
             );
