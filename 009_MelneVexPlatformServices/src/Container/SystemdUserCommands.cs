@@ -34,7 +34,7 @@ public static class SystemdUserCommands
     /// <summary>Runs the command; a non-zero exit is logged as a warning, not thrown.</summary>
     public static async Task RunAsync(ILogger logger, string fileName, string arguments, string homeDir, CancellationToken ct = default)
     {
-        var (exitCode, output) = await ExecuteAsync(fileName, arguments, homeDir, ct);
+        var (exitCode, output) = await ExecuteAsync(new ProcessStartInfo(fileName, arguments), homeDir, ct);
         if (exitCode != 0)
         {
             logger.LogWarning("[systemd] {File} {Args} exited {Code}: {Output}", fileName, arguments, exitCode, output.Trim());
@@ -51,7 +51,7 @@ public static class SystemdUserCommands
     {
         try
         {
-            var (_, output) = await ExecuteAsync(fileName, arguments, homeDir, ct);
+            var (_, output) = await ExecuteAsync(new ProcessStartInfo(fileName, arguments), homeDir, ct);
             return output;
         }
         catch (Win32Exception ex)
@@ -61,14 +61,27 @@ public static class SystemdUserCommands
         }
     }
 
-    private static async Task<(int ExitCode, string Output)> ExecuteAsync(string fileName, string arguments, string homeDir, CancellationToken ct)
+    /// <summary>As the overload above, but each argument reaches the program whole, so a path
+    /// holding spaces stays one argument.</summary>
+    public static async Task<string> RunCaptureAsync(ILogger logger, string fileName, IEnumerable<string> arguments, string homeDir, CancellationToken ct = default)
     {
-        var psi = new ProcessStartInfo(fileName, arguments)
+        try
         {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
+            var (_, output) = await ExecuteAsync(new ProcessStartInfo(fileName, arguments), homeDir, ct);
+            return output;
+        }
+        catch (Win32Exception ex)
+        {
+            logger.LogDebug(ex, "[systemd] could not start {File}", fileName);
+            return $"could not start {fileName}: {ex.Message}";
+        }
+    }
+
+    private static async Task<(int ExitCode, string Output)> ExecuteAsync(ProcessStartInfo psi, string homeDir, CancellationToken ct)
+    {
+        psi.UseShellExecute = false;
+        psi.RedirectStandardOutput = true;
+        psi.RedirectStandardError = true;
         psi.Environment["HOME"] = homeDir;
         var runtimeDir = GetUserRuntimeDir();
         if (runtimeDir is not null)
@@ -77,7 +90,7 @@ public static class SystemdUserCommands
             psi.Environment["DBUS_SESSION_BUS_ADDRESS"] = $"unix:path={runtimeDir}/bus";
         }
 
-        using var process = Process.Start(psi) ?? throw new Win32Exception($"{fileName} did not start");
+        using var process = Process.Start(psi) ?? throw new Win32Exception($"{psi.FileName} did not start");
         var stdout = process.StandardOutput.ReadToEndAsync(ct);
         var stderr = process.StandardError.ReadToEndAsync(ct);
         try

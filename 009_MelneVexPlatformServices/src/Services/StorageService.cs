@@ -462,7 +462,7 @@ public class StorageService(ILogger<StorageService> logger, SystemConfigService 
                 ?? System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile)
                 ?? "/opt/melnevex";
             var output = await SystemdUserCommands.RunCaptureAsync(
-                _logger, "/usr/bin/podman", $"unshare rm -rf {appDir}", home);
+                _logger, "/usr/bin/podman", ["unshare", "rm", "-rf", appDir], home);
 
             // Success is judged by whether the folder still exists, not by the command's output.
             if (Directory.Exists(appDir))
