@@ -3,8 +3,9 @@
  * admin (the prerender runs its initialisation against the real services and database, so a
  * page that throws answers 500 or the error boundary's error UI), and where the group's pages
  * list stored records, a record written first shows up on its page. Plus the sign-in page
- * refusing an empty password, the API resource form refusing a name outside its pattern and the
- * audit log search starting at page 1.
+ * refusing an empty password, the API resource form refusing a name outside its pattern, the
+ * audit log search starting at page 1 and the infra inventory reporting a recorded NATS user that
+ * the users conf lacks as missing.
  */
 using System.Net;
 using System.Text.RegularExpressions;
@@ -19,6 +20,9 @@ using MelneVex.Identity.Domain.Audit;
 using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Domain.Entities;
 using MelneVex.Platform.Infrastructure.Persistence;
+using MelneVex.Platform.Services.Services;
+using MelneVex.Platform.Services.Services.InfraInventory;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PlatformAudit = MelneVex.Platform.Domain.Interfaces.IAuditLogService;
 
@@ -149,6 +153,33 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
     {
         await OpensAsync("/native/infrastructure", "/admin/infra", "/admin/infra/storage", "/admin/infra/inventory",
             "/admin/infra/provision/postgres", "/infrastructure", "/infrastructure/promote-postgres", "/storage", "/admin/instance-operations");
+    }
+
+    [Fact]
+    public async Task Inventory_shows_a_recorded_nats_user_that_the_users_conf_lacks_as_missing()
+    {
+        var data = Path.Combine(_factory.Root, "inventory-data");
+        Directory.CreateDirectory(Path.Combine(data, "config"));
+        await File.WriteAllTextAsync(Path.Combine(data, "config", "infra-registry.json"), "{\"nats\":{\"port\":4222}}");
+        Directory.CreateDirectory(Path.Combine(data, "infra", "nats"));
+        await File.WriteAllTextAsync(Path.Combine(data, "infra", "nats", "nats-server.conf"),
+            NatsUserRegistry.RenderConf("admin-pw", [new NatsAppUser("melnevex_inventory_kept", "pw", "kept", "kept-1")]));
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["MelneVex:DataPath"] = data }).Build();
+        await WithScopeAsync(async sp =>
+        {
+            var db = sp.GetRequiredService<MelneVexDbContext>();
+            db.AppCredentialStates.Add(new AppCredentialState { AppSlug = "inventory-test", Service = "nats", ResourceName = "melnevex_inventory_test" });
+            db.AppCredentialStates.Add(new AppCredentialState { AppSlug = "inventory-kept", Service = "nats", ResourceName = "melnevex_inventory_kept" });
+            await db.SaveChangesAsync();
+            var registry = ActivatorUtilities.CreateInstance<InfraRegistryService>(sp, config);
+            var report = await ActivatorUtilities.CreateInstance<InfraInventoryService>(sp, config, registry).CollectAsync();
+
+            var nats = report.Services.Single(s => s.Service == "nats");
+            Assert.Null(nats.Error);
+            var drift = InfraDrift.Evaluate(nats.Expected, nats.Actual);
+            Assert.Contains(drift, d => d.Name == "melnevex_inventory_test" && d.Drift == InfraDriftKind.Missing);
+            Assert.DoesNotContain(drift, d => d.Name == "melnevex_inventory_kept");
+        });
     }
 
     [Fact]

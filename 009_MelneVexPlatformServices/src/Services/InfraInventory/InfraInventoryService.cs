@@ -16,7 +16,7 @@ namespace MelneVex.Platform.Services.Services.InfraInventory;
 /// Inventory Inspector observed-state collector. Interrogates
 /// each infrastructure service over its own client surface: postgres via
 /// Npgsql, redis via StackExchange.Redis (ACL LIST), minio via the S3
-/// SDK, nats via the JetStream monitoring HTTP API.
+/// SDK, nats via the JetStream monitoring HTTP API and the users conf it loads.
 ///
 /// The expected side comes from app_credential_states (the durable record
 /// of every resource the platform owns) plus the platform's own static
@@ -417,7 +417,13 @@ public sealed class InfraInventoryService : IInfraInventoryService
                 .Select(name => new InfraInventoryItem(name, "stream"))
                 .ToList();
 
-            foreach (var r in sliceRecords.Where(r => r.Service == "nats"))
+            // No monitoring endpoint lists the configured users, so a recorded user is present
+            // when the users conf that the server loads (NatsUserRegistry's) names it.
+            var natsConfPath = Path.Combine(_config["MelneVex:DataPath"] ?? "/data",
+                NatsUserRegistry.ConfRelativePath.Replace('/', Path.DirectorySeparatorChar));
+            var natsConf = File.Exists(natsConfPath) ? await File.ReadAllTextAsync(natsConfPath, ct) : "";
+            foreach (var r in sliceRecords.Where(r => r.Service == "nats"
+                && natsConf.Contains($"user: \"{r.ResourceName}\"", StringComparison.Ordinal)))
             {
                 actual.Add(new InfraInventoryItem(r.ResourceName, "nats-user"));
             }
