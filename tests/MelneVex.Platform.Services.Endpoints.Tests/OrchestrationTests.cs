@@ -80,6 +80,17 @@ public class OrchestrationTests : IDisposable
     }
 
     [Fact]
+    public void Convert_ReadsAServiceThatListsSeveralTmpfsMounts()
+    {
+        var specs = ComposeToServiceSpecs.Convert(new ComposeToSpecsInput
+        {
+            RenderedCompose = "services:\n  web:\n    image: nginx:1.27\n    tmpfs: [/tmp, /run]\n",
+            InstanceId = "notes-1", AppId = "notes", PerAppNetwork = "melnevex-notes-1",
+        });
+        Assert.Equal("web", Assert.Single(specs.TopologicalOrder));
+    }
+
+    [Fact]
     public async Task PortAllocator_HandsOutTheLowestFreePort_AndReusesReleasedOnes()
     {
         var ports = _sp.GetRequiredService<PortAllocator>();

@@ -1,7 +1,7 @@
 /*
  * Model types that a compose file is read into, plus computed properties that turn its loosely
- * typed fields into fixed shapes. ComposeService keeps command, environment, dependency and host
- * fields as object so that either list or mapping syntax can be held. DependsOnList,
+ * typed fields into fixed shapes. ComposeService keeps command, environment, dependency, host and
+ * tmpfs fields as object so that either list or mapping syntax can be held. DependsOnList,
  * EnvironmentDict and CommandList inspect the runtime type and build a fresh collection on each
  * read. ParsedPorts splits the Ports strings into ComposePortMapping values. ComposeNetwork and
  * ComposeVolume carry top-level network and volume entries. None of the computed properties change
@@ -100,7 +100,7 @@ public class ComposeService
     public string? ReadOnly { get; set; }
 
     /// <summary>tmpfs mounts: "/tmp" or ["/tmp", "/var/run"].</summary>
-    public string? Tmpfs { get; set; }
+    public object? Tmpfs { get; set; }
 
     /// <summary>Keep stdin open (interactive).</summary>
     public string? StdinOpen { get; set; }
