@@ -1,13 +1,15 @@
 /*
  * The Networking page (bUnit, over the started console's services and the Docker Engine stand-in):
- * a change of the base LAN domain made on the page moves an installed app's proxy route to the new
- * domain and shows the migration's result.
+ * a change of the base LAN domain made on the page moves an installed app's proxy route and its
+ * OIDC client's redirect URI to the new domain and shows the migration's result.
  */
+using System.Text.Json;
 using Bunit;
 using BradeTro.Web.Components.Pages.Network;
 using MelneVex.Licensing.Models;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
+using OpenIddict.Abstractions;
 
 namespace BradeTro.Web.Tests;
 
@@ -23,6 +25,12 @@ public sealed class NetworkingTests : IClassFixture<EngineConsoleFactory>
         await _factory.DeployAsync("notes-1");
 
         using var services = _factory.Services.CreateScope();
+        await services.ServiceProvider.GetRequiredService<IOpenIddictApplicationManager>().CreateAsync(new OpenIddictApplicationDescriptor
+        {
+            ClientId = "notes-1-client", ClientSecret = "notes-secret", ClientType = OpenIddictConstants.ClientTypes.Confidential,
+            RedirectUris = { new Uri("https://notes-1.mylan.test/signin-oidc") },
+            Properties = { ["melnevex_app_id"] = JsonSerializer.SerializeToElement("notes-1") },
+        });
         await using var context = ConsoleFactory.PageContext(services.ServiceProvider);
         var host = context.Render(builder =>
         {
@@ -38,5 +46,11 @@ public sealed class NetworkingTests : IClassFixture<EngineConsoleFactory>
         host.WaitForAssertion(() => Assert.Contains("1 app(s) migrated, 0 failed, of 1", host.Markup), TimeSpan.FromSeconds(30));
         var route = _factory.Services.GetRequiredService<IProxyRouteService>().GetRoutes().Single(r => r.RouteId == "route-notes-1");
         Assert.Equal("notes-1.home.test", route.Host);
+
+        // The app's OIDC client moves too.
+        using var after = _factory.Services.CreateScope();
+        var oidc = after.ServiceProvider.GetRequiredService<IOpenIddictApplicationManager>();
+        var client = await oidc.FindByClientIdAsync("notes-1-client");
+        Assert.Equal("https://notes-1.home.test/signin-oidc", Assert.Single(await oidc.GetRedirectUrisAsync(client!)));
     }
 }

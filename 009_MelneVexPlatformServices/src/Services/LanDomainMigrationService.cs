@@ -1115,6 +1115,8 @@ public sealed class LanDomainMigrationService
         var builder = new UriBuilder(uri)
         {
             Host = newHost,
+            // A default port stays unwritten, as the stored URI had it (redirect URIs match as text).
+            Port = uri.IsDefaultPort ? -1 : uri.Port,
         };
         // UriBuilder keeps the scheme, port, path and query of the parsed URI, and only the host
         // differs.
