@@ -1,7 +1,8 @@
 /*
  * The Networking page (bUnit, over the started console's services and the Docker Engine stand-in):
  * a change of the base LAN domain made on the page moves an installed app's proxy route and its
- * OIDC client's redirect URI to the new domain and shows the migration's result.
+ * OIDC client's redirect URI to the new domain, keeps the client's secret, and shows the
+ * migration's result.
  */
 using System.Text.Json;
 using Bunit;
@@ -47,10 +48,11 @@ public sealed class NetworkingTests : IClassFixture<EngineConsoleFactory>
         var route = _factory.Services.GetRequiredService<IProxyRouteService>().GetRoutes().Single(r => r.RouteId == "route-notes-1");
         Assert.Equal("notes-1.home.test", route.Host);
 
-        // The app's OIDC client moves too.
+        // The app's OIDC client moves too, and its secret still signs it in.
         using var after = _factory.Services.CreateScope();
         var oidc = after.ServiceProvider.GetRequiredService<IOpenIddictApplicationManager>();
         var client = await oidc.FindByClientIdAsync("notes-1-client");
         Assert.Equal("https://notes-1.home.test/signin-oidc", Assert.Single(await oidc.GetRedirectUrisAsync(client!)));
+        Assert.True(await oidc.ValidateClientSecretAsync(client!, "notes-secret"));
     }
 }

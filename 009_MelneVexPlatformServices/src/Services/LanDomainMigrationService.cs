@@ -687,9 +687,9 @@ public sealed class LanDomainMigrationService
     {
         // Check if an OIDC client exists for this app instance
         OpenIddictApplicationDescriptor? descriptor = null;
-        // This keeps the store object of the matched client, because DeleteAsync needs that object
+        // This keeps the store object of the matched client, because UpdateAsync needs that object
         // rather than the descriptor.
-        object? appToDelete = null;
+        object? appToUpdate = null;
 
         // Every OIDC application is listed and populated into a descriptor so its properties can
         // be read. The first one whose "melnevex_app_id" matches the instance id, ignoring case, is
@@ -709,7 +709,7 @@ public sealed class LanDomainMigrationService
                 {
                     // Found the OIDC client for this app
                     descriptor = desc;
-                    appToDelete = app;
+                    appToUpdate = app;
                     break;
                 }
             }
@@ -717,7 +717,7 @@ public sealed class LanDomainMigrationService
 
         // An app without a matching client skips the step. The step still counts as completed, but
         // with no saved descriptor its compensation does nothing.
-        if (descriptor is null || appToDelete is null)
+        if (descriptor is null || appToUpdate is null)
         {
             _logger.LogDebug("[LanDomainMigration] No OIDC client for {Instance} - skipping OIDC step", ctx.Entry.InstanceId);
             return;
@@ -752,21 +752,20 @@ public sealed class LanDomainMigrationService
             .Select(u => new Uri(u!))
             .ToList();
 
-        // The saved descriptor is stored on the context before the delete below, so
-        // Compensate_OidcClientAsync can rebuild the client if a later step fails.
+        // The saved descriptor is stored on the context before the update below, so
+        // Compensate_OidcClientAsync can put the client back if a later step fails.
         _logger.LogInformation(
             "[LanDomainMigration] Migrating OIDC client '{ClientId}' redirect URIs from {Old} to {New}",
             descriptor.ClientId, ctx.OldDomain, ctx.NewDomain);
 
-        // Delete then recreate the client with the updated URIs.
-        // If recreating fails, the original OIDC client is restored.
-        await _oidcAppManager.DeleteAsync(appToDelete);
-        // The client is deleted just before this block. Everything in it must succeed, or the
-        // catch below restores the original, since a half-done step is never compensated.
+        // Update the client in place with the updated URIs: its stored secret is a hash, which a
+        // recreate would hash again. If updating fails, the original OIDC client is restored.
+        // Everything in this block must succeed, or the catch below restores the original, since
+        // a half-done step is never compensated.
         try
         {
             // Only these five scalar fields and the four collections copied below are carried over
-            // to the recreated client.
+            // to the updated client; the secret stays the stored hash, which UpdateAsync keeps.
             var updatedDescriptor = new OpenIddictApplicationDescriptor
             {
                 ClientId = descriptor.ClientId,
@@ -796,14 +795,14 @@ public sealed class LanDomainMigrationService
 
             // Once this succeeds the step is complete, and rolling it back from here on is
             // Compensate_OidcClientAsync's job.
-            await _oidcAppManager.CreateAsync(updatedDescriptor);
+            await _oidcAppManager.UpdateAsync(appToUpdate, updatedDescriptor);
         }
-        catch (Exception recreateEx)
+        catch (Exception updateEx)
         {
-            // The delete has already happened. This step will not enter CompletedSteps, so this
-            // local restore is the only rollback it gets.
-            _logger.LogError(recreateEx,
-                "[LanDomainMigration] Recreate failed for '{ClientId}' - restoring original client",
+            // This step will not enter CompletedSteps, so this local restore is the only rollback
+            // it gets.
+            _logger.LogError(updateEx,
+                "[LanDomainMigration] Update failed for '{ClientId}' - restoring original client",
                 descriptor.ClientId);
 
             // Best-effort restore of the original client
@@ -829,17 +828,17 @@ public sealed class LanDomainMigrationService
 
             try
             {
-                // The client is recreated under the same ClientId and properties, so later lookups
-                // by "melnevex_app_id" still find it.
-                await _oidcAppManager.CreateAsync(originalDescriptor);
+                // The client keeps its ClientId and properties, so later lookups by
+                // "melnevex_app_id" still find it.
+                await _oidcAppManager.UpdateAsync(appToUpdate, originalDescriptor);
                 _logger.LogInformation(
-                    "[LanDomainMigration] Restored original OIDC client '{ClientId}' after recreate failure",
+                    "[LanDomainMigration] Restored original OIDC client '{ClientId}' after update failure",
                     descriptor.ClientId);
             }
             catch (Exception restoreEx)
             {
                 // A failed restore is logged and swallowed, so the exception that propagates is
-                // still the original recreate failure.
+                // still the original update failure.
                 _logger.LogCritical(restoreEx,
                     "[LanDomainMigration] FAILED to restore OIDC client '{ClientId}' - SSO login will be broken until manually fixed",
                     descriptor.ClientId);
@@ -984,7 +983,7 @@ public sealed class LanDomainMigrationService
         // Null when step 6 skipped; the descriptor is saved only after old-domain URIs were found.
         if (ctx.OriginalOidcDescriptor is null) return;
 
-        // Delete the (possibly modified) client
+        // Put back the (possibly modified) client
         await foreach (var app in _oidcAppManager.ListAsync())
         {
             ct.ThrowIfCancellationRequested();
@@ -996,11 +995,10 @@ public sealed class LanDomainMigrationService
                 var appId = raw.GetString();
                 if (string.Equals(appId, ctx.Entry.InstanceId, StringComparison.OrdinalIgnoreCase))
                 {
-                    // The recreated client kept its "melnevex_app_id" property, so it is found by
-                    // the same marker, deleted, and built again from the saved descriptor.
-                    await _oidcAppManager.DeleteAsync(app);
-
-                    // Recreate with original URIs
+                    // The updated client kept its "melnevex_app_id" property, so it is found by
+                    // the same marker and updated in place from the saved descriptor, whose
+                    // secret is the stored hash that UpdateAsync keeps.
+                    // Update with original URIs
                     var updatedDescriptor = new OpenIddictApplicationDescriptor
                     {
                         ClientId = ctx.OriginalOidcDescriptor.ClientId,
@@ -1021,10 +1019,10 @@ public sealed class LanDomainMigrationService
                     foreach (var kvp in ctx.OriginalOidcDescriptor.Properties)
                         updatedDescriptor.Properties[kvp.Key] = kvp.Value;
 
-                    await _oidcAppManager.CreateAsync(updatedDescriptor);
+                    await _oidcAppManager.UpdateAsync(app, updatedDescriptor);
                     _logger.LogDebug("[LanDomainMigration] Restored OIDC client for {Instance}", ctx.Entry.InstanceId);
                     // Only the first matching client is restored. If none matches, nothing is
-                    // created.
+                    // changed.
                     return;
                 }
             }
