@@ -1,6 +1,7 @@
 /*
  * Sign-in and the own account, through the console as it starts: a user signed in with a TOTP
- * code changes their password; API keys record who created them; a sign-in adds a session that
+ * code changes their password; the token endpoint's password grant refuses a wrong password; API
+ * keys record who created them; a sign-in adds a session that
  * /account/sessions lists; a profile save is stored and read back; the reset page sets a password
  * that then signs in and refuses a wrong token; an external OpenID Connect provider's challenge
  * stays behind the social-login gate, and with the gate open its DynamicOidc scheme is found and
@@ -22,6 +23,7 @@ using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Services.Services;
+using OpenIddict.Abstractions;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
@@ -102,6 +104,32 @@ public sealed class SignInAndAccountTests : IClassFixture<ConsoleFactory>
         // The new password passes the password step; the old one no longer does.
         Assert.Equal("/account/login-2fa", (await PasswordStepAsync("totp-user@mylan.test", "Changed-Passw0rd!")).Response.Headers.Location?.ToString());
         Assert.Equal(HttpStatusCode.OK, (await PasswordStepAsync("totp-user@mylan.test", Password)).Response.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_password_grant_issues_tokens_only_for_the_right_password()
+    {
+        await CreateUserAsync("grant-user");
+        using (var scope = _factory.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IOpenIddictApplicationManager>().CreateAsync(new OpenIddictApplicationDescriptor
+            {
+                ClientId = "password-grant-client",
+                ClientType = OpenIddictConstants.ClientTypes.Public,
+                Permissions = { OpenIddictConstants.Permissions.Endpoints.Token, OpenIddictConstants.Permissions.GrantTypes.Password },
+            });
+        using var client = _factory.CreateAdminClient();
+        Task<HttpResponseMessage> TokenAsync(string password) => client.PostAsync("/connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password",
+            ["client_id"] = "password-grant-client",
+            ["username"] = "grant-user@mylan.test",
+            ["password"] = password,
+        }));
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await TokenAsync("Not-the-Passw0rd!")).StatusCode);
+        var issued = await TokenAsync(Password);
+        Assert.Equal(HttpStatusCode.OK, issued.StatusCode);
+        Assert.True((await issued.Content.ReadFromJsonAsync<JsonElement>()).TryGetProperty("access_token", out _));
     }
 
     [Fact]

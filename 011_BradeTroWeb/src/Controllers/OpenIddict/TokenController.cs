@@ -1,9 +1,11 @@
 using System.Security.Claims;
+using MelneVex.Identity.Application.Authentication.Commands.Login;
 using MelneVex.Identity.Application.Common.Interfaces;
 using MelneVex.Identity.Domain.Roles;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
 using BradeTro.Web.Services.Identity;
+using MediatR;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -29,6 +31,7 @@ public class TokenController : Controller
     private readonly IOpenIddictScopeManager _scopeManager;
     private readonly IUserRepository _userRepository;
     private readonly IdentityDbContext _dbContext;
+    private readonly ISender _sender;
 
     public TokenController(
         ILogger<TokenController> logger,
@@ -36,7 +39,8 @@ public class TokenController : Controller
         IOpenIddictAuthorizationManager authorizationManager,
         IOpenIddictScopeManager scopeManager,
         IUserRepository userRepository,
-        IdentityDbContext dbContext)
+        IdentityDbContext dbContext,
+        ISender sender)
     {
         _logger = logger;
         _applicationManager = applicationManager;
@@ -44,6 +48,7 @@ public class TokenController : Controller
         _scopeManager = scopeManager;
         _userRepository = userRepository;
         _dbContext = dbContext;
+        _sender = sender;
     }
 
     /// <summary>
@@ -96,6 +101,12 @@ public class TokenController : Controller
         var user = await _userRepository.GetByEmailAsync(email);
         
         if (user == null || !user.IsActive)
+        {
+            return Forbid(OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
+        }
+
+        // The password is checked as the form login checks it: lockout, hash, failed attempts counted.
+        if (!(await _sender.Send(new LoginCommand(request.Username ?? string.Empty, request.Password ?? string.Empty))).Success)
         {
             return Forbid(OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
         }
