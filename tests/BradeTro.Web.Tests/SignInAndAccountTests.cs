@@ -5,7 +5,8 @@
  * /account/sessions lists; a profile save is stored and read back; the reset page sets a password
  * that then signs in and refuses a wrong token; an external OpenID Connect provider's challenge
  * stays behind the social-login gate, and with the gate open its DynamicOidc scheme is found and
- * sends the browser to the provider; the Google button and handler follow one setting; and on
+ * sends the browser to the provider; the Google button and handler follow one setting; an external
+ * sign-in takes an existing account by email only when the provider marks the email verified; and on
  * PostgreSQL the connection count stays bounded over many requests.
  */
 using System.Net;
@@ -23,8 +24,8 @@ using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Services.Services;
-using OpenIddict.Abstractions;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Hosting;
@@ -32,6 +33,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using OpenIddict.Abstractions;
 
 namespace BradeTro.Web.Tests;
 
@@ -287,6 +290,30 @@ public sealed class ExternalSignInTests : IClassFixture<SocialLoginConsoleFactor
 
         var scheme = await _factory.Services.GetRequiredService<IAuthenticationSchemeProvider>().GetSchemeAsync("DynamicOidc-corp");
         Assert.Equal("Corp SSO", scheme?.DisplayName);
+    }
+
+    [Fact]
+    public async Task An_external_sign_in_takes_an_existing_account_by_email_only_when_the_provider_verified_it()
+    {
+        using (var scope = _factory.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ISender>().Send(new CreateUserCommand("linked-user@mylan.test", "linked-user", "Initial-Passw0rd!", "First", "Last"));
+
+        // The callback reads what the provider's handler stored in the external cookie.
+        async Task<string?> CallbackAsync(params Claim[] extra)
+        {
+            var ticket = new AuthenticationTicket(new ClaimsPrincipal(new ClaimsIdentity(
+                [new Claim(ClaimTypes.NameIdentifier, "corp-42"), new Claim(ClaimTypes.Email, "linked-user@mylan.test"), .. extra], "corp")),
+                new AuthenticationProperties { Items = { [".AuthScheme"] = "corp" } }, "ExternalCookie");
+            var cookie = _factory.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get("ExternalCookie").TicketDataFormat.Protect(ticket);
+            using var client = _factory.CreateAdminClient();
+            client.DefaultRequestHeaders.Add("Cookie", "SSO.External=" + cookie);
+            return (await client.GetAsync("/external-login/callback")).Headers.Location?.ToString();
+        }
+
+        Assert.Equal("/account/login?error=email_not_verified", await CallbackAsync());
+        Assert.Equal("/", await CallbackAsync(new Claim("email_verified", "true")));
+        // Linked now, the same external login signs in again without the claim.
+        Assert.Equal("/", await CallbackAsync());
     }
 
     private static int FreePort()

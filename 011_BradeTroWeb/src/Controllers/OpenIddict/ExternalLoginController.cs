@@ -2,10 +2,11 @@
  * Runs the browser side of external sign-in. Challenge checks the license, resolves the provider
  * to Google, Microsoft or a DynamicOidc-<name> scheme, and starts the handshake. Callback reads
  * the outcome from the ExternalCookie scheme, finds or auto-provisions the local user by email,
- * links the external login, then issues the main cookie and drops the external one. The provider
- * name travels from Challenge to Callback in the .AuthScheme property, and both methods query the
- * same active IdP list through MediatR. Every failure ends as a redirect to /account/login with an
- * error code instead of an error status.
+ * links the external login (to an existing account only when the provider marks the email
+ * verified or the login is linked already), then issues the main cookie and drops the external
+ * one. The provider name travels from Challenge to Callback in the .AuthScheme property, and both
+ * methods query the same active IdP list through MediatR. Every failure ends as a redirect to
+ * /account/login with an error code instead of an error status.
  */
 using MelneVex.Identity.Application.Common.Interfaces;
 using MelneVex.Identity.Application.IdentityProviders.Queries;
@@ -36,13 +37,15 @@ public class ExternalLoginController : Controller
     private readonly ILicenseService _licenseService;
     private readonly DynamicOidcSchemes _dynamicOidcSchemes;
     private readonly IExternalIdpRepository _externalIdps;
+    private readonly IUserRepository _users;
 
-    public ExternalLoginController(ISender sender, ILicenseService licenseService, DynamicOidcSchemes dynamicOidcSchemes, IExternalIdpRepository externalIdps)
+    public ExternalLoginController(ISender sender, ILicenseService licenseService, DynamicOidcSchemes dynamicOidcSchemes, IExternalIdpRepository externalIdps, IUserRepository users)
     {
         _sender = sender;
         _licenseService = licenseService;
         _dynamicOidcSchemes = dynamicOidcSchemes;
         _externalIdps = externalIdps;
+        _users = users;
     }
 
     /// <summary>
@@ -212,6 +215,15 @@ public class ExternalLoginController : Controller
         }
         else
         {
+            // An existing account is taken by email only when the provider marks that email
+            // verified; a login linked to it before signs in as it did.
+            var linked = !string.IsNullOrEmpty(providerKey)
+                && (await _users.GetByExternalLoginAsync(provider, providerKey, HttpContext.RequestAborted))?.Id.Value == user.Id;
+            if (!linked && !(bool.TryParse(authenticateResult.Principal.FindFirst("email_verified")?.Value, out var verified) && verified))
+            {
+                return Redirect("/account/login?error=email_not_verified");
+            }
+
             // Existing user — ensure ExternalLogin record exists
             if (!string.IsNullOrEmpty(providerKey))
             {

@@ -83,6 +83,7 @@ public class LoginModel : PageModel
             {
                 "external_login_failed" => "External login failed. Please try again.",
                 "no_email_from_provider" => "Could not get email from external provider.",
+                "email_not_verified" => "The external provider did not confirm this email. Sign in with your password.",
                 "registration_disabled" => "Self-registration is not enabled.",
                 "domain_not_allowed" => "Your email domain is not allowed for registration.",
                 "account_deactivated" => "Your account has been deactivated.",
