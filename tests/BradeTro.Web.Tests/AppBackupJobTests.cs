@@ -3,11 +3,13 @@
  * console's services and the Docker Engine stand-in) makes a job for an installed app with a local
  * folder target in its job dialog and runs it with Run now; the run is recorded as a manual run
  * that succeeded, with the snapshot folder the restore reads back. And a second run of a job to a
- * restic repository (Debian's restic) backs up into the repository that the first run made.
+ * restic repository (Debian's restic) backs up into the repository that the first run made. A run
+ * cancelled while it collects still runs the app's post-backup (thaw) hook.
  */
 using Bunit;
 using BradeTro.Web.Components.Pages.Admin.AppBackup;
 using BradeTro.Web.Services.AppBackup;
+using BradeTro.Web.Services.OpsAlerts;
 using MelneVex.Platform.Services.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -73,6 +75,23 @@ public sealed class AppBackupJobTests : IClassFixture<EngineConsoleFactory>
         var second = await runner.RunJobAsync(job, "manual", CancellationToken.None);
 
         Assert.Equal("success", (await _factory.Services.GetRequiredService<IAppBackupRunStore>().GetAsync(second.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task A_run_cancelled_while_it_collects_still_thaws_the_app()
+    {
+        await _factory.DeployAsync("wiki-3");
+        var composeDir = await _factory.Services.GetRequiredService<IInstancePathResolver>().GetComposeDirAsync("wiki-3");
+        await File.AppendAllTextAsync(Path.Combine(composeDir, ".env"), "\nMELNEVEX_BACKUP_POST_COMMAND=echo thawed\n");
+        var target = new AppBackupTarget { Name = "thaw-folder", Type = "local", Path = Path.Combine(_factory.Root, "thaw-backups") };
+        await _factory.Services.GetRequiredService<IAppBackupTargetStore>().CreateAsync(target);
+        var job = await _factory.Services.GetRequiredService<IAppBackupJobStore>().CreateAsync(
+            new AppBackupJob { InstanceId = "wiki-3", DisplayName = "Wiki thaw", TargetIds = [target.Id] });
+
+        // The token is cancelled (a shutdown), so collecting stops; the thaw hook must still run.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            _factory.Services.GetRequiredService<AppBackupRunner>().RunJobAsync(job, "manual", new CancellationToken(canceled: true)));
+        Assert.DoesNotContain(_factory.Services.GetRequiredService<OpsAlertService>().GetAll(), a => a.Title == "Backup thaw failed");
     }
 
     private static async Task<T> WaitForAsync<T>(Func<Task<T?>> probe)

@@ -146,8 +146,9 @@ public sealed class AppBackupRunner
                 try
                 {
                     // Runs whether or not a pre-hook existed; thawed false means no post-hook is
-                    // declared.
-                    var (thawed, output) = await _hooks.RunHookAsync(job.InstanceId, pre: false, ct);
+                    // declared. Not given the run's token, so a cancelled run still thaws (the hook
+                    // keeps its own time limit).
+                    var (thawed, output) = await _hooks.RunHookAsync(job.InstanceId, pre: false, CancellationToken.None);
                     if (thawed) _logger.LogInformation("post-backup hook: {Output}", output);
                 }
                 catch (Exception thawEx)
