@@ -3,14 +3,17 @@
  * path each one guards: API keys (create, list, empty name), key introspection (owner lookup, wrong
  * service token), portal keys (the user's own keys, refused without a user id), licence hub
  * (customer of a key, unknown key), deploy (admin-only, unknown job), metrics and webhooks, and
- * dynamic client registration under the RFC 7591 field names (a wrong admin token refused), and
- * an uploaded update package, staged and then reported by the update check.
+ * dynamic client registration under the RFC 7591 field names (a wrong admin token refused), a
+ * generated admin token kept out of appsettings.json (so deleting its file rotates it), and an
+ * uploaded update package, staged and then reported by the update check.
  */
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BradeTro.Web.Services.Identity;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BradeTro.Web.Tests;
 
@@ -175,5 +178,16 @@ public sealed class ApiTests : IClassFixture<ConsoleFactory>
         var stored = await (await client.SendAsync(read)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("https://wiki.example.test/cb", stored.GetProperty("redirect_uris")[0].GetString());
         Assert.Equal("wiki", stored.GetProperty("metadata").GetProperty("melnevex_app_id").GetString());
+    }
+
+    [Fact]
+    public void A_generated_admin_token_stays_out_of_appsettings_json_so_deleting_its_file_rotates_it()
+    {
+        var dataPath = Path.Combine(_factory.Root, "token-rotation");
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["MelneVex:DataPath"] = dataPath }).Build();
+        var token = new SsoAdminTokenService(NullLogger<SsoAdminTokenService>.Instance, config).Token;
+        Assert.Equal(token, File.ReadAllText(Path.Combine(dataPath, ".sso-admin-token")));
+        // appsettings.json outranks the token file at the next start.
+        Assert.DoesNotContain(token, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
     }
 }

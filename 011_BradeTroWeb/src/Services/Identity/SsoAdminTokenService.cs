@@ -2,9 +2,11 @@
  * Resolves one SSO admin token when the service is constructed and keeps it for the life of the
  * instance. Sources are tried in order: a non-blank SSO:AdminToken setting, then a non-blank
  * .sso-admin-token file under MelneVex:DataPath, then a new random token written to that file. On
- * every successful path the token is mirrored into the in-memory configuration root and into the
- * appsettings.json in the application base directory, so later reads of SSO:AdminToken return the
- * same value. Construction throws when no token is configured and DataPath is missing.
+ * every successful path the token is mirrored into the in-memory configuration root, so later reads
+ * of SSO:AdminToken return the same value; only a configured token is also mirrored into the
+ * appsettings.json in the application base directory, since a file or generated token written there
+ * would outrank the file at the next start and deleting the file would never rotate it.
+ * Construction throws when no token is configured and DataPath is missing.
  */
 using MelneVex.Platform.Services.Services;
 using System.Text.Json;
@@ -40,7 +42,7 @@ public class SsoAdminTokenService
 
             // The token is mirrored even when it came from configuration, so the on-disk
             // appsettings.json stays aligned with the value in use.
-            MirrorToPeers(_currentToken);
+            MirrorToPeers(_currentToken, toAppsettings: true);
             return;
         }
 
@@ -75,7 +77,7 @@ public class SsoAdminTokenService
                     _logger.LogInformation(
                         "SsoAdminTokenService: using token from {Source}", _source);
 
-                    MirrorToPeers(_currentToken);
+                    MirrorToPeers(_currentToken, toAppsettings: false);
                     return;
                 }
             }
@@ -123,7 +125,7 @@ public class SsoAdminTokenService
         }
 
         // Mirroring happens whether or not the shared file was written.
-        MirrorToPeers(_currentToken);
+        MirrorToPeers(_currentToken, toAppsettings: false);
 
         _logger.LogInformation(
             "SsoAdminTokenService: generated new SSO admin token (64 hex chars) and stored at {Path}. " +
@@ -133,9 +135,9 @@ public class SsoAdminTokenService
 
     /// <summary>
     /// Mirror the resolved token into the in-memory IConfiguration
-    /// and into the local appsettings.json.
+    /// and, when <paramref name="toAppsettings"/> is set, into the local appsettings.json.
     /// </summary>
-    private void MirrorToPeers(string token)
+    private void MirrorToPeers(string token, bool toAppsettings)
     {
         // 1) In-memory IConfiguration.
         if (_config is Microsoft.Extensions.Configuration.IConfigurationRoot root)
@@ -147,6 +149,8 @@ public class SsoAdminTokenService
         }
 
         // 2) Local appsettings.json on disk.
+        if (!toAppsettings)
+            return;
         try
         {
             var binDir = AppContext.BaseDirectory;
