@@ -3,7 +3,8 @@
  * code changes their password; the token endpoint's password grant refuses a wrong password; API
  * keys record who created them; a sign-in adds a session that
  * /account/sessions lists; a profile save is stored and read back; the reset page sets a password
- * that then signs in and refuses a wrong token; an external OpenID Connect provider's challenge
+ * that then signs in and refuses a wrong token; a security key registered on its page is stored
+ * with the authenticator's attestation; an external OpenID Connect provider's challenge
  * stays behind the social-login gate, and with the gate open its DynamicOidc scheme is found and
  * sends the browser to the provider; the Google button and handler follow one setting; an external
  * sign-in takes an existing account by email only when the provider marks the email verified; and on
@@ -13,6 +14,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
+using BradeTro.Web.Components.Identity;
 using BradeTro.Web.Services.Portal;
 using Bunit;
 using MediatR;
@@ -21,6 +23,7 @@ using MelneVex.Identity.Application.Users.Commands.CreateUser;
 using MelneVex.Identity.Application.Users.Commands.Mfa;
 using MelneVex.Identity.Application.Users.Queries.GetUserById;
 using MelneVex.Identity.Application.Users.Queries.GetUserForAuth;
+using MelneVex.Identity.Application.WebAuthn.Queries;
 using MelneVex.Identity.Domain.Users;
 using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Services.Services;
@@ -213,6 +216,40 @@ public sealed class SignInAndAccountTests : IClassFixture<ConsoleFactory>
             page.WaitForAssertion(() => Assert.Contains(expected, page.Markup));
         }
         using var _ = await SignedInAsync("reset-user@mylan.test", "Reset-Passw0rd!");
+    }
+
+    [Fact]
+    public async Task A_security_key_registered_on_its_page_is_stored()
+    {
+        var id = await CreateUserAsync("key-user");
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        context.AddAuthorization().SetAuthorized("key-user").SetClaims(new Claim("sub", id.ToString()), new Claim("name", "key-user"));
+        // The edition gate shows its content; the browser's authenticator is the software key,
+        // answering the challenge of the options that the page hands to the browser.
+        context.ComponentFactories.AddStub<LicenseGate>(gate => gate.Get(g => g.ChildContent)!);
+        using var passkey = new MelneVex.Identity.Infrastructure.Tests.SoftwareAuthenticator();
+        context.JSInterop.SetupModule("PublicKeyCredential.parseCreationOptionsFromJSON", _ => true);
+        var toJson = context.JSInterop.SetupModule("navigator.credentials.create", _ => true).Setup<JsonElement>("toJSON");
+        var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
+        var page = context.Render(builder =>
+        {
+            builder.OpenComponent<MudBlazor.MudDialogProvider>(0);
+            builder.CloseComponent();
+            builder.OpenComponent<BradeTro.Web.Pages.Account.SecurityKeys>(1);
+            builder.CloseComponent();
+        });
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == loc["RegisterNewKey"]).Click());
+        page.WaitForAssertion(() => Assert.Single(context.JSInterop.Invocations["PublicKeyCredential.parseCreationOptionsFromJSON"]));
+        var options = (JsonElement)context.JSInterop.Invocations["PublicKeyCredential.parseCreationOptionsFromJSON"][0].Arguments[0]!;
+        toJson.SetResult(JsonSerializer.Deserialize<JsonElement>(passkey.Register(
+            Convert.ToBase64String(System.Buffers.Text.Base64Url.DecodeFromChars(options.GetProperty("challenge").GetString())))));
+        page.WaitForAssertion(() => page.Find(".mud-dialog input").Change("Desk key"));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == loc["Register"]).Click();
+
+        page.WaitForAssertion(() => Assert.Contains(loc["SecurityKeyRegistered"], page.Markup));
+        Assert.Equal("Desk key", Assert.Single(await SendAsync(new GetWebAuthnCredentialsQuery(id))).Name);
     }
 
     [Fact]

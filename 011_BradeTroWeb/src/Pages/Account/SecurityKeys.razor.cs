@@ -4,11 +4,12 @@
  * id is read from the "sub" claim and the list is loaded through a MediatR query. The markup is
  * built by hand with RenderTreeBuilder from the component's private fields, so each field change
  * shows up on the next render. Registration has two steps: StartRegistration gets a challenge from
- * the WebAuthn service and opens the name dialog, then CompleteRegistration sends the name with
- * the pending values and reloads the list. Deletion sends a MediatR command and reloads on
- * success. Every failure is logged and shown in the error alert, and busy flags disable the
- * matching buttons while a call runs.
+ * the WebAuthn service, has the browser's authenticator create the key and opens the name dialog,
+ * then CompleteRegistration sends the name with the pending values and reloads the list. Deletion
+ * sends a MediatR command and reloads on success. Every failure is logged and shown in the error
+ * alert, and busy flags disable the matching buttons while a call runs.
  */
+using System.Text.Json;
 using MelneVex.Identity.Application.Common.Interfaces;
 using MelneVex.Identity.Application.WebAuthn.Commands;
 using MelneVex.Identity.Application.WebAuthn.DTOs;
@@ -25,6 +26,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
+using Microsoft.JSInterop;
 using MudBlazor;
 
 namespace BradeTro.Web.Pages.Account;
@@ -42,6 +44,7 @@ public class SecurityKeys : ComponentBase
     [Inject] private AuthenticationStateProvider AuthState { get; set; } = default!;
     [Inject] private ILocalizationService Loc { get; set; } = default!;
     [Inject] private ISender Sender { get; set; } = default!;
+    [Inject] private IJSRuntime JS { get; set; } = default!;
 
     [Inject] private UserErrorHandler ErrorHandler { get; set; } = default!;
     [Inject] private ILogger<SecurityKeys> Logger { get; set; } = default!;
@@ -555,8 +558,8 @@ Logger.LogError(ex, "[Account.SecurityKeys] LoadCredentials: {ExType}: {ExMessag
     }
 
     /// <summary>
-    /// First registration step. It asks the service for a challenge, stores it, and opens the
-    /// dialog with an empty name.
+    /// First registration step. It asks the service for a challenge, stores it, has the browser's
+    /// authenticator create the key from the options, and opens the dialog with an empty name.
     /// </summary>
     private async Task StartRegistration()
     {
@@ -572,9 +575,14 @@ Logger.LogError(ex, "[Account.SecurityKeys] LoadCredentials: {ExType}: {ExMessag
             var username = authState.User.FindFirst("name")?.Value ?? "";
             var displayName = authState.User.FindFirst("FullName")?.Value ?? username;
 
-            // Only result.Challenge is kept from the result; it is stored for the completion step.
+            // The challenge is stored for the completion step; the options go to the browser.
             var result = await WebAuthnService.BeginRegistrationAsync(_currentUserId, username, displayName);
             _pendingChallenge = result.Challenge;
+            // The browser turns the options JSON into its create options, the authenticator makes
+            // the key, and the credential's JSON form is the attestation sent on Register.
+            await using var options = await JS.InvokeAsync<IJSObjectReference>("PublicKeyCredential.parseCreationOptionsFromJSON", JsonSerializer.Deserialize<JsonElement>(result.OptionsJson));
+            await using var credential = await JS.InvokeAsync<IJSObjectReference>("navigator.credentials.create", new { publicKey = options });
+            _pendingAttestationResponse = (await credential.InvokeAsync<JsonElement>("toJSON")).GetRawText();
 
             // Show dialog for key name
             _showNameDialog = true;
