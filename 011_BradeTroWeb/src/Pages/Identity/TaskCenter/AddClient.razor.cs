@@ -72,6 +72,11 @@ public partial class AddClient
     /// _customScopes is empty.
     /// </summary>
     private List<string> _existingScopes = new();
+    /// <summary>
+    /// Lets one scope listing run at a time: each clears and fills _existingScopes through the
+    /// scope manager's database context, which two listings cannot share at once.
+    /// </summary>
+    private readonly SemaphoreSlim _scopeListing = new(1, 1);
 
     // Client
     private string _clientId = "";
@@ -159,12 +164,22 @@ public partial class AddClient
             .Select(g => new AccessGroupInfo(g.Id, g.Name, g.Description)).ToList();
     }
 
-    private void SelectExistingApi(ApiResourceInfo api)
+    private async Task SelectExistingApi(ApiResourceInfo api)
     {
         _selectedExistingApi = api.Name;
         // Clears the typed name so the summary and the scope prefix show only the selected API.
         _apiResourceName = "";
-        LoadExistingScopesForApi(api.Name);
+        // A pick made while an earlier pick's listing still runs waits for it, so the last pick's
+        // scopes are the ones kept.
+        await _scopeListing.WaitAsync();
+        try
+        {
+            await LoadExistingScopesForApi(api.Name);
+        }
+        finally
+        {
+            _scopeListing.Release();
+        }
     }
 
     private async Task LoadExistingScopesForApi(string apiName)
