@@ -353,14 +353,12 @@ public class Index : ComponentBase
             paper.AddComponentParameter(15, "MaximumFileCount", 1);
             paper.AddAttribute(16, "ActivatorContent", (RenderFragment)(upload =>
             {
-                upload.OpenElement(0, "ActivatorContent");
                 upload.OpenComponent<MudButton>(1);
                 upload.AddComponentParameter(2, "Variant", Variant.Outlined);
                 upload.AddComponentParameter(3, "Color", Color.Primary);
                 upload.AddComponentParameter(4, "StartIcon", CloudUploadIcon);
                 upload.AddAttribute(5, "ChildContent", (RenderFragment)(text => text.AddContent(0, Loc["SelectSqlFile"])));
                 upload.CloseComponent();
-                upload.CloseElement();
             }));
             paper.CloseComponent();
 
