@@ -4,8 +4,8 @@
  * page that throws answers 500 or the error boundary's error UI), and where the group's pages
  * list stored records, a record written first shows up on its page. Plus the sign-in page
  * refusing an empty password, the API resource form refusing a name outside its pattern, the
- * audit log search starting at page 1 and the infra inventory reporting a recorded NATS user that
- * the users conf lacks as missing.
+ * audit log search starting at page 1, the infra inventory reporting a recorded NATS user that
+ * the users conf lacks as missing, and bulk creation following its deactivated switch.
  */
 using System.Net;
 using System.Text.RegularExpressions;
@@ -16,6 +16,7 @@ using Bunit;
 using MediatR;
 using MelneVex.Identity.Application.ApiResources.Queries;
 using MelneVex.Identity.Application.Departments.Commands.CreateDepartment;
+using MelneVex.Identity.Application.Users.Queries.GetUserById;
 using MelneVex.Identity.Domain.Audit;
 using MelneVex.Identity.Infrastructure.Persistence;
 using MelneVex.Platform.Domain.Entities;
@@ -84,6 +85,21 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
         page.FindAll("button").Last().Click();
         page.WaitForAssertion(() => Assert.Contains("Name can only contain letters", page.Markup));
         Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<ISender>().Send(new ListApiResourcesQuery()), r => r.Name == "bad name-api");
+    }
+
+    [Fact]
+    public async Task Bulk_created_users_with_the_deactivated_switch_turned_off_are_active()
+    {
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        var page = context.Render<BradeTro.Web.Pages.Identity.Users.BulkCreate>();
+        page.Find("textarea").Change("bulk.active@mylan.test, Bea, Active");
+        page.Find(".mud-switch input").Change(false);
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Create users").Click();
+
+        var edit = page.WaitForElement("a[href$='/edit']").GetAttribute("href")!;
+        var user = await scope.ServiceProvider.GetRequiredService<ISender>().Send(new GetUserByIdQuery(Guid.Parse(edit.Split('/')[3])));
+        Assert.True(user!.IsActive);
     }
 
     [Fact]

@@ -1,10 +1,10 @@
 /*
- * Turns each bulk entry into a deactivated user with a generated password and records a result for
- * every entry instead of stopping at the first failure. Handle loads the password options once and
- * calls CreateOneAsync for each entry. CreateOneAsync checks that the email and username are free,
- * builds the user from ResolveUsername and GeneratePassword, and adds it to the repository.
- * Nothing is persisted until the single SaveChangesAsync after the loop, so one save call covers
- * every staged user.
+ * Turns each bulk entry into a user with a generated password, deactivated unless the command says
+ * otherwise, and records a result for every entry instead of stopping at the first failure.
+ * Handle loads the password options once and calls CreateOneAsync for each entry. CreateOneAsync
+ * checks that the email and username are free, builds the user from ResolveUsername and
+ * GeneratePassword, and adds it to the repository. Nothing is persisted until the single
+ * SaveChangesAsync after the loop, so one save call covers every staged user.
  */
 using System.Linq;
 using System.Security.Cryptography;
@@ -18,8 +18,9 @@ namespace MelneVex.Identity.Application.Users.Commands.BulkCreateUsers;
 
 /// <summary>
 /// Administrative mass uploading of identities. Each entry only needs an email address;
-/// the other columns are optional. Every created user is DEACTIVATED and has a random
-/// password assigned — they cannot log in until an administrator activates them.
+/// the other columns are optional. Every created user has a random password assigned and,
+/// unless Deactivated is false, is DEACTIVATED — they cannot log in until an administrator
+/// activates them.
 /// </summary>
 public sealed record BulkUserEntry(
     string Email,
@@ -28,7 +29,7 @@ public sealed record BulkUserEntry(
     string? Department = null,
     string? Username = null);
 
-public sealed record BulkCreateUsersCommand(IReadOnlyList<BulkUserEntry> Entries)
+public sealed record BulkCreateUsersCommand(IReadOnlyList<BulkUserEntry> Entries, bool Deactivated = true)
     : ICommand<IReadOnlyList<BulkCreateUserResult>>;
 
 public sealed record BulkCreateUserResult(string Email, bool Created, Guid? UserId, string? Error);
@@ -73,7 +74,7 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
             // and the remaining entries are still processed.
             try
             {
-                var result = await CreateOneAsync(entry, passwordOptions, cancellationToken);
+                var result = await CreateOneAsync(entry, request.Deactivated, passwordOptions, cancellationToken);
                 results.Add(result);
             }
             catch (Exception ex)
@@ -92,6 +93,7 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
 
     private async Task<BulkCreateUserResult> CreateOneAsync(
         BulkUserEntry entry,
+        bool deactivated,
         PasswordOptions passwordOptions,
         CancellationToken ct)
     {
@@ -117,12 +119,12 @@ public class BulkCreateUsersCommandHandler : IRequestHandler<BulkCreateUsersComm
         var user = User.Create(email, username, password, phone, entry.FirstName, entry.LastName);
         user.SetDepartment(entry.Department);
         user.SetGroups([]);
-        user.Deactivate(); // Identity stays inactive until an administrator activates it.
+        if (deactivated) user.Deactivate(); // Identity stays inactive until an administrator activates it.
 
         _batchEmails.Add(emailKey);
         _batchUsernames.Add(username.Value);
         _userRepository.Add(user);
-        _logger.LogInformation("[USER] Bulk-created deactivated user {Email}", entry.Email);
+        _logger.LogInformation("[USER] Bulk-created user {Email} (deactivated: {Deactivated})", entry.Email, deactivated);
 
         return new BulkCreateUserResult(entry.Email, true, user.Id.Value, null);
     }

@@ -51,8 +51,8 @@ public class BulkCreate : ComponentBase
     /// </summary>
     private string _rawLines = "";
     /// <summary>
-    /// Bound to the switch in BuildSubmitRow; both tabs call that method, so they share this one
-    /// value.
+    /// Bound to the switch in BuildSubmitRow and sent with either tab's command; both tabs call
+    /// that method, so they share this one value.
     /// </summary>
     private bool _createDeactivated = true;
     /// <summary>
@@ -144,7 +144,7 @@ public class BulkCreate : ComponentBase
             // Read once into a local because every read of _parsedEntries parses the text again.
             var entries = _parsedEntries;
             if (entries.Count == 0) return;
-            var results = await Sender.Send(new BulkCreateUsersCommand(entries));
+            var results = await Sender.Send(new BulkCreateUsersCommand(entries, _createDeactivated));
             _results = results;
         }
         catch (System.Exception ex)
@@ -185,7 +185,7 @@ public class BulkCreate : ComponentBase
                 entries.Add(new BulkUserEntry(
                     Email: $"{prefix}{i}@example.com"));
             }
-            var results = await Sender.Send(new BulkCreateUsersCommand(entries));
+            var results = await Sender.Send(new BulkCreateUsersCommand(entries, _createDeactivated));
             _results = results;
         }
         catch (System.Exception ex)
