@@ -5,7 +5,8 @@
  * list stored records, a record written first shows up on its page. Plus the sign-in page
  * refusing an empty password, the API resource form refusing a name outside its pattern, the
  * audit log search starting at page 1, the infra inventory reporting a recorded NATS user that
- * the users conf lacks as missing, and bulk creation following its deactivated switch.
+ * the users conf lacks as missing, bulk creation following its deactivated switch and the
+ * storage page asking for a restart after a save.
  */
 using System.Net;
 using System.Text.RegularExpressions;
@@ -196,6 +197,21 @@ public sealed class PageGroupTests : IClassFixture<ConsoleFactory>
             Assert.Contains(drift, d => d.Name == "melnevex_inventory_test" && d.Drift == InfraDriftKind.Missing);
             Assert.DoesNotContain(drift, d => d.Name == "melnevex_inventory_kept");
         });
+    }
+
+    [Fact]
+    public async Task The_storage_page_asks_for_a_restart_after_a_new_endpoint_is_saved()
+    {
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        var page = context.Render<BradeTro.Web.Components.Pages.Admin.Infra.Storage>();
+        Assert.Contains("No restart needed", page.Markup);
+
+        page.Find("input").Change("http://files.mylan.test:9000");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Restart required", page.Markup));
+        Assert.Contains("http://files.mylan.test:9000", page.Markup);
     }
 
     [Fact]

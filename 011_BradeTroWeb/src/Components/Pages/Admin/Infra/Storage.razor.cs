@@ -61,11 +61,12 @@ public class Storage : ComponentBase
     private bool _saving;
     private string _endpoint = "";
     /// <summary>
-    /// The snapshot and _bootValue start at the default so the page has a value to render before
-    /// LoadCurrent runs; LoadCurrent then sets both to the same value.
+    /// The snapshot starts at the default so the page has a value to render before LoadCurrent
+    /// runs; the first LoadCurrent since the program started sets it and _bootValue to the same
+    /// value, later ones (after a save, or on another visit) move only the snapshot.
     /// </summary>
     private string _currentEffective = _defaultEndpoint;
-    private string _bootValue = _defaultEndpoint;
+    private static string? _bootValue;
 
     /// <summary>
     /// Sequence numbers are hard-coded and unique within the method so the renderer can match
@@ -356,13 +357,15 @@ public class Storage : ComponentBase
         // placeholder rather than holding a null.
         _endpoint = SystemConfig.GetAsync(ConfigKey) ?? "";
         var stored = SystemConfig.GetAsync(ConfigKey);
-        _bootValue = !string.IsNullOrWhiteSpace(stored) ? stored : _defaultEndpoint;
-        _currentEffective = _bootValue;
+        _currentEffective = !string.IsNullOrWhiteSpace(stored) ? stored : _defaultEndpoint;
+        // Only the first load since the program started takes the boot value; later loads leave
+        // it, because a saved value applies only after a restart.
+        _bootValue ??= _currentEffective;
         // The comparison is ordinal, so differences in case or in surrounding whitespace count as
-        // differences. When the row holds a non-blank value, both sides equal that value and the
-        // flag is false.
+        // differences. The flag is true once a save has changed the effective value from the one
+        // in effect since the program started.
         _needsRestart = !string.Equals(
-            _endpoint,
+            _bootValue,
             _currentEffective,
             StringComparison.Ordinal);
     }
