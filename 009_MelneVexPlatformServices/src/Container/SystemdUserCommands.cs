@@ -47,33 +47,25 @@ public static class SystemdUserCommands
 
     /// <summary>Runs the command and returns stdout followed by stderr. A command that cannot be
     /// started returns the reason as text.</summary>
-    public static async Task<string> RunCaptureAsync(ILogger logger, string fileName, string arguments, string homeDir, CancellationToken ct = default)
-    {
-        try
-        {
-            var (_, output) = await ExecuteAsync(new ProcessStartInfo(fileName, arguments), homeDir, ct);
-            return output;
-        }
-        catch (Win32Exception ex)
-        {
-            logger.LogDebug(ex, "[systemd] could not start {File}", fileName);
-            return $"could not start {fileName}: {ex.Message}";
-        }
-    }
+    public static Task<string> RunCaptureAsync(ILogger logger, string fileName, string arguments, string homeDir, CancellationToken ct = default)
+        => CaptureAsync(logger, new ProcessStartInfo(fileName, arguments), homeDir, ct);
 
     /// <summary>As the overload above, but each argument reaches the program whole, so a path
     /// holding spaces stays one argument.</summary>
-    public static async Task<string> RunCaptureAsync(ILogger logger, string fileName, IEnumerable<string> arguments, string homeDir, CancellationToken ct = default)
+    public static Task<string> RunCaptureAsync(ILogger logger, string fileName, IEnumerable<string> arguments, string homeDir, CancellationToken ct = default)
+        => CaptureAsync(logger, new ProcessStartInfo(fileName, arguments), homeDir, ct);
+
+    private static async Task<string> CaptureAsync(ILogger logger, ProcessStartInfo psi, string homeDir, CancellationToken ct)
     {
         try
         {
-            var (_, output) = await ExecuteAsync(new ProcessStartInfo(fileName, arguments), homeDir, ct);
+            var (_, output) = await ExecuteAsync(psi, homeDir, ct);
             return output;
         }
         catch (Win32Exception ex)
         {
-            logger.LogDebug(ex, "[systemd] could not start {File}", fileName);
-            return $"could not start {fileName}: {ex.Message}";
+            logger.LogDebug(ex, "[systemd] could not start {File}", psi.FileName);
+            return $"could not start {psi.FileName}: {ex.Message}";
         }
     }
 
