@@ -162,6 +162,10 @@ public sealed class NatsUserRegistry
     private static string RenderSubjectList(IReadOnlyList<string> subjects) =>
         string.Join(", ", subjects.Select(s => "\"" + s + "\""));
 
+    /// <summary>The conf under MelneVex:DataPath (default /data) that the nats server loads.</summary>
+    public static string ConfPath(IConfiguration config) =>
+        Path.Combine(config["MelneVex:DataPath"] ?? "/data", ConfRelativePath.Replace('/', Path.DirectorySeparatorChar));
+
     /// <summary>
     /// Renders the registry and writes it to the conf — content-gated (a
     /// byte-identical re-render writes nothing). An empty registry still
@@ -171,8 +175,7 @@ public sealed class NatsUserRegistry
     /// </summary>
     public async Task<bool> WriteConfAsync(CancellationToken ct = default)
     {
-        var dataPath = _config["MelneVex:DataPath"] ?? "/data";
-        var confPath = Path.Combine(dataPath, ConfRelativePath.Replace('/', Path.DirectorySeparatorChar));
+        var confPath = ConfPath(_config);
 
         var users = await CollectAsync(ct);
         var adminPassword = PlatformSecrets.ResolveNatsAdminPassword(_config, _logger);

@@ -419,8 +419,7 @@ public sealed class InfraInventoryService : IInfraInventoryService
 
             // No monitoring endpoint lists the configured users, so a recorded user is present
             // when the users conf that the server loads (NatsUserRegistry's) names it.
-            var natsConfPath = Path.Combine(_config["MelneVex:DataPath"] ?? "/data",
-                NatsUserRegistry.ConfRelativePath.Replace('/', Path.DirectorySeparatorChar));
+            var natsConfPath = NatsUserRegistry.ConfPath(_config);
             var natsConf = File.Exists(natsConfPath) ? await File.ReadAllTextAsync(natsConfPath, ct) : "";
             foreach (var r in sliceRecords.Where(r => r.Service == "nats"
                 && natsConf.Contains($"user: \"{r.ResourceName}\"", StringComparison.Ordinal)))
