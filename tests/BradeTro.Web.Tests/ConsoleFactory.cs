@@ -45,6 +45,17 @@ public class ConsoleFactory : WebApplicationFactory<Program>
         return context;
     }
 
+    /// <summary>Renders <typeparamref name="T"/> beside a dialog provider, as the console's layout
+    /// holds one, so the page's dialogs show in the returned host's markup.</summary>
+    public static IRenderedComponent<Bunit.Rendering.ContainerFragment> RenderWithDialogs<T>(BunitContext context) where T : Microsoft.AspNetCore.Components.IComponent =>
+        context.Render(builder =>
+        {
+            builder.OpenComponent<MudBlazor.MudDialogProvider>(0);
+            builder.CloseComponent();
+            builder.OpenComponent<T>(1);
+            builder.CloseComponent();
+        });
+
     /// <summary>Opens the select number <paramref name="index"/> under <paramref name="scope"/> and
     /// clicks the option whose text holds <paramref name="text"/>.</summary>
     public static void Pick<T>(IRenderedComponent<T> host, string scope, int index, string text) where T : Microsoft.AspNetCore.Components.IComponent

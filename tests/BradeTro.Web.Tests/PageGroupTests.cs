@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using Bunit;
 using BradeTro.Web.Components.Pages.Admin.Jobs;
 using BradeTro.Web.Services.Portal;
-using Bunit;
 using MediatR;
 using MelneVex.Identity.Application.ApiResources.Queries;
 using MelneVex.Identity.Application.Departments.Commands.CreateDepartment;

@@ -232,13 +232,7 @@ public sealed class SignInAndAccountTests : IClassFixture<ConsoleFactory>
         context.JSInterop.SetupModule("PublicKeyCredential.parseCreationOptionsFromJSON", _ => true);
         var toJson = context.JSInterop.SetupModule("navigator.credentials.create", _ => true).Setup<JsonElement>("toJSON");
         var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
-        var page = context.Render(builder =>
-        {
-            builder.OpenComponent<MudBlazor.MudDialogProvider>(0);
-            builder.CloseComponent();
-            builder.OpenComponent<BradeTro.Web.Pages.Account.SecurityKeys>(1);
-            builder.CloseComponent();
-        });
+        var page = ConsoleFactory.RenderWithDialogs<BradeTro.Web.Pages.Account.SecurityKeys>(context);
 
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == loc["RegisterNewKey"]).Click());
         page.WaitForAssertion(() => Assert.Single(context.JSInterop.Invocations["PublicKeyCredential.parseCreationOptionsFromJSON"]));
