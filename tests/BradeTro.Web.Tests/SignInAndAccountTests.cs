@@ -1,14 +1,14 @@
 /*
- * Sign-in and the own account, through the console as it starts: a user signed in with a TOTP
- * code changes their password; the token endpoint's password grant refuses a wrong password; API
- * keys record who created them; a sign-in adds a session that
- * /account/sessions lists; a profile save is stored and read back; the reset page sets a password
- * that then signs in and refuses a wrong token; a security key registered on its page is stored
- * with the authenticator's attestation; an external OpenID Connect provider's challenge
+ * Sign-in and the own account, through the console as it starts: a user signed in with a TOTP code
+ * changes their password; the token endpoint's password grant refuses a wrong password; API keys
+ * record who created them; a sign-in adds a session that /account/sessions lists; a profile save
+ * is stored and read back; the reset page sets a password that then signs in and refuses a wrong
+ * token; a security key registered on its page is stored with the authenticator's attestation; the
+ * MFA setup page shows why a setup did not start; an external OpenID Connect provider's challenge
  * stays behind the social-login gate, and with the gate open its DynamicOidc scheme is found and
  * sends the browser to the provider; the Google button and handler follow one setting; an external
- * sign-in takes an existing account by email only when the provider marks the email verified; and on
- * PostgreSQL the connection count stays bounded over many requests.
+ * sign-in takes an existing account by email only when the provider marks the email verified; and
+ * on PostgreSQL the connection count stays bounded over many requests.
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -244,6 +244,22 @@ public sealed class SignInAndAccountTests : IClassFixture<ConsoleFactory>
 
         page.WaitForAssertion(() => Assert.Contains(loc["SecurityKeyRegistered"], page.Markup));
         Assert.Equal("Desk key", Assert.Single(await SendAsync(new GetWebAuthnCredentialsQuery(id))).Name);
+    }
+
+    [Fact]
+    public async Task The_mfa_setup_page_shows_why_a_setup_did_not_start()
+    {
+        // A signed-in user whose account has since been deleted.
+        var id = Guid.NewGuid();
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = ConsoleFactory.PageContext(scope.ServiceProvider);
+        context.AddAuthorization().SetAuthorized("gone-user").SetClaims(new Claim("sub", id.ToString()));
+        var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
+        var page = context.Render<BradeTro.Web.Pages.Account.MfaSetup>();
+
+        page.FindAll("button").Single(b => b.TextContent.Trim() == loc["GenerateQrCode"]).Click();
+
+        page.WaitForAssertion(() => Assert.Contains($"User with id '{id}' was not found.", page.Find(".mud-alert").TextContent));
     }
 
     [Fact]

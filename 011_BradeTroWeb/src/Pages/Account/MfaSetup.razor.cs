@@ -162,8 +162,8 @@ public class MfaSetup : ComponentBase
                 steps.OpenComponent<MudStep>(39);
                 steps.AddComponentParameter(40, "Title", (string)Loc["Step1ScanQrCode"]);
                 // BuildStartStep uses sequence numbers 42 to 62, which fit between 41 and 63 in
-                // this method. Any new elements must keep within such gaps or renumber
-                // consistently.
+                // this method, and 217 to 221 for its error alert. Any new elements must keep
+                // within such gaps or renumber consistently.
                 steps.AddAttribute(41, "ChildContent", (RenderFragment)BuildStartStep);
                 steps.CloseComponent();
                 steps.AddMarkupContent(63, "\n\n            ");
@@ -189,8 +189,8 @@ public class MfaSetup : ComponentBase
     }
 
     /// <summary>
-    /// Step 0 contains only an explanatory text and the button that starts setup through
-    /// GenerateSetup.
+    /// Step 0 contains an explanatory text, the button that starts setup through GenerateSetup, and
+    /// any error that GenerateSetup stored.
     /// </summary>
     private void BuildStartStep(RenderTreeBuilder step)
     {
@@ -217,6 +217,16 @@ public class MfaSetup : ComponentBase
         step.AddAttribute(61, "ChildContent", (RenderFragment)(text => text.AddContent(62, Loc["GenerateQrCode"])));
         step.CloseComponent();
         step.CloseElement();
+
+        // A setup that failed before step 1 shows its error here.
+        if (!string.IsNullOrEmpty(_errorMessage))
+        {
+            step.OpenComponent<MudAlert>(217);
+            step.AddComponentParameter(218, "Severity", Severity.Error);
+            step.AddComponentParameter(219, "Class", "mt-3");
+            step.AddAttribute(220, "ChildContent", (RenderFragment)(alert => alert.AddContent(221, _errorMessage)));
+            step.CloseComponent();
+        }
     }
 
     /// <summary>
@@ -335,8 +345,7 @@ public class MfaSetup : ComponentBase
         }));
         step.CloseComponent();
 
-        // This alert is built only inside the verify step, so an error message is displayed while
-        // step 1 is the active content.
+        // The verify step's own alert, shown while step 1 is the active content.
         if (!string.IsNullOrEmpty(_errorMessage))
         {
             step.OpenComponent<MudAlert>(141);
@@ -458,6 +467,7 @@ public class MfaSetup : ComponentBase
     private async Task GenerateSetup()
     {
         _isProcessing = true;
+        _errorMessage = null;
         try
         {
             var userId = await GetUserIdAsync();
